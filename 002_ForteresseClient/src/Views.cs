@@ -1,0 +1,234 @@
+/*
+ * Three mouse-transparent Godot controls draw menu previews. Each takes its content in a
+ * constructor and paints it with the CastleDrawing and IsoView helpers. ElementPreview sets up an
+ * isometric view around one floor tile and draws either an element kind or a named special case on
+ * it. CastleMiniMap gathers every corridor and room cell, scales their world positions to fit the
+ * control, and fills them with tints, with one room index shown highlighted. HeroPortrait advances
+ * a timer every frame only when it has a sprite, and shows that sprite grey with a lock glyph when
+ * locked.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Forteresse.Simulation;
+using Forteresse.Simulation.Castle;
+using Forteresse.Simulation.Content;
+using Godot;
+
+namespace Forteresse.Client;
+
+/// <summary>An element shown on a floor tile; a guardian without a sprite falls back to a drawn body.</summary>
+public partial class ElementPreview : Control {
+    /// <summary>
+    /// When set, this takes precedence over _special in _Draw.
+    /// </summary>
+    private readonly ElementKind? _kind;
+    private readonly string? _id;
+    private readonly GuardianDef? _boss;
+    /// <summary>
+    /// Left empty, the switch in _Draw falls to its default branch and draws a corridor corner.
+    /// </summary>
+    private readonly string _special = "";
+    /// <summary>
+    /// Reused across redraws; it is passed to AddElement and flushed right after, and only on the
+    /// element-kind path.
+    /// </summary>
+    private readonly DepthList _depth = new();
+
+    /// <summary>
+    /// Leaves _kind null and _special empty, so a default-built preview draws the corridor corner.
+    /// </summary>
+    public ElementPreview() {}
+    public ElementPreview(ElementKind kind, Vector2 size, string? id = null) {
+        _kind = kind; _id = id;
+        // Ignore lets mouse events pass through to the controls underneath.
+        CustomMinimumSize = size; MouseFilter = MouseFilterEnum.Ignore;
+    }
+    public ElementPreview(string special, Vector2 size, GuardianDef? boss = null) {
+        _special = special; _boss = boss;
+        CustomMinimumSize = size; MouseFilter = MouseFilterEnum.Ignore;
+    }
+
+    public override void _Draw() {
+        // The cell size fits the tile to the control, e.g. 96×66 gives s = min(30, 30) = 30; the
+        // origin sits at 62% of the height raised by s/2, here 40.92 − 15 = 25.92.
+        var s = Math.Min(Size.X / 3.2f, Size.Y / 2.2f);
+        var view = new IsoView(s, new Vector2(Size.X / 2, Size.Y * 0.62f - s / 2), 0, 0);
+        // A floor tile anchoring the element.
+        var diamond = view.Cell(Vector2.Zero, 1.6f);
+        DrawColoredPolygon(diamond, new Color(CastleDrawing.Floor.Lightened(0.12f), 0.85f));
+        DrawPolyline(CastleDrawing.Closed(diamond), new Color(0, 0, 0, 0.35f));
+        if (_kind is { } k) {
+            // The element is drawn at the tile centre, facing NE, as a Sedentary monster, with the
+            // optional id.
+            CastleDrawing.AddElement(_depth, this, view, k, Vector2.Zero, CastleDrawing.W(HexDir.NE), 1f, MonsterBehavior.Sedentary, _id);
+            _depth.Flush();
+            return;
+        }
+        switch (_special) {
+            case "gardien":
+                // A null _boss falls back to ContentDb.GuardianDef.
+                var boss = _boss ?? ContentDb.GuardianDef;
+                // The guardian's radius sets the sprite height, or the size of the fallback body.
+                var h = boss.Stats.Radius.ToFloat();
+                if (Visuals.Guardian(boss.Id) is { } gardien) CastleDrawing.DrawSprite(this, view, gardien, Vector2.Zero, CastleDrawing.MonsterHeight(view, h));
+                else {
+                    // With no sprite, a body at 80% of the radius is drawn and labelled "G".
+                    var gb = CastleDrawing.DrawBody(this, view, Vector2.Zero, h * 0.8f, new Color(0.9f, 0.35f, 0.12f));
+                    CastleDrawing.DrawLetter(this, gb, view.Px(h * 0.8f), "G");
+                }
+                break;
+            case "salle-de-sortie":
+                CastleDrawing.DrawExitDoor(this, view, Hex.Zero, false, true);
+                break;
+            default:
+                // A corridor: two walls meeting at a corner.
+                CastleDrawing.DrawWallCell(this, view, new Hex(0, -1), view.WallHigh * 0.5f);
+                CastleDrawing.DrawWallCell(this, view, new Hex(-1, 0), view.WallHigh * 0.5f);
+                break;
+        }
+    }
+}
+
+/// <summary>The castle seen from above. The current room can be highlighted.</summary>
+public partial class CastleMiniMap : Control {
+    private readonly CastleData _castle;
+    private readonly int _onlyRoom = -1;
+    public int Highlight { get; set; } = -1;
+
+    public CastleMiniMap() {}
+    public CastleMiniMap(CastleData castle, Vector2 size, int onlyRoom = -1) {
+        _castle = castle; _onlyRoom = onlyRoom;
+        CustomMinimumSize = size; MouseFilter = MouseFilterEnum.Ignore;
+    }
+
+    public override void _Draw() {
+        // Hex.Zero is always included, so Min and Max below never run on an empty set, even with
+        // no corridors or rooms.
+        var hexes = new HashSet<Hex> { Hex.Zero };
+        foreach (var c in _castle.Corridors)
+        foreach (var h in c.Hexes) hexes.Add(h);
+        var roomCells = new Dictionary<Hex, int>();
+        foreach (var (room, i) in _castle.Rooms.Select((r, i) => (r, i)))
+        foreach (var h in room.Footprint.Cells) { hexes.Add(h); roomCells[h] = i; }
+        // Only the room fills are filtered; hexes still holds every cell, so the fit and the
+        // outline cover the whole castle.
+        if (_onlyRoom >= 0) roomCells = roomCells.Where(kv => kv.Value == _onlyRoom).ToDictionary(kv => kv.Key, kv => kv.Value);
+
+        var lo = new Vector2(hexes.Min(c => CastleDrawing.W(c).X), hexes.Min(c => CastleDrawing.W(c).Y));
+        var hi2 = new Vector2(hexes.Max(c => CastleDrawing.W(c).X), hexes.Max(c => CastleDrawing.W(c).Y));
+        // The 0.001 floor avoids dividing by zero when all cells share an X or Y. E.g. a 200×100
+        // control over a 10×4 extent gives scale = min(20, 25) = 20 and a vertical margin of (100
+        // − 80)/2 = 10.
+        var scale = Math.Min(Size.X / Math.Max(0.001f, hi2.X - lo.X), Size.Y / Math.Max(0.001f, hi2.Y - lo.Y));
+        var origin = new Vector2((Size.X - (hi2.X - lo.X) * scale) / 2 - lo.X * scale,
+                                 (Size.Y - (hi2.Y - lo.Y) * scale) / 2 - lo.Y * scale);
+        Vector2 P(Vector2 w) => origin + w * scale;
+        Vector2[] Cell(Hex h) {
+            var pts = new Vector2[6];
+            // Each hexagon is enlarged by 2%, so neighbouring polygons overlap slightly.
+            for (var i = 0; i < 6; i++) pts[i] = P(CastleDrawing.W(h) + IsoView.HexCorner(i) * 1.02f);
+            return pts;
+        }
+
+        // Corridors are filled first, so a room fill painted afterwards covers any cell that is
+        // also in roomCells.
+        foreach (var c in _castle.Corridors)
+            foreach (var h in c.Hexes) DrawColoredPolygon(Cell(h), CastleDrawing.CorridorTint);
+        // Highlight is compared with the room's position in _castle.Rooms; the default −1 matches
+        // none.
+        foreach (var (h, i) in roomCells)
+            DrawColoredPolygon(Cell(h), i == Highlight ? new Color(1f, 0.93f, 0.7f) : CastleDrawing.RoomKindTint(_castle.Rooms[i].Kind));
+        // The first and last openings of each corridor.
+        foreach (var c in _castle.Corridors)
+        foreach (var (opening, i) in c.Openings.Select((o, n) => (o, n)))
+            if (i == 0 || i == c.Openings.Length - 1)
+                DrawCircle(P(CastleDrawing.W(opening.Hex)), 1.3f, new Color(0.95f, 0.9f, 0.75f));
+        // The outline of the castle.
+        var round = new Color(0.16f, 0.12f, 0.1f);
+        var middle = new Color(0.1f, 0.07f, 0.05f);
+        foreach (var h in hexes)
+        foreach (var n in h.Directions())
+        {
+            var a = Hex.Zero.NeighbourAt(n);
+            // The CompareTo test draws a shared wall only once per pair of cells.
+            if (hexes.Contains(a)) { if (h.CompareTo(a) < 0) DrawWindow(P, h, a, round, middle); continue; }
+            var aa = CastleDrawing.W(h); var bb = CastleDrawing.W(a); var cc = aa.Lerp(bb, 0.5f);
+            DrawDashedLine(P((aa + cc) / 2), P((bb + cc) / 2), round, 1.2f, 0.9f);
+            DrawDashedLine(P(CastleDrawing.W(h - Hex.Zero)), P(aa), round, 1.2f, 0.9f);
+            DrawDashedLine(P(CastleDrawing.W(a - Hex.Zero)), P(bb), round, 1.2f, 0.9f);
+        }
+    }
+
+    /// <summary>A wall with a window, seen from above, between two cells of the castle.</summary>
+    private void DrawWindow(Func<Vector2, Vector2> P, Hex h, Hex n, Color round, Color middle) {
+        var a = CastleDrawing.W(h); var b = CastleDrawing.W(n);
+        var mid = ((a + CastleDrawing.W(Hex.Zero)) / 2 + (b + CastleDrawing.W(Hex.Zero)) / 2) / 2;
+        // out_ is the unit direction from the world origin toward mid; the 0.06 and 0.14 offsets
+        // below are measured along it in world units.
+        var out_ = mid - CastleDrawing.W(Hex.Zero); out_ = out_.Normalized();
+        var inner = mid - out_ * 0.06f;
+        // Line projects both ends through the supplied mapping and draws antialiased.
+        var P2 = new Func<Vector2, Vector2>(P); void Line(Vector2 u, Vector2 v, Color c, float w) => DrawLine(P2(u), P2(v), c, w, true);
+        Line((a + mid) / 2, (b + mid) / 2, round, 2.0f);
+        Line((a + mid) / 2, (a + inner) / 2, round, 1.6f); Line((a + mid) / 2, (a + mid) / 2 - out_ * 0.14f, round, 1.6f);
+        Line((b + mid) / 2, (b + inner) / 2, round, 1.6f); Line((b + mid) / 2, (b + mid) / 2 - out_ * 0.14f, round, 1.6f);
+        var center = (mid + inner) / 2;
+        Line(mid - out_ * 0.14f, inner, round, 1.6f); Line((mid - out_ * 0.14f + center) / 2, (inner + center) / 2, round, 1.3f);
+        Line(Vector2.Lerp(mid - out_ * 0.14f, center, 0.5f), Vector2.Lerp(inner, center, 0.5f), round, 1.3f);
+        Line(center - out_ * 0.14f, center + out_ * 0.14f, round, 1.3f);
+        Line((a + center) / 2, (b + center) / 2, middle, 0.8f);
+        Line((a + (center + mid) / 2) / 2, (b + (center + mid) / 2) / 2, middle, 0.7f);
+        Line((a + (center + inner) / 2) / 2, (b + (center + inner) / 2) / 2, middle, 0.7f);
+        DrawLine(P(mid - out_ * 0.14f), P(center - out_ * 0.14f), new Color(0.93f, 0.88f, 0.7f), 0.8f, true);
+        DrawLine(P(mid + out_ * 0.14f), P(center + out_ * 0.14f), new Color(0.93f, 0.88f, 0.7f), 0.8f, true);
+        DrawDashedLine(P((a + mid) / 2), P(P2(mid)), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
+        DrawDashedLine(P((b + mid) / 2), P(P2(mid)), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
+    }
+}
+
+/// <summary>An animated hero. Locked: the image in grey, with a lock.</summary>
+public partial class HeroPortrait : Control {
+    private readonly Color _color;
+    private readonly bool _locked;
+    private readonly CharacterSprite? _sprite;
+    private double _time;
+    /// <summary>
+    /// Any unlisted id, including the empty string, gets Ui.Text.
+    /// </summary>
+    public static Color ClassColor(string id) => id switch {
+        "rempart" => new Color(0.85f, 0.62f, 0.3f), "arbaletriere" => new Color(0.45f, 0.75f, 0.45f),
+        "arcaniste" => new Color(0.5f, 0.55f, 0.95f), "menestrelle" => new Color(0.9f, 0.4f, 0.65f), _ => Ui.Text,
+    };
+    public HeroPortrait() {}
+    public HeroPortrait(Color color, bool locked, Vector2 size, string classId = "") {
+        // An empty classId means no sprite is looked up.
+        _color = color; _locked = locked; _sprite = classId.Length > 0 ? Visuals.Hero(classId) : null;
+        CustomMinimumSize = size; MouseFilter = MouseFilterEnum.Ignore;
+        // Processing is enabled only when there is a sprite, so the timer and per-frame redraw run
+        // only then.
+        SetProcess(_sprite is not null);
+    }
+    /// <summary>
+    /// _time accumulates seconds and feeds sprite.Loop to choose the animation frame.
+    /// </summary>
+    public override void _Process(double delta) { _time += delta; QueueRedraw(); }
+    private void DrawSprite(CharacterSprite sprite) {
+        // Height is limited by 74% of the height and 130% of the width, e.g. 100×120 gives 88.8,
+        // with the feet at y = 60 + 44.4 = 104.4.
+        var h = Math.Min(Size.Y * 0.74f, Size.X * 1.3f);
+        var feet = new Vector2(Size.X / 2, Size.Y * 0.5f + h * 0.5f);
+        // Scaling Y by 0.3 flattens the circle into an elliptical shadow under the feet; the reset
+        // that follows keeps the sprite unsquashed.
+        DrawSetTransform(feet, 0, new Vector2(1f, 0.3f));
+        DrawCircle(Vector2.Zero, h * 0.28f, new Color(0, 0, 0, 0.45f));
+        DrawSetTransform(Vector2.Zero, 0, Vector2.One);
+        sprite.Draw(this, "repos", 7, sprite.Loop("repos", _time), feet, h,
+            _locked ? new Color(0.45f, 0.44f, 0.46f) : Colors.White);
+        if (_locked) {
+            // The lock glyph is 24% of the smaller side, centred on the control.
+            var g = Math.Min(Size.X, Size.Y) * 0.24f;
+            Glyph.Paint(this, GlyphKind.Lock, new Rect2(new Vector2(Size.X / 2 - g / 2, Size.Y * 0.5f - g / 2), new Vector2(g, g)), Ui.Muted);
+        }
+    }
+}
