@@ -9,11 +9,6 @@ using System.Collections.Generic;
 
 namespace Forteresse.Simulation.Content;
 
-/// <summary>
-/// The side of the walls a campaign is played from.
-/// </summary>
-public enum CampaignSide { Defense, Battle }
-
 /// <summary>One castle's place in a campaign: its order, what it teaches.</summary>
 public sealed record CampaignChapter(string CastleId, string Title, string Description);
 

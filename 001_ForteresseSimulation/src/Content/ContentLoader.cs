@@ -454,7 +454,7 @@ public static partial class ContentLoader
                 {
                     _errors.Add($"{path} : « {f.Id} » n'est pas un monstre connu."); continue;
                 }
-                // Def also checks the cost and unlock level and derives CanBreak and MovesAtIdle
+                // Def also checks the cost and unlock level and derives BlocksMovement and Rotatable
                 // from the kind.
                 defs[kind] = Def(kind, f.Nom, f.Description, f.CoutBM, path, f.NiveauDeblocage);
                 // The stats object is stored first and then changed in place by the next three
@@ -566,12 +566,12 @@ public static partial class ContentLoader
             // -- Le bâtiment de production, posé dans le château sans fichier propre.
             defs[ElementKind.ProductionBuilding] = new ElementDef(ElementKind.ProductionBuilding,
                 "Bâtiment de production", "Produit pour le domaine tant qu'il est posé dans le château ; un pilleur peut le casser.",
-                ElementCategory.Structure, 0, CanBreak: true, MovesAtIdle: false, UnlockLevel: 1);
+                ElementCategory.Structure, 0, BlocksMovement: true, Rotatable: false, UnlockLevel: 1);
 
             // -- Le mini-boss, posé dans une salle qui contient un bâtiment de production.
             defs[ElementKind.MiniBoss] = new ElementDef(ElementKind.MiniBoss, "Mini-boss",
                 "Boss intermédiaire, posé dans une salle qui contient un bâtiment de production.",
-                ElementCategory.Monster, 0, CanBreak: false, MovesAtIdle: true, UnlockLevel: 1);
+                ElementCategory.Monster, 0, BlocksMovement: false, Rotatable: true, UnlockLevel: 1);
 
             // Element definitions and stats are published now, because BuildRules and
             // BuildGuardian below read content.Monsters for boss summons.
@@ -723,12 +723,12 @@ public static partial class ContentLoader
         {
             Check(cost >= 0, path, "« coutBM » ne peut pas être négatif.");
             Check(unlock is >= 1 and <= 200, path, "« niveauDeblocage » : de 1 au niveau maximal du château.");
-            // CanBreak and MovesAtIdle come from the kind itself, not from the file, so editing
+            // BlocksMovement and Rotatable come from the kind itself, not from the file, so editing
             // JSON cannot change them.
             return new ElementDef(kind, name, description, ContentDb.CategoryOf(kind), cost,
-                CanBreak: ElementIds.IsBreakable(kind) || kind is ElementKind.Flamethrower or ElementKind.CrossbowTurret
+                BlocksMovement: ElementIds.IsBreakable(kind) || kind is ElementKind.Flamethrower or ElementKind.CrossbowTurret
                     or ElementKind.Mortar or ElementKind.FrostTower or ElementKind.LightningTower or ElementKind.DartLauncher,
-                MovesAtIdle: kind is ElementKind.Flamethrower or ElementKind.PendulumBlade or ElementKind.DartLauncher
+                Rotatable: kind is ElementKind.Flamethrower or ElementKind.PendulumBlade or ElementKind.DartLauncher
                              || ContentDb.CategoryOf(kind) == ElementCategory.Monster,
                 UnlockLevel: unlock);
         }
@@ -1228,6 +1228,31 @@ public static partial class ContentLoader
             content.Guardian ??= new GuardianDef { Stats = new MonsterStats() };
 
             return rules;
+        }
+
+        /// <summary>The dungeon events of chateau.json: caps, prices per action and the ranges of the
+        /// draws. Each range keeps min ≤ max; durations in seconds, the summon telegraph in ticks.</summary>
+        private EventRules BuildEventRules(ReglesEvenements e)
+        {
+            Check(e.MaxParSalle >= 1 && e.MaxParChateau >= e.MaxParSalle, CastlePath,
+                "« evenements » : 1 ≤ « maxParSalle » ≤ « maxParChateau ».");
+            Check(e.CoutBM.Values.All(c => c >= 0) && e.InvocationsMax >= 0, CastlePath,
+                "« evenements » : « coutBM » et « invocationsMax » positifs ou nuls.");
+            foreach (var (name, range) in new[] { ("dureeVerrouillage", e.DureeVerrouillage), ("delai", e.Delai),
+                                                  ("pvPourcent", e.PvPourcent), ("morts", e.Morts) })
+                Check(range.Min >= 0 && range.Max >= range.Min, CastlePath, $"« evenements.{name} » : 0 ≤ min ≤ max.");
+            return new EventRules
+            {
+                MaxPerCastle = e.MaxParChateau,
+                MaxPerRoom = e.MaxParSalle,
+                Costs = new Dictionary<string, int>(e.CoutBM),
+                MaxSummons = e.InvocationsMax,
+                SummonTelegraphTicks = Ticks(e.TelegrapheInvocation, CastlePath, "evenements.telegrapheInvocation"),
+                LockMinSeconds = e.DureeVerrouillage.Min, LockMaxSeconds = e.DureeVerrouillage.Max,
+                DelayMinSeconds = e.Delai.Min, DelayMaxSeconds = e.Delai.Max,
+                HpMinPercent = e.PvPourcent.Min, HpMaxPercent = e.PvPourcent.Max,
+                DeathsMin = e.Morts.Min, DeathsMax = e.Morts.Max,
+            };
         }
 
         /// <summary>The floor constraints of one plan: every door must have floor in front of it, and the

@@ -35,8 +35,8 @@ public static class EffectTargets
 
     public static bool Matches(string target, ElementKind kind)
     {
-        // The category comes from ContentDb; a kind whose category is None matches no broad
-        // target, not even All.
+        // The category comes from ContentDb; a structure matches no broad target, not even All
+        // (traps and monsters).
         var category = ContentDb.CategoryOf(kind);
         // A specific id matches only the one kind it parses to, so "pilier" matches rubble;
         // Guardian never matches an element here.
@@ -44,7 +44,7 @@ public static class EffectTargets
         {
             Monsters => category == ElementCategory.Monster,
             Traps => category == ElementCategory.Trap,
-            All => category != ElementCategory.None,
+            All => category is ElementCategory.Monster or ElementCategory.Trap,
             Guardian => false,          // le gardien n'est pas un élément de salle
             _ => ElementIds.TryParse(target, out var k) && k == kind,
         };

@@ -142,10 +142,10 @@ public static class CastleAudit
                 found.Add($"{where} : place absente ou déjà occupée sur la grille des salles.");
             }
 
-            // Entrance and Treasury kinds are refused like unknown types. The continue skips the
+            // Entrance and Vault kinds are refused like unknown types. The continue skips the
             // exit, element and event checks for that room.
             if (!content.Build.RoomTypes.TryGetValue(room.Type, out var type)
-                || type.Kind is RoomKind.Entrance or RoomKind.Treasury)
+                || type.Kind is RoomKind.Entrance or RoomKind.Vault)
             {
                 found.Add($"{where} : type « {room.Type} » inconnu.");
                 continue;

@@ -55,7 +55,7 @@ public static class ReplayValidator
         {
             // The status is checked before each step, so any input after the raid has ended fails
             // the replay, while a raid that ends on its last input passes.
-            if (sim.Status != RaidStatus.InProgress)
+            if (sim.Status != RaidStatus.Running)
             {
                 return new ReplayVerdict(false, "Des entrées suivent la fin du raid.", sim.Status, sim.Tick, sim.Checksum());
             }

@@ -267,8 +267,3 @@ public sealed class LootDrop
     public int PickedTick = -1;
     public bool Picked => PickedTick >= 0;
 }
-/// <summary>
-/// Members take numeric values 0, 1, 2 … in declaration order, so reordering or inserting one
-/// changes the value stored for every later kind.
-/// </summary>
-public enum GroundEffectKind { Mortar, Flame, GroundMeteor, Flood, CrossbowBolt, GroundSummons, GroundStructures }

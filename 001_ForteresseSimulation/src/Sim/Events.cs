@@ -15,7 +15,7 @@ namespace Forteresse.Simulation.Sim;
 /// <b>Schema is consumed by the bridge using LiteNetLib.Utils NetSerializer:</b> never reorder,
 /// rename or retype these fields — append only.
 /// </summary>
-public readonly record struct SimEvent(SimEventType Type, FixVec2 Pos, int Amount);
+public readonly record struct SimEvent(SimEventType Type, FixVec2 Pos, int Amount = 0);
 
 /// <summary>One placed hazard in NeuTools terms: a shape + a phase on either side of its impact.
 /// SimHazards reads this; renderer/server will map <see cref="Source"/> to asset keys (future R-bridge job).</summary>

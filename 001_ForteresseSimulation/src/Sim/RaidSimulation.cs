@@ -975,7 +975,7 @@ public sealed class RaidSimulation
         var shop = b.Kind != ElementKind.ProductionBuilding;
         b.Hp -= dmg;
         b.HitFlashTicks = 4;
-        Events.Add(new SimEvent(shop ? SimEventType.ShopHit : SimEventType.BuildingHit, b.Pos, dmg));
+        Events.Add(new SimEvent(shop ? SimEventType.ObstacleHit : SimEventType.BuildingHit, b.Pos, dmg));
         if (b.Hp > 0) return;
         // On breaking, HP is clamped to 0, the obstacle leaves the grid and GridVersion changes,
         // so paths can cross the spot.
@@ -983,7 +983,7 @@ public sealed class RaidSimulation
         b.BrokenTick = Tick;
         Grid.RemoveObstacle(b.Obstacle);
         GridVersion++;
-        Events.Add(new SimEvent(shop ? SimEventType.ShopBroken : SimEventType.BuildingBroken, b.Pos, b.Index));
+        Events.Add(new SimEvent(shop ? SimEventType.ObstacleBroken : SimEventType.BuildingBroken, b.Pos, b.Index));
     }
 
     bool InArc(FixVec2 target, Fix targetRadius, Fix range, Fix arcCos)
