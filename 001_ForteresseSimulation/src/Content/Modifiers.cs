@@ -8,7 +8,6 @@
  * fields to the caller's range, Potions to 0..5, FuryPerHit to 0..20 and Sight to
  * −10..MaxSightBonus.
  */
-using Forteresse.Simulation.Evaluation;
 using Forteresse.Simulation.Maths;
 
 namespace Forteresse.Simulation.Content;

@@ -11,7 +11,6 @@ namespace Forteresse.Simulation.Content;
 
 using System.Text.Json.Serialization;
 using Forteresse.Simulation.Castle;
-using Forteresse.Simulation.Entities.Monsters;
 
 #region Monstres et héros
 

@@ -195,6 +195,13 @@ public sealed class PlayerProfile
     /// The JSON literal null deserializes to null and falls back to a fresh profile with every
     /// default; malformed JSON makes JsonSerializer throw a JsonException instead.
     /// </summary>
-    public static PlayerProfile FromJson(string json) =>
-        JsonSerializer.Deserialize<PlayerProfile>(json, CastleData.SerializerOptions) ?? new PlayerProfile();
+    public static PlayerProfile FromJson(string json)
+    {
+        var p = JsonSerializer.Deserialize<PlayerProfile>(json, CastleData.SerializerOptions) ?? new PlayerProfile();
+        // A save written by another version may name what the content no longer has.
+        foreach (var castle in new[] { p.Draft, p.Published })
+            if (castle is not null) CastleModifiers.DropUnknown(castle, p.EncrageStones);
+        Forge.NormalizeSockets(p);
+        return p;
+    }
 }

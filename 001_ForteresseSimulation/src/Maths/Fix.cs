@@ -28,7 +28,7 @@ public readonly struct Fix : IEquatable<Fix>, IComparable<Fix>
     /// <summary>numerator / denominator, tronqué vers zéro.</summary>
     public static Fix Ratio(long numerator, long denominator) => new((long)(((Int128)numerator << FractionBits) / denominator));
     /// <summary>Millièmes : Milli(250) = 0,25.</summary>
-    public static Fix Milli(int thousandths) => Ratio(thousandths, 1000);
+    public static Fix Milli(long thousandths) => Ratio(thousandths, 1000);
 
     public static Fix Abs(Fix a) => a.Raw < 0 ? new(-a.Raw) : a;
     public static Fix Min(Fix a, Fix b) => a.Raw <= b.Raw ? a : b;
@@ -59,6 +59,8 @@ public readonly struct Fix : IEquatable<Fix>, IComparable<Fix>
     public Fix Floor => new(Raw & ~(OneRaw - 1));
     public float ToFloat() => Raw / (float)OneRaw;
     public double ToDouble() => Raw / (double)OneRaw;
+
+    public static explicit operator Fix(int value) => FromInt(value);
 
     public static Fix operator +(Fix a, Fix b) => new(a.Raw + b.Raw);
     public static Fix operator -(Fix a, Fix b) => new(a.Raw - b.Raw);

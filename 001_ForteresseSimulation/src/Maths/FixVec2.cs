@@ -21,6 +21,9 @@ public readonly struct FixVec2 : IEquatable<FixVec2>
     public Fix LengthSquared => X * X + Y * Y;
     public Fix Length => Fix.Sqrt(LengthSquared);
 
+    /// <summary>Le vecteur tourné d'un quart de tour (de +X vers +Y).</summary>
+    public FixVec2 Perpendicular => new(-Y, X);
+
     public Fix Dot(FixVec2 o) => X * o.X + Y * o.Y;
 
     /// <summary>Le même vecteur ramené à la longueur 1 ; le vecteur nul reste nul.</summary>
