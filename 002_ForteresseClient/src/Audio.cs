@@ -147,9 +147,9 @@ public partial class Audio : Node
             {
                 _loaded = true;
                 const string path = Root + "sons.json";
-                if (FileAccess.FileExists(path))
+                if (Godot.FileAccess.FileExists(path))
                 {
-                    try { _manifest = JsonDocument.Parse(FileAccess.GetFileAsString(path)).RootElement; }
+                    try { _manifest = JsonDocument.Parse(Godot.FileAccess.GetFileAsString(path)).RootElement; }
                     catch (JsonException e) { GD.PushWarning("sons.json illisible : " + e.Message); }
                 }
             }

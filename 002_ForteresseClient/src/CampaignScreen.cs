@@ -44,7 +44,7 @@ public partial class CampaignScreen : ShellScreen
     /// </summary>
     public CampaignScreen() { } // requis par Godot
     public CampaignScreen(Main main, GameSide side)
-        : base(main, side == GameSide.Architect ? MenuTab.Campaign : MenuTab.RaidMode)
+        : base(main, side == GameSide.Architect ? MenuTab.ArchitectCampaign : MenuTab.RaiderCampaign)
     {
         _side = side;
     }

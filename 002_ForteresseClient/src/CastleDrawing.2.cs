@@ -71,7 +71,7 @@ public static partial class CastleDrawing
     /// <summary>Ajoute un élément à la liste triée en profondeur ; les pièges au sol passent sous tout le reste,
     /// les monstres sont dessinés par leur sprite ou, à défaut, par un corps lettré.</summary>
     public static void AddElement(DepthList list, CanvasItem ci, IsoView iso, ElementKind kind,
-        Vector2 c, Vector2 dir, float alpha = 1f, MonsterBehavior behavior = MonsterBehavior.None,
+        Vector2 c, Vector2 dir, float alpha = 1f, MonsterBehavior behavior = MonsterBehavior.Aggressive,
         string? id = null)
     {
         // The colour is fetched once per call, outside the closures.
@@ -144,13 +144,13 @@ public static partial class CastleDrawing
                     {
                         // With a sprite, the behaviour ring is drawn under it. Without one, the
                         // ring goes over the body but under the letter.
-                        if (behavior != MonsterBehavior.None)
+                        if (behavior != MonsterBehavior.Aggressive)
                             ci.DrawPolyline(Closed(iso.Circle(c, radius + 0.15f, 24)), new Color(BehaviorColor(behavior), alpha), 2f);
                         DrawSprite(ci, iso, sprite, c, MonsterHeight(iso, radius), false, new Color(1, 1, 1, alpha));
                         return;
                     }
                     var head = DrawBody(ci, iso, c, radius, col, new Color(0, 0, 0, 0.5f), 2f, alpha);
-                    if (behavior != MonsterBehavior.None)
+                    if (behavior != MonsterBehavior.Aggressive)
                         ci.DrawPolyline(Closed(iso.Circle(c, radius + 0.15f, 24)), new Color(BehaviorColor(behavior), alpha), 2f);
                     DrawLetter(ci, head, iso.Px(radius), Initial(kind), alpha);
                     // The crown is the upper half of a 6 px arc, starting 4 px above the top of
@@ -417,4 +417,13 @@ public static partial class CastleDrawing
         // A half-alpha guide line spans 0.45 units on either side of the pillar along dir.
         ci.DrawLine(iso.P(c - octant * 0.45f), iso.P(c + octant * 0.45f), new Color(ElementColor(ElementKind.BladeTrap), alpha * 0.5f), 1.5f);
     }
+
+    /// <summary>Couleur d'un élément selon sa catégorie : rouge sang pour les monstres, orange pour
+    /// les pièges, bois pour les structures.</summary>
+    public static Color ElementColor(ElementKind kind) => ContentDb.CategoryOf(kind) switch
+    {
+        ElementCategory.Monster => new Color(0.80f, 0.24f, 0.18f, 1f),
+        ElementCategory.Trap => new Color(0.95f, 0.55f, 0.22f, 1f),
+        _ => Wood,
+    };
 }

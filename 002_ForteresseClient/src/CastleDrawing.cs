@@ -662,6 +662,43 @@ public static partial class CastleDrawing
         else ci.DrawColoredPolygon(iso.Cell(cell, 1f), shade == 0 ? FloorAlt : Floor, null, null);
     }
 
+    /// <summary>Teinte des cellules de passage sur les plans vus de dessus.</summary>
+    public static readonly Color CorridorTint = new(0.42f, 0.36f, 0.30f, 1f);
+
+    /// <summary>Teinte d'une salle sur les plans, selon son genre : entrée herbeuse, salle du boss
+    /// rouge, salle des coffres dorée, pierre sinon.</summary>
+    public static Color RoomKindTint(RoomKind kind) => kind switch
+    {
+        RoomKind.Entrance => new Color(0.30f, 0.45f, 0.22f, 1f),
+        RoomKind.Exit => new Color(0.55f, 0.20f, 0.15f, 1f),
+        RoomKind.Vault => new Color(0.70f, 0.56f, 0.28f, 1f),
+        _ => new Color(0.30f, 0.26f, 0.24f, 1f),
+    };
+
+    /// <summary>Coffre de la salle des coffres : caisse de bois cerclée d'or, couvercle ouvert et
+    /// vide une fois pillé.</summary>
+    public static void DrawChest(CanvasItem ci, IsoView iso, Vector2 w, bool looted)
+    {
+        DrawPrism(ci, iso, w, 0.55f, iso.HalfW * 0.45f, DoorWood);
+        var top = iso.P(w) - new Vector2(0, iso.HalfW * 0.45f);
+        if (looted)
+            ci.DrawLine(top - new Vector2(iso.HalfW * 0.3f, 0), top - new Vector2(iso.HalfW * 0.3f, iso.HalfW * 0.4f), Wood, 3f);
+        else
+            ci.DrawCircle(top, Mathf.Max(2f, iso.HalfW * 0.1f), Ui.Gold);
+    }
+
+    /// <summary>Arbre de la lisière : tronc et houppier ; la variante décale la teinte et la forme
+    /// d'un arbre à l'autre.</summary>
+    public static void DrawTree(CanvasItem ci, IsoView iso, Vector2 w, float size, int variant)
+    {
+        DrawPrism(ci, iso, w, 0.18f * size, iso.HalfW * 0.7f * size, Bark);
+        var crown = iso.P(w) - new Vector2(0, iso.HalfW * (0.7f + 0.45f) * size);
+        var leaf = Foliage.Lightened(variant % 3 * 0.08f);
+        float r = iso.HalfW * 0.55f * size;
+        ci.DrawCircle(crown + new Vector2(0, r * 0.3f), r, leaf.Darkened(0.2f));
+        ci.DrawCircle(crown + new Vector2((variant % 2 == 0 ? -1 : 1) * r * 0.35f, 0), r * 0.7f, leaf);
+    }
+
     /// <summary>Herse : socle bas et barreaux verticaux.</summary>
     public static void DrawPortcullis(CanvasItem ci, IsoView iso, Vector2 w)
     {

@@ -212,9 +212,9 @@ public partial class EditorCanvas : Control
             // Drag painting runs while the right button is held, or while the left button is held
             // with a group chosen and either the Erase tool or Select with a breakable kind.
             if (_hover is { } h && ((m.ButtonMask & MouseButtonMask.Right) != 0
-                || ((m.ButtonMask & MouseButtonMask.Left) != 0 && _editor.Group != EditorGroup.None
+                || ((m.ButtonMask & MouseButtonMask.Left) != 0 && _editor.Group != PaletteGroup.Rooms
                     && (_editor.Tool == EditorTool.Erase
-                        || (_editor.Tool == EditorTool.Select && ElementIds.IsBreakable(_editor.Kind))))))
+                        || (_editor.Tool == EditorTool.Place && ElementIds.IsBreakable(_editor.Kind))))))
                 _editor.ClickAt(h.Area, h.Local, right: (m.ButtonMask & MouseButtonMask.Right) != 0, dragging: true);
         }
         else if (e is InputEventMouseButton b)
@@ -293,7 +293,7 @@ public partial class EditorCanvas : Control
     bool GuardianAt(Vector2 screen)
     {
         // No rooms, or no group chosen, means the Guardian cannot be picked.
-        if (_map!.RoomCount == 0 || _editor.Group == EditorGroup.None) return false;
+        if (_map!.RoomCount == 0 || _editor.Group == PaletteGroup.Rooms) return false;
         var iso = Iso;
         // Screen point of the Guardian's feet, at height 0.
         var f = iso.P(CastleDrawing.F(_map.GuardianPos), 0);
@@ -424,7 +424,7 @@ public partial class EditorCanvas : Control
     /// hovered local point.
     /// </summary>
     bool PlacingHere((int Area, Hex Cell, FixVec2 Local) h) =>
-        !_editor.GuardianHeld && _editor.Group != EditorGroup.None && _editor.Tool == EditorTool.Select && _editor.Draft.Rooms[h.Area].At(h.Local) == null;
+        !_editor.GuardianHeld && _editor.Group != PaletteGroup.Rooms && _editor.Tool == EditorTool.Place && _editor.Draft.Rooms[h.Area].At(h.Local) == null;
     /// <summary>
     /// Compares squared distances so that no square root is taken in fixed point.
     /// </summary>
@@ -445,7 +445,7 @@ public partial class EditorCanvas : Control
         // Holding the Guardian overrides all other texts: placement or refusal.
         if (_editor.GuardianHeld) return _hoverReason == null ? loc + " · Poser le Gardien ici" : loc + " · Impossible : " + _hoverReason;
         // Shown before any element under the same point, and only when a group is chosen.
-        if (OnGuardian(h) && _editor.Group != EditorGroup.None)
+        if (OnGuardian(h) && _editor.Group != PaletteGroup.Rooms)
             return loc + $" · Gardien : {ContentDb.GuardianFor(draft).Name} · {ElementIds.NameOf(draft.GuardianBehaviorOrDefault)}" + (_editor.GuardianSelected ? " · cliquer pour le déplacer dans la salle." : " · cliquer pour régler son comportement.");
         if (draft.Rooms[h.Area].At(h.Local) is { } e)
         {
@@ -465,9 +465,9 @@ public partial class EditorCanvas : Control
             return $"{loc} · {ContentDb.NameOf(e)} · {CastleRules.ElementCost(draft, h.Area, e)} BM{what}{mod}.";
         }
         // With no group chosen, a room can only be selected.
-        if (_editor.Group == EditorGroup.None) return loc + " · cliquer pour la choisir.";
+        if (_editor.Group == PaletteGroup.Rooms) return loc + " · cliquer pour la choisir.";
         var where = _map!.Type(h.Area).IsPassageCell(h.Cell) ? loc + ", dans le passage" : loc;
-        if (_editor.Tool == EditorTool.Select)
+        if (_editor.Tool == EditorTool.Place)
         {
             var name = ContentDb.NameOf(new PlacedElement { Kind = _editor.Kind, Id = PlaceId });
             var turn = ContentDb.Get(_editor.Kind).Rotatable ? ", vers " + Angles.Text(_editor.PlaceAngle) + " (glisser pour l'orienter, R : ±15°)" : "";
@@ -719,7 +719,7 @@ public partial class EditorCanvas : Control
             // Each side's neighbour offset, projected into a screen direction, so the rose turns
             // with the isometric view.
             var end = iso.Dir(CastleDrawing.W(RoomShape.CenterOf(Sides.Offset(s)))).Normalized();
-            bool north = s == Side.N;
+            bool north = s == Forteresse.Simulation.Castle.Side.North;
             ci.DrawLine(c, c + end * (north ? 20 : 12), north ? Ui.Gold : new Color(1, 1, 1, 0.35f), north ? 3f : 1f);
             if (north) ci.DrawString(font, c + end * 30 + new Vector2(-6, 5), "N", HorizontalAlignment.Left, -1, 13, Ui.Gold);
         }
@@ -741,7 +741,7 @@ public partial class EditorCanvas : Control
     PostedMonster? HoveredPosted()
     {
         // Nothing is hovered off rooms or when no group is chosen, matching the picking rules.
-        if (_hover is not { } h || !_map!.IsRoom(h.Area) || _editor.Group == EditorGroup.None) return null;
+        if (_hover is not { } h || !_map!.IsRoom(h.Area) || _editor.Group == PaletteGroup.Rooms) return null;
         if (OnGuardian(h)) return _posted.FirstOrDefault(p => p.IsGuardian);
         if (_editor.Draft.Rooms[h.Area].At(h.Local) is { } e) return _posted.FirstOrDefault(p => ReferenceEquals(p.Element, e));
         return null;

@@ -351,7 +351,7 @@ public partial class HeroSelectScreen : ShellScreen
         _right.AddChild(_launchStatus);
         // Campaign targets go back to stage choice; others go back to castle choice.
         _right.AddChild(Ui.Button("Changer de château", () => Open(MainNode,
-            target.IsCampaign ? MenuTab.HeroChooseStage : MenuTab.HeroChoose), 13));
+            target.IsCampaign ? MenuTab.RaiderCampaign : MenuTab.Pillage), 13));
     }
 
     private void Launch(RaidTarget target)
@@ -369,8 +369,8 @@ public partial class HeroSelectScreen : ShellScreen
             HeroLevel = profile.Raider.Level,
             Hero = HeroLoadout.Of(profile),
             Seed = GameSession.NewSeed(),
-            Purpose = RaidPurpose.Pillage,
-            ReturnTo = target.IsCampaign ? Screen.HeroChooseStage : Screen.HeroChoose,
+            Purpose = RaidPurpose.Attack,
+            ReturnTo = target.IsCampaign ? Screen.RaiderCampaign : Screen.RaidSelect,
         });
     }
 
@@ -411,8 +411,8 @@ public partial class HeroSelectScreen : ShellScreen
             HeroLevel = ticket.Hero.HeroLevel,
             Hero = ticket.Hero,
             Seed = ticket.Seed,
-            Purpose = RaidPurpose.Pillage,
-            ReturnTo = target.IsCampaign ? Screen.HeroChooseStage : Screen.HeroChoose,
+            Purpose = RaidPurpose.Attack,
+            ReturnTo = target.IsCampaign ? Screen.RaiderCampaign : Screen.RaidSelect,
             Ticket = ticket,
         });
     }

@@ -112,13 +112,13 @@ public sealed class InputBinding
         Key.Insert => "Inser",
         Key.Home => "Début",
         Key.End => "Fin",
-        Key.PageUp => "Page ↑",
-        Key.PageDown => "Page ↓",
+        Key.Pageup => "Page ↑",
+        Key.Pagedown => "Page ↓",
         Key.Up => "↑",
         Key.Down => "↓",
         Key.Left => "←",
         Key.Right => "→",
-        Key.CapsLock => "Verr. Maj",
+        Key.Capslock => "Verr. Maj",
         _ => OS.GetKeycodeString(key) is { Length: > 0 } s ? s : "Touche " + (long)key,
     };
 }

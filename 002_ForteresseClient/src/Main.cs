@@ -136,7 +136,7 @@ public partial class Main : Node
             Restart();
             return;
         }
-        if (outcome == ConnectOutcome.UpdateFailed)
+        if (outcome == ConnectOutcome.Incompatible)
         {
             GD.Print("Lancement refusé, mise à jour impossible : " + Session.Server.Message);
             // Marked started so a --fin-apres= countdown can still close the process from this
@@ -150,7 +150,7 @@ public partial class Main : Node
             ShowStart(_args);
             return;
         }
-        if (outcome == ConnectOutcome.LoginRequired)
+        if (outcome is ConnectOutcome.NewPlayer or ConnectOutcome.SignedOut)
         {
             ShowLogin(Session.Server.Message);
             return;

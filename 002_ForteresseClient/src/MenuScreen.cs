@@ -165,6 +165,33 @@ public partial class MenuScreen : ShellScreen
         footer.AddChild(Ui.Button("Quitter", MainNode.Quit, 14));
     }
 
+    /// <summary>Carte d'un mode de jeu : son icône et ses titres dans la couleur du mode, le niveau et
+    /// sa barre d'expérience, deux lignes d'état et la touche qui l'ouvre ; un clic ouvre le mode.</summary>
+    private static Control ModeCard(string title, string subtitle, GlyphKind glyph, string key, Color color,
+        string level, int xp, int xpToNext, string info, string status, Action open)
+    {
+        var col = Ui.VBox(8);
+        col.CustomMinimumSize = new Vector2(300.0f, 400.0f);
+        col.AddChild(new Glyph(glyph, color) { CustomMinimumSize = new Vector2(64, 64), SizeFlagsHorizontal = Control.SizeFlags.ShrinkCenter });
+        var name = Ui.Title(title, 26, color);
+        name.HorizontalAlignment = HorizontalAlignment.Center;
+        col.AddChild(name);
+        var sub = Ui.Label(subtitle, 13, Ui.Muted);
+        sub.HorizontalAlignment = HorizontalAlignment.Center;
+        col.AddChild(sub);
+        col.AddChild(Ui.Rule());
+        col.AddChild(Ui.Label(level, 14, Ui.Text, true));
+        col.AddChild(Ui.Bar(Math.Min(xp, xpToNext), Math.Max(1, xpToNext), color));
+        col.AddChild(Ui.Label($"{xp} / {xpToNext} XP", 11, Ui.Muted));
+        col.AddChild(Ui.Label(info, 12, Ui.Text, true));
+        col.AddChild(Ui.Label(status, 12, Ui.Muted, true));
+        col.AddChild(Ui.Spacer(0, 0, true));
+        var hint = Ui.Label($"Ouvrir  [{key}]", 12, color);
+        hint.HorizontalAlignment = HorizontalAlignment.Center;
+        col.AddChild(hint);
+        return new CardButton(col, open);
+    }
+
     /// <summary>
     /// Returns a notice panel when offline or when the server has no account. Otherwise it returns
     /// a scrolling list of royal orders followed by herald messages.

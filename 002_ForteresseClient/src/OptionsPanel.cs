@@ -228,11 +228,11 @@ public partial class OptionsPanel : ColorRect
     /// <summary>Case à cocher aux couleurs de l'interface (icône dessinée à la volée, comme les panneaux).</summary>
     private static Texture2D CheckIcon(bool on)
     {
-        // 20×20 icon: a 1-pixel PanelBorder frame around an 18×18 Panel fill; when checked, a
+        // 20×20 icon: a 1-pixel Frame border around an 18×18 Panel fill; when checked, a
         // 10×10 gold square sits at (5,5), leaving a 5-pixel margin on every side.
         const int size = 20;
         var image = Image.CreateEmpty(size, size, false, Image.Format.Rgba8);
-        image.Fill(Ui.PanelBorder);
+        image.Fill(Ui.Frame);
         image.FillRect(new Rect2I(1, 1, size - 2, size - 2), Ui.Panel);
         if (on)
         {

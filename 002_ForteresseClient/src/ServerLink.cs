@@ -94,7 +94,7 @@ public sealed class ServerLink
 
     public string AccountPageUrl => _settings.Url.TrimEnd('/') + "/compte/";
 
-    private static string Device => OS.GetName() + " · " + Environment.MachineName;
+    private static string Device => OS.GetName() + " · " + System.Environment.MachineName;
 
     /// <summary>Raison du dernier refus d'action : lue et remise à
     /// nul par l'écran, pour un message plus clair que l'état rendu après.</summary>

@@ -12,7 +12,6 @@ using Godot;
 using Forteresse.Simulation;
 using Forteresse.Simulation.Content;
 using Forteresse.Simulation.Economy;
-using Forteresse.Simulation.World;
 
 namespace Forteresse.Client;
 

@@ -29,7 +29,7 @@ public partial class TalentScreen : ShellScreen
 
     public TalentScreen() { }
 
-    public TalentScreen(Main main) : base(main, Subject == CastleSubject ? MenuTab.Castle : MenuTab.Heroes)
+    public TalentScreen(Main main) : base(main, Subject == CastleSubject ? MenuTab.CastleTalents : MenuTab.HeroTalents)
     { }
 
     PlayerProfile Profile => MainNode.Session.Profile;

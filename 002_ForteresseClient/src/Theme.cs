@@ -105,6 +105,21 @@ public static partial class Ui
         return button;
     }
 
+    /// <summary>Habille un bouton : sobre et bordé, ou rempli de rouge sang quand il est choisi
+    /// (onglet actif, bouton principal).</summary>
+    public static void Style(Button button, bool selected)
+    {
+        var fill = selected ? Blood : PanelLight;
+        var edge = selected ? BloodBright : Frame;
+        button.AddThemeStyleboxOverride("normal", Box(fill, edge, marginH: 12, marginV: 6));
+        button.AddThemeStyleboxOverride("hover", Box(fill.Lightened(0.12f), selected ? Accent : FrameLight, marginH: 12, marginV: 6));
+        button.AddThemeStyleboxOverride("pressed", Box(fill.Darkened(0.2f), edge, marginH: 12, marginV: 6));
+        button.AddThemeStyleboxOverride("disabled", Box(Panel, Frame, marginH: 12, marginV: 6));
+        button.AddThemeColorOverride("font_color", selected ? Colors.White : Text);
+        button.AddThemeColorOverride("font_hover_color", Colors.White);
+        button.AddThemeColorOverride("font_disabled_color", Muted);
+    }
+
     /// <summary>Solid panel on <c>bg</c> with a framed border and rounded corners.</summary>
     public static StyleBoxFlat Box(Color bg, Color border, int borderWidth = 1, int radius = 2, int marginH = 14, int marginV = -1)
     {

@@ -175,7 +175,7 @@ public partial class CastleMiniMap : Control {
         Line((b + mid) / 2, (b + inner) / 2, round, 1.6f); Line((b + mid) / 2, (b + mid) / 2 - out_ * 0.14f, round, 1.6f);
         var center = (mid + inner) / 2;
         Line(mid - out_ * 0.14f, inner, round, 1.6f); Line((mid - out_ * 0.14f + center) / 2, (inner + center) / 2, round, 1.3f);
-        Line(Vector2.Lerp(mid - out_ * 0.14f, center, 0.5f), Vector2.Lerp(inner, center, 0.5f), round, 1.3f);
+        Line((mid - out_ * 0.14f).Lerp(center, 0.5f), inner.Lerp(center, 0.5f), round, 1.3f);
         Line(center - out_ * 0.14f, center + out_ * 0.14f, round, 1.3f);
         Line((a + center) / 2, (b + center) / 2, middle, 0.8f);
         Line((a + (center + mid) / 2) / 2, (b + (center + mid) / 2) / 2, middle, 0.7f);

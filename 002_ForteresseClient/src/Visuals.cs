@@ -257,11 +257,11 @@ public static class Visuals
                 // only once per run.
                 _loaded = true;
                 const string path = Root + "visuels.json";
-                if (FileAccess.FileExists(path))
+                if (Godot.FileAccess.FileExists(path))
                 {
                     try
                     {
-                        _manifest = JsonDocument.Parse(FileAccess.GetFileAsString(path)).RootElement;
+                        _manifest = JsonDocument.Parse(Godot.FileAccess.GetFileAsString(path)).RootElement;
                     }
                     catch (JsonException e)
                     {

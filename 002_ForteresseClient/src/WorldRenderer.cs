@@ -480,7 +480,7 @@ public partial class WorldRenderer : Node2D
 		var color = m.IsGuardian ? new Color(0.9f, 0.35f, 0.12f, 1f) : CastleDrawing.ElementColor(m.Kind);
 		if (m.HitFlashTicks > 0) color = Colors.White;
 		// Non-guardian monsters with a behaviour get a coloured ring slightly wider than the body.
-		if (m.Behavior != MonsterBehavior.None && !m.IsGuardian)
+		if (m.Behavior != MonsterBehavior.Aggressive && !m.IsGuardian)
 			DrawPolyline(CastleDrawing.Closed(iso.Circle(w, r + 0.15f)), new Color(CastleDrawing.BehaviorColor(m.Behavior), 0.5f), 1.5f);
 
 		var windup = m.State == MonsterState.Telegraph;
@@ -528,7 +528,7 @@ public partial class WorldRenderer : Node2D
 		var dir = iso.Dir(facingWorld);
 
 		DrawColoredPolygon(iso.Circle(w, r * 0.95f, 18), CastleDrawing.Shadow);
-		if (m.Behavior != MonsterBehavior.None && !m.IsGuardian)
+		if (m.Behavior != MonsterBehavior.Aggressive && !m.IsGuardian)
 			DrawPolyline(CastleDrawing.Closed(iso.Circle(w, r + 0.15f)), new Color(CastleDrawing.BehaviorColor(m.Behavior), 0.5f), 1.5f);
 		if (windup) DrawPolyline(CastleDrawing.Closed(iso.Circle(w, r + 0.05f)), CastleDrawing.Telegraph, 3f);
 		// Forward pointer on the ground shows where the monster is facing.

@@ -1,0 +1,27 @@
+/*
+ * The shell bar's one row: the player's identity on the left, the navigation (home and the two
+ * mode groups) centred in the space between, the resources and the connection line on the right.
+ * It stops the mouse, so a click beside a button of the bar never reaches the screen behind it
+ * (FW-1001).
+ */
+using Godot;
+
+namespace Forteresse.Client;
+
+/// <summary>La rangée de la barre du haut : identité, navigation, ressources.</summary>
+public partial class TopBarRow : HBoxContainer
+{
+    public TopBarRow() { }
+
+    public TopBarRow(Control identity, Control navigation, Control resources)
+    {
+        MouseFilter = MouseFilterEnum.Stop;
+        AddThemeConstantOverride("separation", 12);
+        identity.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+        navigation.SizeFlagsHorizontal = SizeFlags.ExpandFill;
+        resources.SizeFlagsVertical = SizeFlags.ShrinkCenter;
+        AddChild(identity);
+        AddChild(navigation);
+        AddChild(resources);
+    }
+}
