@@ -40,11 +40,11 @@ namespace Forteresse.Client
         /// </summary>
         private static string Name(HexDir d) => d switch
         {
-            HexDir.E => "l'est",
-            HexDir.SE => "le sud-est",
-            HexDir.SW => "le sud-ouest",
-            HexDir.W => "l'ouest",
-            HexDir.NW => "le nord-ouest",
+            HexDir.East => "l'est",
+            HexDir.SouthEast => "le sud-est",
+            HexDir.SouthWest => "le sud-ouest",
+            HexDir.West => "l'ouest",
+            HexDir.NorthWest => "le nord-ouest",
             _ => "le nord-est",
         };
 

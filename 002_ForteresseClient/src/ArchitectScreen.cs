@@ -299,8 +299,8 @@ public partial class ArchitectScreen : ShellScreen
             .Where(d => _group switch
             {
                 PaletteGroup.Monsters => d.Category == ElementCategory.Monster,
-                PaletteGroup.Traps => d.Category == ElementCategory.Trap && d.Kind is not ElementKind.Lever,
-                _ => ElementIds.IsBreakable(d.Kind) || d.Kind == ElementKind.Lever,
+                PaletteGroup.Traps => d.Category == ElementCategory.Trap,
+                _ => ElementIds.IsBreakable(d.Kind),
             })
             .OrderBy(d => d.UnlockLevel)
             .ThenBy(d => (int)d.Kind))
@@ -442,8 +442,8 @@ public partial class ArchitectScreen : ShellScreen
             // Looks through every room. A building already placed gets a refusal, so the palette
             // can place each owned building at most once.
             var placed = _draft.Rooms.Any(r => r.Elements.Any(
-                e => e.Kind == ElementKind.Building && e.Id == b.Id));
-            AddSpecialCard(ElementKind.Building, b.Id, def.Name,
+                e => e.Kind == ElementKind.ProductionBuilding && e.Id == b.Id));
+            AddSpecialCard(ElementKind.ProductionBuilding, b.Id, def.Name,
                 placed ? "posé" : $"niveau {b.Level}",
                 placed ? Ui.Good : Ui.Rooms,
                 $"{def.Name} : ne produit que posé dans le château publié. La moitié de sa réserve est " +
@@ -1065,7 +1065,7 @@ public partial class ArchitectScreen : ShellScreen
         MonsterBehavior.Guard =>
             $"Garde : ne s'éloigne pas de son poste au-delà de son rayon de garde ; " +
             $"abandonne s'il perd le héros de vue {ContentDb.Raid.AggroLossTicks / 30f:0.#} s.",
-        MonsterBehavior.Tracker =>
+        MonsterBehavior.Relentless =>
             "Traqueur (par défaut) : une fois le héros repéré, ne le lâche plus et le poursuit dans " +
             "tout le château. Tant qu'il le poursuit, la porte du donjon reste fermée.",
         _ =>
@@ -1402,7 +1402,7 @@ public partial class ArchitectScreen : ShellScreen
         room.Type = type.Id;
         // Le poste du Gardien ne reste que dans une salle de boss qui l'accepte.
         if (room.GuardianPost != null
-            && (type.Kind != RoomKind.Boss || CastleRules.GuardianSpotIssue(type, room.GuardianPost.Pos) != null))
+            && (type.Kind != RoomKind.Exit || CastleRules.GuardianSpotIssue(type, room.GuardianPost.Pos) != null))
             room.GuardianPost = null;
         // Ce qui ne tient plus dans la salle est retiré, et le joueur en est prévenu.
         var before = room.Elements.Count;

@@ -56,15 +56,13 @@ public static partial class CastleDrawing
     }
 
     /// <summary>
-    /// Kinds without a letter return an empty string. Ghost and FireSpirit both map to F.
+    /// Kinds without a letter return an empty string.
     /// </summary>
     public static string Initial(ElementKind kind) => kind switch
     {
-        ElementKind.MeleeMonster => "G", ElementKind.FriendlyMelee => "A", ElementKind.FriendlyDefender => "O",
-        ElementKind.Champion => "C", ElementKind.Necromancer => "N", ElementKind.Ghost => "F",
-        ElementKind.Paladin => "P", ElementKind.Healer => "+", ElementKind.Brute => "B", ElementKind.Mage => "M",
-        ElementKind.Rogue => "R", ElementKind.Skeleton => "S", ElementKind.FireSpirit => "F", ElementKind.Bomber => "!",
-        ElementKind.RingSlower => "◎", ElementKind.FrostTower => "❄", ElementKind.LaserTurret => "ϟ", ElementKind.MiniBoss => "♛",
+        ElementKind.Goblin => "G", ElementKind.Necromancer => "N", ElementKind.Priest => "+",
+        ElementKind.Skeleton => "S", ElementKind.GoblinBomber => "!",
+        ElementKind.FrostTower => "❄", ElementKind.LightningTower => "ϟ", ElementKind.MiniBoss => "♛",
         _ => ""
     };
 
@@ -82,9 +80,9 @@ public static partial class CastleDrawing
 
         switch (kind)
         {
-            case ElementKind.Essence:
-            case ElementKind.BouncePad:
-            case ElementKind.Barrel:
+            case ElementKind.Crates:
+            case ElementKind.Barricade:
+            case ElementKind.Rubble:
                 list.Add(Order(), () => DrawObstacle(ci, iso, kind, c, alpha));
                 break;
 
@@ -94,23 +92,23 @@ public static partial class CastleDrawing
                 list.Add(Order(), () => DrawProductionBuilding(ci, iso, c, id!, alpha));
                 break;
 
-            case ElementKind.FlameTrap:
+            case ElementKind.Flamethrower:
                 list.Add(Order(), () => DrawFlamethrower(ci, iso, c, dir, alpha));
                 break;
 
-            case ElementKind.BlunderbussTower:
-                // Blunderbuss towers are queued with zero aim, so the sprite is never flipped and
+            case ElementKind.CrossbowTurret:
+                // Crossbow turrets are queued with zero aim, so the sprite is never flipped and
                 // the fallback barrel takes its default side.
                 list.Add(Order(), () => DrawTurret(ci, iso, c, Vector2.Zero, alpha));
                 break;
 
-            case ElementKind.RingSlower:
+            case ElementKind.Mortar:
             case ElementKind.FrostTower:
-            case ElementKind.LaserTurret:
+            case ElementKind.LightningTower:
                 list.Add(Order(), () => DrawTower(ci, iso, kind, c, alpha));
                 break;
 
-            case ElementKind.BladeTrap:
+            case ElementKind.PendulumBlade:
                 list.Add(Order(), () => DrawBlade(ci, iso, c, dir, alpha));
                 break;
 
@@ -120,13 +118,13 @@ public static partial class CastleDrawing
 
             // Ground traps take a fixed key of -1000 instead of their position, and are always
             // queued untriggered.
-            case ElementKind.SpikeGallery:
-            case ElementKind.LavaTrap:
-            case ElementKind.GroundGlueTrap:
-            case ElementKind.Teleporter:
-            case ElementKind.SpiderWebTrap:
-            case ElementKind.LockdownTrap:
-            case ElementKind.CaltropTrap:
+            case ElementKind.Spikes:
+            case ElementKind.LavaFlow:
+            case ElementKind.SteelJaw:
+            case ElementKind.AlarmPlate:
+            case ElementKind.GasVent:
+            case ElementKind.Brambles:
+            case ElementKind.ExplosiveRune:
                 // Pièges au sol : toujours sous les corps.
                 list.Add(-1000f, () => DrawGroundTrap(ci, iso, kind, c, alpha, false));
                 break;
@@ -165,8 +163,7 @@ public static partial class CastleDrawing
     /// <summary>Couleur de l'anneau de comportement d'un monstre.</summary>
     public static Color BehaviorColor(MonsterBehavior behavior) => behavior switch
     {
-        MonsterBehavior.Hunter => new Color(0.6f, 0.8f, 1.0f, 1f),
-        MonsterBehavior.Target => new Color(1.0f, 0.35f, 0.30f, 1f),
+        MonsterBehavior.Relentless => new Color(0.6f, 0.8f, 1.0f, 1f),
         _ => new Color(1, 1, 1, 0f),
     };
 
@@ -183,11 +180,11 @@ public static partial class CastleDrawing
             HorizontalAlignment.Center, 120, fontSize, (color ?? new Color(0.08f, 0.06f, 0.05f, 1f)) with { A = alpha });
     }
 
-    /// <summary>Gemmes, colonne de rebond ou tonneau ; <c>broken</c> = débris, <c>flash</c> = élément blanchi.</summary>
+    /// <summary>Caisses, barricade ou éboulis ; <c>broken</c> = débris, <c>flash</c> = élément blanchi.</summary>
     public static void DrawObstacle(CanvasItem ci, IsoView iso, ElementKind kind, Vector2 c, float alpha = 1f, bool broken = false, bool flash = false)
     {
-        // flash swaps the kind's colour for near white. In the default case it also forces the
-        // prism fallback, so the whitening shows.
+        // flash swaps the kind's colour for near white. It also forces the prism fallback, so the
+        // whitening shows.
         var col = flash ? new Color(1.0f, 0.95f, 0.9f, 1f) : ElementColor(kind);
         // broken returns after two darkened debris discs, before the shadow is drawn.
         if (broken)  // débris
@@ -199,17 +196,6 @@ public static partial class CastleDrawing
         ci.DrawColoredPolygon(iso.Circle(c, 0.42f, 14), new Color(Shadow.R, Shadow.G, Shadow.B, Shadow.A * alpha));
         switch (kind)
         {
-            case ElementKind.Essence:  // trois gemmes serrées
-                DrawPrism(ci, iso, c + new Vector2(-0.12f, 0.08f), 0.50f, iso.WallLow * 0.90f, col, alpha);
-                DrawPrism(ci, iso, c + new Vector2(0.16f, -0.10f), 0.42f, iso.WallLow * 0.75f, col.Lightened(0.08f), alpha);
-                // The third gem is stacked from z = 0.9 WallLow, the top of the first gem.
-                DrawPrism(ci, iso, c + new Vector2(-0.02f, 0.00f), 0.38f, iso.WallLow * 0.60f, col.Darkened(0.10f), alpha, iso.WallLow * 0.90f);
-                break;
-            case ElementKind.BouncePad:  // colonne surmontée d'un plateau
-                DrawPrism(ci, iso, c, 0.90f, iso.WallLow * 0.70f, col, alpha);
-                // The plate starts at 0.7 WallLow, the top of the column.
-                DrawPrism(ci, iso, c, 0.70f, iso.WallLow * 0.50f, new Color(0.42f, 0.42f, 0.46f, 1f), alpha, iso.WallLow * 0.7f);
-                break;
             default:  // le sprite s'il existe, deux prismes sinon
                 if (!flash && Visuals.Element(kind) is { } obstacle) DrawSprite(ci, iso, obstacle, c, iso.PillarHeight * 1.2f, false, new Color(1, 1, 1, alpha));
                 else
@@ -222,14 +208,14 @@ public static partial class CastleDrawing
     }
 
     /// <summary>Piège au sol ; <paramref name="triggered"/> montre l'état déclenché.</summary>
-    public static void DrawGroundTrap(CanvasItem ci, IsoView iso, ElementKind kind, Vector2 c, float alpha, bool triggered)
+    public static void DrawGroundTrap(CanvasItem ci, IsoView iso, ElementKind kind, Vector2 c, float alpha = 1f, bool triggered = false)
     {
         var col = ElementColor(kind);
         switch (kind)
         {
-            case ElementKind.SpikeGallery:
+            case ElementKind.Spikes:
                 ci.DrawColoredPolygon(iso.Cell(c, 0.88f), new Color(0.20f, 0.19f, 0.20f, alpha));
-                // With a sprite, a spike gallery at rest stops at the sprite. When triggered, the
+                // With a sprite, spikes at rest stops at the sprite. When triggered, the
                 // sprite is brightened (grey 1.6) and the seven spikes are still drawn over it.
                 if (Visuals.Element(kind) is { } spike)
                 {
@@ -247,9 +233,9 @@ public static partial class CastleDrawing
                     else ci.DrawCircle(pc, 2.2f, new Color(col, alpha));
                 }
                 break;
-            case ElementKind.LavaTrap:
+            case ElementKind.LavaFlow:
             {
-                // Every lava trap uses frame seed 0, so all of them show the same frame.
+                // Every lava flow uses frame seed 0, so all of them show the same frame.
                 var lava = Visuals.EffectFrame("lave", 0, 3);
                 if (lava is not null)
                 {
@@ -262,47 +248,8 @@ public static partial class CastleDrawing
                 ci.DrawColoredPolygon(iso.Circle(c, 0.12f, 24), new Color(col, alpha));
                 break;
             }
-            case ElementKind.Teleporter:
-                ci.DrawColoredPolygon(iso.Cell(c, 0.8f), new Color(0.22f, 0.20f, 0.16f, alpha));
-                ci.DrawPolyline(Closed(iso.Cell(c, 0.8f)), new Color(col, alpha * (triggered ? 1f : 0.7f)), triggered ? 3f : 2f);
-                ci.DrawCircle(iso.P(c), iso.HalfW * 0.16f, new Color(col, alpha));
-                break;
-            case ElementKind.SpiderWebTrap:
-            {
-                var ring = iso.Circle(c, 0.36f, 16);
-                ci.DrawPolyline(Closed(ring), new Color(col, alpha), 3f);
-                // Every second point of the 16-point ring gets a spoke toward the centre, 30
-                // percent of the way at rest and 55 percent when triggered. A triggered web also
-                // adds a line across the ring.
-                for (int k = 0; k < ring.Length; k += 2)
-                    ci.DrawLine(ring[k], ring[k].Lerp(iso.P(c), triggered ? 0.55f : 0.3f), new Color(0.9f, 0.9f, 0.95f, alpha), 2f);
-                if (triggered)
-                    ci.DrawLine(ring[0], ring[ring.Length / 2], new Color(0.25f, 0.25f, 0.28f, alpha), 3f);
-                ci.DrawCircle(iso.P(c), 3f, new Color(0.25f, 0.25f, 0.28f, alpha));
-                break;
-            }
-            case ElementKind.LockdownTrap:
-                ci.DrawColoredPolygon(iso.Cell(c, 0.7f), new Color(0.16f, 0.17f, 0.14f, alpha));
-                ci.DrawPolyline(Closed(iso.Cell(c, 0.7f)), new Color(col, alpha * (triggered ? 1f : 0.6f)), 2f);
-                // Three vertical bars 0.18 units apart run 0.3 above and below the centre.
-                for (int l = -1; l <= 1; l++)
-                    ci.DrawLine(iso.P(c.X + l * 0.18f, c.Y - 0.3f), iso.P(c.X + l * 0.18f, c.Y + 0.3f), new Color(0.35f, 0.36f, 0.33f, alpha), 2f);
-                ci.DrawCircle(iso.P(c), iso.HalfW * 0.1f, new Color(col, alpha * 0.8f));
-                break;
-            case ElementKind.CaltropTrap:
-                // Seven caltrops sit at the centre and at the hexagon corners at 0.42 scale, each
-                // a dot with two crossed strokes in pixels.
-                for (int m = 0; m < 7; m++)
-                {
-                    var n = m == 0 ? Vector2.Zero : IsoView.HexCorner(m - 1) * 0.42f;
-                    var o = iso.P(c + n);
-                    ci.DrawCircle(o, iso.HalfW * 0.13f, new Color(col.Darkened(0.25f), alpha));
-                    ci.DrawLine(o + new Vector2(-5f, 2f), o + new Vector2(4f, -6f), new Color(0.75f, 0.7f, 0.5f, alpha), 1.5f);
-                    ci.DrawLine(o + new Vector2(4f, 2f), o + new Vector2(-3f, -5f), new Color(0.75f, 0.7f, 0.5f, alpha), 1.5f);
-                }
-                break;
-            // Kinds with no case here, such as GroundGlueTrap from AddElement, use their flat
-            // sprite or a crossed circle.
+            // Kinds with no case here, such as SteelJaw from AddElement, use their flat sprite or a
+            // crossed circle.
             default:  // le sprite à plat s'il existe, un cercle barré sinon
                 if (Visuals.Element(kind) is { } flat)
                 {
@@ -321,13 +268,13 @@ public static partial class CastleDrawing
     {
         // The sprite is mirrored when iso.Dir(dir) has a positive X. The nozzle glow sits 0.5
         // units along dir, 0.45 HalfW up.
-        if (Visuals.Element(ElementKind.FlameTrap) is { } sprite)
+        if (Visuals.Element(ElementKind.Flamethrower) is { } sprite)
         {
             var away = iso.Dir(dir);
             DrawSprite(ci, iso, sprite, c, iso.HalfW * 1.3f, away.X > 0f,
                 new Color(1, 1, 1, alpha));
             var tip = iso.P(c + dir * 0.5f, iso.HalfW * 0.45f);
-            ci.DrawCircle(tip, 4.5f, new Color(ElementColor(ElementKind.FlameTrap), alpha));
+            ci.DrawCircle(tip, 4.5f, new Color(ElementColor(ElementKind.Flamethrower), alpha));
             ci.DrawCircle(tip, 2.5f, new Color(1.0f, 0.85f, 0.40f, alpha));
             return;
         }
@@ -337,7 +284,7 @@ public static partial class CastleDrawing
         float height = iso.HalfW * 0.55f;
         var foot = iso.P(c, height);
         var tip2 = iso.P(c + dir * 0.55f, height * 0.6f);
-        ci.DrawLine(foot, tip2, new Color(ElementColor(ElementKind.FlameTrap), alpha), 5f);
+        ci.DrawLine(foot, tip2, new Color(ElementColor(ElementKind.Flamethrower), alpha), 5f);
         ci.DrawCircle(tip2, 3.5f, new Color(1.0f, 0.80f, 0.30f, alpha));
     }
 
@@ -358,7 +305,7 @@ public static partial class CastleDrawing
     /// <summary>Tourelle : le sprite retourné vers la cible, sinon un prisme avec tête et canon orienté.</summary>
     public static void DrawTurret(CanvasItem ci, IsoView iso, Vector2 c, Vector2 aim, float alpha = 1f)
     {
-        if (Visuals.Element(ElementKind.BlunderbussTower) is { } sprite)
+        if (Visuals.Element(ElementKind.CrossbowTurret) is { } sprite)
         {
             // The sprite flips only for a non-zero aim whose iso.Dir has a positive X.
             var size = iso.HalfW * 1.4f;
@@ -369,7 +316,7 @@ public static partial class CastleDrawing
         float height = iso.HalfW * 0.7f;
         DrawPrism(ci, iso, c, 0.85f, height, new Color(0.32f, 0.34f, 0.42f, 1f), alpha);
         var head = iso.P(c, height);
-        ci.DrawCircle(head + new Vector2(0, -4f), iso.HalfW * 0.32f, new Color(ElementColor(ElementKind.BlunderbussTower), alpha));
+        ci.DrawCircle(head + new Vector2(0, -4f), iso.HalfW * 0.32f, new Color(ElementColor(ElementKind.CrossbowTurret), alpha));
         // A zero aim uses iso.Dir of (-1, 0) for the barrel.
         var octant = aim == Vector2.Zero ? iso.Dir(new Vector2(-1, 0)).Normalized() : iso.Dir(aim).Normalized();
         ci.DrawLine(head + new Vector2(0, -4f), head + new Vector2(0, -4f) + octant * iso.HalfW * 0.55f, new Color(0.12f, 0.12f, 0.16f, alpha), 5f);
@@ -387,9 +334,8 @@ public static partial class CastleDrawing
             return;
         }
         var col = ElementColor(kind);
-        // Le ralentisseur est plus bas et plus large que les autres tours.
-        float h = iso.HalfW * (kind == ElementKind.RingSlower ? 0.55f : 0.95f);
-        DrawPrism(ci, iso, c, kind == ElementKind.RingSlower ? 0.9f : 0.75f, h, new Color(0.30f, 0.30f, 0.34f, 1f), alpha);
+        float h = iso.HalfW * 0.95f;
+        DrawPrism(ci, iso, c, 0.75f, h, new Color(0.30f, 0.30f, 0.34f, 1f), alpha);
         var head = iso.P(c, h);
         // The head is drawn 0.6 r above the prism top, and its initial is sized at 1.3 r, at least
         // 10 px.
@@ -413,9 +359,9 @@ public static partial class CastleDrawing
         // across its direction.
         var cant = new Vector2(-octant.Y, octant.X) * 0.28f;
         ci.DrawColoredPolygon(new[] { iso.P(mid + cant, height * 0.30f), iso.P(mid - cant, height * 0.30f), iso.P(mid, height * 0.05f) },
-            new Color(ElementColor(ElementKind.BladeTrap), alpha));
+            new Color(ElementColor(ElementKind.PendulumBlade), alpha));
         // A half-alpha guide line spans 0.45 units on either side of the pillar along dir.
-        ci.DrawLine(iso.P(c - octant * 0.45f), iso.P(c + octant * 0.45f), new Color(ElementColor(ElementKind.BladeTrap), alpha * 0.5f), 1.5f);
+        ci.DrawLine(iso.P(c - octant * 0.45f), iso.P(c + octant * 0.45f), new Color(ElementColor(ElementKind.PendulumBlade), alpha * 0.5f), 1.5f);
     }
 
     /// <summary>Couleur d'un élément selon sa catégorie : rouge sang pour les monstres, orange pour

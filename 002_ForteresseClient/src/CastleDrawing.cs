@@ -103,13 +103,13 @@ public static partial class CastleDrawing
     public static readonly Color DoorWood = new(0.45f, 0.30f, 0.16f, 1f);
 
     /// <summary>Côtés arrière et avant d'une cellule (sens écran).</summary>
-    private static readonly HexDir[] BackDirs = { HexDir.NW, HexDir.N, HexDir.NE };
+    private static readonly HexDir[] BackDirs = { HexDir.West, HexDir.NorthWest, HexDir.NorthEast };
     /// <summary>
     /// The six neighbours are split by screen side. AddWalls tests BackDirs to decide whether a
     /// wall would hide floor behind it, and AddSkyUnderside tests FrontDirs to find floor cells on
     /// the castle's front rim.
     /// </summary>
-    private static readonly HexDir[] FrontDirs = { HexDir.SW, HexDir.S, HexDir.SE };
+    private static readonly HexDir[] FrontDirs = { HexDir.SouthWest, HexDir.SouthEast, HexDir.East };
 
     /// <summary>Cellules colorées du champ.</summary>
     private static readonly TriangleBatch TerrainBatch = new();
@@ -205,7 +205,7 @@ public static partial class CastleDrawing
     }
 
     /// <summary>Champ hors de la salle : une dalle par case visible à l'écran.</summary>
-    public static void DrawTerrain(CanvasItem ci, IsoView iso, Rect2 screen, CastleMap? map, TileGrid? grid, int onlyArea)
+    public static void DrawTerrain(CanvasItem ci, IsoView iso, Rect2 screen, CastleMap? map = null, TileGrid? grid = null, int onlyArea = -1)
     {
         // The whole pass reads the decor once through this local.
         var skin = Skin;
@@ -366,7 +366,7 @@ public static partial class CastleDrawing
 
     /// <summary>Sols de la salle : décor de clairière à l'entrée, textures de l'habillage, sinon trois tons de couleur ;
     /// un liseré fin sépare les cellules.</summary>
-    public static void DrawFloor(CanvasItem ci, IsoView iso, CastleMap map, TileGrid grid, int onlyArea, Rect2? cull)
+    public static void DrawFloor(CanvasItem ci, IsoView iso, CastleMap map, TileGrid grid, int onlyArea = -1, Rect2? cull = null)
     {
         // Coloured cells go to FloorBatch, textured ones to FloorTiles, and every cell's outline
         // to edges. The three are drawn in that order after the loop, so the outlines sit on top.
@@ -419,7 +419,7 @@ public static partial class CastleDrawing
     }
 
     /// <summary>Murs, herses, sorties, coffres, arbres de l'entrée et porte de la salle, ajoutés à la liste triée en profondeur.</summary>
-    public static void AddWalls(DepthList list, CanvasItem ci, IsoView iso, CastleMap map, TileGrid grid, int onlyArea, Rect2? cull, bool exitOpen = false, bool chestsLooted = false, bool dungeonDoorOpen = false)
+    public static void AddWalls(DepthList list, CanvasItem ci, IsoView iso, CastleMap map, TileGrid grid, int onlyArea = -1, Rect2? cull = null, bool exitOpen = false, bool chestsLooted = false, bool dungeonDoorOpen = false)
     {
         // vertices holds the exit cells. Those and the dungeon door cells are excluded from the
         // wall pass below, so no wall is drawn over them.
@@ -790,24 +790,10 @@ public static partial class CastleDrawing
     /// <summary>Danger : disque ou capsule, annoncé par un front qui avance, plein une fois actif.</summary>
     public static void DrawHazard(CanvasItem ci, IsoView iso, in Hazard hz)
     {
-        // Trap-sourced hazards return at once.
-        if (hz.Source == HazardSource.Trap) return; // pièges : dessinés avec les éléments
         bool active = hz.Phase == HazardPhase.Active;
-        // Arms are tried in order. Meeting sources keep their colour in both phases, the boss and
-        // exit ice colours apply only before impact, and the crystal and bud colours apply only
-        // once active. Anything else falls to the damaging or glue colour.
-        var accent = hz.Source switch
-        {
-            HazardSource.MeetingBuff => new Color(0.7f, 0.4f, 1.0f, 1f),
-            HazardSource.MeetingCurse => new Color(1.0f, 0.85f, 0.3f, 1f),
-            HazardSource.MeetingHeal => new Color(0.55f, 1.0f, 0.6f, 1f),
-            HazardSource.BossIce when !active => new Color(0.5f, 0.85f, 1f, 1f),
-            HazardSource.BossAcid when !active => new Color(0.75f, 0.75f, 1f, 1f),
-            HazardSource.ExitIce when !active => new Color(0.55f, 0.8f, 1f, 1f),
-            HazardSource.EoleCrystal when active => new Color(0.55f, 0.85f, 0.2f, 1f),
-            HazardSource.ForestBud when active => new Color(0.35f, 0.6f, 0.25f, 1f),
-            _ => hz.Damaging ? (active ? ActiveDanger : Telegraph) : GlueColor,
-        };
+        // Damaging hazards take the telegraph colour before impact and the danger colour after;
+        // the others take the glue colour.
+        var accent = hz.Damaging ? (active ? ActiveDanger : Telegraph) : GlueColor;
         // t is telegraph progress from 0 to 1, and a zero total counts as complete, which avoids
         // dividing by zero. Example: TelegraphTotal 20 and TicksToImpact 5 give t = 0.75 and a
         // fill alpha of 0.14 + 0.15 = 0.29.
@@ -818,8 +804,8 @@ public static partial class CastleDrawing
         var a = F(hz.A);
         var b = F(hz.B);
         float r = hz.Radius.ToFloat();
-        // Active boss fire lays animated lava when the lava effect has frames.
-        if (active && hz.Source == HazardSource.BossFire && Visuals.Effect("lave") is { Length: > 0 } lava)
+        // An active lava flow lays animated lava when the lava effect has frames.
+        if (active && hz.Source == HazardSource.Lava && Visuals.Effect("lave") is { Length: > 0 } lava)
         {
             // Nappe de lave au sol, frames décalées d'une cellule à l'autre.
             foreach (var cell in HexGeometry.Disc(CellAt(a), Mathf.CeilToInt(r))
@@ -846,7 +832,7 @@ public static partial class CastleDrawing
         else
         {
             zone = iso.Capsule(a, b, r);
-            // A segment's front is a thinner capsule (0.6 r) reaching from A towards B for t of
+            // A capsule's front is a thinner capsule (0.6 r) reaching from A towards B for t of
             // the length.
             if (!active) front = iso.Capsule(a, a + (b - a) * t, r * 0.6f);
         }
@@ -866,15 +852,15 @@ public static partial class CastleDrawing
         int seed = (int)(a.X * 7 + a.Y * 13); // décale l'animation d'un danger à l'autre
         switch (hz.Source)
         {
-            // Glue draws in either phase; fire, boss flame and flame lines draw only while active.
+            // Glue draws in either phase; fireballs, embers and flame jets draw only while active.
             case HazardSource.Glue when Visuals.EffectFrame("glu", seed, 3) is { } glue:
                 DrawFlat(ci, iso, glue, a, r * 1.05f, new Color(1, 1, 1, 0.75f));
                 break;
-            case HazardSource.Fire or HazardSource.BossFlame when active && Visuals.EffectFrame("feu", seed, 8) is { } flame:
+            case HazardSource.Fireball or HazardSource.Ember when active && Visuals.EffectFrame("feu", seed, 8) is { } flame:
                 DrawFlat(ci, iso, flame, a, r * 1.10f);
                 DrawSprite(ci, iso, flame, a, iso.HalfW * (0.8f + r), false, new Color(1, 1, 1, 0.85f));
                 break;
-            case HazardSource.FlameLine when active && hz.Shape == HazardShape.Segment:
+            case HazardSource.Flames when active && hz.Shape == HazardShape.Capsule:
                 // One sprite about every 0.55 units, with at least three. A line of length 2 gives
                 // steps = ceil(3.64) = 4, so five sprites sit at 0, 0.25 … 1 along it. They
                 // alternate fire and flame textures, are mirrored on odd indices, and grow from

@@ -90,7 +90,7 @@ public partial class CosmeticsScreen : ShellScreen
             b.Clicked += () => { Category = c; _previewId = null; Reopen(); };
             cats.AddChild(b);
         }
-        cats.AddChild(Ui.Spacer(0, 10, vertical: false));
+        cats.AddChild(Ui.Spacer(0, 10));
         HBoxContainer budget = Ui.HBox(6);
         budget.AddChild(new Glyph(GlyphKind.Crown, Ui.Gold) { CustomMinimumSize = new Vector2(20, 20), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter });
         budget.AddChild(Ui.Label($"{Profile.Couronnes} Couronnes", 16, color: Ui.Gold));

@@ -137,7 +137,7 @@ public partial class DomainScreen : ShellScreen
         bool placed = Domain.IsPlaced(Profile, def.Id);
         // A build waiting in the editor is shown, so the player sees the payoff
         // before publishing; producing still waits for the publish itself.
-        bool onDraft = Profile.Draft is { } d && d.Rooms.Any(r => r.Elements.Any(e => e.Kind == ElementKind.Building && e.Id == def.Id));
+        bool onDraft = Profile.Draft is { } d && d.Rooms.Any(r => r.Elements.Any(e => e.Kind == ElementKind.ProductionBuilding && e.Id == def.Id));
         box.AddChild(Ui.Label(placed
             ? "Posé dans le château publié : il produit."
             : onDraft ? "Posé dans le château en cours : publiez-le pour qu'il produise."

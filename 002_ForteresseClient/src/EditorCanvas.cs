@@ -215,7 +215,7 @@ public partial class EditorCanvas : Control
                 || ((m.ButtonMask & MouseButtonMask.Left) != 0 && _editor.Group != PaletteGroup.Rooms
                     && (_editor.Tool == EditorTool.Erase
                         || (_editor.Tool == EditorTool.Place && ElementIds.IsBreakable(_editor.Kind))))))
-                _editor.ClickAt(h.Area, h.Local, right: (m.ButtonMask & MouseButtonMask.Right) != 0, dragging: true);
+                _editor.ClickAt(h.Area, h.Local, erase: (m.ButtonMask & MouseButtonMask.Right) != 0, painting: true);
         }
         else if (e is InputEventMouseButton b)
         {
@@ -247,10 +247,10 @@ public partial class EditorCanvas : Control
                 {
                     if (b.ButtonIndex == MouseButton.Left) _editor.ClickSlot(_hoverSlot.Value);
                 }
-                else if (b.ButtonIndex == MouseButton.Left && !_editor.GuardianHeld && GuardianAt(b.Position)) _editor.ClickAt(_map.ExitRoom, CastleLayout.GuardianLocal(_editor.Draft)); // sélectionner le Gardien
+                else if (b.ButtonIndex == MouseButton.Left && !_editor.GuardianHeld && GuardianAt(b.Position)) _editor.ClickAt(_map.ExitRoom, CastleLayout.GuardianLocal(_editor.Draft), false, false); // sélectionner le Gardien
                 else if (b.ButtonIndex == MouseButton.Left && _hover is { } gg && _editor.AimableAt(gg.Area, gg.Local) is { } rot) _aiming = (gg.Area, rot, b.Position, false, false); // viser juste en cliquant un objet orientable
-                else if (b.ButtonIndex == MouseButton.Left && !_editor.GuardianHeld && _editor.Tool != EditorTool.Erase && MonsterAt(b.Position) is { } mon) _editor.ClickAt(mon.Area, mon.Element.Pos); // le monstre sous la souris
-                else if (_hover is { } h) { if (_editor.ClickAt(h.Area, h.Local, right: b.ButtonIndex == MouseButton.Right) is { } placed) _aiming = (h.Area, placed, b.Position, false, true); } // l'objet posé s'oriente en glissant
+                else if (b.ButtonIndex == MouseButton.Left && !_editor.GuardianHeld && _editor.Tool != EditorTool.Erase && MonsterAt(b.Position) is { } mon) _editor.ClickAt(mon.Area, mon.Element.Pos, false, false); // le monstre sous la souris
+                else if (_hover is { } h) { if (_editor.ClickAt(h.Area, h.Local, erase: b.ButtonIndex == MouseButton.Right, painting: false) is { } placed) _aiming = (h.Area, placed, b.Position, false, true); } // l'objet posé s'oriente en glissant
                 // The click may have changed the draft, so the hover reason and text are
                 // recomputed.
                 UpdateHover(b.Position); // le survol suit ce qu'on vient de changer
@@ -450,16 +450,16 @@ public partial class EditorCanvas : Control
         if (draft.Rooms[h.Area].At(h.Local) is { } e)
         {
             var def = ContentDb.Get(e.Kind);
-            // Monsters list their behaviour, plus their leash in cells when it is MasterGuard.
+            // Monsters list their behaviour, plus their leash in cells when it is Guard.
             // Rotatable non-monsters give their world direction.
-            var what = def.Category == ElementCategory.Monster ? " · " + ElementIds.NameOf(e.Behavior) + (e.Behavior == MonsterBehavior.MasterGuard ? $" ({ContentDb.Raid.ClampGuardRadius(e.GuardRadius)} cases)" : "") + " · cliquer pour régler son comportement" : def.Rotatable ? " · vers " + Angles.Text(_map.ToWorldAngle(h.Area, e.AngleTenths)) : "";
+            var what = def.Category == ElementCategory.Monster ? " · " + ElementIds.NameOf(e.Behavior) + (e.Behavior == MonsterBehavior.Guard ? $" ({ContentDb.Raid.ClampGuardRadius(e.GuardRadius)} cases)" : "") + " · cliquer pour régler son comportement" : def.Rotatable ? " · vers " + Angles.Text(_map.ToWorldAngle(h.Area, e.AngleTenths)) : "";
             // For monsters the look direction goes first, then the behaviour part.
             if (def.Category == ElementCategory.Monster) what = " · regarde vers " + Angles.Text(_map.ToWorldAngle(h.Area, e.AngleTenths)) + what; // son regard
             var mods = CastleModifiers.ForElement(draft, h.Area, e.Kind);
             var mod = mods.IsEmpty ? "" : " · " + string.Join(", ", mods.Describe());
             // This kind replaces the description with its publication status, keyed on the element
             // id; a null id is looked up as an empty string.
-            if (e.Kind == ElementKind.DwarfBloodGenerator)
+            if (e.Kind == ElementKind.ProductionBuilding)
                 what = Simulation.Economy.Domain.IsPlaced(_editor.Profile, e.Id ?? "") ? " · produit (posé dans le château publié)" : " · ne produira qu'une fois le château publié";
             // The line reads: place, name, cost in BM, then the description and any modifiers.
             return $"{loc} · {ContentDb.NameOf(e)} · {CastleRules.ElementCost(draft, h.Area, e)} BM{what}{mod}.";
@@ -495,7 +495,7 @@ public partial class EditorCanvas : Control
         var draft = _editor.Draft;
         if (_map == null || _zoom < 0) return;
         // No origin: the layer itself is offset by ApplyView, so panning needs no redraw here.
-        var iso = new IsoView(_zoom); // repère du monde : la couche est décalée par ApplyView
+        var iso = new IsoView(_zoom, Vector2.Zero); // repère du monde : la couche est décalée par ApplyView
         // The editor's room index is clamped so a stale index still highlights a real area.
         int area = Mathf.Clamp(_editor.RoomIndex, 0, _map.AreaCount - 1);
 
@@ -512,7 +512,7 @@ public partial class EditorCanvas : Control
             ci.DrawColoredPolygon(poly, new Color(Ui.Rooms, 0.04f));
             ci.DrawPolyline(CastleDrawing.Closed(poly), new Color(Ui.Rooms, 0.45f), 1.5f);
         }
-        CastleDrawing.DrawFloor(ci, iso, _map, _grid);
+        CastleDrawing.DrawFloor(ci, iso, _map, _grid, -1, null);
         // Only passages that IsDeadEnd reports get their door cells outlined in red.
         for (int r = 0; r < _map.AreaCount; r++) // les portes qui mènent à une impasse, en rouge
             foreach (var edge in _map.Passages(r).Where(s => _map.IsDeadEnd(r, s)))
@@ -527,23 +527,17 @@ public partial class EditorCanvas : Control
                 // visibly.
                 DrawFootprint(ci, iso, r, e, 0.16f); // tous les pièges en teinte discrète : on voit la couverture d'un coup d'œil
                 var pp = CastleDrawing.F(_map.PositionOf(r, e));
-                // These kinds also get a thin circle at their trap Range.
-                if (e.Kind is ElementKind.AcidTrap or ElementKind.HungryAltar or ElementKind.PolymorphRune or ElementKind.Glue)
-                {
-                    float rng = ContentDb.Traps[e.Kind].Range.ToFloat();
-                    ci.DrawPolyline(CastleDrawing.Closed(iso.Circle(pp, rng, 48)), new Color(CastleDrawing.ElementColor(e.Kind), 0.35f), 1f);
-                }
-                else if (e.Behavior == MonsterBehavior.MasterGuard && ContentDb.Get(e.Kind).Category == ElementCategory.Monster) // son rayon : la laisse, sélectionnée ou non
+                if (e.Behavior == MonsterBehavior.Guard && ContentDb.Get(e.Kind).Category == ElementCategory.Monster) // son rayon : la laisse, sélectionnée ou non
                 {
                     float ga = ContentDb.Raid.ClampGuardRadius(e.GuardRadius);
                     bool sele = ReferenceEquals(e, sel);
-                    ci.DrawPolyline(CastleDrawing.Closed(iso.Circle(pp, ga, 48)), new Color(CastleDrawing.BehaviorColor(MonsterBehavior.MasterGuard), sele ? 0.9f : 0.3f), sele ? 2f : 1f);
+                    ci.DrawPolyline(CastleDrawing.Closed(iso.Circle(pp, ga, 48)), new Color(CastleDrawing.BehaviorColor(MonsterBehavior.Guard), sele ? 0.9f : 0.3f), sele ? 2f : 1f);
                 }
             }
         // The Guardian's leash follows the same rule, using the draft's Guardian guard radius.
-        if (_map.RoomCount > 0 && draft.GuardianBehaviorOrDefault == MonsterBehavior.MasterGuard)
+        if (_map.RoomCount > 0 && draft.GuardianBehaviorOrDefault == MonsterBehavior.Guard)
         { float ga = ContentDb.Raid.ClampGuardRadius(draft.GuardianGuardRadius); bool sele = _editor.GuardianSelected; // celle du boss
-            ci.DrawPolyline(CastleDrawing.Closed(iso.Circle(CastleDrawing.F(_map.GuardianPos), ga, 48)), new Color(CastleDrawing.BehaviorColor(MonsterBehavior.MasterGuard), sele ? 0.9f : 0.3f), sele ? 2f : 1f); }
+            ci.DrawPolyline(CastleDrawing.Closed(iso.Circle(CastleDrawing.F(_map.GuardianPos), ga, 48)), new Color(CastleDrawing.BehaviorColor(MonsterBehavior.Guard), sele ? 0.9f : 0.3f), sele ? 2f : 1f); }
         // Every monster's cone is always drawn; the selected one uses alpha 0.9 instead of 0.25.
         for (int r = 0; r < draft.RoomCount; r++)
             foreach (var m in draft.Rooms[r].Elements.Where(e => ContentDb.Get(e.Kind).Category == ElementCategory.Monster))
@@ -567,7 +561,7 @@ public partial class EditorCanvas : Control
             { var p = iso.P(CastleDrawing.F(rr.DeathPos)); ci.DrawLine(p + new Vector2(-7, -4), p + new Vector2(7, 4), Ui.Bad, 3f); ci.DrawLine(p + new Vector2(7, -4), p + new Vector2(-7, 4), Ui.Bad, 3f); }
         // Walls, elements, the Guardian and the hero spawn all share this depth list, keyed by
         // world X+Y, so Flush draws them interleaved.
-        CastleDrawing.AddWalls(_depth, ci, iso, _map, _grid);
+        CastleDrawing.AddWalls(_depth, ci, iso, _map, _grid, -1, null);
         for (int r = 0; r < draft.RoomCount; r++) foreach (var e in draft.Rooms[r].Elements)
                 CastleDrawing.AddElement(_depth, ci, iso, e.Kind, CastleDrawing.F(_map.PositionOf(r, e)), CastleDrawing.F(_map.FacingOf(r, e)), 1f, e.Behavior, e.Id);
         if (_map.RoomCount > 0) // le Gardien : son sprite, sinon un disque

@@ -102,7 +102,7 @@ public partial class HeroSelectScreen : ShellScreen
         if (s.BuffSpeed != 0) détail.Add($"{(s.BuffSpeed > 0 ? "+" : "−")}{System.Math.Abs(s.BuffSpeed)} % vitesse");
         // Duration is listed only for Buff and Drone behaviours; other spells with a duration do
         // not show it.
-        if (s.DurationTicks > 0 && s.Behavior is SpellBehavior.Buff or SpellBehavior.Drone)
+        if (s.DurationTicks > 0 && s.Behavior is SpellBehavior.Shout or SpellBehavior.Summon)
             détail.Add("pendant " + Sec(s.DurationTicks));
         // Cooldown is always listed, even at zero ("0.0 s"); every other detail appears only when
         // its value is non-zero or positive.

@@ -200,10 +200,10 @@ public partial class HudView : Control
     /// </summary>
     private static string SpellIcon(SpellDef spell) => spell.Behavior switch
     {
-        SpellBehavior.ChargeBlow => "charge",
-        SpellBehavior.Whirlwind => "tourbillon",
-        SpellBehavior.BoostedNextHit => "attaque",
-        SpellBehavior.RestorePotions => "potion",
+        SpellBehavior.Dash => "charge",
+        SpellBehavior.Whirl => "tourbillon",
+        SpellBehavior.Strike => "attaque",
+        SpellBehavior.Heal => "potion",
         _ => "",
     };
 

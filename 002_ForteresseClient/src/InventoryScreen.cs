@@ -136,12 +136,12 @@ public partial class InventoryScreen : ShellScreen
 
         if (Armory.IsEquipped(Profile, item))
         {
-            MainNode.Session.Do(ProfileCommand.Of("retirer", text: def.Slot));
+            MainNode.Session.Do(ProfileCommand.Of("retirer", id: def.Slot));
             _status = $"{def.Name} retiré.";
         }
         else
         {
-            string? refus = MainNode.Session.Do(ProfileCommand.Of("equiper", id: item.Uid));
+            string? refus = MainNode.Session.Do(ProfileCommand.Of("equiper", uid: item.Uid));
             _status = refus is null ? $"{def.Name} équipé." : $"Impossible : {refus}.";
         }
 
@@ -430,7 +430,7 @@ public partial class InventoryScreen : ShellScreen
                 // Copies the loop id for the button's closure.
                 string runeId = id;
                 entry.AddChild(Ui.Button("Fusionner", () => Act(
-                    ProfileCommand.Of("runes-fusionner", text: runeId), $"3 {rune.Name} fusionnées."), 11));
+                    ProfileCommand.Of("runes-fusionner", id: runeId), $"3 {rune.Name} fusionnées."), 11));
             }
 
             flow.AddChild(entry);
@@ -601,7 +601,7 @@ public partial class InventoryScreen : ShellScreen
                 }
 
                 // Second clic : recycler
-                string? e = MainNode.Session.Do(ProfileCommand.Of("recycler", id: item.Uid));
+                string? e = MainNode.Session.Do(ProfileCommand.Of("recycler", uid: item.Uid));
                 // The item no longer exists, so the selection is cleared. It is cleared even if
                 // the command was refused.
                 _selectedUid = -1;
@@ -681,7 +681,7 @@ public partial class InventoryScreen : ShellScreen
             if (GameContent.Current.Runes.TryGetValue(item.RuneAt(socket), out RuneDef? inserted))
             {
                 var remove = Ui.Button($"{inserted.Name}  ✕", () => Act(
-                    ProfileCommand.Of("rune-retirer", item.Uid, subject: captured),
+                    ProfileCommand.Of("rune-retirer", item.Uid, index: captured),
                     $"{inserted.Name} retirée ({pliers.ToLowerInvariant()} utilisée)."), 11);
                 remove.AddThemeColorOverride("font_color", Color.FromHtml(inserted.Color));
                 // Removing a gem uses up one extractor, so the button is disabled below one. The
@@ -733,7 +733,7 @@ public partial class InventoryScreen : ShellScreen
                     if (runeId.Length > 0)
                     {
                         Act(ProfileCommand.Of("rune-sertir", item.Uid,
-                            subject: captured, text: runeId), "Gemme sertie.");
+                            index: captured, id: runeId), "Gemme sertie.");
                     }
                 };
                 row.AddChild(pick);

@@ -243,16 +243,16 @@ public partial class MenuScreen : ShellScreen
             // Any goal other than floors cleared or raids won is worded as defences held.
             var side = order.Goal switch
             {
-                OrderGoal.FloorsCleared => "salles franchies",
-                OrderGoal.RaidsWon => "raids réussis",
+                OrderGoal.RoomsCleared => "salles franchies",
+                OrderGoal.Victories => "raids réussis",
                 _ => "défenses tenues",
             };
             // Orders not won, lost or cancelled are still running and show their end time in local
             // time.
             var how = order.State switch
             {
-                OrderState.Won => Ui.Colored("réussi", Ui.Good),
-                OrderState.Lost => Ui.Colored("échoué", Ui.Bad),
+                OrderState.Succeeded => Ui.Colored("réussi", Ui.Good),
+                OrderState.Failed => Ui.Colored("échoué", Ui.Bad),
                 OrderState.Cancelled => Ui.Colored("annulé", Ui.Muted),
                 _ => Ui.Colored($"jusqu'au {order.EndsUtc.ToLocalTime():dd/MM HH:mm}", Ui.Muted),
             };
@@ -336,7 +336,7 @@ public partial class MenuScreen : ShellScreen
             return;
         }
         // Sends the "nom" profile command with the new name through the session.
-        MainNode.Session.Do(ProfileCommand.Of("nom", name: name));
+        MainNode.Session.Do(ProfileCommand.Of("nom", id: name));
     }
 
     private Control BuildAccountPanel()
@@ -384,7 +384,7 @@ public partial class MenuScreen : ShellScreen
             + $"Pavé tactile sous Linux : flèches, Maj, Ctrl et Suppr ne le bloquent pas\n"
             + $"Manette : sticks, RT attaque, A esquive, B, X, RB et LB sorts 1 à 4, Y potion", 14));
         // Opens the options panel directly on its controls tab.
-        var rebind = Ui.Button("Changer les touches  [O]", () => OptionsPanel.Open(this, MainNode, controlsTab: true), 13);
+        var rebind = Ui.Button("Changer les touches  [O]", () => OptionsPanel.Open(this, MainNode, keysTab: true), 13);
         rebind.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin;
         col.AddChild(rebind);
         var biome = GameContent.Current.Biome;

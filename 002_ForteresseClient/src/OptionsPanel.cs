@@ -90,7 +90,8 @@ public partial class OptionsPanel : ColorRect
         _content = Ui.VBox(8);
         box.AddChild(_content);
 
-        _message = Ui.Label("", 13, Ui.Gold, centered: true);
+        _message = Ui.Label("", 13, Ui.Gold);
+        _message.HorizontalAlignment = HorizontalAlignment.Center;
         box.AddChild(_message);
 
         var footer = Ui.HBox(8);
@@ -188,7 +189,7 @@ public partial class OptionsPanel : ColorRect
             {
                 set((int)v);
                 value.Text = $"{(int)v} %";
-                S.ApplyAudio(instant: true);
+                S.ApplyAudio();
             };
             // Saves once per drag instead of once per step; Close saves again anyway.
             slider.DragEnded += _ => S.Save();
@@ -219,7 +220,7 @@ public partial class OptionsPanel : ColorRect
         box.Toggled += on =>
         {
             set(on);
-            S.ApplyAudio(instant: true);
+            S.ApplyAudio();
             S.Save();
         };
         return box;

@@ -127,13 +127,13 @@ public sealed class RaidAudio
                 case SimEventType.MonsterHit:
                     AddImpact(impacts, MonsterMaterial(ev.Pos));
                     break;
-                case SimEventType.BuildingDamaged:
+                case SimEventType.BuildingHit:
                     AddImpact(impacts, BuildingMaterial(ev.Pos));
                     break;
-                case SimEventType.BreakableDamaged:
+                case SimEventType.ObstacleHit:
                     AddImpact(impacts, ObstacleMaterial(ev.Pos));
                     break;
-                case SimEventType.HeroHit:
+                case SimEventType.HeroHurt:
                     // A dead hero gets no hurt or block sound.
                     if (h.Alive) Hurt(tick);
                     break;
@@ -198,7 +198,7 @@ public sealed class RaidAudio
 
         // Must stay after every comparison above, which read the previous tick's values.
         Snapshot();
-        if (_sim.Status != RaidStatus.InProgress) End();
+        if (_sim.Status != RaidStatus.Running) End();
         else Audio.Music(Track(), 1.5f);   // une phase de boss peut basculer la ligne de jeu
     }
 
@@ -228,11 +228,11 @@ public sealed class RaidAudio
         // nothing.
         switch (_sim.Spell(slot)?.Behavior)
         {
-            case SpellBehavior.Dodge:              Play("esquive"); break;
-            case SpellBehavior.ChargeSlash:        Play("attaque-2"); break;
-            case SpellBehavior.StunShout:
-            case SpellBehavior.AreaSlam:           Play("attaque-3"); break;
-            case SpellBehavior.SelfHeal:           Play("fureur-pleine"); break;
+            case SpellBehavior.Dash:               Play("esquive"); break;
+            case SpellBehavior.Strike:             Play("attaque-2"); break;
+            case SpellBehavior.Shout:
+            case SpellBehavior.Nova:               Play("attaque-3"); break;
+            case SpellBehavior.Heal:               Play("fureur-pleine"); break;
         }
     }
 
@@ -277,7 +277,7 @@ public sealed class RaidAudio
             // Empty slots and slots on cooldown are skipped: a refusal there is not about fury.
             if (spell is null || h.SpellCooldowns[slot] != 0) continue;
             if (h.Fury < spell.Cost
-                && h.State == HeroState.Free && h.ChannelTicks == 0
+                && h.State == HeroState.Normal && h.ChannelTicks == 0
                 && tick - _noFuryTick >= NoFuryTicks)
             {
                 _noFuryTick = tick;
@@ -293,7 +293,7 @@ public sealed class RaidAudio
     {
         // Outside the free state, or when dead, no steps play and the pending distance is kept as
         // it is.
-        if (h.State != HeroState.Free || !h.Alive) return;
+        if (h.State != HeroState.Normal || !h.Alive) return;
         float moved = MathF.Sqrt(FixVec2.DistanceSquared(h.Pos, h.PrevPos).ToFloat());
         // When standing still, the pending distance is set to 70% of a stride. Example: with a
         // stride of 1.0 and 0.1 moved per tick, the first step plays on the third tick of

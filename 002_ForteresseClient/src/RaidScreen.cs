@@ -248,7 +248,7 @@ public partial class RaidScreen : Node2D
 
         box.AddChild(Ui.Label("Pause", 28, Ui.Accent));
         box.AddChild(Ui.Button("Reprendre", () => SetPaused(false)));
-        box.AddChild(Ui.Button("Options (sons, touches)", () => OptionsPanel.Open(_pause.GetParent(), _main, inGame: false)));
+        box.AddChild(Ui.Button("Options (sons, touches)", () => OptionsPanel.Open(_pause.GetParent(), _main)));
         if (HumanControlled)
         {
             // Abandoning does not end the raid here: it sets the flag and unpauses, the next human
@@ -393,8 +393,8 @@ public partial class RaidScreen : Node2D
     /// </summary>
     private string DefeatText() => _sim.Reason switch
     {
-        DefeatReason.Elapsed => "TEMPS ÉCOULÉ",
-        DefeatReason.Abandoned => "RAID ABANDONNÉ",
+        DefeatReason.Timeout => "TEMPS ÉCOULÉ",
+        DefeatReason.Abandon => "RAID ABANDONNÉ",
         _ => "VAINCU\n" + (_sim.Stats.DeathCause ?? "Le château"),
     };
 
@@ -433,7 +433,7 @@ public partial class RaidScreen : Node2D
 
         foreach (var ev in _sim.Events)
         {
-            if (ev.Type == SimEventType.ContentRevealed) { _world.Bind(_sim); }
+            if (ev.Type == SimEventType.RoomRevealed) { _world.Bind(_sim); }
             ShowEvent(ev);
         }
         _audio.AfterStep(input);
@@ -515,10 +515,10 @@ public partial class RaidScreen : Node2D
     {
         switch (ev.Type)
         {
-            case SimEventType.HeroDamaged:
+            case SimEventType.MonsterHit:
                 _world.AddFloat(ev.Pos, ev.Amount.ToString(), Colors.White);
                 break;
-            case SimEventType.HeroHit:
+            case SimEventType.HeroHurt:
                 _world.AddFloat(ev.Pos, $"-{ev.Amount}", Ui.Bad);
                 break;
             case SimEventType.HeroDodged:
@@ -530,19 +530,19 @@ public partial class RaidScreen : Node2D
             case SimEventType.LootPicked:
                 _world.AddFloat(ev.Pos, "Butin !", Ui.Gold);
                 break;
-            case SimEventType.GotGold:
+            case SimEventType.BuildingHit:
                 _world.AddFloat(ev.Pos, ev.Amount.ToString(), new Color(0.95f, 0.8f, 0.5f));
                 break;
-            case SimEventType.BreachOpened:
+            case SimEventType.DungeonDoorOpened:
                 _hud.Banner("La porte du donjon s'ouvre !\nLe boss et ses poursuivants sont vaincus : entrez dans la salle des coffres", 2.2);
                 break;
-            case SimEventType.VaultOpened:
+            case SimEventType.ChestsLooted:
                 _hud.Banner("Salle des coffres !\nVous pillez les coffres du défenseur et la porte de sortie s'ouvre : sortez vivant pour les garder", 2.2);
                 break;
-            case SimEventType.Plundered:
+            case SimEventType.ObstacleHit:
                 _world.AddFloat(ev.Pos, ev.Amount.ToString(), new Color(0.85f, 0.8f, 0.7f));
                 break;
-            case SimEventType.BuildingBroke:
+            case SimEventType.BuildingBroken:
                 {
                     // For this event Amount is an index into the simulation's buildings; a missing
                     // definition falls back to "Bâtiment".
@@ -558,7 +558,7 @@ public partial class RaidScreen : Node2D
                     _hud.Banner(boss.EnrageAnnouncement + "\n" + string.Join(" · ", boss.FuryNames()), 1.8);
                     break;
                 }
-            case SimEventType.TrapSprung:
+            case SimEventType.CastleEvent:
                 {
                     // The amount packs the room and the trap's slot in that room.
                     int eventRoom = ev.Amount / 16;
@@ -577,23 +577,23 @@ public partial class RaidScreen : Node2D
                     }, 2.0);
                     break;
                 }
-            case SimEventType.TrapReleased:
+            case SimEventType.RoomUnlocked:
                 _hud.Banner("Les passages se rouvrent", 1.2);
                 break;
-            case SimEventType.MinionSpawned:
+            case SimEventType.MonsterSummoned:
                 _world.AddFloat(ev.Pos, "Invoqué !", new Color(0.8f, 0.55f, 1f));
                 break;
-            case SimEventType.MinionHealed:
+            case SimEventType.MonsterHealed:
                 // A zero heal shows no floating text.
                 if (ev.Amount > 0)
                 {
                     _world.AddFloat(ev.Pos, $"+{ev.Amount}", new Color(0.5f, 1f, 0.55f));
                 }
                 break;
-            case SimEventType.BerserkStarted:
+            case SimEventType.MonsterEnraged:
                 _world.AddFloat(ev.Pos, "Rage !", Ui.Bad);
                 break;
-            case SimEventType.AlarmRang:
+            case SimEventType.Alarm:
                 _world.AddFloat(ev.Pos, "Alarme !", Ui.Gold);
                 break;
         }

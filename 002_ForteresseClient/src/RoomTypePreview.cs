@@ -1,7 +1,7 @@
 /*
  * Draws a fixed top view of a room type, scaled to the control. Each hex in a radius-9 disc around
  * the centre is painted gold if it is a held cell, light floor if walkable, dark stone if it
- * touches a walkable cell, and is left blank otherwise. Hero rooms also get an orange disc on the
+ * touches a walkable cell, and is left blank otherwise. Exit rooms also get an orange disc on the
  * guardian's cell. Without a type nothing is drawn.
  */
 using System.Collections.Generic;
@@ -34,7 +34,7 @@ public partial class RoomTypePreview : Control
         var origin = Size / 2f;
         var doors = _type.Passages.SelectMany(RoomShape.DoorCells).ToHashSet();
         // Les cellules qui restent libres pour l'occupant ont une couleur à part.
-        var holds = _type.Kind == RoomKind.Hero
+        var holds = _type.Kind == RoomKind.Exit
             ? RoomShape.DoorCells(_type.ExitSide).ToHashSet()
             : new HashSet<Hex>();
 
@@ -46,7 +46,7 @@ public partial class RoomTypePreview : Control
             else if (Walkable(h)) Fill(h, CastleDrawing.Floor.Lightened(0.15f));
             else if (HexDirs.All.Any(d => Walkable(h.Neighbor(d)))) Fill(h, CastleDrawing.Stone.Darkened(0.2f));
         }
-        if (_type.Kind == RoomKind.Hero)
+        if (_type.Kind == RoomKind.Exit)
             DrawCircle(origin + CastleDrawing.W(_type.GuardianCell) * scale, scale * 0.9f, new Color(0.9f, 0.35f, 0.12f));
         return;
 

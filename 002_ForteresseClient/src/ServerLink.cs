@@ -254,8 +254,8 @@ public sealed class ServerLink
 
         try
         {
-            var updater = new ClientUpdater(_settings.Url.TrimEnd('/'));
-            var manifest = await updater.ManifestAsync();
+            var updater = new ClientUpdater(_api!, InstallDir);
+            var manifest = await _api!.ClientManifestAsync(Platform!);
             // The download runs on a pool thread so the calling thread stays free while files are
             // written.
             await Task.Run(() => updater.UpdateAsync(manifest, progress));

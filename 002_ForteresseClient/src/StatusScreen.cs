@@ -28,7 +28,7 @@ public partial class StatusScreen : Control
     {
     }
 
-    public StatusScreen(Main main, string title, string message, bool blocked)
+    public StatusScreen(Main main, string title, string message, bool blocked = false)
     {
         _main = main;
         _title = title;

@@ -267,7 +267,7 @@ public partial class TalentScreen : ShellScreen
             var m = CastleModifiers.ForSpecial(Draft, kind);
             if (!m.IsEmpty) lines.Add(title + " : " + string.Join(", ", m.Describe()));
         }
-        foreach (var kind in ContentDb.Placeable.Where(d => d.Category != ElementCategory.Fixed).Select(d => d.Kind))
+        foreach (var kind in ContentDb.Placeable.Select(d => d.Kind))
         {
             var total = Tree.Sum(Learned, e => EffectTargets.Matches(e.Target, kind));
             if (!total.IsEmpty) lines.Add(ContentDb.Get(kind).Name + " : " + string.Join(", ", total.Describe()));

@@ -2,7 +2,7 @@
  * Three mouse-transparent Godot controls draw menu previews. Each takes its content in a
  * constructor and paints it with the CastleDrawing and IsoView helpers. ElementPreview sets up an
  * isometric view around one floor tile and draws either an element kind or a named special case on
- * it. CastleMiniMap gathers every corridor and room cell, scales their world positions to fit the
+ * it. CastleMiniMap gathers the castle cell of every area, scales their world positions to fit the
  * control, and fills them with tints, with one room index shown highlighted. HeroPortrait advances
  * a timer every frame only when it has a sprite, and shows that sprite grey with a lock glyph when
  * locked.
@@ -59,9 +59,9 @@ public partial class ElementPreview : Control {
         DrawColoredPolygon(diamond, new Color(CastleDrawing.Floor.Lightened(0.12f), 0.85f));
         DrawPolyline(CastleDrawing.Closed(diamond), new Color(0, 0, 0, 0.35f));
         if (_kind is { } k) {
-            // The element is drawn at the tile centre, facing NE, as a Sedentary monster, with the
+            // The element is drawn at the tile centre, facing NE, as a Guard monster, with the
             // optional id.
-            CastleDrawing.AddElement(_depth, this, view, k, Vector2.Zero, CastleDrawing.W(HexDir.NE), 1f, MonsterBehavior.Sedentary, _id);
+            CastleDrawing.AddElement(_depth, this, view, k, Vector2.Zero, CastleDrawing.W(HexDir.NorthEast), 1f, MonsterBehavior.Guard, _id);
             _depth.Flush();
             return;
         }
@@ -74,7 +74,7 @@ public partial class ElementPreview : Control {
                 if (Visuals.Guardian(boss.Id) is { } gardien) CastleDrawing.DrawSprite(this, view, gardien, Vector2.Zero, CastleDrawing.MonsterHeight(view, h));
                 else {
                     // With no sprite, a body at 80% of the radius is drawn and labelled "G".
-                    var gb = CastleDrawing.DrawBody(this, view, Vector2.Zero, h * 0.8f, new Color(0.9f, 0.35f, 0.12f));
+                    var gb = CastleDrawing.DrawBody(this, view, Vector2.Zero, h * 0.8f, new Color(0.9f, 0.35f, 0.12f), new Color(0, 0, 0, 0.5f));
                     CastleDrawing.DrawLetter(this, gb, view.Px(h * 0.8f), "G");
                 }
                 break;
@@ -103,14 +103,12 @@ public partial class CastleMiniMap : Control {
     }
 
     public override void _Draw() {
-        // Hex.Zero is always included, so Min and Max below never run on an empty set, even with
-        // no corridors or rooms.
+        // Each area of the castle (rooms, then entrance and vault) stands on one castle cell.
+        // Hex.Zero is always included, so Min and Max below never run on an empty set.
         var hexes = new HashSet<Hex> { Hex.Zero };
-        foreach (var c in _castle.Corridors)
-        foreach (var h in c.Hexes) hexes.Add(h);
+        var map = new CastleMap(_castle);
         var roomCells = new Dictionary<Hex, int>();
-        foreach (var (room, i) in _castle.Rooms.Select((r, i) => (r, i)))
-        foreach (var h in room.Footprint.Cells) { hexes.Add(h); roomCells[h] = i; }
+        for (var i = 0; i < map.AreaCount; i++) { hexes.Add(map.Position(i)); roomCells.TryAdd(map.Position(i), i); }
         // Only the room fills are filtered; hexes still holds every cell, so the fit and the
         // outline cover the whole castle.
         if (_onlyRoom >= 0) roomCells = roomCells.Where(kv => kv.Value == _onlyRoom).ToDictionary(kv => kv.Key, kv => kv.Value);
@@ -131,28 +129,23 @@ public partial class CastleMiniMap : Control {
             return pts;
         }
 
-        // Corridors are filled first, so a room fill painted afterwards covers any cell that is
-        // also in roomCells.
-        foreach (var c in _castle.Corridors)
-            foreach (var h in c.Hexes) DrawColoredPolygon(Cell(h), CastleDrawing.CorridorTint);
         // Highlight is compared with the room's position in _castle.Rooms; the default −1 matches
         // none.
         foreach (var (h, i) in roomCells)
-            DrawColoredPolygon(Cell(h), i == Highlight ? new Color(1f, 0.93f, 0.7f) : CastleDrawing.RoomKindTint(_castle.Rooms[i].Kind));
-        // The first and last openings of each corridor.
-        foreach (var c in _castle.Corridors)
-        foreach (var (opening, i) in c.Openings.Select((o, n) => (o, n)))
-            if (i == 0 || i == c.Openings.Length - 1)
-                DrawCircle(P(CastleDrawing.W(opening.Hex)), 1.3f, new Color(0.95f, 0.9f, 0.75f));
+            DrawColoredPolygon(Cell(h), i == Highlight ? new Color(1f, 0.93f, 0.7f) : CastleDrawing.RoomKindTint(map.Type(i).Kind));
+        // The doors between areas, midway between their two cells.
+        for (var i = 0; i < map.AreaCount; i++)
+        foreach (var side in map.Doors(i))
+            DrawCircle(P((CastleDrawing.W(map.Position(i)) + CastleDrawing.W(map.Position(i).Neighbor(side))) / 2), 1.3f, new Color(0.95f, 0.9f, 0.75f));
         // The outline of the castle.
         var round = new Color(0.16f, 0.12f, 0.1f);
         var middle = new Color(0.1f, 0.07f, 0.05f);
         foreach (var h in hexes)
-        foreach (var n in h.Directions())
+        foreach (var n in Sides.All)
         {
-            var a = Hex.Zero.NeighbourAt(n);
+            var a = h.Neighbor(n);
             // The CompareTo test draws a shared wall only once per pair of cells.
-            if (hexes.Contains(a)) { if (h.CompareTo(a) < 0) DrawWindow(P, h, a, round, middle); continue; }
+            if (hexes.Contains(a)) { if ((h.Q, h.R).CompareTo((a.Q, a.R)) < 0) DrawWindow(P, h, a, round, middle); continue; }
             var aa = CastleDrawing.W(h); var bb = CastleDrawing.W(a); var cc = aa.Lerp(bb, 0.5f);
             DrawDashedLine(P((aa + cc) / 2), P((bb + cc) / 2), round, 1.2f, 0.9f);
             DrawDashedLine(P(CastleDrawing.W(h - Hex.Zero)), P(aa), round, 1.2f, 0.9f);
@@ -213,6 +206,8 @@ public partial class HeroPortrait : Control {
     /// _time accumulates seconds and feeds sprite.Loop to choose the animation frame.
     /// </summary>
     public override void _Process(double delta) { _time += delta; QueueRedraw(); }
+    /// <summary>Sans sprite, rien n'est dessiné.</summary>
+    public override void _Draw() { if (_sprite is not null) DrawSprite(_sprite); }
     private void DrawSprite(CharacterSprite sprite) {
         // Height is limited by 74% of the height and 130% of the width, e.g. 100×120 gives 88.8,
         // with the feet at y = 60 + 44.4 = 104.4.

@@ -38,10 +38,10 @@ public partial class WorkshopScreen : ShellScreen
             ("Monstres", ContentDb.Placeable.Where(d => d.Category == ElementCategory.Monster)
                 .Select(d => ElementIds.Of(d.Kind)).ToList()),
             ("Pièges", ContentDb.Placeable.Where(d => d.Category == ElementCategory.Trap
-                && d.Kind != ElementKind.TrapCannon).Select(d => ElementIds.Of(d.Kind)).ToList()),
-            ("Bâtiments", new() { ElementIds.Of(ElementKind.TrapCannon) }),
-            ("Salles", new() { CastleRules.TargetRoomNormal, CastleRules.TargetRoomExit }),
-            ("Gardien", new() { CastleRules.TargetGuardian }),
+                && d.Kind != ElementKind.CrossbowTurret).Select(d => ElementIds.Of(d.Kind)).ToList()),
+            ("Bâtiments", new() { ElementIds.Of(ElementKind.CrossbowTurret) }),
+            ("Salles", new() { EffectTargets.Room, EffectTargets.ExitRoom }),
+            ("Gardien", new() { EffectTargets.Guardian }),
             ("Boss", ContentDb.Guardians.Select(b => b.Id).ToList()),
             ("Mini-boss", ContentDb.MiniBosses.Select(b => b.Id).ToList()),
         }.Select(g => (g.Group, g.Targets.Where(GameContent.Current.Customizations.ContainsKey).ToList()))
@@ -83,7 +83,7 @@ public partial class WorkshopScreen : ShellScreen
                 row.AddChild(Preview(target, new Vector2(40, 32)));
                 // The guardian target shows the name of the boss currently guarding the castle
                 // rather than the definition's name.
-                var name = Ui.Label(target == CastleRules.TargetGuardian ? ContentDb.GuardianFor(Draft).Name : def.Name, 14, Ui.Text);
+                var name = Ui.Label(target == EffectTargets.Guardian ? ContentDb.GuardianFor(Draft).Name : def.Name, 14, Ui.Text);
                 name.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
                 name.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter;
                 row.AddChild(name);
@@ -126,13 +126,13 @@ public partial class WorkshopScreen : ShellScreen
     /// <summary>L'aperçu d'une cible (gardien actuel pour « gardien »).</summary>
     Control Preview(string target, Vector2 size)
     {
-        // The checks run in this order: element ids first, then mini-bosses, which are drawn with
-        // a Brute body. Anything else is drawn as a guardian, using the boss with that id or,
+        // The checks run in this order: element ids first, then mini-bosses, which are drawn from
+        // their id. Anything else is drawn as a guardian, using the boss with that id or,
         // failing that, the castle's current guardian.
         if (ElementIds.TryParse(target, out var kind)) return new ElementPreview(kind, size);
         if (ContentDb.MiniBoss(target) != null)
-            return new ElementPreview(ElementKind.Brute, size, miniBoss: target);   // gabarit d'une Brute
-        return new ElementPreview(CastleRules.TargetGuardian, size, Boss(target) ?? ContentDb.GuardianFor(Draft));
+            return new ElementPreview(ElementKind.MiniBoss, size, target);   // le mini-boss, d'après son id
+        return new ElementPreview(EffectTargets.Guardian, size, Boss(target) ?? ContentDb.GuardianFor(Draft));
     }
 
     /// <summary>
@@ -155,7 +155,7 @@ public partial class WorkshopScreen : ShellScreen
         var info = Ui.VBox(4);
         info.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         head.AddChild(info);
-        info.AddChild(Ui.Title(def.Target == CastleRules.TargetGuardian ? ContentDb.GuardianFor(Draft).Name : def.Name, 22, Ui.Gold));
+        info.AddChild(Ui.Title(def.Target == EffectTargets.Guardian ? ContentDb.GuardianFor(Draft).Name : def.Name, 22, Ui.Gold));
         info.AddChild(Ui.Label(Describe(def.Target), 13, Ui.Text, wrap: true));
         // Elements take their unlock level from ContentDb, and bosses take it from their
         // definition. Rooms and any other target fall back to 1, which adds no unlock sentence.
@@ -165,10 +165,10 @@ public partial class WorkshopScreen : ShellScreen
         // château (pas encore)."
         var needed = unlock > 1
             ? $" Débloqué au niveau {unlock} du château{(unlock > Draft.Level ? " (pas encore)" : "")}." : "";
-        info.AddChild(Ui.Label($"Château « {Draft.Name} », niveau {Draft.Level}. Un palier s'ouvre tous les {CastleRules.TierInterval} niveaux.{needed}",
+        info.AddChild(Ui.Label($"Château « {Draft.Name} », niveau {Draft.Level}. Un palier s'ouvre tous les {CastleModifiers.TierEvery} niveaux.{needed}",
             12, Ui.Muted, wrap: true));
         // Only the guardian sheet gets the exit-boss picker, placed above the stats and branches.
-        if (def.Target == CastleRules.TargetGuardian) BuildBossChoice(col);
+        if (def.Target == EffectTargets.Guardian) BuildBossChoice(col);
         var table = StatsTable(def.Target);
         if (table != null) col.AddChild(Ui.PanelBox(table, 10));
         // Each branch becomes a titled row with one card per option.
@@ -196,7 +196,7 @@ public partial class WorkshopScreen : ShellScreen
             var locked = boss.UnlockLevel > Draft.Level;
             var cell = Ui.VBox(4);
             cell.CustomMinimumSize = new Vector2(170f, 0f);
-            cell.AddChild(new ElementPreview(CastleRules.TargetGuardian, new Vector2(80, 64), boss));
+            cell.AddChild(new ElementPreview(EffectTargets.Guardian, new Vector2(80, 64), boss));
             cell.AddChild(Ui.Title(boss.Name, 13, chosen ? Colors.White : locked ? Ui.Muted : Ui.Gold));
             cell.AddChild(Ui.Label(boss.Description, 12, Ui.Muted, wrap: true));
             cell.AddChild(Ui.Label("Fureur : " + string.Join(", ", FuryText(boss)), 12, Ui.Text, wrap: true));
@@ -244,9 +244,9 @@ public partial class WorkshopScreen : ShellScreen
         if (ElementIds.TryParse(target, out var kind)) return ContentDb.Get(kind).Description;
         return target switch
         {
-            CastleRules.TargetRoomNormal => "S'applique à toutes les salles avant la salle de sortie : chaque variante renforce les monstres ou les pièges qui s'y trouvent.",
-            CastleRules.TargetRoomExit => "La salle du boss : le Gardien, sa garde rapprochée, et la porte du donjon qui mène à la salle des coffres.",
-            CastleRules.TargetGuardian => ContentDb.GuardianFor(Draft).Name + " : le boss de la salle de sortie, qui garde la salle des coffres. Ses variantes s'appliquent au boss choisi.",
+            EffectTargets.Room => "S'applique à toutes les salles avant la salle de sortie : chaque variante renforce les monstres ou les pièges qui s'y trouvent.",
+            EffectTargets.ExitRoom => "La salle du boss : le Gardien, sa garde rapprochée, et la porte du donjon qui mène à la salle des coffres.",
+            EffectTargets.Guardian => ContentDb.GuardianFor(Draft).Name + " : le boss de la salle de sortie, qui garde la salle des coffres. Ses variantes s'appliquent au boss choisi.",
             _ when Boss(target) is { } boss =>
             boss.Description + "\nSpécialisations de ce boss : elles s'appliquent quand il est votre Gardien"
                 + (boss == ContentDb.GuardianFor(Draft) ? " (c'est le cas)" : " (choisissez-le dans la fiche du Gardien)") + ".",
@@ -280,19 +280,19 @@ public partial class WorkshopScreen : ShellScreen
             mods = CastleModifiers.ForElement(castle, 0, kind);
             if (ContentDb.Monsters.TryGetValue(kind, out var m))
             {
-                rows.Add(("Points de vie", $"{Lv(m.MaxHp)}", $"{Lv(m.MaxHp.Percent(mods.Hp))}", mods.Hp, false));
-                rows.Add(("Dégâts", $"{Lv(m.Damage)}", $"{Lv(m.Damage.Percent(mods.Damage))}", mods.Damage, false));
-                rows.Add(("Vitesse", $"{m.Speed.ToFloat():0.0#}", $"{m.Speed.Percent(mods.Speed).ToFloat():0.0#}", mods.Speed, false));
+                rows.Add(("Points de vie", $"{Lv(m.MaxHp)}", $"{Lv(Modifiers.Percent(m.MaxHp, mods.Hp))}", mods.Hp, false));
+                rows.Add(("Dégâts", $"{Lv(m.Damage)}", $"{Lv(Modifiers.Percent(m.Damage, mods.Damage))}", mods.Damage, false));
+                rows.Add(("Vitesse", $"{m.Speed.ToFloat():0.0#}", $"{Modifiers.Percent(m.Speed, mods.Speed).ToFloat():0.0#}", mods.Speed, false));
                 // Cooldown uses Ticks with the cooldown modifier; Inverse is set so that a
                 // negative delta is shown as an improvement.
-                rows.Add(("Recharge", Sec(m.CooldownTicks), Sec(m.CooldownTicks.Ticks(mods.Cooldown)), mods.Cooldown, true));
+                rows.Add(("Recharge", Sec(m.CooldownTicks), Sec(Modifiers.Ticks(m.CooldownTicks, mods.Cooldown)), mods.Cooldown, true));
             }
             else if (ContentDb.Traps.TryGetValue(kind, out var t))
             {
-                rows.Add(("Dégâts", $"{Lv(t.Damage)}", $"{Lv(t.Damage.Percent(mods.Damage))}", mods.Damage, false));
-                // Pits get no idle/recharge row.
-                if (kind != ElementKind.TrapPit)
-                    rows.Add(("Pause / recharge", Sec(t.IdleTicks), Sec(t.IdleTicks.Ticks(mods.Cooldown)), mods.Cooldown, true));
+                rows.Add(("Dégâts", $"{Lv(t.Damage)}", $"{Lv(Modifiers.Percent(t.Damage, mods.Damage))}", mods.Damage, false));
+                // Traps that never rearm (the rune) get no idle/recharge row.
+                if (t.IdleTicks > 0)
+                    rows.Add(("Pause / recharge", Sec(t.IdleTicks), Sec(Modifiers.Ticks(t.IdleTicks, mods.Cooldown)), mods.Cooldown, true));
                 // Telegraph time is shown twice with delta 0, because no modifier is applied to
                 // it.
                 rows.Add(("Télégraphe", Sec(t.TelegraphTicks), Sec(t.TelegraphTicks), 0, true));
@@ -302,7 +302,7 @@ public partial class WorkshopScreen : ShellScreen
             rows.Add(("Coût", $"{CastleRules.ElementCost(kind, castle.Level)} BM",
                 $"{CastleRules.ElementCost(castle, 0, kind)} BM", mods.Cost, true));
         }
-        else if (target == CastleRules.TargetGuardian || AnyBoss(target) is not null)
+        else if (target == EffectTargets.Guardian || AnyBoss(target) is not null)
         {
             // For the guardian target AnyBoss finds nothing, so the castle's current guardian is
             // used.
@@ -312,12 +312,12 @@ public partial class WorkshopScreen : ShellScreen
             // it is the current guardian.
             mods = ContentDb.MiniBoss(target) != null
                 ? CastleModifiers.ForMiniBoss(castle, 0, target)
-                : CastleModifiers.ForSpecial(castle, CastleRules.TargetGuardian, b.Id);
+                : CastleModifiers.ForSpecial(castle, EffectTargets.Guardian, b.Id);
             var g = b.Stats;
-            rows.Add(("Points de vie", $"{Lv(g.MaxHp)}", $"{Lv(g.MaxHp.Percent(mods.Hp))}", mods.Hp, false));
-            rows.Add(("Dégâts", $"{Lv(g.Damage)}", $"{Lv(g.Damage.Percent(mods.Damage))}", mods.Damage, false));
-            rows.Add(("Vitesse", $"{g.Speed.ToFloat():0.0#}", $"{g.Speed.Percent(mods.Speed).ToFloat():0.0#}", mods.Speed, false));
-            rows.Add(("Recharge", Sec(g.CooldownTicks), Sec(g.CooldownTicks.Ticks(mods.Cooldown)), mods.Cooldown, true));
+            rows.Add(("Points de vie", $"{Lv(g.MaxHp)}", $"{Lv(Modifiers.Percent(g.MaxHp, mods.Hp))}", mods.Hp, false));
+            rows.Add(("Dégâts", $"{Lv(g.Damage)}", $"{Lv(Modifiers.Percent(g.Damage, mods.Damage))}", mods.Damage, false));
+            rows.Add(("Vitesse", $"{g.Speed.ToFloat():0.0#}", $"{Modifiers.Percent(g.Speed, mods.Speed).ToFloat():0.0#}", mods.Speed, false));
+            rows.Add(("Recharge", Sec(g.CooldownTicks), Sec(Modifiers.Ticks(g.CooldownTicks, mods.Cooldown)), mods.Cooldown, true));
         }
         else return null;
         // Four columns: the stat name, the base value, the value with choices, and the signed
@@ -375,10 +375,10 @@ public partial class WorkshopScreen : ShellScreen
     /// </summary>
     public static string TargetName(string target) => target switch
     {
-        CastleRules.TargetMonsters => "Monstres",
-        CastleRules.TargetTraps => "Pièges et tours",
-        CastleRules.TargetAll => "Monstres et pièges",
-        CastleRules.TargetGuardian => "Gardien",
+        EffectTargets.Monsters => "Monstres",
+        EffectTargets.Traps => "Pièges et tours",
+        EffectTargets.All => "Monstres et pièges",
+        EffectTargets.Guardian => "Gardien",
         _ => ElementIds.TryParse(target, out var tk) ? ContentDb.Get(tk).Name
            : AnyBoss(target)?.Name ?? target,
     };
@@ -394,8 +394,8 @@ public partial class WorkshopScreen : ShellScreen
         card.AddChild(Ui.Title(option.Name, 13, chosen ? Colors.White : locked ? Ui.Muted : Ui.Gold));
         // Only room options name the target of each effect, because a room's variants act on the
         // monsters or traps inside it.
-        card.AddChild(Ui.Rich(EffectText(option.Effects, showTarget: def.Target == CastleRules.TargetRoomNormal
-            || def.Target == CastleRules.TargetRoomExit), 13));
+        card.AddChild(Ui.Rich(EffectText(option.Effects, showTarget: def.Target == EffectTargets.Room
+            || def.Target == EffectTargets.ExitRoom), 13));
         card.AddChild(Ui.Label(option.Description, 12, Ui.Muted, wrap: true));
         if (locked) card.AddChild(Ui.Label($"Château de niveau {option.RequiredLevel} requis", 11, Ui.Bad));
         else if (chosen) card.AddChild(Ui.Label("Choisie · cliquer pour retirer", 11, Ui.Gold));
