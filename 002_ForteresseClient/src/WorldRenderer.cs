@@ -186,9 +186,9 @@ public partial class WorldRenderer : Node2D
 		// These kinds lie flat and are drawn directly under everything sorted. The upright trap
 		// kinds are queued in the second trap loop below.
 		foreach (var t in sim.Traps)
-			if (t.Kind is ElementKind.SpikeTrap or ElementKind.VenomTrap
-				or ElementKind.PressurePlate or ElementKind.BearTrap or ElementKind.Caltrops
-				or ElementKind.MazeTile or ElementKind.Panel) DrawGroundTrap(t);
+			if (t.Kind is ElementKind.Spikes or ElementKind.GasVent
+				or ElementKind.AlarmPlate or ElementKind.SteelJaw or ElementKind.Brambles
+				or ElementKind.LavaFlow or ElementKind.ExplosiveRune) DrawGroundTrap(t);
 
 		// Cones are drawn before the sorted pass, so walls and bodies cover them.
 		if (ShowVisionCones) DrawVisionCones(sim);
@@ -223,19 +223,19 @@ public partial class WorldRenderer : Node2D
 			var trap = t;
 			if (t.Kind == ElementKind.Flamethrower)
 				_depth.Add(c.X + c.Y + 0.5f, () => CastleDrawing.DrawFlamethrower(this, iso, c, CastleDrawing.F(trap.Aim), 1f));
-			else if (t.Kind == ElementKind.Blade)
+			else if (t.Kind == ElementKind.PendulumBlade)
 			{
 				// Pendulum blade: full swing while striking, idle sway otherwise.
-				var swing = t.State == TrapState.Striking ? 1f : 0.35f * Mathf.Sin((float)_time * 2f + t.Id);
+				var swing = t.State == TrapState.Active ? 1f : 0.35f * Mathf.Sin((float)_time * 2f + t.Id);
 				// Adding t.Id to the phase keeps blades from swaying in step.
 				_depth.Add(c.X + c.Y + 0.5f, () => CastleDrawing.DrawBlade(this, iso, c, CastleDrawing.F(trap.Aim), 1f, swing));
 			}
-			else if (t.Kind == ElementKind.Turret)
+			else if (t.Kind == ElementKind.CrossbowTurret)
 				_depth.Add(c.X + c.Y + 0.5f, () => DrawTurret(trap));
 			else if (t.Kind == ElementKind.DartLauncher)
-				_depth.Add(c.X + c.Y + 0.5f, () => CastleDrawing.DrawDartLauncher(this, iso, c, CastleDrawing.F(trap.Aim), 1f, trap.State == TrapState.Cooldown));
+				_depth.Add(c.X + c.Y + 0.5f, () => CastleDrawing.DrawDartLauncher(this, iso, c, CastleDrawing.F(trap.Aim), 1f, trap.State == TrapState.Rearm));
 			else if (t.IsTower)
-				_depth.Add(c.X + c.Y + 0.5f, () => CastleDrawing.DrawTower(this, iso, trap.Kind, c, 1f, trap.State == TrapState.Cooldown));
+				_depth.Add(c.X + c.Y + 0.5f, () => CastleDrawing.DrawTower(this, iso, trap.Kind, c, 1f, trap.State == TrapState.Rearm));
 		}
 		// Production buildings, with a health bar once damaged.
 		foreach (var b in sim.Buildings)
@@ -301,19 +301,13 @@ public partial class WorldRenderer : Node2D
 	}
 
 	/// <summary>
-	/// The colour comes from the loot source. The gem bobs between 3 and 9 pixels above a ground
-	/// ring, and d.Index offsets the phase between drops.
+	/// The gem bobs between 3 and 9 pixels above a ground ring, and d.Index offsets the phase
+	/// between drops.
 	/// </summary>
 	private void DrawLoot(LootDrop d, Vector2 w)
 	{
 		var iso = Iso;
-		var color = d.Source switch
-		{
-			LootSource.Item => Ui.Gold,
-			LootSource.Mushroom => new Color(0.75f, 0.5f, 1f, 1f),
-			LootSource.Beast => new Color(1f, 0.6f, 0.3f, 1f),
-			_ => new Color(0.92f, 0.92f, 0.85f, 1f)
-		};
+		var color = new Color(0.92f, 0.92f, 0.85f, 1f);
 		// Vertical bob animation (visual only).
 		var bob = 6f + 3f * Mathf.Sin((float)_time * 3f + d.Index);
 		DrawPolyline(CastleDrawing.Closed(iso.Circle(w, 0.28f)), new Color(color, 0.35f), 2f);
@@ -348,7 +342,7 @@ public partial class WorldRenderer : Node2D
 
 	/// <summary>
 	/// _sim is non-null here because only _Draw calls this, after its null check. An unawakened
-	/// room dims plates and panels.
+	/// room dims alarm plates.
 	/// </summary>
 	private void DrawGroundTrap(Trap t)
 	{
@@ -356,28 +350,20 @@ public partial class WorldRenderer : Node2D
 		var center = CastleDrawing.F(t.Center);
 		switch (t.Kind)
 		{
-			case ElementKind.SpikeTrap:
-				CastleDrawing.DrawGroundTrap(this, Iso, t.Kind, center, 1f, t.State == TrapState.Striking);
+			case ElementKind.Spikes:
+				CastleDrawing.DrawGroundTrap(this, Iso, t.Kind, center, 1f, t.State == TrapState.Active);
 				break;
-			case ElementKind.PressurePlate:
+			case ElementKind.AlarmPlate:
 				if (t.Alive)
 				{
 					// Pulses while armed, steady while cooling down.
-					var pulse = t.State == TrapState.Cooldown ? 1f : 0.55f + 0.2f * Mathf.Sin((float)_time * 3f);
+					var pulse = t.State == TrapState.Rearm ? 1f : 0.55f + 0.2f * Mathf.Sin((float)_time * 3f);
 					// While armed the pulse swings between 0.35 and 0.75; during cooldown it holds
 					// at 1; in a room that is not awake it stays at 0.4.
 					CastleDrawing.DrawGroundTrap(this, Iso, t.Kind, center, lit ? pulse : 0.4f);
 				}
 				else
 					DrawColoredPolygon(Iso.Circle(center, 0.3f), new Color(0.1f, 0.08f, 0.08f, 1f));
-				break;
-			case ElementKind.Panel:
-			case ElementKind.MazeTile:
-				CastleDrawing.DrawGroundTrap(this, Iso, t.Kind, center, lit ? 1f : 0.6f, t.State == TrapState.Striking || t.State == TrapState.Cooldown);
-				break;
-			case ElementKind.Caltrops:
-				// The extra flag is true while striking or dormant.
-				CastleDrawing.DrawGroundTrap(this, Iso, t.Kind, center, 1f, t.State is TrapState.Striking or TrapState.Dormant);
 				break;
 			default:
 				CastleDrawing.DrawGroundTrap(this, Iso, t.Kind, center);
@@ -483,7 +469,7 @@ public partial class WorldRenderer : Node2D
 		if (m.Behavior != MonsterBehavior.Aggressive && !m.IsGuardian)
 			DrawPolyline(CastleDrawing.Closed(iso.Circle(w, r + 0.15f)), new Color(CastleDrawing.BehaviorColor(m.Behavior), 0.5f), 1.5f);
 
-		var windup = m.State == MonsterState.Telegraph;
+		var windup = m.State == MonsterState.Windup;
 		// During the wind-up, point along the locked direction (sacrificial units
 		// keep their facing).
 		var facingWorld = CastleDrawing.F(windup && !m.Stats.Sacrifice ? m.LockedDir : m.Facing);
@@ -562,7 +548,7 @@ public partial class WorldRenderer : Node2D
 	/// <summary>Chooses the sprite pose and animation ratio from the raw state of the sim.</summary>
 	private (string Pose, int Dir, float Frame) HeroPose(Hero h, CharacterSprite sprite, Vector2 facingWorld)
 	{
-		// Priority runs death, then channel spin, attack, casting, and finally idle or walk.
+		// Priority runs death, then channel spin, attack, dash, and finally idle or walk.
 		var dir = CharacterSprite.Direction(Iso.Dir(facingWorld));
 		if (!h.Alive)
 		{
@@ -584,11 +570,11 @@ public partial class WorldRenderer : Node2D
 			var progress = 1f - h.AttackAnimTicks / (float)Mathf.Max(1, HeroDef.AttackAnimTicks);
 			return ("attaque", dir, 0.2f + 0.45f * progress);
 		}
-		if (h.State == HeroState.Casting) return (strike, dir, 0.3f);
+		if (h.State == HeroState.Dashing) return (strike, dir, 0.3f);
 		// The hero counts as stepping if it moved more than about 0.003 since the previous tick;
-		// the Channeling state walks even when still.
+		// a channelling hero walks even when still.
 		var step = CastleDrawing.F(h.Pos).DistanceSquaredTo(CastleDrawing.F(h.PrevPos)) > 1e-5f;
-		if (!step && h.State != HeroState.Channeling) return ("repos", dir, sprite.Loop("repos", _time));
+		if (!step && h.ChannelTicks == 0) return ("repos", dir, sprite.Loop("repos", _time));
 		return ("marche", dir, sprite.Loop("marche", _time));
 	}
 
@@ -604,14 +590,14 @@ public partial class WorldRenderer : Node2D
 		if (h.SlowTicks > 0)
 			DrawPolyline(CastleDrawing.Closed(iso.Circle(w, HeroDef.Radius.ToFloat() + 0.15f)),
 				CastleDrawing.GlueColor, 2f);
-		// Casting: two faint ghosts trail behind the hero.
-		if (h.State == HeroState.Casting)
+		// Dashing: two faint ghosts trail behind the hero.
+		if (h.State == HeroState.Dashing)
 			for (var i = 2; i >= 1; --i)
 				sprite.Draw(this, _heroPose.Pose, _heroPose.Dir, _heroPose.Frame,
 					iso.P(w - facingWorld * 0.3f * i), HeroHeight, new Color(0.6f, 0.8f, 1f, 0.22f));
 		// Channelling overrides the alpha with 0.45 for the whole sprite.
 		var tint = h.HurtFlashTicks > 0 ? new Color(1.6f, 0.5f, .45f, 1f) : Colors.White;
-		tint.A = h.State == HeroState.Channeling ? 0.45f : alpha;
+		tint.A = h.ChannelTicks > 0 ? 0.45f : alpha;
 		sprite.Draw(this, _heroPose.Pose, _heroPose.Dir, _heroPose.Frame,
 			iso.P(w), HeroHeight, tint);
 	}
@@ -668,13 +654,13 @@ public partial class WorldRenderer : Node2D
 			DrawPolyline(arc, new Color(1f, 1f, 1f, 0.8f), 5f);
 		}
 		if (_heroSprite != null) { DrawHeroSprite(h, w, _heroSprite, dir, alpha); return; }
-		// Without a sprite, casting shows one faint body 0.35 units behind along the facing.
-		if (h.State == HeroState.Casting)
+		// Without a sprite, dashing shows one faint body 0.35 units behind along the facing.
+		if (h.State == HeroState.Dashing)
 			CastleDrawing.DrawBody(this, iso, w - dir * 0.35f, r * 0.9f, new Color(.3f, .55f, .95f, 1f),
 				new Color(0f, 0f, 0f, 0f), 0f, 0.3f);
 
 		var color = h.HurtFlashTicks > 0 ? new Color(1f, .35f, .3f, 1f) : new Color(.3f, .55f, .95f, 1f);
-		var bodyAlpha = h.State == HeroState.Channeling ? 0.45f : alpha;
+		var bodyAlpha = h.ChannelTicks > 0 ? 0.45f : alpha;
 		if (h.SlowTicks > 0)
 			DrawPolyline(CastleDrawing.Closed(iso.Circle(w, r + 0.15f)), CastleDrawing.GlueColor, 2f);
 		var center = CastleDrawing.DrawBody(this, iso, w, r, color, new Color(0.9f, 0.95f, 1f, 1f), 2f, bodyAlpha);
