@@ -104,10 +104,11 @@ public sealed class GameSession
     {
         foreach (var dir in new[] { ImportDir, ExportDir, ReplayDir })
             System.IO.Directory.CreateDirectory(Global(dir));
-        // A null argument array is replaced by an empty one, so ServerLink.Load always receives an
-        // array.
-        Server.Load(args ?? System.Array.Empty<string>());
+        // A null argument array (a reload from ServerLink) keeps the arguments given at start, so
+        // --serveur= and --sans-mise-a-jour still hold.
+        Server.Load(_startArgs = args ?? _startArgs);
     }
+    private string[] _startArgs = System.Array.Empty<string>();
 
     /// <summary>
     /// Bascule sur le profil et le contenu tenus par le serveur. Un brouillon non confirmé,

@@ -41,6 +41,43 @@ public partial class HeroSelectScreen : ShellScreen
     /// all the others.
     /// </summary>
     private readonly List<(HeroClassDef def, CardButton card)> _cards = new();
+
+    /// <summary>Les cartes des classes à gauche, puis les deux colonnes que Show remplit ; la
+    /// classe du profil s'affiche d'abord, sinon la première jouable.</summary>
+    protected override void BuildBody()
+    {
+        var row = Ui.HBox(20);
+        Place(row, 24, 16, 24, 16);
+        var left = Ui.VBox(8);
+        left.CustomMinimumSize = new Vector2(260, 0);
+        row.AddChild(left);
+        left.AddChild(Header("Héros", "Choisissez une classe, ses sorts et son passif, puis lancez le raid."));
+        // A locked card is dimmed but still opens its class, which Show then presents as locked.
+        foreach (var def in GameContent.Current.Classes)
+        {
+            var line = Ui.HBox(8);
+            line.AddChild(new HeroPortrait(HeroPortrait.ClassColor(def.Id), !def.Available, new Vector2(48, 56), def.Id));
+            var info = Ui.VBox(2);
+            info.AddChild(Ui.Title(def.Name, 15, def.Available ? Ui.Gold : Ui.Muted));
+            info.AddChild(Ui.Label(def.Available ? def.Role : def.Role + " · verrouillée", 12, Ui.Muted));
+            line.AddChild(info);
+            var card = new CardButton(line, () => Show(def)) { Dimmed = !def.Available };
+            _cards.Add((def, card));
+            left.AddChild(card);
+        }
+        _center = Ui.VBox(8);
+        var center = Ui.PanelBox(_center, 18);
+        center.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
+        row.AddChild(center);
+        _right = Ui.VBox(8);
+        var right = Ui.PanelBox(_right, 18);
+        right.CustomMinimumSize = new Vector2(420, 0);
+        row.AddChild(right);
+        var classes = GameContent.Current.Classes;
+        var first = classes.FirstOrDefault(IsCurrentClass) ?? classes.FirstOrDefault(c => c.Available) ?? classes.FirstOrDefault();
+        if (first != null) Show(first);
+    }
+
     private void Show(HeroClassDef def)
     {
         _shown = def;

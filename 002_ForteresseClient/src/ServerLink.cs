@@ -211,7 +211,7 @@ public sealed class ServerLink
             // account.
             _settings.Token = _api.Token;
             SaveSettings();
-            _session.Adopt(account);
+            _session.StartLive(package, account);
             Online = true;
             Account = account;
             Message = $"Connecté comme {account.Login}.";

@@ -78,6 +78,12 @@ public static class AudioServer
 
     public static int BusCount => Buses.Count;
 
+    internal static void Reset()
+    {
+        Buses.Clear();
+        Buses.Add(new Bus { Name = "Master" });
+    }
+
     public static void AddBus(int atPosition = -1)
     {
         var bus = new Bus { Name = "Bus " + Buses.Count, Send = "Master" };

@@ -1,68 +1,38 @@
 /*
- * Stand-in for the Godot engine (GodotSharp 4.4.1 API, plain behaviour): the members of
- * Godot.Bridge and Godot.NativeInterop that a game's entry point (GodotPlugins.Game.Main) calls.
- * With no native engine, the DLL resolver leaves every library to the default resolution, the
- * callback tables are not touched, and LookupScriptsInAssembly records the assembly's script
- * classes (its GodotObject subclasses, with their [ScriptPath] when they have one) so that a host
- * can find and create them.
+ * Stand-in for the Godot engine (GodotSharp 4.4.1 API, plain behaviour): the Godot.Bridge members a
+ * game's entry point (GodotPlugins.Game.Main) calls. The managed callback table is not written, and
+ * LookupScriptsInAssembly records the assembly's script classes (its GodotObject subclasses, with
+ * their [ScriptPath] when they have one) so that a host can find and create them.
  */
 using System.Reflection;
-using System.Runtime.InteropServices;
 
-namespace Godot.NativeInterop
+namespace Godot.Bridge;
+
+/// <summary>La table des rappels gérés que le moteur recevrait : rien à y écrire ici.</summary>
+public struct ManagedCallbacks
 {
-    /// <summary>Booléen du moteur (un octet).</summary>
-    public enum godot_bool : byte
-    {
-        False = 0,
-        True = 1,
-    }
-
-    /// <summary>Résout les bibliothèques natives du moteur : sans moteur, aucune n'est fournie.</summary>
-    public class GodotDllImportResolver
-    {
-        private readonly IntPtr _internalHandle;
-
-        public GodotDllImportResolver(IntPtr internalHandle) { _internalHandle = internalHandle; }
-
-        public IntPtr OnResolveDllImport(string libraryName, Assembly assembly, DllImportSearchPath? searchPath) => IntPtr.Zero;
-    }
-
-    /// <summary>La table des fonctions du moteur : rien à y lire ici.</summary>
-    public static class NativeFuncs
-    {
-        public static void Initialize(IntPtr unmanagedCallbacks, int unmanagedCallbacksSize) { }
-    }
+    public static void Create(IntPtr outManagedCallbacks) { }
 }
 
-namespace Godot.Bridge
+/// <summary>Le registre des scripts : les classes GodotObject des assemblages du jeu.</summary>
+public static class ScriptManagerBridge
 {
-    /// <summary>La table des rappels gérés que le moteur recevrait : rien à y écrire ici.</summary>
-    public struct ManagedCallbacks
-    {
-        public static void Create(IntPtr outManagedCallbacks) { }
-    }
+    private static readonly Dictionary<string, Type> Scripts = new();
 
-    /// <summary>Le registre des scripts : les classes GodotObject des assemblages du jeu.</summary>
-    public static class ScriptManagerBridge
+    /// <summary>Enregistre chaque sous-classe concrète de GodotObject de l'assemblage.</summary>
+    public static void LookupScriptsInAssembly(Assembly assembly)
     {
-        private static readonly Dictionary<string, Type> Scripts = new();
-
-        /// <summary>Enregistre chaque sous-classe concrète de GodotObject de l'assemblage.</summary>
-        public static void LookupScriptsInAssembly(Assembly assembly)
+        foreach (var type in assembly.GetTypes())
         {
-            foreach (var type in assembly.GetTypes())
-            {
-                if (type.IsAbstract || type.IsGenericTypeDefinition || !typeof(GodotObject).IsAssignableFrom(type)) continue;
-                Scripts[type.FullName!] = type;
-                if (type.GetCustomAttribute<ScriptPathAttribute>() is { } script) Scripts[script.Path] = type;
-            }
+            if (type.IsAbstract || type.IsGenericTypeDefinition || !typeof(GodotObject).IsAssignableFrom(type)) continue;
+            Scripts[type.FullName!] = type;
+            if (type.GetCustomAttribute<ScriptPathAttribute>() is { } script) Scripts[script.Path] = type;
         }
-
-        /// <summary>Les classes enregistrées (propre à ce remplaçant).</summary>
-        public static IReadOnlyCollection<Type> ScriptTypes => Scripts.Values.Distinct().ToList();
-
-        /// <summary>La classe enregistrée sous ce nom complet ou ce chemin res:// (propre à ce remplaçant).</summary>
-        public static Type? LookupScriptType(string nameOrPath) => Scripts.GetValueOrDefault(nameOrPath);
     }
+
+    /// <summary>Les classes enregistrées (propre à ce remplaçant).</summary>
+    public static IReadOnlyCollection<Type> ScriptTypes => Scripts.Values.Distinct().ToList();
+
+    /// <summary>La classe enregistrée sous ce nom complet ou ce chemin res:// (propre à ce remplaçant).</summary>
+    public static Type? LookupScriptType(string nameOrPath) => Scripts.GetValueOrDefault(nameOrPath);
 }

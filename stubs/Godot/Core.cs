@@ -144,6 +144,7 @@ public partial struct Variant
         if (value is null) return type.IsValueType ? Activator.CreateInstance(type) : null;
         if (type.IsInstanceOfType(value)) return value;
         if (type == typeof(string)) return new Variant(value).AsString();
+        if (type.IsEnum) return Enum.ToObject(type, value);
         if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(type))
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         throw new InvalidCastException($"Variant : {value.GetType().Name} ne se convertit pas en {type.Name}.");
@@ -235,6 +236,8 @@ internal static class MainQueue
     private static readonly ConcurrentQueue<Action> Queue = new();
 
     public static void Post(Action action) => Queue.Enqueue(action);
+
+    public static void Clear() => Queue.Clear();
 
     /// <summary>Exécute ce qui attend, et ce qui s'ajoute pendant ce temps (borné).</summary>
     public static void Drain()

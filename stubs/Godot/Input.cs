@@ -147,6 +147,14 @@ public static class Input
     public static float GetJoyAxis(int device, JoyAxis axis) => 0f;
     public static Godot.Collections.Array<int> GetConnectedJoypads() => new();
 
+    internal static void Reset()
+    {
+        Pending.Clear();
+        Keys.Clear();
+        PhysicalKeys.Clear();
+        _buttons = 0;
+    }
+
     internal static MouseButtonMask MaskOf(MouseButton button) => button switch
     {
         MouseButton.Left => MouseButtonMask.Left,
@@ -367,7 +375,6 @@ public partial class Viewport : Node
 public partial class Window : Viewport
 {
     public Vector2I Size { get; set; } = new(1152, 648);
-    public string Title { get; set; } = "";
 
     internal override Vector2 VisibleSize => Size;
 }
