@@ -212,11 +212,11 @@ public partial class MenuScreen : ShellScreen
             col.AddChild(Ui.Label(
                 notice is null ? "Monde solo (version de développement)."
                 : $"Le service du jeu a pris fin le {notice.Utc.ToLocalTime():dd/MM/yyyy}. {notice.Message}",
-                13, Ui.Muted));
+                13, Ui.Muted, true));
             col.AddChild(Ui.Label(
                 "Le monde solo est entre les mains des joueurs : profil, campagnes et châteaux importés "
                 + "sont gérés sur cet ordinateur.",
-                12, Ui.Muted));
+                12, Ui.Muted, true));
             return Ui.PanelBox(col);
         }
         var account = server.Account;
@@ -467,7 +467,7 @@ public partial class MenuScreen : ShellScreen
             MainNode.Session.LoadContent();
             Callable.From(MainNode.ShowMenu).CallDeferred();
         }, 13));
-        col.AddChild(Ui.Label("Copiez un fichier des « fichiers par défaut » dans le dossier du MJ, modifiez-le, puis rechargez. Objets, talents du château et variantes de l'Atelier sont aussi réglables (dossiers objets/, talents/, personnalisation/).", 12, Ui.Muted));
+        col.AddChild(Ui.Label("Copiez un fichier des « fichiers par défaut » dans le dossier du MJ, modifiez-le, puis rechargez. Objets, talents du château et variantes de l'Atelier sont aussi réglables (dossiers objets/, talents/, personnalisation/).", 12, Ui.Muted, true));
         return col;
     }
 }

@@ -1,6 +1,7 @@
 /*
  * The shell bar's one row: the player's identity on the left, the navigation (home and the two
  * mode groups) centred in the space between, the resources and the connection line on the right.
+ * The navigation scrolls sideways when the window is too narrow for every tab.
  * It stops the mouse, so a click beside a button of the bar never reaches the screen behind it
  * (FW-1001).
  */
@@ -21,7 +22,10 @@ public partial class TopBarRow : HBoxContainer
         navigation.SizeFlagsHorizontal = SizeFlags.ExpandFill;
         resources.SizeFlagsVertical = SizeFlags.ShrinkCenter;
         AddChild(identity);
-        AddChild(navigation);
+        // Les quatorze onglets dépassent une fenêtre de 1152 px : ils défilent au lieu de sortir de l'écran.
+        var scroll = new ScrollContainer { VerticalScrollMode = ScrollContainer.ScrollMode.Disabled, SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        scroll.AddChild(navigation);
+        AddChild(scroll);
         AddChild(resources);
     }
 }

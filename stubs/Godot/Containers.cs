@@ -327,7 +327,9 @@ public partial class ScrollContainer : Container
     internal override void BuiltinGuiInput(InputEvent e)
     {
         if (e is not InputEventMouseButton { Pressed: true, IsWheel: true } b) return;
-        bool horizontal = b.ButtonIndex is MouseButton.WheelLeft or MouseButton.WheelRight || (b.ShiftPressed && VerticalScrollMode == ScrollMode.Disabled) || VerticalScrollMode == ScrollMode.Disabled;
+        // As in Godot: Shift, or no vertical bar shown, turns the wheel sideways.
+        bool horizontal = b.ButtonIndex is MouseButton.WheelLeft or MouseButton.WheelRight || (b.ShiftPressed && HorizontalScrollMode != ScrollMode.Disabled) || VerticalScrollMode == ScrollMode.Disabled
+            || (VerticalScrollMode is ScrollMode.Auto or ScrollMode.Reserve && _content.Y <= Size.Y);
         int sign = b.ButtonIndex is MouseButton.WheelUp or MouseButton.WheelLeft ? -1 : 1;
         if (horizontal && HorizontalScrollMode == ScrollMode.Disabled) return;
         float limit = horizontal ? _content.X - Size.X : _content.Y - Size.Y;

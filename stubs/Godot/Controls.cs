@@ -611,6 +611,9 @@ public partial class OptionButton : Button
             list.AddChild(entry);
         }
         overlay.AddChild(list);
+        // Comme Godot, la liste qui dépasserait le bas de la fenêtre remonte pour y tenir.
+        float room = viewport.GetVisibleRect().Size.Y - list.GetCombinedMinimumSize().Y;
+        if (list.Position.Y > room) list.Position = new Vector2(list.Position.X, Math.Max(0, room));
         _popup.AddChild(overlay);
         viewport.AddChild(_popup);
     }

@@ -85,4 +85,45 @@ public sealed class ClientRun
             Frames();
         }
     }
+
+    /// <summary>Starts the solo world on <paramref name="profile"/>, saved in the new user folder first.</summary>
+    public ClientRun(Forteresse.Simulation.Economy.PlayerProfile profile, params string[] args)
+    {
+        UserDir = Directory.CreateTempSubdirectory("forteresse-client-").FullName;
+        StandIn.UserDir = UserDir;
+        File.WriteAllText(Path.Combine(UserDir, "fin-de-service.json"), "{ \"utc\": \"2026-01-01T00:00:00Z\", \"message\": \"Le serveur ferme.\" }");
+        File.WriteAllText(Path.Combine(UserDir, "profile.json"), profile.ToJson());
+        Tree = EngineHost.Start([NoServer, .. args]);
+    }
+
+    /// <summary>Types <paramref name="text"/> into the focused control, one key press per character.</summary>
+    public void Type(string text)
+    {
+        foreach (var ch in text)
+        {
+            var key = char.IsAsciiLetter(ch) ? (Godot.Key)char.ToUpperInvariant(ch) : Godot.Key.None;
+            foreach (var pressed in new[] { true, false })
+                Input.ParseInputEvent(new InputEventKey { Keycode = key, PhysicalKeycode = key, Unicode = ch, Pressed = pressed });
+            Frames();
+        }
+    }
+
+    /// <summary>Starts the client again in this run's user folder, as the player's next start.</summary>
+    public ClientRun Again(params string[] args) => new(this, args);
+
+    private ClientRun(ClientRun previous, string[] args)
+    {
+        UserDir = previous.UserDir;
+        StandIn.UserDir = UserDir;
+        Tree = EngineHost.Start([NoServer, .. args]);
+    }
+
+    /// <summary>Starts the client in a new user folder where <paramref name="files"/> (name → text) are laid first.</summary>
+    public ClientRun(IReadOnlyDictionary<string, string> files, params string[] args)
+    {
+        UserDir = Directory.CreateTempSubdirectory("forteresse-client-").FullName;
+        StandIn.UserDir = UserDir;
+        foreach (var (name, text) in files) File.WriteAllText(Path.Combine(UserDir, name), text);
+        Tree = EngineHost.Start(args.Any(a => a.StartsWith("--serveur=")) ? args : [NoServer, .. args]);
+    }
 }
