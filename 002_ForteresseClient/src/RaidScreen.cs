@@ -710,9 +710,10 @@ public partial class RaidScreen : Node2D
         string? savedAt = null;
         try
         {
-            // A failed save is only logged; the results still show, with no replay path.
-            savedAt = session.SaveReplay(_record);
+            // A failed save is only logged; the results still show, with no replay path. The
+            // profile goes first, so a replay that cannot be written never holds back the rewards.
             session.Save();
+            savedAt = session.SaveReplay(_record);
         }
         catch (Exception ex)
         {

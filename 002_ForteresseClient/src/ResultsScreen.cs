@@ -2,8 +2,8 @@
  * The end-of-raid page built from a RaidOutcome: the result (victory, death, timeout, abandon or a
  * raid stopped by the server), the raid's figures, the rewards GameRules.ApplyRaid credited (or why
  * there are none), the replay's check and the file it was saved to. An online raid's finish request
- * is sent to the server from here and its answer shown. The one button leaves through
- * Main.BackFromRaid, to the screen the raid came from.
+ * is sent to the server from here and its answer shown. The first button leaves through
+ * Main.BackFromRaid, to the screen the raid came from; the second watches the saved replay again.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using Forteresse.Simulation.Content;
 using Forteresse.Simulation.Economy;
 using Forteresse.Simulation.Online;
+using Forteresse.Simulation.Replay;
 using Forteresse.Simulation.Sim;
 using Godot;
 
@@ -89,6 +90,13 @@ public partial class ResultsScreen : Control
         panel.AddChild(row);
         row.AddChild(Ui.PrimaryButton(o.Request.Purpose == RaidPurpose.Attack ? "Continuer" : "Retour",
             () => _main.BackFromRaid(o.Request), 16));
+        // Revoir le raid : son fichier rejoue les mêmes entrées jusqu'à la même fin, sans récompense.
+        if (o.ReplayPath is { } saved)
+            row.AddChild(Ui.Button("Revoir le raid", () => _main.StartRaid(new RaidRequest
+            {
+                Replay = RaidReplay.FromJson(System.IO.File.ReadAllText(saved)), Castle = o.Request.Castle,
+                Defender = o.Request.Defender, ReturnTo = o.Request.ReturnTo,
+            }), 16));
     }
 
     /// <summary>Le titre, sa ligne d'explication et sa couleur, selon l'issue.</summary>
@@ -110,7 +118,7 @@ public partial class ResultsScreen : Control
         if (o.Rewards is not { } r)
         {
             return Ui.Colored(o.Request.Ticket != null ? "Le butin d'un raid en ligne est crédité par le serveur."
-                : o.Request.Purpose != RaidPurpose.Attack ? "Raid d'essai : aucune récompense."
+                : o.Request.Purpose != RaidPurpose.Attack ? (o.Request.Replay != null ? "Replay" : "Raid d'essai") + " : aucune récompense."
                 : !o.Verdict.Valid ? "Aucune récompense : le replay n'a pas pu être vérifié."
                 : "Aucune récompense.", Ui.Muted);
         }
@@ -145,10 +153,15 @@ public partial class ResultsScreen : Control
     {
         string text;
         Color color;
+        // What the account held before, to show what the server credited and how the rating moved.
+        var server = _main.Session.Server;
+        int eclats = _main.Session.Profile.Eclats, rating = server.Account?.Raider.Rating ?? 0;
         try
         {
-            await _main.Session.Server.FinishRaidAsync(_outcome.Request.Ticket!.RaidId, _outcome.Finish);
-            (text, color) = ("Raid validé par le serveur : le compte est à jour.", Ui.Good);
+            var after = (await server.FinishRaidAsync(_outcome.Request.Ticket!.RaidId, _outcome.Finish)).Account;
+            (text, color) = ("Raid validé par le serveur : le compte est à jour." + (after is null ? "" :
+                $"\nÉclats {after.Profile.Eclats - eclats:+0;-0;+0} · pilleur niveau {after.Profile.Raider.Level} "
+                + $"({after.Profile.Raider.Xp} / {after.Profile.Raider.XpToNext} XP) · cote {rating} → {after.Raider.Rating}"), Ui.Good);
         }
         catch (ServerException e)
         {
