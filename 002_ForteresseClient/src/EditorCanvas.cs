@@ -99,7 +99,7 @@ public partial class EditorCanvas : Control
     /// Fit inverts, plus half the control size. For example, center (2,1) at zoom 10 gives
     /// (-10,-15)+Size/2, which puts that world point at the middle of the control.
     /// </summary>
-    IsoView Iso => new(_zoom, new Vector2(-(_center.X - _center.Y) * _zoom, -(_center.X + _center.Y) * _zoom / 2f) + Size / 2f);
+    public IsoView Iso => new(_zoom, new Vector2(-(_center.X - _center.Y) * _zoom, -(_center.X + _center.Y) * _zoom / 2f) + Size / 2f);
 
     public override void _Ready()
     {

@@ -108,6 +108,9 @@ public partial class TalentTreeView : Control
 
     public override void _Ready() => Layout();
 
+    /// <summary>Where the talent's node sits in this control, once laid out.</summary>
+    public Vector2 NodeCentre(string id) => _pos[id];
+
     /// <summary>
     /// Learned is checked first, so a learned talent is never shown as available or locked whatever
     /// _canLearn returns.
