@@ -207,9 +207,8 @@ public sealed class ServerLink
             // after success.
             var account = await WithContent(package, () => _api.MeAsync());
             _settings.Login = account.Login;
-            // The token is saved again together with the login, so the next start resumes this
-            // account.
-            _settings.Token = _api.Token;
+            // The login is saved again; the token stays as LoginAsync left it, so a session not
+            // remembered on this computer is not resumed at the next start.
             SaveSettings();
             _session.StartLive(package, account);
             Online = true;
