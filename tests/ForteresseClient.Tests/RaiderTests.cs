@@ -221,6 +221,7 @@ public class RaiderTests
         run.Click(run.Button("Lancer le pillage"));
         // Le héros attend à l'entrée ; sur une machine lente (4 images par seconde), les 30 s passent vite.
         for (int i = 0; i < 400 && !run.Has<ResultsScreen>(); i++) run.Tree.Step(0.25);
+        run.Until(() => run.Has<ResultsScreen>());
         Assert.True(run.Shows("TEMPS ÉCOULÉ"));
     }
 
