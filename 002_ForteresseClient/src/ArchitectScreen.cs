@@ -1557,11 +1557,12 @@ public partial class ArchitectScreen : ShellScreen
 
     private void Reset()
     {
-        // A fresh castle keeps the draft's name, id and version, so it still counts as the same
-        // castle for later publishing.
+        // A fresh castle keeps the draft's name, id, version and level (the castle track's), so it
+        // still counts as the same castle for later publishing.
         var fresh = CastleData.CreateEmpty(_draft.Name, Profile.Name);
         fresh.Id = _draft.Id;
         fresh.Version = _draft.Version;
+        fresh.Level = _draft.Level;
         Profile.Draft = fresh;
         _main.Session.Save();
         // The rebuild is deferred until this button callback has returned, because ShowArchitect

@@ -215,7 +215,7 @@ public static partial class CastleDrawing
         {
             case ElementKind.Spikes:
                 ci.DrawColoredPolygon(iso.Cell(c, 0.88f), new Color(0.20f, 0.19f, 0.20f, alpha));
-                // With a sprite, spikes at rest stops at the sprite. When triggered, the
+                // With a sprite, spikes at rest stop at the sprite. When triggered, the
                 // sprite is brightened (grey 1.6) and the seven spikes are still drawn over it.
                 if (Visuals.Element(kind) is { } spike)
                 {
@@ -369,7 +369,7 @@ public static partial class CastleDrawing
     public static Color ElementColor(ElementKind kind) => ContentDb.CategoryOf(kind) switch
     {
         ElementCategory.Monster => new Color(0.80f, 0.24f, 0.18f, 1f),
-        ElementCategory.Trap => new Color(0.95f, 0.55f, 0.22f, 1f),
+        ElementCategory.Trap => Ui.Accent,
         _ => Wood,
     };
 }

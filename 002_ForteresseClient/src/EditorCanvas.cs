@@ -210,7 +210,7 @@ public partial class EditorCanvas : Control
             // pointer.
             UpdateHover(m.Position);
             // Drag painting runs while the right button is held, or while the left button is held
-            // with a group chosen and either the Erase tool or Select with a breakable kind.
+            // with a group chosen and either the Erase tool or Place with a breakable kind.
             if (_hover is { } h && ((m.ButtonMask & MouseButtonMask.Right) != 0
                 || ((m.ButtonMask & MouseButtonMask.Left) != 0 && _editor.Group != PaletteGroup.Rooms
                     && (_editor.Tool == EditorTool.Erase
@@ -420,7 +420,7 @@ public partial class EditorCanvas : Control
     }
 
     /// <summary>
-    /// A placement needs a group chosen, the Select tool, no held Guardian and an empty spot at the
+    /// A placement needs a group chosen, the Place tool, no held Guardian and an empty spot at the
     /// hovered local point.
     /// </summary>
     bool PlacingHere((int Area, Hex Cell, FixVec2 Local) h) =>
@@ -512,7 +512,7 @@ public partial class EditorCanvas : Control
             ci.DrawColoredPolygon(poly, new Color(Ui.Rooms, 0.04f));
             ci.DrawPolyline(CastleDrawing.Closed(poly), new Color(Ui.Rooms, 0.45f), 1.5f);
         }
-        CastleDrawing.DrawFloor(ci, iso, _map, _grid, -1, null);
+        CastleDrawing.DrawFloor(ci, iso, _map, _grid);
         // Only passages that IsDeadEnd reports get their door cells outlined in red.
         for (int r = 0; r < _map.AreaCount; r++) // les portes qui mènent à une impasse, en rouge
             foreach (var edge in _map.Passages(r).Where(s => _map.IsDeadEnd(r, s)))
@@ -561,7 +561,7 @@ public partial class EditorCanvas : Control
             { var p = iso.P(CastleDrawing.F(rr.DeathPos)); ci.DrawLine(p + new Vector2(-7, -4), p + new Vector2(7, 4), Ui.Bad, 3f); ci.DrawLine(p + new Vector2(7, -4), p + new Vector2(-7, 4), Ui.Bad, 3f); }
         // Walls, elements, the Guardian and the hero spawn all share this depth list, keyed by
         // world X+Y, so Flush draws them interleaved.
-        CastleDrawing.AddWalls(_depth, ci, iso, _map, _grid, -1, null);
+        CastleDrawing.AddWalls(_depth, ci, iso, _map, _grid);
         for (int r = 0; r < draft.RoomCount; r++) foreach (var e in draft.Rooms[r].Elements)
                 CastleDrawing.AddElement(_depth, ci, iso, e.Kind, CastleDrawing.F(_map.PositionOf(r, e)), CastleDrawing.F(_map.FacingOf(r, e)), 1f, e.Behavior, e.Id);
         if (_map.RoomCount > 0) // le Gardien : son sprite, sinon un disque

@@ -240,7 +240,7 @@ public partial class MenuScreen : ShellScreen
         }
         foreach (var order in orders)
         {
-            // Any goal other than floors cleared or raids won is worded as defences held.
+            // Any goal other than rooms cleared or victories is worded as defences held.
             var side = order.Goal switch
             {
                 OrderGoal.RoomsCleared => "salles franchies",

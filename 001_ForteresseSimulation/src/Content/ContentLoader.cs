@@ -1241,6 +1241,7 @@ public static partial class ContentLoader
             foreach (var (name, range) in new[] { ("dureeVerrouillage", e.DureeVerrouillage), ("delai", e.Delai),
                                                   ("pvPourcent", e.PvPourcent), ("morts", e.Morts) })
                 Check(range.Min >= 0 && range.Max >= range.Min, CastlePath, $"« evenements.{name} » : 0 ≤ min ≤ max.");
+            Telegraph(e.TelegrapheInvocation, CastlePath, "evenements.telegrapheInvocation");
             return new EventRules
             {
                 MaxPerCastle = e.MaxParChateau,

@@ -53,10 +53,8 @@ public readonly struct Fix : IEquatable<Fix>, IComparable<Fix>
 
     /// <summary>Partie entière vers moins l'infini.</summary>
     public int FloorToInt() => (int)(Raw >> FractionBits);
-    public int CeilToInt() => (int)((Raw + OneRaw - 1) >> FractionBits);
     /// <summary>Arrondi au plus proche, la moitié vers le haut.</summary>
     public int RoundToInt() => (int)((Raw + OneRaw / 2) >> FractionBits);
-    public Fix Floor => new(Raw & ~(OneRaw - 1));
     public float ToFloat() => Raw / (float)OneRaw;
     public double ToDouble() => Raw / (double)OneRaw;
 
@@ -68,9 +66,7 @@ public readonly struct Fix : IEquatable<Fix>, IComparable<Fix>
     public static Fix operator *(Fix a, Fix b) => new((long)(((Int128)a.Raw * b.Raw) >> FractionBits));
     public static Fix operator /(Fix a, Fix b) => new((long)(((Int128)a.Raw << FractionBits) / b.Raw));
     public static Fix operator *(Fix a, int b) => new(a.Raw * b);
-    public static Fix operator *(int a, Fix b) => new(a * b.Raw);
     public static Fix operator /(Fix a, int b) => new(a.Raw / b);
-    public static Fix operator %(Fix a, Fix b) => new(a.Raw % b.Raw);
 
     public static bool operator ==(Fix a, Fix b) => a.Raw == b.Raw;
     public static bool operator !=(Fix a, Fix b) => a.Raw != b.Raw;

@@ -80,10 +80,8 @@ public readonly struct FixVec2 : IEquatable<FixVec2>
     public static FixVec2 operator -(FixVec2 a, FixVec2 b) => new(a.X - b.X, a.Y - b.Y);
     public static FixVec2 operator -(FixVec2 a) => new(-a.X, -a.Y);
     public static FixVec2 operator *(FixVec2 a, Fix k) => new(a.X * k, a.Y * k);
-    public static FixVec2 operator *(Fix k, FixVec2 a) => new(a.X * k, a.Y * k);
     public static FixVec2 operator *(FixVec2 a, int k) => new(a.X * k, a.Y * k);
     public static FixVec2 operator /(FixVec2 a, Fix k) => new(a.X / k, a.Y / k);
-    public static FixVec2 operator /(FixVec2 a, int k) => new(a.X / k, a.Y / k);
     public static bool operator ==(FixVec2 a, FixVec2 b) => a.X == b.X && a.Y == b.Y;
     public static bool operator !=(FixVec2 a, FixVec2 b) => !(a == b);
 
