@@ -292,8 +292,8 @@ public partial class MenuScreen : ShellScreen
         }
         _refreshed = true;
         // Deferred so the menu is rebuilt after the current callback returns rather than while
-        // this screen is still handling it.
-        Callable.From(MainNode.ShowMenu).CallDeferred();
+        // this screen is still handling it; a screen opened meanwhile is not replaced.
+        Callable.From(() => { if (GodotObject.IsInstanceValid(this) && IsInsideTree()) MainNode.ShowMenu(); }).CallDeferred();
     }
 
     private void ShowOverlay(Control content)

@@ -8,13 +8,11 @@ namespace Godot;
 /// <summary>Flux audio.</summary>
 public partial class AudioStream : Resource
 {
-    public double GetLength() => 0;
 }
 
-/// <summary>Flux MP3 : ses octets et sa boucle.</summary>
+/// <summary>Flux MP3 : sa boucle.</summary>
 public partial class AudioStreamMP3 : AudioStream
 {
-    public byte[] Data { get; set; } = Array.Empty<byte>();
     public bool Loop { get; set; }
 }
 
@@ -23,13 +21,10 @@ public partial class AudioStreamPlayer : Node
 {
     private double _position;
 
-    public event Action? Finished;
-
     public AudioStream? Stream { get; set; }
     public float VolumeDb { get; set; }
     public float PitchScale { get; set; } = 1f;
     public StringName Bus { get; set; } = "Master";
-    public bool Autoplay { get; set; }
     public bool Playing { get; set; }
 
     public void Play(float fromPosition = 0f)
@@ -47,19 +42,10 @@ public partial class AudioStreamPlayer : Node
 
     public float GetPlaybackPosition() => Playing ? (float)_position : 0f;
 
-    internal override void OnEnterTree()
-    {
-        if (Autoplay) Play();
-    }
-
+    /// <summary>Sans son décodé, la durée du flux est inconnue : la lecture ne s'arrête jamais d'elle-même.</summary>
     internal override void InternalProcess(double delta)
     {
-        if (!Playing) return;
-        _position += delta * PitchScale;
-        double length = Stream?.GetLength() ?? 0;
-        if (length <= 0 || _position < length || Stream is AudioStreamMP3 { Loop: true }) return;
-        Stop();
-        Finished?.Invoke();
+        if (Playing) _position += delta * PitchScale;
     }
 }
 
@@ -92,12 +78,8 @@ public static class AudioServer
     }
 
     public static int GetBusIndex(StringName busName) => Buses.FindIndex(b => b.Name == busName.ToString());
-    public static string GetBusName(int busIdx) => Buses[busIdx].Name;
     public static void SetBusName(int busIdx, string name) => Buses[busIdx].Name = name;
     public static void SetBusSend(int busIdx, StringName send) => Buses[busIdx].Send = send.ToString();
-    public static StringName GetBusSend(int busIdx) => Buses[busIdx].Send;
     public static void SetBusMute(int busIdx, bool enable) => Buses[busIdx].Mute = enable;
-    public static bool IsBusMute(int busIdx) => Buses[busIdx].Mute;
     public static void SetBusVolumeDb(int busIdx, float volumeDb) => Buses[busIdx].VolumeDb = volumeDb;
-    public static float GetBusVolumeDb(int busIdx) => Buses[busIdx].VolumeDb;
 }

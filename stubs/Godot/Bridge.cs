@@ -30,9 +30,6 @@ public static class ScriptManagerBridge
         }
     }
 
-    /// <summary>Les classes enregistrées (propre à ce remplaçant).</summary>
-    public static IReadOnlyCollection<Type> ScriptTypes => Scripts.Values.Distinct().ToList();
-
     /// <summary>La classe enregistrée sous ce nom complet ou ce chemin res:// (propre à ce remplaçant).</summary>
     public static Type? LookupScriptType(string nameOrPath) => Scripts.GetValueOrDefault(nameOrPath);
 }

@@ -17,6 +17,9 @@ public partial class Container : Control
 
     internal IEnumerable<Control> VisibleChildren() => Children.OfType<Control>().Where(c => c.Visible);
 
+    /// <summary>La plus grande taille minimale de ses enfants visibles, sur chaque axe.</summary>
+    internal Vector2 ChildrenMinimumSize() => VisibleChildren().Select(c => c.GetCombinedMinimumSize()).Aggregate(Vector2.Zero, Max);
+
     /// <summary>Pose l'enfant dans le rectangle, réduit à sa taille minimale sur un axe sans Fill.</summary>
     public void FitChildInRect(Control child, Rect2 rect)
     {
@@ -39,15 +42,15 @@ public partial class Container : Control
 
     /// <summary>
     /// Partage la place entre des tailles minimales : les parts qui s'étendent se partagent le
-    /// reste à proportion de leur ratio, celles dont la part serait sous leur minimum le gardent.
+    /// reste à parts égales, celles dont la part serait sous leur minimum le gardent.
     /// </summary>
-    internal static float[] Distribute(float[] mins, bool[] expand, float[] ratios, float available)
+    internal static float[] Distribute(float[] mins, bool[] expand, float available)
     {
         var final = (float[])mins.Clone();
         var stretching = (bool[])expand.Clone();
         float total = mins.Sum(), ratioTotal = 0, avail = Math.Max(0, available - total);
         for (int i = 0; i < mins.Length; i++)
-            if (stretching[i]) { avail += mins[i]; ratioTotal += ratios[i]; }
+            if (stretching[i]) { avail += mins[i]; ratioTotal++; }
         bool refit = true;
         while (refit && ratioTotal > 0)
         {
@@ -55,11 +58,11 @@ public partial class Container : Control
             for (int i = 0; i < mins.Length; i++)
             {
                 if (!stretching[i]) continue;
-                float share = avail * ratios[i] / ratioTotal;
+                float share = avail / ratioTotal;
                 if (share < mins[i])
                 {
                     stretching[i] = false;
-                    ratioTotal -= ratios[i];
+                    ratioTotal--;
                     avail -= mins[i];
                     final[i] = mins[i];
                     refit = true;
@@ -105,7 +108,7 @@ public partial class BoxContainer : Container
         var mins = children.Select(c => Along(c.GetCombinedMinimumSize())).ToArray();
         var expand = children.Select(c => ((Vertical ? c.SizeFlagsVertical : c.SizeFlagsHorizontal) & SizeFlags.Expand) != 0).ToArray();
         float length = Along(Size) - (children.Count - 1) * sep;
-        var sizes = Distribute(mins, expand, children.Select(c => c.SizeFlagsStretchRatio).ToArray(), length);
+        var sizes = Distribute(mins, expand, length);
         float ofs = 0;
         if (!expand.Any(e => e))
         {
@@ -169,8 +172,8 @@ public partial class GridContainer : Container
         if (children.Count == 0) return;
         int hs = ThemeConstant("h_separation", 4), vs = ThemeConstant("v_separation", 4);
         var (w, h, ew, eh) = Measure(children);
-        var widths = Distribute(w, ew, w.Select(_ => 1f).ToArray(), Size.X - (w.Length - 1) * hs);
-        var heights = Distribute(h, eh, h.Select(_ => 1f).ToArray(), Size.Y - (h.Length - 1) * vs);
+        var widths = Distribute(w, ew, Size.X - (w.Length - 1) * hs);
+        var heights = Distribute(h, eh, Size.Y - (h.Length - 1) * vs);
         int cols = Math.Max(1, Columns);
         for (int i = 0; i < children.Count; i++)
         {
@@ -212,8 +215,7 @@ public partial class FlowContainer : Container
             var mins = line.Select(c => c.GetCombinedMinimumSize()).ToList();
             float lineHeight = mins.Max(m => m.Y);
             var widths = Distribute(mins.Select(m => m.X).ToArray(),
-                line.Select(c => (c.SizeFlagsHorizontal & SizeFlags.Expand) != 0).ToArray(),
-                line.Select(c => c.SizeFlagsStretchRatio).ToArray(), Size.X - (line.Count - 1) * hs);
+                line.Select(c => (c.SizeFlagsHorizontal & SizeFlags.Expand) != 0).ToArray(), Size.X - (line.Count - 1) * hs);
             float x = 0;
             for (int i = 0; i < line.Count; i++)
             {
@@ -234,8 +236,7 @@ public partial class HFlowContainer : FlowContainer
 /// <summary>Centre ses enfants à leur taille minimale.</summary>
 public partial class CenterContainer : Container
 {
-    internal override Vector2 BuiltinMinimumSize() =>
-        VisibleChildren().Select(c => c.GetCombinedMinimumSize()).Aggregate(Vector2.Zero, Max);
+    internal override Vector2 BuiltinMinimumSize() => ChildrenMinimumSize();
 
     internal override void SortChildren()
     {
@@ -255,8 +256,7 @@ public partial class PanelContainer : Container
 
     private StyleBox Panel => ThemeStylebox("panel") ?? StyleBox.Empty;
 
-    internal override Vector2 BuiltinMinimumSize() =>
-        VisibleChildren().Select(c => c.GetCombinedMinimumSize()).Aggregate(Vector2.Zero, Max) + Panel.MarginSize;
+    internal override Vector2 BuiltinMinimumSize() => ChildrenMinimumSize() + Panel.MarginSize;
 
     internal override void SortChildren()
     {
@@ -272,8 +272,7 @@ public partial class MarginContainer : Container
     private Vector2 TopLeft => new(ThemeConstant("margin_left", 0), ThemeConstant("margin_top", 0));
     private Vector2 Margins => TopLeft + new Vector2(ThemeConstant("margin_right", 0), ThemeConstant("margin_bottom", 0));
 
-    internal override Vector2 BuiltinMinimumSize() =>
-        VisibleChildren().Select(c => c.GetCombinedMinimumSize()).Aggregate(Vector2.Zero, Max) + Margins;
+    internal override Vector2 BuiltinMinimumSize() => ChildrenMinimumSize() + Margins;
 
     internal override void SortChildren()
     {
@@ -284,7 +283,7 @@ public partial class MarginContainer : Container
 /// <summary>Zone défilante : l'enfant garde au moins sa taille minimale et défile à la molette.</summary>
 public partial class ScrollContainer : Container
 {
-    public enum ScrollMode : long { Disabled = 0, Auto = 1, ShowAlways = 2, ShowNever = 3, Reserve = 4 }
+    public enum ScrollMode : long { Disabled = 0, Auto = 1 }
 
     private Vector2 _content;
 
@@ -297,31 +296,23 @@ public partial class ScrollContainer : Container
 
     internal override Vector2 BuiltinMinimumSize()
     {
-        var child = VisibleChildren().Select(c => c.GetCombinedMinimumSize()).Aggregate(Vector2.Zero, Max);
+        var child = ChildrenMinimumSize();
         return new Vector2(HorizontalScrollMode == ScrollMode.Disabled ? child.X : 0, VerticalScrollMode == ScrollMode.Disabled ? child.Y : 0);
     }
 
     internal override void SortChildren()
     {
-        _content = Vector2.Zero;
-        foreach (var c in VisibleChildren())
+        var sizes = VisibleChildren().Select(c =>
         {
-            var min = c.GetCombinedMinimumSize();
-            var size = min;
-            if (HorizontalScrollMode == ScrollMode.Disabled || (c.SizeFlagsHorizontal & SizeFlags.Expand) != 0) size.X = Math.Max(Size.X, min.X);
-            if (VerticalScrollMode == ScrollMode.Disabled || (c.SizeFlagsVertical & SizeFlags.Expand) != 0) size.Y = Math.Max(Size.Y, min.Y);
-            _content = Max(_content, size);
-        }
+            var size = c.GetCombinedMinimumSize();
+            if (HorizontalScrollMode == ScrollMode.Disabled || (c.SizeFlagsHorizontal & SizeFlags.Expand) != 0) size.X = Math.Max(Size.X, size.X);
+            if (VerticalScrollMode == ScrollMode.Disabled || (c.SizeFlagsVertical & SizeFlags.Expand) != 0) size.Y = Math.Max(Size.Y, size.Y);
+            return (Child: c, Size: size);
+        }).ToList();
+        _content = sizes.Select(s => s.Size).Aggregate(Vector2.Zero, Max);
         ScrollHorizontal = (int)Math.Clamp(ScrollHorizontal, 0, Math.Max(0, _content.X - Size.X));
         ScrollVertical = (int)Math.Clamp(ScrollVertical, 0, Math.Max(0, _content.Y - Size.Y));
-        foreach (var c in VisibleChildren())
-        {
-            var min = c.GetCombinedMinimumSize();
-            var size = min;
-            if (HorizontalScrollMode == ScrollMode.Disabled || (c.SizeFlagsHorizontal & SizeFlags.Expand) != 0) size.X = Math.Max(Size.X, min.X);
-            if (VerticalScrollMode == ScrollMode.Disabled || (c.SizeFlagsVertical & SizeFlags.Expand) != 0) size.Y = Math.Max(Size.Y, min.Y);
-            FitChildInRect(c, new Rect2(new Vector2(-ScrollHorizontal, -ScrollVertical), size));
-        }
+        foreach (var (c, size) in sizes) FitChildInRect(c, new Rect2(new Vector2(-ScrollHorizontal, -ScrollVertical), size));
     }
 
     internal override void BuiltinGuiInput(InputEvent e)
@@ -329,12 +320,12 @@ public partial class ScrollContainer : Container
         if (e is not InputEventMouseButton { Pressed: true, IsWheel: true } b) return;
         // As in Godot: Shift, or no vertical bar shown, turns the wheel sideways.
         bool horizontal = b.ButtonIndex is MouseButton.WheelLeft or MouseButton.WheelRight || (b.ShiftPressed && HorizontalScrollMode != ScrollMode.Disabled) || VerticalScrollMode == ScrollMode.Disabled
-            || (VerticalScrollMode is ScrollMode.Auto or ScrollMode.Reserve && _content.Y <= Size.Y);
+            || _content.Y <= Size.Y;
         int sign = b.ButtonIndex is MouseButton.WheelUp or MouseButton.WheelLeft ? -1 : 1;
         if (horizontal && HorizontalScrollMode == ScrollMode.Disabled) return;
         float limit = horizontal ? _content.X - Size.X : _content.Y - Size.Y;
         if (limit <= 0) return;
-        float step = (horizontal ? Size.X : Size.Y) / 8 * b.Factor * sign;
+        float step = (horizontal ? Size.X : Size.Y) / 8 * sign;
         if (horizontal) ScrollHorizontal = (int)Math.Clamp(ScrollHorizontal + step, 0, limit);
         else ScrollVertical = (int)Math.Clamp(ScrollVertical + step, 0, limit);
         SortChildren();

@@ -11,22 +11,22 @@ using System.Text.RegularExpressions;
 
 namespace Godot;
 
-public enum HorizontalAlignment : long { Left = 0, Center = 1, Right = 2, Fill = 3 }
+public enum HorizontalAlignment : long { Left = 0, Center = 1, Right = 2 }
 
 /// <summary>Serveur de texte : ici seulement ses énumérations.</summary>
 public partial class TextServer : RefCounted
 {
-    public enum AutowrapMode : long { Off = 0, Arbitrary = 1, Word = 2, WordSmart = 3 }
+    public enum AutowrapMode : long { Off = 0, WordSmart = 3 }
 
     [Flags]
-    public enum JustificationFlag : long { None = 0, Kashida = 1, WordBound = 2, TrimEdgeSpaces = 4, AfterLastTab = 8, ConstrainEllipsis = 16, SkipLastLine = 32, SkipLastLineWithVisibleChars = 64, DoNotSkipSingleLine = 128 }
+    public enum JustificationFlag : long { Kashida = 1, WordBound = 2 }
 
     [Flags]
-    public enum LineBreakFlag : long { None = 0, Mandatory = 1, WordBound = 2, GraphemeBound = 4, Adaptive = 8, TrimEdgeSpaces = 16, TrimIndent = 32 }
+    public enum LineBreakFlag : long { Mandatory = 1, WordBound = 2 }
 
-    public enum Direction : long { Auto = 0, Ltr = 1, Rtl = 2, Inherited = 3 }
+    public enum Direction : long { Auto = 0 }
 
-    public enum Orientation : long { Horizontal = 0, Vertical = 1 }
+    public enum Orientation : long { Horizontal = 0 }
 }
 
 /// <summary>La mesure du texte : une chasse fixe tirée de la taille de police.</summary>
@@ -42,10 +42,14 @@ internal static class TextMetrics
         return new Vector2(lines.Max(l => l.Length) * (CharWidth(fontSize) + spacing), lines.Length * LineHeight(fontSize));
     }
 
+    /// <summary>Taille minimale d'un texte coupé aux mots pour tenir dans la largeur (sans largeur : non coupé).</summary>
+    public static Vector2 Wrapped(string text, int fontSize, float width) =>
+        new(0, width > 0 ? WrappedLines(text, fontSize, width) * LineHeight(fontSize) : Measure(text, fontSize).Y);
+
     /// <summary>Nombre de lignes une fois le texte coupé aux mots pour tenir dans la largeur.</summary>
-    public static int WrappedLines(string text, int fontSize, float width, float spacing = 0)
+    private static int WrappedLines(string text, int fontSize, float width)
     {
-        int perLine = Math.Max(1, (int)(width / (CharWidth(fontSize) + spacing)));
+        int perLine = Math.Max(1, (int)(width / CharWidth(fontSize)));
         int count = 0;
         foreach (var paragraph in text.Split('\n'))
         {
@@ -66,21 +70,17 @@ internal static class TextMetrics
 /// <summary>Contrôle d'interface : ancres, décalages, taille minimale, entrées, thème.</summary>
 public partial class Control : CanvasItem
 {
-    public enum LayoutPreset : long { TopLeft = 0, TopRight = 1, BottomLeft = 2, BottomRight = 3, CenterLeft = 4, CenterTop = 5, CenterRight = 6, CenterBottom = 7, Center = 8, LeftWide = 9, TopWide = 10, RightWide = 11, BottomWide = 12, VcenterWide = 13, HcenterWide = 14, FullRect = 15 }
-    public enum LayoutPresetMode : long { Minsize = 0, KeepWidth = 1, KeepHeight = 2, KeepSize = 3 }
+    public enum LayoutPreset : long { TopWide = 10, BottomWide = 12, FullRect = 15 }
+    public enum LayoutPresetMode : long { Minsize = 0 }
 
     [Flags]
     public enum SizeFlags : long { ShrinkBegin = 0, Fill = 1, Expand = 2, ExpandFill = 3, ShrinkCenter = 4, ShrinkEnd = 8 }
 
     public enum MouseFilterEnum : long { Stop = 0, Pass = 1, Ignore = 2 }
-    public enum FocusModeEnum : long { None = 0, Click = 1, All = 2 }
-    public enum CursorShape : long { Arrow = 0, Ibeam = 1, PointingHand = 2, Cross = 3, Wait = 4, Busy = 5, Drag = 6, CanDrop = 7, Forbidden = 8, Vsize = 9, Hsize = 10, Bdiagsize = 11, Fdiagsize = 12, Move = 13, Vsplit = 14, Hsplit = 15, Help = 16 }
+    public enum FocusModeEnum : long { None = 0, All = 2 }
+    public enum CursorShape : long { Arrow = 0, PointingHand = 2 }
 
-    public const long NotificationResized = 40;
-    public const long NotificationMouseEnter = 41;
     public const long NotificationMouseExit = 42;
-    public const long NotificationFocusEnter = 43;
-    public const long NotificationFocusExit = 44;
 
     /// <summary>Noms des méthodes du moteur.</summary>
     public class MethodName
@@ -97,15 +97,12 @@ public partial class Control : CanvasItem
 
     public event Action? Resized;
     public event Action? MinimumSizeChanged;
-    public event Action? FocusEntered;
     public event Action? FocusExited;
-    public event Action? MouseEntered;
     public event Action? MouseExited;
     public event GuiInputEventHandler? GuiInput;
 
     public SizeFlags SizeFlagsHorizontal { get; set; } = SizeFlags.Fill;
     public SizeFlags SizeFlagsVertical { get; set; } = SizeFlags.Fill;
-    public float SizeFlagsStretchRatio { get; set; } = 1f;
     public MouseFilterEnum MouseFilter { get; set; } = MouseFilterEnum.Stop;
     public FocusModeEnum FocusMode { get; set; } = FocusModeEnum.None;
     public CursorShape MouseDefaultCursorShape { get; set; }
@@ -141,11 +138,7 @@ public partial class Control : CanvasItem
         set => SetRectByOffsets(_position, value);
     }
 
-    public Vector2 GlobalPosition => GlobalOrigin;
-
-    public Rect2 GetRect() => new(_position, _size);
     public Rect2 GetGlobalRect() => new(GlobalOrigin, _size);
-    public Vector2 GetGlobalPosition() => GlobalOrigin;
 
     internal override Vector2 GlobalOrigin => base.GlobalOrigin + _position;
 
@@ -156,15 +149,13 @@ public partial class Control : CanvasItem
     /// <summary>La taille minimale propre au type (texte, marges, enfants).</summary>
     internal virtual Vector2 BuiltinMinimumSize() => Vector2.Zero;
 
-    public Vector2 GetMinimumSize() => Max(BuiltinMinimumSize(), _GetMinimumSize());
-
     private int _minPass = -1;
     private Vector2 _minCache;
 
     public Vector2 GetCombinedMinimumSize()
     {
         if (_inPass && _minPass == _pass) return _minCache;
-        var min = Max(_customMinimumSize, GetMinimumSize());
+        var min = Max(_customMinimumSize, Max(BuiltinMinimumSize(), _GetMinimumSize()));
         if (_inPass) { _minPass = _pass; _minCache = min; }
         return min;
     }
@@ -179,48 +170,22 @@ public partial class Control : CanvasItem
 
     // ---- Ancres et décalages ---------------------------------------------------------------
 
-    public void SetAnchorsPreset(LayoutPreset preset, bool keepOffsets = false)
-    {
-        var (h, v) = PresetClasses(preset);
-        (_anchor[0], _anchor[2]) = AnchorsOf(h);
-        (_anchor[1], _anchor[3]) = AnchorsOf(v);
-        Relayout();
-    }
-
-    /// <summary>Pose les ancres du préréglage et des décalages qui y placent le contrôle (à sa taille minimale en mode Minsize).</summary>
+    /// <summary>Pose les ancres du préréglage et des décalages qui y placent le contrôle à sa taille minimale.</summary>
     public void SetAnchorsAndOffsetsPreset(LayoutPreset preset, LayoutPresetMode resizeMode = LayoutPresetMode.Minsize, int margin = 0)
     {
-        SetAnchorsPreset(preset);
-        var size = _size;
-        var min = GetCombinedMinimumSize();
-        if (resizeMode is LayoutPresetMode.Minsize or LayoutPresetMode.KeepHeight) size.X = min.X;
-        if (resizeMode is LayoutPresetMode.Minsize or LayoutPresetMode.KeepWidth) size.Y = min.Y;
-        var (h, v) = PresetClasses(preset);
-        (_offset[0], _offset[2]) = OffsetsOf(h, size.X, margin);
-        (_offset[1], _offset[3]) = OffsetsOf(v, size.Y, margin);
+        // Toute la largeur ; en hauteur : le haut (TopWide), le bas (BottomWide) ou toute la hauteur.
+        (_anchor[0], _anchor[1], _anchor[2], _anchor[3]) = preset switch { LayoutPreset.TopWide => (0f, 0f, 1f, 0f), LayoutPreset.BottomWide => (0f, 1f, 1f, 1f), _ => (0f, 0f, 1f, 1f) };
+        Relayout(); // la largeur d'abord : un texte coupé aux mots en tire sa hauteur minimale
+        float height = GetCombinedMinimumSize().Y;
+        (_offset[0], _offset[2]) = (margin, -margin);
+        (_offset[1], _offset[3]) = preset switch
+        {
+            LayoutPreset.TopWide => (margin, height + margin),
+            LayoutPreset.BottomWide => (-height - margin, -margin),
+            _ => ((float)margin, (float)-margin),
+        };
         Relayout();
     }
-
-    // Classe d'un bord par axe : 0 début, 1 fin, 2 centre, 3 toute la largeur.
-    private static (int H, int V) PresetClasses(LayoutPreset preset) => preset switch
-    {
-        LayoutPreset.TopLeft => (0, 0), LayoutPreset.TopRight => (1, 0), LayoutPreset.BottomLeft => (0, 1),
-        LayoutPreset.BottomRight => (1, 1), LayoutPreset.CenterLeft => (0, 2), LayoutPreset.CenterTop => (2, 0),
-        LayoutPreset.CenterRight => (1, 2), LayoutPreset.CenterBottom => (2, 1), LayoutPreset.Center => (2, 2),
-        LayoutPreset.LeftWide => (0, 3), LayoutPreset.TopWide => (3, 0), LayoutPreset.RightWide => (1, 3),
-        LayoutPreset.BottomWide => (3, 1), LayoutPreset.VcenterWide => (2, 3), LayoutPreset.HcenterWide => (3, 2),
-        _ => (3, 3),
-    };
-
-    private static (float, float) AnchorsOf(int kind) => kind switch { 0 => (0f, 0f), 1 => (1f, 1f), 2 => (0.5f, 0.5f), _ => (0f, 1f) };
-
-    private static (float, float) OffsetsOf(int kind, float size, int margin) => kind switch
-    {
-        0 => (margin, size + margin),
-        1 => (-size - margin, -margin),
-        2 => (-size / 2, size / 2),
-        _ => (margin, -margin),
-    };
 
     /// <summary>La zone d'ancrage : le parent contrôle, sinon la fenêtre.</summary>
     private Vector2 ParentArea() => Parent is Control pc ? pc._size : IsInsideTree() ? GetViewport().VisibleSize : Vector2.Zero;
@@ -256,9 +221,7 @@ public partial class Control : CanvasItem
         if (size == _size) return;
         _size = size;
         QueueRedraw();
-        if (!IsInsideTree()) return;
-        _Notification((int)NotificationResized);
-        Resized?.Invoke();
+        if (IsInsideTree()) Resized?.Invoke();
     }
 
     // ---- Passe de mise en page --------------------------------------------------------------
@@ -351,11 +314,6 @@ public partial class Control : CanvasItem
         if (IsInsideTree() && FocusMode != FocusModeEnum.None) GetViewport().GuiGrabFocus(this);
     }
 
-    public void ReleaseFocus()
-    {
-        if (HasFocus()) GetViewport().GuiReleaseFocus();
-    }
-
     public bool HasFocus() => IsInsideTree() && GetViewport().GuiGetFocusOwner() == this;
 
     /// <summary>Arrête l'événement : ni les parents ni l'entrée non traitée ne le verront.</summary>
@@ -378,30 +336,12 @@ public partial class Control : CanvasItem
 
     internal virtual void BuiltinGuiInput(InputEvent e) { }
 
-    internal bool Hovered { get; private set; }
+    internal virtual void OnFocusIn() { }
 
-    internal virtual void OnFocusIn()
-    {
-        _Notification((int)NotificationFocusEnter);
-        FocusEntered?.Invoke();
-    }
-
-    internal virtual void OnFocusOut()
-    {
-        _Notification((int)NotificationFocusExit);
-        FocusExited?.Invoke();
-    }
-
-    internal void OnMouseIn()
-    {
-        Hovered = true;
-        _Notification((int)NotificationMouseEnter);
-        MouseEntered?.Invoke();
-    }
+    internal virtual void OnFocusOut() => FocusExited?.Invoke();
 
     internal void OnMouseOut()
     {
-        Hovered = false;
         _Notification((int)NotificationMouseExit);
         MouseExited?.Invoke();
     }
@@ -427,13 +367,8 @@ public partial class Label : Control
 
     internal override Vector2 BuiltinMinimumSize()
     {
-        var size = TextSize(_text);
-        if (AutowrapMode != TextServer.AutowrapMode.Off)
-        {
-            int fontSize = ThemeFontSize();
-            return Size.X > 0 ? new Vector2(0, TextMetrics.WrappedLines(_text, fontSize, Size.X) * TextMetrics.LineHeight(fontSize)) : new Vector2(0, size.Y);
-        }
-        return ClipText ? new Vector2(0, TextMetrics.LineHeight(ThemeFontSize())) : size;
+        if (AutowrapMode != TextServer.AutowrapMode.Off) return TextMetrics.Wrapped(_text, ThemeFontSize(), Size.X);
+        return ClipText ? new Vector2(0, TextMetrics.LineHeight(ThemeFontSize())) : TextSize(_text);
     }
 }
 
@@ -448,8 +383,6 @@ public partial class BaseButton : Control
     public BaseButton() { FocusMode = FocusModeEnum.All; }
 
     public event Action? Pressed;
-    public event Action? ButtonDown;
-    public event Action? ButtonUp;
     public event ToggledEventHandler? Toggled;
 
     public bool Disabled { get; set; }
@@ -468,21 +401,17 @@ public partial class BaseButton : Control
         }
     }
 
-    public bool IsHovered() => Hovered;
-
     internal override void BuiltinGuiInput(InputEvent e)
     {
         if (e is not InputEventMouseButton { ButtonIndex: MouseButton.Left } b || Disabled) return;
         if (b.Pressed)
         {
             _pressing = true;
-            ButtonDown?.Invoke();
             AcceptEvent();
         }
         else if (_pressing)
         {
             _pressing = false;
-            ButtonUp?.Invoke();
             AcceptEvent();
             if (HasLocalPoint(b.Position)) Activate();
         }
@@ -506,7 +435,6 @@ public partial class Button : BaseButton
 
     public string Text { get => _text; set { _text = value ?? ""; QueueRedraw(); } }
     public bool ClipText { get; set; }
-    public TextServer.AutowrapMode AutowrapMode { get; set; }
 
     internal override Vector2 BuiltinMinimumSize()
     {
@@ -540,7 +468,6 @@ public partial class OptionButton : Button
     private sealed class Item
     {
         public string Text = "";
-        public int Id;
         public Variant Metadata;
         public bool Disabled;
         public string Tooltip = "";
@@ -556,30 +483,21 @@ public partial class OptionButton : Button
 
     public void AddItem(string label, int id = -1)
     {
-        _items.Add(new Item { Text = label, Id = id < 0 ? _items.Count : id });
+        _items.Add(new Item { Text = label });
         if (Selected < 0) Select(0);
     }
 
     public void Select(int idx)
     {
-        if (idx < -1 || idx >= _items.Count) return;
+        if (idx < 0 || idx >= _items.Count) return;
         Selected = idx;
-        Text = idx < 0 ? "" : _items[idx].Text;
+        Text = _items[idx].Text;
     }
 
-    public int GetSelectedId() => Selected < 0 ? -1 : _items[Selected].Id;
-    public string GetItemText(int idx) => _items[idx].Text;
     public Variant GetItemMetadata(int idx) => _items[idx].Metadata;
     public void SetItemMetadata(int idx, Variant metadata) => _items[idx].Metadata = metadata;
     public void SetItemDisabled(int idx, bool disabled) => _items[idx].Disabled = disabled;
-    public bool IsItemDisabled(int idx) => _items[idx].Disabled;
     public void SetItemTooltip(int idx, string tooltip) => _items[idx].Tooltip = tooltip;
-
-    public void Clear()
-    {
-        _items.Clear();
-        Select(-1);
-    }
 
     internal override Vector2 ExtraSize() => new(20, 0);
 
@@ -642,11 +560,7 @@ public partial class LineEdit : Control
     private string _text = "";
     private bool _editing;
 
-    public LineEdit()
-    {
-        FocusMode = FocusModeEnum.All;
-        MouseDefaultCursorShape = CursorShape.Ibeam;
-    }
+    public LineEdit() { FocusMode = FocusModeEnum.All; }
 
     public event TextChangedEventHandler? TextChanged;
     public event TextSubmittedEventHandler? TextSubmitted;
@@ -654,26 +568,17 @@ public partial class LineEdit : Control
     public string Text { get => _text; set { _text = value ?? ""; QueueRedraw(); } }
     public string PlaceholderText { get; set; } = "";
     public int MaxLength { get; set; }
-    public bool Editable { get; set; } = true;
     public bool Secret { get; set; }
     public bool KeepEditingOnTextSubmit { get; set; }
-
-    public bool IsEditing() => _editing;
 
     /// <summary>Prend le focus et commence la saisie.</summary>
     public void Edit()
     {
         GrabFocus();
-        _editing = Editable && HasFocus();
+        _editing = HasFocus();
     }
 
-    public void Unedit() => _editing = false;
-
-    internal override void OnFocusIn()
-    {
-        _editing = Editable;
-        base.OnFocusIn();
-    }
+    internal override void OnFocusIn() => _editing = true;
 
     internal override void OnFocusOut()
     {
@@ -771,23 +676,18 @@ public partial class Slider : Range
         FocusMode = FocusModeEnum.All;
     }
 
-    public event Action? DragStarted;
     public event DragEndedEventHandler? DragEnded;
-
-    public bool Editable { get; set; } = true;
 
     internal override Vector2 BuiltinMinimumSize() => new(0, 16);
 
     internal override void BuiltinGuiInput(InputEvent e)
     {
-        if (!Editable) return;
         if (e is InputEventMouseButton { ButtonIndex: MouseButton.Left } b)
         {
             if (b.Pressed)
             {
                 _dragging = true;
                 _dragStart = Value;
-                DragStarted?.Invoke();
                 SetFromPointer(b.Position);
             }
             else if (_dragging)
@@ -822,20 +722,18 @@ public partial class SpinBox : Range
 {
     public SpinBox() { Step = 1; }
 
-    public string Prefix { get; set; } = "";
     public string Suffix { get; set; } = "";
     public double CustomArrowStep { get; set; }
-    public bool Editable { get; set; } = true;
 
     internal override Vector2 BuiltinMinimumSize()
     {
-        var text = TextSize(Prefix + Value.ToString(System.Globalization.CultureInfo.InvariantCulture) + Suffix);
+        var text = TextSize(Value.ToString(System.Globalization.CultureInfo.InvariantCulture) + Suffix);
         return new Vector2(Math.Max(text.X, 4 * TextMetrics.CharWidth(ThemeFontSize())) + 16, text.Y) + StyleBox.DefaultButton.MarginSize;
     }
 
     internal override void BuiltinGuiInput(InputEvent e)
     {
-        if (e is not InputEventMouseButton { Pressed: true } b || !Editable) return;
+        if (e is not InputEventMouseButton { Pressed: true } b) return;
         double step = CustomArrowStep > 0 ? CustomArrowStep : Step;
         switch (b.ButtonIndex)
         {
@@ -877,7 +775,6 @@ public partial class RichTextLabel : Control
     public bool FitContent { get; set; }
     public bool ScrollActive { get; set; } = true;
     public bool SelectionEnabled { get; set; }
-    public HorizontalAlignment HorizontalAlignment { get; set; }
     public TextServer.AutowrapMode AutowrapMode { get; set; } = TextServer.AutowrapMode.WordSmart;
 
     public string GetParsedText() => BbcodeEnabled ? Tags.Replace(_text, "") : _text;
@@ -887,9 +784,7 @@ public partial class RichTextLabel : Control
         if (!FitContent) return Vector2.Zero;
         string text = GetParsedText();
         int fontSize = ThemeFontSize("normal_font_size");
-        var size = TextMetrics.Measure(text, fontSize);
-        if (AutowrapMode == TextServer.AutowrapMode.Off) return size;
-        return new Vector2(0, Size.X > 0 ? TextMetrics.WrappedLines(text, fontSize, Size.X) * TextMetrics.LineHeight(fontSize) : size.Y);
+        return AutowrapMode == TextServer.AutowrapMode.Off ? TextMetrics.Measure(text, fontSize) : TextMetrics.Wrapped(text, fontSize, Size.X);
     }
 }
 
@@ -902,8 +797,8 @@ public partial class ColorRect : Control
 /// <summary>Texture dans un rectangle.</summary>
 public partial class TextureRect : Control
 {
-    public enum ExpandModeEnum : long { KeepSize = 0, IgnoreSize = 1, FitWidth = 2, FitWidthProportional = 3, FitHeight = 4, FitHeightProportional = 5 }
-    public enum StretchModeEnum : long { Scale = 0, Tile = 1, Keep = 2, KeepCentered = 3, KeepAspect = 4, KeepAspectCentered = 5, KeepAspectCovered = 6 }
+    public enum ExpandModeEnum : long { KeepSize = 0, IgnoreSize = 1 }
+    public enum StretchModeEnum : long { Scale = 0 }
 
     public TextureRect() { MouseFilter = MouseFilterEnum.Pass; }
 

@@ -15,24 +15,13 @@ namespace Godot;
 /// <summary>Base de tout objet du moteur ; un objet libéré n'est plus valide.</summary>
 public class GodotObject : IDisposable
 {
-    public const long NotificationPostinitialize = 0;
-    public const long NotificationPredelete = 1;
-
     internal bool Freed;
 
     public static bool IsInstanceValid(GodotObject? instance) => instance is not null && !instance.Freed;
 
-    public void Dispose()
-    {
-        Dispose(true);
-        GC.SuppressFinalize(this);
-    }
-
-    protected virtual void Dispose(bool disposing) { }
+    public void Dispose() => GC.SuppressFinalize(this);
 
     public virtual void _Notification(int what) { }
-
-    public void Notification(int what, bool reversed = false) => _Notification(what);
 
     /// <summary>Appelle la méthode nommée à la fin de l'image, si l'objet vit encore.</summary>
     public Variant CallDeferred(StringName method, params Variant[] args)
@@ -61,30 +50,20 @@ public class Resource : RefCounted
 {
     private Rid _rid;
 
-    /// <summary>Chemin d'où la ressource a été chargée, vide sinon.</summary>
-    public string ResourcePath { get; set; } = "";
-
     public Rid GetRid() => _rid.IsValid ? _rid : _rid = Rid.Next();
 }
 
 /// <summary>Nom interné.</summary>
-public sealed class StringName : IEquatable<StringName>
+public sealed class StringName
 {
     private readonly string _value;
 
-    public StringName() : this("") { }
     public StringName(string name) { _value = name ?? ""; }
 
     public static implicit operator StringName(string from) => new(from);
     public static implicit operator string(StringName from) => from._value;
 
-    public bool IsEmpty => _value.Length == 0;
-    public bool Equals(StringName? other) => other is not null && other._value == _value;
-    public override bool Equals(object? obj) => obj is StringName s && Equals(s);
-    public override int GetHashCode() => _value.GetHashCode();
     public override string ToString() => _value;
-    public static bool operator ==(StringName? left, StringName? right) => left is null ? right is null : left.Equals(right);
-    public static bool operator !=(StringName? left, StringName? right) => !(left == right);
 }
 
 /// <summary>Identifiant d'une ressource du moteur.</summary>
@@ -98,7 +77,6 @@ public readonly struct Rid
     public bool IsValid => Id != 0;
 
     internal static Rid Next() => new((ulong)Interlocked.Increment(ref _last));
-    public override string ToString() => $"RID({Id})";
 }
 
 /// <summary>Valeur de type quelconque.</summary>
@@ -107,8 +85,6 @@ public partial struct Variant
     private readonly object? _obj;
 
     private Variant(object? obj) { _obj = obj; }
-
-    public object? Obj => _obj;
 
     public static Variant From<T>(in T from) => new(from);
     public T As<T>() => (T)ToType(_obj, typeof(T))!;
@@ -119,25 +95,9 @@ public partial struct Variant
         double d => d.ToString(CultureInfo.InvariantCulture),
         _ => _obj.ToString() ?? "",
     };
-    public bool AsBool() => As<bool>();
-    public int AsInt32() => As<int>();
-    public long AsInt64() => As<long>();
-    public float AsSingle() => As<float>();
-    public double AsDouble() => As<double>();
-    public StringName AsStringName() => new(AsString());
-    public Vector2 AsVector2() => As<Vector2>();
-    public override string ToString() => AsString();
 
-    public static implicit operator Variant(bool from) => new(from);
-    public static implicit operator Variant(int from) => new(from);
-    public static implicit operator Variant(long from) => new(from);
     public static implicit operator Variant(float from) => new(from);
-    public static implicit operator Variant(double from) => new(from);
     public static implicit operator Variant(string from) => new(from);
-    public static implicit operator Variant(StringName from) => new(from);
-    public static implicit operator Variant(Vector2 from) => new(from);
-    public static implicit operator Variant(Color from) => new(from);
-    public static implicit operator Variant(GodotObject from) => new(from);
 
     internal static object? ToType(object? value, Type type)
     {
@@ -164,7 +124,6 @@ public readonly struct Callable
     public static Callable From(Action action) => new(action);
     public static Callable From<T0>(Action<T0> action) => new(action);
     public static Callable From<TResult>(Func<TResult> func) => new(func);
-    public static Callable From<T0, TResult>(Func<T0, TResult> func) => new(func);
 
     /// <summary>L'objet du moteur qui porte le délégué, s'il y en a un.</summary>
     public GodotObject? Target => _delegate?.Target as GodotObject;
@@ -193,14 +152,7 @@ public readonly struct Callable
 public enum Error : long
 {
     Ok = 0,
-    Failed = 1,
-    FileNotFound = 7,
-    FileCantOpen = 12,
     FileCantWrite = 13,
-    FileCantRead = 14,
-    CantCreate = 20,
-    InvalidParameter = 31,
-    DoesNotExist = 33,
 }
 
 /// <summary>Chemin du script qu'une classe C# implémente.</summary>
@@ -215,16 +167,9 @@ public sealed class ScriptPathAttribute : Attribute
 public static class GD
 {
     public static void Print(string what) => Console.Out.WriteLine(what);
-    public static void Print(params object[] what) => Console.Out.WriteLine(string.Concat(what.Select(Str)));
-    public static void PrintErr(string what) => Console.Error.WriteLine(what);
     public static void PushError(string message) => Console.Error.WriteLine("ERROR: " + message);
-    public static void PushError(params object[] what) => PushError(string.Concat(what.Select(Str)));
     public static void PushWarning(string message) => Console.Error.WriteLine("WARNING: " + message);
-    public static void PushWarning(params object[] what) => PushWarning(string.Concat(what.Select(Str)));
     public static double RandRange(double from, double to) => from + Random.Shared.NextDouble() * (to - from);
-    public static int RandRange(int from, int to) => Random.Shared.Next(Math.Min(from, to), Math.Max(from, to) + 1);
-
-    private static string Str(object? o) => o is IFormattable f ? f.ToString(null, CultureInfo.InvariantCulture) : o?.ToString() ?? "<null>";
 }
 
 /// <summary>

@@ -5,7 +5,7 @@
  * holds (keys, buttons, pointer) and hands each event to the root viewport: _Input of every node
  * (last in tree order first), then the GUI (GuiInput signal and _GuiInput of the top control under
  * the pointer whose MouseFilter is not Ignore, or of the focused control for keys, passing up to
- * the parents until AcceptEvent or a Stop filter), then _UnhandledInput and _UnhandledKeyInput.
+ * the parents until AcceptEvent or a Stop filter), then _UnhandledKeyInput for keys.
  * No pad is ever connected.
  */
 using System.Collections.Concurrent;
@@ -15,7 +15,6 @@ namespace Godot;
 public enum Key : long
 {
     None = 0,
-    Special = 4194304,
     Escape = 4194305,
     Tab = 4194306,
     Backspace = 4194308,
@@ -55,13 +54,12 @@ public enum MouseButtonMask : long
 
 public enum JoyButton : long
 {
-    Invalid = -1, A = 0, B = 1, X = 2, Y = 3, Back = 4, Guide = 5, Start = 6, LeftStick = 7, RightStick = 8,
-    LeftShoulder = 9, RightShoulder = 10, DpadUp = 11, DpadDown = 12, DpadLeft = 13, DpadRight = 14,
+    A = 0, B = 1, X = 2, Y = 3, Start = 6, LeftShoulder = 9, RightShoulder = 10,
 }
 
 public enum JoyAxis : long
 {
-    Invalid = -1, LeftX = 0, LeftY = 1, RightX = 2, RightY = 3, TriggerLeft = 4, TriggerRight = 5,
+    LeftX = 0, LeftY = 1, RightX = 2, RightY = 3, TriggerRight = 5,
 }
 
 /// <summary>Événement d'entrée.</summary>
@@ -76,7 +74,6 @@ public partial class InputEvent : Resource
 public partial class InputEventFromWindow : InputEvent
 {
     internal InputEventFromWindow() { }
-    public long WindowId { get; set; }
 }
 
 public partial class InputEventWithModifiers : InputEventFromWindow
@@ -108,7 +105,6 @@ public partial class InputEventMouse : InputEventWithModifiers
 
 public partial class InputEventMouseButton : InputEventMouse
 {
-    public float Factor { get; set; } = 1f;
     public MouseButton ButtonIndex { get; set; }
     public bool Pressed { get; set; }
     public bool DoubleClick { get; set; }
@@ -119,14 +115,12 @@ public partial class InputEventMouseButton : InputEventMouse
 public partial class InputEventMouseMotion : InputEventMouse
 {
     public Vector2 Relative { get; set; }
-    public Vector2 Velocity { get; set; }
 }
 
 public partial class InputEventJoypadButton : InputEvent
 {
     public JoyButton ButtonIndex { get; set; }
     public bool Pressed { get; set; }
-    public float Pressure { get; set; }
 }
 
 /// <summary>Ce que tiennent le clavier et la souris, et la file des événements à distribuer.</summary>
@@ -143,7 +137,6 @@ public static class Input
     public static bool IsKeyPressed(Key keycode) => Keys.Contains(keycode);
     public static bool IsPhysicalKeyPressed(Key keycode) => PhysicalKeys.Contains(keycode);
     public static bool IsMouseButtonPressed(MouseButton button) => (_buttons & MaskOf(button)) != 0;
-    public static MouseButtonMask GetMouseButtonMask() => _buttons;
     public static float GetJoyAxis(int device, JoyAxis axis) => 0f;
     public static Godot.Collections.Array<int> GetConnectedJoypads() => new();
 
@@ -210,7 +203,6 @@ public partial class Viewport : Node
     public void SetInputAsHandled() => _handled = true;
     public bool IsInputHandled() => _handled;
     public Control? GuiGetFocusOwner() => _keyFocus;
-    public Control? GuiGetHoveredControl() => _hovered;
 
     public void GuiReleaseFocus()
     {
@@ -246,28 +238,22 @@ public partial class Viewport : Node
         var nodes = new List<Node>();
         Collect(nodes);
         nodes.Reverse();
-        foreach (var n in nodes)
-        {
-            if (n.Tree is null || n.Freed) continue;
-            n._Input(@event);
-            if (_handled) return;
-        }
+        if (Send(nodes, n => n._Input(@event))) return;
         UpdateLayout();
         Gui(@event);
-        if (_handled) return;
+        if (!_handled && @event is InputEventKey) Send(nodes, n => n._UnhandledKeyInput(@event));
+    }
+
+    /// <summary>Appelle le rappel de chaque nœud encore dans l'arbre, jusqu'à ce que l'un traite l'événement.</summary>
+    private bool Send(List<Node> nodes, Action<Node> call)
+    {
         foreach (var n in nodes)
         {
             if (n.Tree is null || n.Freed) continue;
-            n._UnhandledInput(@event);
-            if (_handled) return;
+            call(n);
+            if (_handled) return true;
         }
-        if (@event is not InputEventKey) return;
-        foreach (var n in nodes)
-        {
-            if (n.Tree is null || n.Freed) continue;
-            n._UnhandledKeyInput(@event);
-            if (_handled) return;
-        }
+        return false;
     }
 
     private void Gui(InputEvent e)
@@ -303,7 +289,6 @@ public partial class Viewport : Node
                     var old = _hovered;
                     _hovered = over;
                     old?.OnMouseOut();
-                    over?.OnMouseIn();
                 }
                 if ((_mouseFocus ?? over) is { } motionTarget) SendGui(motionTarget, e);
                 break;

@@ -18,15 +18,11 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 Zero => new(0, 0);
     public static Vector2 One => new(1, 1);
     public static Vector2 Right => new(1, 0);
-    public static Vector2 Left => new(-1, 0);
-    public static Vector2 Up => new(0, -1);
-    public static Vector2 Down => new(0, 1);
 
     public readonly float Length() => MathF.Sqrt(X * X + Y * Y);
     public readonly float LengthSquared() => X * X + Y * Y;
     public readonly float Angle() => MathF.Atan2(Y, X);
     public readonly float Dot(Vector2 with) => X * with.X + Y * with.Y;
-    public readonly float DistanceTo(Vector2 to) => (to - this).Length();
     public readonly float DistanceSquaredTo(Vector2 to) => (to - this).LengthSquared();
 
     public readonly Vector2 Normalized()
@@ -51,8 +47,6 @@ public struct Vector2 : IEquatable<Vector2>
     public static Vector2 operator -(Vector2 left, Vector2 right) => new(left.X - right.X, left.Y - right.Y);
     public static Vector2 operator -(Vector2 vec) => new(-vec.X, -vec.Y);
     public static Vector2 operator *(Vector2 vec, float scale) => new(vec.X * scale, vec.Y * scale);
-    public static Vector2 operator *(float scale, Vector2 vec) => new(vec.X * scale, vec.Y * scale);
-    public static Vector2 operator *(Vector2 left, Vector2 right) => new(left.X * right.X, left.Y * right.Y);
     public static Vector2 operator /(Vector2 vec, float divisor) => new(vec.X / divisor, vec.Y / divisor);
     public static Vector2 operator /(Vector2 vec, Vector2 divisorv) => new(vec.X / divisorv.X, vec.Y / divisorv.Y);
     public static bool operator ==(Vector2 left, Vector2 right) => left.Equals(right);
@@ -61,30 +55,21 @@ public struct Vector2 : IEquatable<Vector2>
     public readonly bool Equals(Vector2 other) => X == other.X && Y == other.Y;
     public override readonly bool Equals(object? obj) => obj is Vector2 v && Equals(v);
     public override readonly int GetHashCode() => HashCode.Combine(X, Y);
-    public override readonly string ToString() => string.Create(CultureInfo.InvariantCulture, $"({X}, {Y})");
 }
 
 /// <summary>Vecteur 2D en entiers (taille de fenêtre, d'image).</summary>
-public struct Vector2I : IEquatable<Vector2I>
+public struct Vector2I
 {
     public int X;
     public int Y;
 
     public Vector2I(int x, int y) { X = x; Y = y; }
 
-    public static explicit operator Vector2I(Vector2 value) => new((int)value.X, (int)value.Y);
     public static implicit operator Vector2(Vector2I value) => new(value.X, value.Y);
-    public static bool operator ==(Vector2I left, Vector2I right) => left.Equals(right);
-    public static bool operator !=(Vector2I left, Vector2I right) => !left.Equals(right);
-
-    public readonly bool Equals(Vector2I other) => X == other.X && Y == other.Y;
-    public override readonly bool Equals(object? obj) => obj is Vector2I v && Equals(v);
-    public override readonly int GetHashCode() => HashCode.Combine(X, Y);
-    public override readonly string ToString() => $"({X}, {Y})";
 }
 
 /// <summary>Rectangle aligné sur les axes, en flottants.</summary>
-public struct Rect2 : IEquatable<Rect2>
+public struct Rect2
 {
     public Vector2 Position;
     public Vector2 Size;
@@ -103,13 +88,6 @@ public struct Rect2 : IEquatable<Rect2>
 
     public readonly Rect2 Grow(float by) => new(Position.X - by, Position.Y - by, Size.X + 2 * by, Size.Y + 2 * by);
     public readonly Vector2 GetCenter() => Position + Size / 2;
-
-    public static bool operator ==(Rect2 left, Rect2 right) => left.Equals(right);
-    public static bool operator !=(Rect2 left, Rect2 right) => !left.Equals(right);
-    public readonly bool Equals(Rect2 other) => Position == other.Position && Size == other.Size;
-    public override readonly bool Equals(object? obj) => obj is Rect2 r && Equals(r);
-    public override readonly int GetHashCode() => HashCode.Combine(Position, Size);
-    public override readonly string ToString() => $"[P: {Position}, S: {Size}]";
 }
 
 /// <summary>Rectangle aligné sur les axes, en entiers (zones d'image).</summary>
@@ -119,11 +97,10 @@ public struct Rect2I
     public Vector2I Size;
 
     public Rect2I(int x, int y, int width, int height) { Position = new Vector2I(x, y); Size = new Vector2I(width, height); }
-    public override readonly string ToString() => $"[P: {Position}, S: {Size}]";
 }
 
 /// <summary>Couleur RVBA en flottants de 0 à 1.</summary>
-public struct Color : IEquatable<Color>
+public struct Color
 {
     public float R;
     public float G;
@@ -173,21 +150,12 @@ public struct Color : IEquatable<Color>
         color = new Color(parts[0], parts[1], parts[2], parts[3]);
         return true;
     }
-
-    public static bool operator ==(Color left, Color right) => left.Equals(right);
-    public static bool operator !=(Color left, Color right) => !left.Equals(right);
-    public readonly bool Equals(Color other) => R == other.R && G == other.G && B == other.B && A == other.A;
-    public override readonly bool Equals(object? obj) => obj is Color c && Equals(c);
-    public override readonly int GetHashCode() => HashCode.Combine(R, G, B, A);
-    public override readonly string ToString() => string.Create(CultureInfo.InvariantCulture, $"({R}, {G}, {B}, {A})");
 }
 
 /// <summary>Couleurs nommées.</summary>
 public static class Colors
 {
     public static Color White => new(1, 1, 1);
-    public static Color Black => new(0, 0, 0);
-    public static Color Transparent => new(1, 1, 1, 0);
 }
 
 /// <summary>Transformation affine 2D : deux axes et une origine.</summary>
@@ -234,21 +202,15 @@ public static class Mathf
     public const float Tau = MathF.PI * 2f;
 
     public static float Abs(float s) => MathF.Abs(s);
-    public static int Abs(int s) => Math.Abs(s);
-    public static double Abs(double s) => Math.Abs(s);
     public static float Acos(float s) => MathF.Acos(Math.Clamp(s, -1f, 1f));
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Cos(float s) => MathF.Cos(s);
     public static float Sin(float s) => MathF.Sin(s);
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-    public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
-    public static double Max(double a, double b) => a > b ? a : b;
     public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
-    public static double Min(double a, double b) => a < b ? a : b;
     public static int CeilToInt(float s) => (int)MathF.Ceiling(s);
     public static int FloorToInt(float s) => (int)MathF.Floor(s);
     public static int RoundToInt(float s) => (int)MathF.Round(s, MidpointRounding.AwayFromZero);
@@ -256,8 +218,6 @@ public static class Mathf
     public static float RadToDeg(float rad) => rad * (180f / Pi);
     public static float DbToLinear(float db) => MathF.Exp(db * 0.11512925464970228420089957273422f);
     public static float LinearToDb(float linear) => MathF.Log(linear) * 8.6858896380650365530225783783321f;
-    public static float Lerp(float from, float to, float weight) => from + (to - from) * weight;
-    public static double Lerp(double from, double to, double weight) => from + (to - from) * weight;
 
     public static bool IsEqualApprox(float a, float b)
     {

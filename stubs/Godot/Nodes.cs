@@ -1,8 +1,8 @@
 /*
  * Stand-in for the Godot engine (GodotSharp 4.4.1 API, plain behaviour): the node tree (Node,
  * CanvasItem, Node2D, Camera2D, CanvasLayer), the SceneTree with its frame step, and tweens. A
- * node entering the tree gets _EnterTree (parents first), then _Ready (children first, once in its
- * life); leaving gives _ExitTree (children first). QueueFree frees at the end of the frame, after
+ * node entering the tree (parents first) gets _Ready (children first, once in its life); leaving
+ * gives _ExitTree (children first). QueueFree frees at the end of the frame, after
  * which GodotObject.IsInstanceValid is false. Drawing calls are accepted and draw nothing;
  * QueueRedraw leads to _Draw at the end of the frame.
  */
@@ -13,13 +13,9 @@ namespace Godot;
 /// <summary>Nœud de l'arbre de scène.</summary>
 public partial class Node : GodotObject
 {
-    public enum ProcessModeEnum : long { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
-    public enum InternalMode : long { Disabled = 0, Front = 1, Back = 2 }
+    public enum ProcessModeEnum : long { Inherit = 0, Always = 3 }
+    public enum InternalMode : long { Disabled = 0 }
 
-    public const long NotificationEnterTree = 10;
-    public const long NotificationExitTree = 11;
-    public const long NotificationReady = 13;
-    public const long NotificationProcess = 17;
     public const long NotificationWMCloseRequest = 1006;
     public const long NotificationApplicationFocusIn = 2016;
     public const long NotificationApplicationFocusOut = 2017;
@@ -67,7 +63,6 @@ public partial class Node : GodotObject
     }
 
     public Node GetChild(int idx, bool includeInternal = false) => Children[idx < 0 ? Children.Count + idx : idx];
-    public int GetChildCount(bool includeInternal = false) => Children.Count;
     public Godot.Collections.Array<Node> GetChildren(bool includeInternal = false) => new(Children);
     public Node GetParent() => _parent!;
     public SceneTree GetTree() => Tree!;
@@ -94,24 +89,15 @@ public partial class Node : GodotObject
 
     public Tween CreateTween() => SceneTree.AddTween(new Tween(this));
 
-    /// <summary>Envoie la notification à ce nœud puis à ses descendants.</summary>
-    public void PropagateNotification(int what)
-    {
-        _Notification(what);
-        foreach (var child in Children.ToArray()) child.PropagateNotification(what);
-    }
-
-    public virtual void _EnterTree() { }
     public virtual void _ExitTree() { }
     public virtual void _Ready() { }
     public virtual void _Process(double delta) { }
     public virtual void _Input(InputEvent @event) { }
-    public virtual void _UnhandledInput(InputEvent @event) { }
     public virtual void _UnhandledKeyInput(InputEvent @event) { }
 
     internal Node? Parent => _parent;
 
-    /// <summary>Accroche propre au type, à l'entrée dans l'arbre (avant _EnterTree).</summary>
+    /// <summary>Accroche propre au type, à l'entrée dans l'arbre.</summary>
     internal virtual void OnEnterTree() { }
 
     /// <summary>Accroche propre au type, à la sortie de l'arbre (après _ExitTree).</summary>
@@ -124,8 +110,6 @@ public partial class Node : GodotObject
     {
         Tree = tree;
         OnEnterTree();
-        _Notification((int)NotificationEnterTree);
-        _EnterTree();
         _parent?.ChildEnteredTree?.Invoke(this);
         foreach (var child in Children.ToArray())
             if (child._parent == this && Tree is not null) child.PropagateEnter(tree);
@@ -138,7 +122,6 @@ public partial class Node : GodotObject
             if (child._parent == this && child.Tree is not null) child.PropagateReady();
         if (_readyDone || Tree is null) return;
         _readyDone = true;
-        _Notification((int)NotificationReady);
         _Ready();
     }
 
@@ -147,7 +130,6 @@ public partial class Node : GodotObject
         for (int i = Children.Count - 1; i >= 0; i--)
             if (i < Children.Count) Children[i].PropagateExit();
         _ExitTree();
-        _Notification((int)NotificationExitTree);
         OnExitTree();
         Tree = null;
         _readyNotified = false;
@@ -163,7 +145,6 @@ public partial class Node : GodotObject
 
     private void FreeSubtree()
     {
-        _Notification((int)NotificationPredelete);
         foreach (var child in Children.ToArray())
         {
             child._parent = null;
@@ -194,8 +175,6 @@ public partial class Node : GodotObject
 /// <summary>Élément du canevas : visibilité, redessin, appels de dessin (sans rendu).</summary>
 public partial class CanvasItem : Node
 {
-    public const long NotificationDraw = 30;
-
     private bool _visible = true;
     private bool _redrawQueued;
     private Rid _canvasItem;
@@ -216,15 +195,9 @@ public partial class CanvasItem : Node
     public bool IsVisibleInTree()
     {
         for (Node? n = this; n is not null; n = n.Parent)
-        {
             if (n is CanvasItem { Visible: false }) return false;
-            if (n is CanvasLayer { Visible: false }) return false;
-        }
         return IsInsideTree();
     }
-
-    public void Show() => Visible = true;
-    public void Hide() => Visible = false;
 
     /// <summary>Demande un _Draw à la fin de l'image.</summary>
     public void QueueRedraw()
@@ -267,8 +240,6 @@ public partial class CanvasItem : Node
 
     public Vector2 GetGlobalMousePosition() => GetCanvasTransform().AffineInverse() * GetViewport().GetMousePosition();
 
-    public Vector2 GetLocalMousePosition() => GetGlobalMousePosition() - GlobalOrigin;
-
     public void DrawLine(Vector2 from, Vector2 to, Color color, float width = -1f, bool antialiased = false) { }
     public void DrawDashedLine(Vector2 from, Vector2 to, Color color, float width = -1f, float dash = 2f, bool aligned = true, bool antialiased = false) { }
     public void DrawPolyline(Vector2[] points, Color color, float width = -1f, bool antialiased = false) { }
@@ -276,13 +247,11 @@ public partial class CanvasItem : Node
     public void DrawMultiline(Vector2[] points, Color color, float width = -1f, bool antialiased = false) { }
     public void DrawCircle(Vector2 position, float radius, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
     public void DrawRect(Rect2 rect, Color color, bool filled = true, float width = -1f, bool antialiased = false) { }
-    public void DrawTexture(Texture2D texture, Vector2 position, Color? modulate = null) { }
     public void DrawTextureRect(Texture2D texture, Rect2 rect, bool tile, Color? modulate = null, bool transpose = false) { }
     public void DrawTextureRectRegion(Texture2D texture, Rect2 rect, Rect2 srcRect, Color? modulate = null, bool transpose = false, bool clipUV = true) { }
     public void DrawPrimitive(Vector2[] points, Color[] colors, Vector2[] uvs, Texture2D? texture = null) { }
     public void DrawPolygon(Vector2[] points, Color[] colors, Vector2[]? uvs = null, Texture2D? texture = null) { }
     public void DrawColoredPolygon(Vector2[] points, Color color, Vector2[]? uvs = null, Texture2D? texture = null) { }
-    public void DrawColoredPolygon(ReadOnlySpan<Vector2> points, Color color, ReadOnlySpan<Vector2> uvs, Texture2D? texture) { }
     public void DrawString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, Color? modulate = null, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
     public void DrawStringOutline(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int size = 1, Color? modulate = null, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
     public void DrawMultilineString(Font font, Vector2 pos, string text, HorizontalAlignment alignment = HorizontalAlignment.Left, float width = -1f, int fontSize = 16, int maxLines = -1, Color? modulate = null, TextServer.LineBreakFlag brkFlags = TextServer.LineBreakFlag.Mandatory | TextServer.LineBreakFlag.WordBound, TextServer.JustificationFlag justificationFlags = TextServer.JustificationFlag.Kashida | TextServer.JustificationFlag.WordBound, TextServer.Direction direction = TextServer.Direction.Auto, TextServer.Orientation orientation = TextServer.Orientation.Horizontal) { }
@@ -294,8 +263,6 @@ public partial class CanvasItem : Node
 public partial class Node2D : CanvasItem
 {
     public Vector2 Position { get; set; }
-
-    public Vector2 GlobalPosition => GlobalOrigin;
 
     internal override Vector2 GlobalOrigin => base.GlobalOrigin + Position;
 }
@@ -354,7 +321,6 @@ public partial class Camera2D : Node2D
 public partial class CanvasLayer : Node
 {
     public int Layer { get; set; } = 1;
-    public bool Visible { get; set; } = true;
 }
 
 /// <summary>Boucle principale.</summary>
@@ -389,8 +355,6 @@ public partial class SceneTree : MainLoop
 
     public Window Root { get; }
 
-    public bool Paused { get; set; }
-
     /// <summary>Demande la fin : l'hôte termine l'image en cours puis sort avec ce code.</summary>
     public void Quit(int exitCode = 0)
     {
@@ -409,7 +373,8 @@ public partial class SceneTree : MainLoop
     public long FrameCount { get; private set; }
 
     /// <summary>
-    /// Une image : (1) les entrées en attente, (2) _Process et les tweens, (3) les appels
+    /// Une image : (1) les entrées en attente, (2) _Process et les tweens (aucune pause : ProcessMode
+    /// n'y change rien), (3) les appels
     /// différés et les suites des tâches, (4) les nœuds à libérer, (5) la mise en page et les
     /// _Draw demandés.
     /// </summary>
@@ -422,9 +387,7 @@ public partial class SceneTree : MainLoop
         {
             if (node.Tree != this || node.Freed) continue;
             node.InternalProcess(delta);
-            if (!node.IsProcessing() || (Paused && !ProcessesWhenPaused(node))) continue;
-            node._Notification((int)Node.NotificationProcess);
-            node._Process(delta);
+            if (node.IsProcessing()) node._Process(delta);
         }
         foreach (var tween in Tweens.ToArray())
             if (!tween.Advance(delta)) Tweens.Remove(tween);
@@ -433,11 +396,7 @@ public partial class SceneTree : MainLoop
         FreeQueue.Clear();
         Root.UpdateLayout();
         foreach (var node in All())
-            if (node is CanvasItem ci && ci.TakeRedraw())
-            {
-                ci._Notification((int)CanvasItem.NotificationDraw);
-                ci._Draw();
-            }
+            if (node is CanvasItem ci && ci.TakeRedraw()) ci._Draw();
         FrameCount++;
     }
 
@@ -446,14 +405,6 @@ public partial class SceneTree : MainLoop
         var list = new List<Node>();
         Root.Collect(list);
         return list;
-    }
-
-    private static bool ProcessesWhenPaused(Node node)
-    {
-        for (Node? n = node; n is not null; n = n.Parent)
-            if (n.ProcessMode != Node.ProcessModeEnum.Inherit)
-                return n.ProcessMode is Node.ProcessModeEnum.Always or Node.ProcessModeEnum.WhenPaused;
-        return false;
     }
 
     internal static Tween AddTween(Tween tween)
@@ -466,22 +417,17 @@ public partial class SceneTree : MainLoop
 /// <summary>Animation par étapes successives (méthode interpolée, rappel), avancée à chaque image.</summary>
 public partial class Tween : RefCounted
 {
-    private readonly Node? _owner;
+    private readonly Node _owner;
     private readonly List<Tweener> _steps = new();
     private int _current;
     private bool _killed;
 
-    public Tween() { }
     internal Tween(Node owner) { _owner = owner; }
-
-    public event Action? Finished;
 
     public MethodTweener TweenMethod(Callable method, Variant from, Variant to, double duration) => Add(new MethodTweener(method, from, to, duration));
     public CallbackTweener TweenCallback(Callable callback) => Add(new CallbackTweener(callback));
 
     public void Kill() => _killed = true;
-    public bool IsValid() => !_killed && _current < _steps.Count;
-    public bool IsRunning() => IsValid();
 
     private T Add<T>(T step) where T : Tweener
     {
@@ -492,15 +438,14 @@ public partial class Tween : RefCounted
     /// <summary>Avance ; faux quand le tween est fini ou tué.</summary>
     internal bool Advance(double delta)
     {
-        if (_killed || (_owner is not null && !IsInstanceValid(_owner))) return false;
-        if (_owner is not null && !_owner.IsInsideTree()) return true;
+        if (_killed || !IsInstanceValid(_owner)) return false;
+        if (!_owner.IsInsideTree()) return true;
         while (_current < _steps.Count && !_killed)
         {
             delta = _steps[_current].Advance(delta);
             if (delta < 0) return true;
             _current++;
         }
-        if (!_killed) Finished?.Invoke();
         return false;
     }
 }
@@ -512,54 +457,35 @@ public abstract partial class Tweener : RefCounted
     internal abstract double Advance(double delta);
 }
 
-/// <summary>Appelle une méthode avec une valeur interpolée linéairement.</summary>
+/// <summary>Appelle une méthode avec une valeur interpolée linéairement (des flottants).</summary>
 public partial class MethodTweener : Tweener
 {
     private readonly Callable _method;
-    private readonly Variant _from, _to;
+    private readonly float _from, _to;
     private readonly double _duration;
-    private double _elapsed, _delay;
+    private double _elapsed;
 
-    public MethodTweener() { }
-    internal MethodTweener(Callable method, Variant from, Variant to, double duration) { _method = method; _from = from; _to = to; _duration = duration; }
-
-    public MethodTweener SetDelay(double delay) { _delay = delay; return this; }
+    internal MethodTweener(Callable method, Variant from, Variant to, double duration) { _method = method; _from = from.As<float>(); _to = to.As<float>(); _duration = duration; }
 
     internal override double Advance(double delta)
     {
         _elapsed += delta;
-        double t = _elapsed - _delay;
-        if (t < 0) return -1;
-        double w = _duration <= 0 ? 1 : Math.Min(1, t / _duration);
-        _method.Call(Interpolate(w));
-        return w < 1 ? -1 : t - _duration;
+        double w = _duration <= 0 ? 1 : Math.Min(1, _elapsed / _duration);
+        _method.Call(_from + (_to - _from) * (float)w);
+        return w < 1 ? -1 : _elapsed - _duration;
     }
-
-    private Variant Interpolate(double w) => (_from.Obj, _to.Obj) switch
-    {
-        (Vector2 a, Vector2 b) => a.Lerp(b, (float)w),
-        (Color a, Color b) => a.Lerp(b, (float)w),
-        (float a, float b) => a + (b - a) * (float)w,
-        _ => _from.AsDouble() + (_to.AsDouble() - _from.AsDouble()) * w,
-    };
 }
 
 /// <summary>Appelle un rappel.</summary>
 public partial class CallbackTweener : Tweener
 {
     private readonly Callable _callback;
-    private double _elapsed, _delay;
 
-    public CallbackTweener() { }
     internal CallbackTweener(Callable callback) { _callback = callback; }
-
-    public CallbackTweener SetDelay(double delay) { _delay = delay; return this; }
 
     internal override double Advance(double delta)
     {
-        _elapsed += delta;
-        if (_elapsed < _delay) return -1;
         _callback.Call();
-        return _elapsed - _delay;
+        return delta;
     }
 }

@@ -1,11 +1,10 @@
 /*
  * Stand-in for the Godot engine (GodotSharp 4.4.1 API, plain behaviour): OS, DisplayServer (a
  * headless one: no keyboard layout to ask), Time, and the StandIn settings a host sets, which
- * GodotSharp does not have: the command-line arguments, the executable path and the folders behind
- * res:// and user://. res:// is FORTERESSE_RES_DIR, else the running assembly's folder when it holds
- * the game's resources, else the client's folder (002_ForteresseClient) found above it. user:// is
- * FORTERESSE_USER_DIR, else $XDG_DATA_HOME/forteresse (~/.local/share/forteresse). OS.ShellOpen only
- * prints what it would open.
+ * GodotSharp does not have: the command-line arguments and the folder behind user://. res:// is
+ * FORTERESSE_RES_DIR, else the running assembly's folder when it holds the game's resources, else
+ * the client's folder (002_ForteresseClient) found above it. user:// is FORTERESSE_USER_DIR, else
+ * $XDG_DATA_HOME/forteresse (~/.local/share/forteresse). OS.ShellOpen only prints what it would open.
  */
 using System.Diagnostics;
 using System.Globalization;
@@ -13,8 +12,8 @@ using System.Globalization;
 namespace Godot;
 
 /// <summary>
-/// Réglages de l'hôte pour ce remplaçant du moteur (absents de GodotSharp) : arguments,
-/// exécutable, dossiers de res:// et user://. À poser avant de lancer la scène.
+/// Réglages de l'hôte pour ce remplaçant du moteur (absents de GodotSharp) : arguments et
+/// dossier de user://. À poser avant de lancer la scène.
 /// </summary>
 public static class StandIn
 {
@@ -26,14 +25,8 @@ public static class StandIn
     /// <summary>Les arguments après « -- » (OS.GetCmdlineUserArgs).</summary>
     public static string[] CmdlineUserArgs { get; set; } = ProcessArgs(beforeSeparator: false);
 
-    public static string ExecutablePath { get; set; } = Environment.ProcessPath ?? "";
-
     /// <summary>Le dossier de res://.</summary>
-    public static string ResourceDir
-    {
-        get => _resourceDir ??= FindResourceDir();
-        set => _resourceDir = Path.GetFullPath(value);
-    }
+    internal static string ResourceDir => _resourceDir ??= FindResourceDir();
 
     /// <summary>Le dossier de user:// (créé à la première lecture).</summary>
     public static string UserDir
@@ -87,8 +80,7 @@ public static class OS
 {
     public static string[] GetCmdlineArgs() => StandIn.CmdlineArgs;
     public static string[] GetCmdlineUserArgs() => StandIn.CmdlineUserArgs;
-    public static string GetExecutablePath() => StandIn.ExecutablePath;
-    public static string GetUserDataDir() => StandIn.UserDir;
+    public static string GetExecutablePath() => Environment.ProcessPath ?? "";
 
     public static string GetName() => OperatingSystem.IsWindows() ? "Windows" : OperatingSystem.IsMacOS() ? "macOS" : "Linux";
 
@@ -164,5 +156,4 @@ public static class Time
     private static readonly Stopwatch Clock = Stopwatch.StartNew();
 
     public static ulong GetTicksMsec() => (ulong)Clock.ElapsedMilliseconds;
-    public static ulong GetTicksUsec() => (ulong)(Clock.ElapsedTicks * 1_000_000 / Stopwatch.Frequency);
 }
