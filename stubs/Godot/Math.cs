@@ -213,7 +213,7 @@ public static class Mathf
     public static float Min(float a, float b) => a < b ? a : b;
     public static int CeilToInt(float s) => (int)MathF.Ceiling(s);
     public static int FloorToInt(float s) => (int)MathF.Floor(s);
-    public static int RoundToInt(float s) => (int)MathF.Round(s, MidpointRounding.AwayFromZero);
+    public static int RoundToInt(float s) => (int)MathF.Round(s);
     public static float DegToRad(float deg) => deg * (Pi / 180f);
     public static float RadToDeg(float rad) => rad * (180f / Pi);
     public static float DbToLinear(float db) => MathF.Exp(db * 0.11512925464970228420089957273422f);
