@@ -1511,6 +1511,8 @@ public partial class ArchitectScreen : ShellScreen
             // The screen may have been freed while awaiting, so no control is touched unless the
             // node is still valid.
             if (!IsInstanceValid(this)) return;
+            // The account adopted after publishing holds a new draft object: later edits go to it.
+            _draft = Profile.Draft;
             SetStatus($"« {result.Castle.Name} » publié par le serveur en version {result.Version} : " +
                       "il est pillable par les autres joueurs, classé par cote (Glicko-2).");
         }

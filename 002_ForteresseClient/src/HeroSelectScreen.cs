@@ -292,8 +292,8 @@ public partial class HeroSelectScreen : ShellScreen
         Row("Recharge des sorts", "", Ui.Signed(mods.Cooldown, " %", true));
         // Potion and fury deltas are raw differences from the base hero: 4 charges against a base
         // of 3 shows +1.
-        Row("Potions", $"{c.PotionCharges}", Ui.Signed(c.PotionCharges - kit.PotionCharges));
-        Row("Fureur par coup", $"{c.FuryPerHit}", Ui.Signed(c.FuryPerHit - kit.FuryPerHit));
+        Row("Potions", $"{c.PotionCharges}", Ui.Signed(c.PotionCharges - kit.PotionCharges, ""));
+        Row("Fureur par coup", $"{c.FuryPerHit}", Ui.Signed(c.FuryPerHit - kit.FuryPerHit, ""));
         _right.AddChild(Ui.Label("Écarts dus à l'équipement, aux gemmes, aux ensembles, "
             + "aux talents, au passif et à l'arbre de pouvoir. Les télégraphes des "
             + "pièges n'en dépendent jamais.", 11, Ui.Muted, true));

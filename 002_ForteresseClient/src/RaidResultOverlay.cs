@@ -55,6 +55,8 @@ public sealed class RaidRequest
     public Forteresse.Simulation.Castle.NpcDefender Defender { get; init; }
     public BotProfile Bot { get; init; }
     public RaidReplay Replay { get; init; }
+    /// <summary>Le fichier du replay regardé : il n'est pas enregistré une seconde fois.</summary>
+    public string ReplayPath { get; init; }
     public Screen ReturnTo { get; init; }
     public RaidTicket Ticket { get; init; }
     public bool ShowVision { get; init; }

@@ -712,8 +712,9 @@ public partial class RaidScreen : Node2D
         {
             // A failed save is only logged; the results still show, with no replay path. The
             // profile goes first, so a replay that cannot be written never holds back the rewards.
+            // A replay watched again keeps its own file.
             session.Save();
-            savedAt = session.SaveReplay(_record);
+            savedAt = _request.ReplayPath ?? session.SaveReplay(_record);
         }
         catch (Exception ex)
         {

@@ -59,7 +59,7 @@ public partial class ResultsScreen : Control
         // Who played and what the raid came to; the hero's health is the one read at the end.
         string who = o.Request.Replay != null ? "Replay" : (o.Request.Bot is { } bot ? "IA " + bot.Name : "Vous");
         panel.AddChild(Ui.Title("Le raid", 16, Ui.Gold));
-        panel.AddChild(Ui.Label($"{who} · durée {Ui.FormatTime(o.Ticks)} · salles conquises {o.Stats.RoomsCleared} · "
+        panel.AddChild(Ui.Label($"{who} · durée {Ui.FormatTime(o.Ticks)} · salles conquises {GameRules.RoomsCleared(o.Sim)} · "
             + $"monstres tués {o.Stats.MonstersKilled}\nPotions bues {o.Stats.PotionsUsed} · coups esquivés {o.Stats.DodgedHits} · "
             + $"points de vie {o.HeroHp} / {o.HeroMaxHp}", 14, Ui.Text, true));
 
@@ -94,7 +94,7 @@ public partial class ResultsScreen : Control
         if (o.ReplayPath is { } saved)
             row.AddChild(Ui.Button("Revoir le raid", () => _main.StartRaid(new RaidRequest
             {
-                Replay = RaidReplay.FromJson(System.IO.File.ReadAllText(saved)), Castle = o.Request.Castle,
+                Replay = RaidReplay.FromJson(System.IO.File.ReadAllText(saved)), ReplayPath = saved, Castle = o.Request.Castle,
                 Defender = o.Request.Defender, ReturnTo = o.Request.ReturnTo,
             }), 16));
     }

@@ -204,8 +204,10 @@ public sealed partial class GameServer : IDisposable
                 return World;
             case ("POST", ["profil", "commandes"]):
                 // Each command is applied in order; the refused ones are reported, the others stay applied.
+                // A name another player holds is refused, as at account creation.
                 var errors = Body<CommandRequest>(request).Commands
-                    .Select(c => ProfileCommands.Apply(me.Profile, c, now)).OfType<string>().ToList();
+                    .Select(c => c.Kind == ProfileCommand.Rename && FindName((c.Id ?? "").Trim()) is { } holder && holder != me
+                        ? "ce nom en jeu est déjà pris" : ProfileCommands.Apply(me.Profile, c, now)).OfType<string>().ToList();
                 return new CommandResponse { Errors = errors, Account = View(me) };
             case ("PUT", ["chateau", "brouillon"]):
                 return SaveDraft(me, Body<CastleData>(request));

@@ -528,7 +528,8 @@ public class CastleSideTests
     [Fact]
     public void CampaignsShowTheRecordAndPlayAChapterOnBothSides()
     {
-        var profile = new PlayerProfile();
+        // A learned talent adds a potion.
+        var profile = new PlayerProfile { Raider = new LevelTrack { Level = 2 }, HeroTalents = { ["rempart"] = ["peau-de-fer", "reserves"] } };
         var won = CastleLibrary.Find("avant-poste")!.Castle;
         (profile.RecordFor(won).Attempts, profile.RecordFor(won).Victories, profile.RecordFor(won).BestTicks) = (3, 1, 900);
         var run = new ClientRun(profile);
@@ -548,6 +549,8 @@ public class CastleSideTests
         run.Click(Reveal(run, plays[campaign.Chapters.ToList().IndexOf(chapter)]));
         run.Until(() => run.Has<HeroSelectScreen>());
         Assert.Equal(chapter.CastleId, run.One<Main>().Session.PendingTarget?.Castle.Id);
+        var stats = run.All<Label>().First(l => l.Text == "Potions").GetParent().GetChildren().ToList();
+        Assert.Equal("+1", ((RichTextLabel)stats[stats.FindIndex(n => n is Label { Text: "Potions" }) + 2]).GetParsedText());
         run.Click(Reveal(run, run.Button("Lancer le pillage")));
         run.Until(() => run.Has<RaidScreen>());
         run.Key(Key.Escape);

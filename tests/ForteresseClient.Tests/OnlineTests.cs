@@ -205,6 +205,14 @@ public sealed class OnlineTests : IDisposable
         run.Click(run.Button("Publier"));
         run.Until(() => Reads(run, "publié par le serveur en version 1"));
         Assert.Equal("Forteresse de dorax", api.MeAsync().GetAwaiter().GetResult().Profile.Published!.Name);
+        // An edit after publishing is sent on leaving too, and the architect opens on it.
+        run.Click(run.All<LineEdit>().First(l => l.Text == "Forteresse de dorax"));
+        run.Type("y");
+        run.Click(run.Button("Accueil"));
+        run.Until(() => api.MeAsync().GetAwaiter().GetResult().Profile.Draft!.Name == "Forteresse de doraxy");
+        run.Key(Key.C);
+        run.Until(() => run.Has<ArchitectScreen>());
+        Assert.Equal("Forteresse de doraxy", run.One<ArchitectScreen>().Draft.Name);
 
         // The server's record of the castle's essence is lowered: the level-3 castle no longer passes its audit.
         Grant("dora", p => p.CastleTrack.Level = 1);
@@ -272,6 +280,8 @@ public sealed class OnlineTests : IDisposable
         run.Type("hana");
         run.Click(run.Button("Envoyer une demande"));
         run.Until(() => run.Shows("Demande envoyée à hana."));
+        // Hana's name can't be taken by renaming.
+        Assert.Equal(["ce nom en jeu est déjà pris"], api.CommandsAsync([ProfileCommand.Of("nom", id: "Hana")]).GetAwaiter().GetResult().Errors);
 
         // Hana accepts on her computer; her castle is then raided as a friend's, its rating untouched.
         hana.AcceptFriendAsync(hana.FriendsAsync().GetAwaiter().GetResult().Incoming[0].AccountId).GetAwaiter().GetResult();

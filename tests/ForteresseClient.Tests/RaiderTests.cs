@@ -142,6 +142,8 @@ public class RaiderTests
         Assert.True(run.Shows("Vérifié"));
         Assert.Contains("Raid d'essai : aucune récompense", Rich(run));
         Assert.Equal(0, Profile(run).TotalRaids);
+        // A victory conquers every room, as the rewards count them.
+        Assert.True(run.Shows($"salles conquises {raid.Sim.RoomCount} "));
         var first = SavedReplay(run);
         Assert.Equal(RaidStatus.Victory, first.Status);
 
@@ -152,6 +154,8 @@ public class RaiderTests
         Assert.True(run.Shows("VICTOIRE") && run.Shows("Replay · "));
         Assert.True(run.Shows($"tick {first.FinalTick}"));
         Assert.Contains("Replay : aucune récompense", Rich(run));
+        // Watching it is no new raid: its file stays the only one.
+        Assert.Single(Directory.GetFiles(Path.Combine(run.UserDir, "replays")));
         run.Click(run.Button("Retour"));
         run.Until(() => run.Has<MenuScreen>());
 

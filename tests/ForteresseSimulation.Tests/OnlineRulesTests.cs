@@ -1,6 +1,6 @@
 /*
  * Online rules that need no game data: Glicko-2 rating periods, the ladder's band widening, the run-length input batches
- * sent during a raid, and the client release checks (header, versions, manifest paths).
+ * sent during a raid, the end-of-service notice, and the client release checks (header, versions, manifest paths).
  */
 using System.IO;
 using Forteresse.Simulation.Online;
@@ -73,6 +73,18 @@ public class OnlineRulesTests
         Assert.Equal(new[] { a, a, b, a }, InputBatch.Expand(runs));
         Assert.Throws<InvalidDataException>(() => InputBatch.Expand([[-1, 0]]).ToList());
         Assert.Throws<InvalidDataException>(() => InputBatch.Expand([[1]]).ToList());
+    }
+
+    [Fact]
+    public void AnEndOfServiceNoticeNeedsItsDate()
+    {
+        var path = Path.GetTempFileName();
+        foreach (var (json, valid) in new[] { ("{ \"utc\": \"2026-01-01T00:00:00Z\", \"message\": \"Fin.\" }", true), ("{}", false) })
+        {
+            File.WriteAllText(path, json);
+            Assert.Equal(valid, EndOfService.ReadValid(path) is not null);
+        }
+        File.Delete(path);
     }
 
     [Fact]

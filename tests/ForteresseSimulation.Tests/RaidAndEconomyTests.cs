@@ -57,6 +57,10 @@ public class RaidAndEconomyTests
         Assert.True(summary.XpGained > 0 && p.Raider.Xp + p.Raider.Level > xp);
         Assert.True(summary.Loot.AttackerGain > 0 && p.Eclats >= eclats + summary.Loot.AttackerGain);
         Assert.Equal(1, p.RecordFor(target.Castle).Attempts);
+        // The victory shields the castle: the next raid on it takes a quarter of the loot.
+        Assert.True(GameRules.PlanRaid(p, target.Castle, target.Defender, setup, Now).ShieldActive);
+        Assert.Equal(LootCalculator.Compute(1000, 1, 1, true, 2, 2, 1, false).Taken / 4,
+                     LootCalculator.Compute(1000, 1, 1, true, 2, 2, 1, true).Taken);
         // Loot math: a loss that cleared nothing takes less than a victory.
         Assert.True(LootCalculator.Compute(1000, 1, 1, false, 0, 2, 1, false).Taken
                     < LootCalculator.Compute(1000, 1, 1, true, 2, 2, 1, false).Taken);
