@@ -97,7 +97,10 @@ public static class CastleRules
         castle.Rooms.Select((r, i) => r.Elements.Sum(e => ElementCost(castle, i, e))).Sum() + CastleEvents.TotalCost(castle);
 
     /// <summary>Rules for the special monsters: each production building once, none in a first room nor the exit room, mini-bosses only beside production buildings.</summary>
-    public static string? SpecialIssue(CastleData castle, int roomIndex, ElementKind kind, string id, bool placing)
+    public static string? SpecialIssue(CastleData castle, int roomIndex, ElementKind kind, string id, bool placing) =>
+        SpecialIssue(castle, roomIndex, kind, id, placing, checkUnlocks: true);
+
+    static string? SpecialIssue(CastleData castle, int roomIndex, ElementKind kind, string id, bool placing, bool checkUnlocks)
     {
         // Only special kinds go through these rules; any other element passes.
         if (!ElementIds.IsSpecial(kind)) return null;
@@ -126,7 +129,7 @@ public static class CastleRules
         // on.
         var boss = ContentDb.MiniBoss(id);
         if (boss == null) return "mini-boss inconnu";
-        if (boss.UnlockLevel > castle.Level) return $"{boss.Name} se débloque au niveau {boss.UnlockLevel} du château";
+        if (checkUnlocks && boss.UnlockLevel > castle.Level) return $"{boss.Name} se débloque au niveau {boss.UnlockLevel} du château";
         if (first) return "pas de mini-boss dans la première salle ni dans la salle de sortie";
         // Counts the production buildings in this same room, which set how many mini-bosses it may
         // hold.
@@ -485,7 +488,7 @@ public static class CastleRules
             for (int i = 0; i < room.Elements.Count; i++)
             {
                 var el = room.Elements[i];
-                if (SpecialIssue(castle, r, el.Kind, el.Id, placing: false) is { } problem
+                if (SpecialIssue(castle, r, el.Kind, el.Id, placing: false, checkUnlocks: checkUnlocks) is { } problem
                     && reported.Add(ContentDb.NameOf(el) + " : " + problem + "."))
                     issues.Add(new RuleIssue(r, ContentDb.NameOf(el) + " : " + problem + "."));
                 var data = ContentDb.Get(el.Kind);
