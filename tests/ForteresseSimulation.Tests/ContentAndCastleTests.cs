@@ -26,6 +26,15 @@ public class ContentAndCastleTests
         Assert.Equal("9.9.9", replaced.Content!.Version);
         Assert.Contains("manifeste.json", replaced.OverriddenFiles);
 
+        // A room or an effect copied under another file name repeats an id: reported, not thrown.
+        foreach (var copied in new[] { "salles/salle.json", "effets/glu.json" })
+        {
+            Directory.CreateDirectory(Path.Combine(dir, Path.GetDirectoryName(copied)!));
+            File.WriteAllText(Path.Combine(dir, copied.Replace(".json", "-copie.json")), embedded.Content!.Files[copied]);
+            Assert.Contains(ContentLoader.Load(dir).Errors, e => e.Contains("existe déjà"));
+            File.Delete(Path.Combine(dir, copied.Replace(".json", "-copie.json")));
+        }
+
         // A broken file is reported, and the load gives no usable content.
         Directory.CreateDirectory(Path.Combine(dir, "regles"));
         File.WriteAllText(Path.Combine(dir, "regles", "raid.json"), "{ \"inconnu\": 1 }");

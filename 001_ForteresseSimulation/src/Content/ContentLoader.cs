@@ -346,6 +346,15 @@ public static partial class ContentLoader
             return read;
         }
 
+        /// <summary>Keys the files of a folder by their id; a repeated id is reported and the first file kept.</summary>
+        private Dictionary<string, (string Path, T Value)> ById<T>(List<(string Path, T Value)> files, Func<T, string> id)
+        {
+            var byId = new Dictionary<string, (string Path, T Value)>();
+            foreach (var e in files)
+                Check(byId.TryAdd(id(e.Value), e), e.Path, $"l'identifiant « {id(e.Value)} » existe déjà.");
+            return byId;
+        }
+
         /// <summary>
         /// Check never throws or stops. A false condition only appends "path : message", so every
         /// later check still runs.
@@ -408,21 +417,22 @@ public static partial class ContentLoader
             }
 
             // -- Effects first: the boss windups and the glue refer to them.
-            var effects = ReadFolder<FicheEffet>("effets").ToDictionary(e => e.Value.Id, e => e);
+            var effects = ById(ReadFolder<FicheEffet>("effets"), e => e.Id);
 
             // -- Castle elements: monsters, traps, buildings — one file each.
-            var bosses = ReadFolder<FicheBoss>("boss").ToDictionary(e => e.Value.Id, e => e);
+            var bosses = ById(ReadFolder<FicheBoss>("boss"), e => e.Id);
             // Monster, trap and building files are kept as lists with their paths, because their
             // kind is only known after the id is parsed below.
             var monsterFiles = ReadFolder<FicheMonstre>("monstres");
             var trapFiles = ReadFolder<FichePiege>("pieges");
             // les bâtiments — un fichier chacun, comme pour les monstres.
             var buildingFiles = ReadFolder<FicheBatiment>("batiments");
-            // Rooms and biomes are keyed by the "id" inside each file, not by the file name.
-            var roomFiles = ReadFolder<FicheSalle>("salles").ToDictionary(e => e.Value.Id, e => e);
-            var biomeFiles = ReadFolder<FicheBiome>("biomes").ToDictionary(e => e.Value.Id, e => e);
+            // Rooms are keyed by file path, so BuildRules sees every room and reports a repeated id;
+            // biomes are keyed by the "id" inside each file, not by the file name.
+            var roomFiles = ReadFolder<FicheSalle>("salles").ToDictionary(e => e.Path, e => e);
+            var biomeFiles = ById(ReadFolder<FicheBiome>("biomes"), e => e.Id);
             // The hero file is named by its class: the structure is already in place for the playable classes.
-            var heroFiles = ReadFolder<FicheHeros>(HeroesFolder).ToDictionary(e => e.Value.Id, e => e);
+            var heroFiles = ById(ReadFolder<FicheHeros>(HeroesFolder), e => e.Id);
             // The library castles are read now but built only at the end, because their checks
             // need the room types from BuildRules.
             var libraryFiles = ReadFolder<FicheChateauPnj>("chateaux");
@@ -635,7 +645,7 @@ public static partial class ContentLoader
             content.PowerTrees = BuildPowerTrees(ReadFolder<FicheArbrePouvoir>("talents/pouvoir"), content.Classes);
 
             // -- Cibles de personnalisation : un palier de 3 améliorations tous les 10 niveaux du château.
-            var targetNames = content.Guardians.Values.Concat(content.MiniBosses.Values).ToDictionary(b => b.Id, b => b.Name);
+            var targetNames = content.Guardians.Values.Concat(content.MiniBosses.Values).DistinctBy(b => b.Id).ToDictionary(b => b.Id, b => b.Name);
             // The customizations are resolved against element names, the default Guardian's name
             // and the boss and mini-boss names.
             content.Customizations = BuildCustomizations(ReadFolder<FichePersonnalisation>("personnalisation"),
