@@ -221,7 +221,7 @@ public partial class EditorCanvas : Control
         {
             // Press starts panning and release stops it, for the middle button or shift+left; the
             // event is consumed either way.
-            if (b.ButtonIndex == MouseButton.Middle || (b.ButtonIndex == MouseButton.Left && b.ShiftPressed)) { _panning = b.Pressed; AcceptEvent(); return; }
+            if (b.ButtonIndex == MouseButton.Middle || (b.ButtonIndex == MouseButton.Left && (b.ShiftPressed || (!b.Pressed && _panning)))) { _panning = b.Pressed; AcceptEvent(); return; }
             // Of all releases, only a left release that ends an aim is acted on and accepted.
             if (!b.Pressed)
             {
