@@ -284,15 +284,20 @@ public sealed class GameSession
     public string? Do(params ProfileCommand[] commands)
     {
         string? error = null;
+        var applied = 0;
         // ??= stops evaluating once an error is set, so the commands after the first failing one
         // are never applied.
         foreach (var command in commands)
+        {
             error ??= ProfileCommands.Apply(Profile, command);
+            if (error is null) applied++;
+        }
 
         if (Live)
         {
-            // The commands reach the server only when every one of them applied locally.
+            // The commands that applied locally reach the server, up to the first failing one.
             if (error is null) Server.SendCommandsAsync(commands);
+            else if (applied > 0) Server.SendCommandsAsync(commands.Take(applied).ToArray());
         }
         else
         {
