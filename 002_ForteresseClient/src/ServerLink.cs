@@ -232,6 +232,12 @@ public sealed class ServerLink
             Message = e.Unreachable ? "Serveur injoignable (" + _settings.Url + ")." : e.Message;
             return ConnectOutcome.Unreachable;
         }
+        catch (Exception e)
+        {
+            _session.Load();
+            Message = e.Message;
+            return ConnectOutcome.Unreachable;
+        }
     }
 
     /// <summary>Met à jour le client refusé par le serveur ; <c>null</c> laisse
@@ -420,7 +426,8 @@ public sealed class ServerLink
 
     private async Task Send(Task previous, ProfileCommand[] commands)
     {
-        await previous;
+        try { await previous; }
+        catch (Exception e) { GD.PushWarning("Actions non reçues par le serveur : " + e.Message); }
         try
         {
             var result = await Call(api => api.CommandsAsync(commands));
