@@ -1224,13 +1224,13 @@ public static partial class ContentLoader
             // the default Guardian.
             if (forcedBoss != null)
             {
-                if (!guardians.TryGetValue(forcedBoss, out var base_boss))
+                if (!guardians.TryGetValue(forcedBoss, out var defaultGuardian))
                     _errors.Add($"{SalleFolder}/ : le boss « {forcedBoss} » n'existe pas dans {BossesFolder}/.");
                 else
                 {
-                    Check(base_boss.UnlockLevel == 1, $"{BossesFolder}/{base_boss.Id}.json",
+                    Check(defaultGuardian.UnlockLevel == 1, $"{BossesFolder}/{defaultGuardian.Id}.json",
                           "le Gardien par défaut (« gardien.boss » de la salle de sortie) se débloque au niveau 1.");
-                    content.Guardian = base_boss;
+                    content.Guardian = defaultGuardian;
                 }
             }
             // An empty Guardian is stored when none was found, so later steps can still read its
@@ -1489,20 +1489,20 @@ public static partial class ContentLoader
             if (!biomes.TryGetValue("forge", out var forge)) { _errors.Add($"{BiomesFolder}/ : le biome « forge » est manquant."); content.Burn = new BurnEffect(); return new BiomeDef(); }
             // The immobility effect named by the biome becomes the burn; content.Burn is set on
             // every path.
-            if (!effects.TryGetValue(forge.Value.EffetImmobilite, out var st))
+            if (!effects.TryGetValue(forge.Value.EffetImmobilite, out var burnEntry))
             { _errors.Add($"{forge.Path} : l'effet « {forge.Value.EffetImmobilite} » n'existe pas dans {EffectsFolder}/."); content.Burn = new BurnEffect(); }
             else
             {
-                var stun = st.Value;
+                var burn = burnEntry.Value;
                 // A missing damage percentage fails this range test, and PercentHp then falls back
                 // to 1.
-                Check(stun.DegatsPourcentPV is > 0 and <= 100, st.Path, "« degatsPourcentPV » : de 1 à 100.");
+                Check(burn.DegatsPourcentPV is > 0 and <= 100, burnEntry.Path, "« degatsPourcentPV » : de 1 à 100.");
                 content.Burn = new BurnEffect
                 {
-                    Name = stun.Nom,
-                    GraceTicks = Ticks(stun.DelaiAvantEffet ?? 0, st.Path, "delaiAvantEffet"),
-                    IntervalTicks = Ticks(stun.Intervalle ?? 0, st.Path, "intervalle"),
-                    PercentHp = stun.DegatsPourcentPV ?? 1,
+                    Name = burn.Nom,
+                    GraceTicks = Ticks(burn.DelaiAvantEffet ?? 0, burnEntry.Path, "delaiAvantEffet"),
+                    IntervalTicks = Ticks(burn.Intervalle ?? 0, burnEntry.Path, "intervalle"),
+                    PercentHp = burn.DegatsPourcentPV ?? 1,
                 };
             }
             var exclusive = new List<ElementKind>();
@@ -1820,23 +1820,23 @@ public static partial class ContentLoader
                     Material(f.Matiere, path)));
             }
             // The defaults of DomainRules stay when the rules file is missing.
-            var line = new DomainRules();
+            var domainRules = new DomainRules();
             if (rules != null)
             {
                 Check(rules.PartProtegeePourcent is >= 0 and <= 100, DomainPath, "« partProtegeePourcent » : de 0 à 100.");
                 Check(rules.PartCasseePourcent is >= 0 and <= 100, DomainPath, "« partCasseePourcent » : de 0 à 100.");
                 Check(rules.PointsDeVieBatiment >= 1, DomainPath, "« pointsDeVieBatiment » : au moins 1.");
-                line.ProtectedPercent = rules.PartProtegeePourcent;
-                line.BreakPercent = rules.PartCasseePourcent;
+                domainRules.ProtectedPercent = rules.PartProtegeePourcent;
+                domainRules.BreakPercent = rules.PartCasseePourcent;
                 Check(rules.PartPilleePourcent is >= 0 and <= 100, DomainPath, "« partPilleePourcent » : de 0 à 100.");
-                line.PillagePercent = rules.PartPilleePourcent;
-                line.BuildingHp = rules.PointsDeVieBatiment;
+                domainRules.PillagePercent = rules.PartPilleePourcent;
+                domainRules.BuildingHp = rules.PointsDeVieBatiment;
             }
             // Rangés par ordre, puis niveau de château requis, puis identifiant.
             buildings = buildings.OrderBy(b => b.Order).ThenBy(b => b.RequiredCastleLevel).ThenBy(b => b.Id, StringComparer.Ordinal).ToList();
             // The list is sorted by order, then required castle level, then id, before it is
             // returned.
-            return (buildings, line);
+            return (buildings, domainRules);
         }
 
         private TalentTree BuildEncrage(FicheCheminEncrage? t)
@@ -2137,7 +2137,7 @@ public static partial class ContentLoader
                     Price = f.Prix, Color = f.Couleur, Color2 = f.Couleur2, Pattern = f.Motif ?? "",
                 }), path, $"le cosmétique « {f.Id} » existe déjà.");
             }
-            var cosmetics = new CosmeticRules();
+            var cosmeticRules = new CosmeticRules();
             // With rules present, every category needs a default that exists, belongs to that
             // category and costs nothing.
             if (rules != null)
@@ -2148,7 +2148,7 @@ public static partial class ContentLoader
                         _errors.Add($"{CosmeticsPath} : « parDefaut.{category} » doit désigner un cosmétique de {CosmeticsFolder}/.");
                     else Check(owned.Category == category && owned.Price == 0, CosmeticsPath,
                         $"« parDefaut.{category} » : « {id} » doit être de cette catégorie et gratuit.");
-                cosmetics = new CosmeticRules
+                cosmeticRules = new CosmeticRules
                 {
                     StartingCrowns = rules.CouronnesDeDepart,
                     CrownsPerVictory = rules.CouronnesParVictoire,
@@ -2159,7 +2159,7 @@ public static partial class ContentLoader
             // name.
             var list = byId.Values.OrderBy(c => Array.IndexOf(Cosmetics.Categories, c.Category)).ThenBy(c => c.Price)
                            .ThenBy(c => c.Name, StringComparer.Ordinal).ToList();
-            return (list, byId, cosmetics);
+            return (list, byId, cosmeticRules);
         }
 
         /// <summary>Les campagnes de <c>campagnes/</c> (d05 §3.3) : chaque chapitre renvoie à un château
@@ -2200,9 +2200,9 @@ public static partial class ContentLoader
             {
                 // The result is true only when no element of the room and no Guardian post carries
                 // the old q or r coordinates, and no element carries the old direction.
-                var legacy = room.Elements.All(e => e.LegacyQ == null && e.LegacyR == null && e.LegacyDir == null)
+                var freePlacement = room.Elements.All(e => e.LegacyQ == null && e.LegacyR == null && e.LegacyDir == null)
                              && room.GuardianPost is not { LegacyQ: not null } and not { LegacyR: not null };
-                Check(legacy, path, $"salle {i + 1} : les éléments se posent librement (« x », « y », « angle ») : « q », « r » et « direction » ne sont plus lus.");
+                Check(freePlacement, path, $"salle {i + 1} : les éléments se posent librement (« x », « y », « angle ») : « q », « r » et « direction » ne sont plus lus.");
             }
         }
 

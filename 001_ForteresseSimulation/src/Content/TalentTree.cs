@@ -66,23 +66,23 @@ public sealed class TalentTree
         if (missing.Count > 0) return "requiert " + string.Join(" et ", missing);
         // Remaining points are the level's total minus what the learned set already costs. The
         // talent is refused only when its cost exceeds this, so an exact fit is allowed.
-        var cost = available - Spent(learned);
-        return t.Cost > cost ? $"{t.Cost} point(s) requis, {cost} disponible(s)" : null;
+        var remaining = available - Spent(learned);
+        return t.Cost > remaining ? $"{t.Cost} point(s) requis, {remaining} disponible(s)" : null;
     }
 
     /// <summary>Oublie un talent et, dans la même opération, tout ce qui en dépendait.</summary>
     public void Forget(List<string> learned, string talentId)
     {
-        var removed = new Queue<string>();
-        removed.Enqueue(talentId);
-        while (removed.Count > 0)
+        var toRemove = new Queue<string>();
+        toRemove.Enqueue(talentId);
+        while (toRemove.Count > 0)
         {
-            var id = removed.Dequeue();
+            var id = toRemove.Dequeue();
             // Remove returning false means the id was not learned, so its dependants are not
             // followed from here. This also ends the loop on cyclic prerequisites, since an id
             // already removed is skipped.
             if (!learned.Remove(id)) continue;
-            foreach (var dependant in Talents.Where(t => t.Requires.Contains(id))) removed.Enqueue(dependant.Id);
+            foreach (var dependant in Talents.Where(t => t.Requires.Contains(id))) toRemove.Enqueue(dependant.Id);
         }
     }
 
