@@ -567,8 +567,7 @@ public static partial class ContentLoader
                 // Summons go one level deep. The target must be a loaded monster, must not be the
                 // summoner itself, and must not summon in turn: a necromancer calling a monster
                 // that has its own invocation block fails.
-                var summon = m.SummonKind;
-                Check(summon is not { } k || monsters.ContainsKey(k) && k != kind && !monsters[k].SummonKind.HasValue,
+                Check(m.SummonKind is not { } k || monsters.ContainsKey(k) && k != kind && !monsters[k].SummonKind.HasValue,
                     MonsterPath,
                     $"« {ElementIds.Of(kind)} » invoque un monstre inconnu, lui-même, ou un monstre qui invoque à son tour.");
             }
@@ -679,30 +678,29 @@ public static partial class ContentLoader
             // Campaigns come after the library, because each chapter must name a library castle.
             content.Campaigns = BuildCampaigns(ReadFolder<FicheCampagne>("campagnes"), content.Library);
 
-            var startFile = starterFile;
             // The starter castle is assembled from the draft file, and an empty castle is used
             // when that file is missing.
             var starterCastle = new CastleData
             {
-                Entrance = startFile?.Entree ?? new EntranceData(),
-                Rooms = startFile?.Salles ?? [],
+                Entrance = starterFile?.Entree ?? new EntranceData(),
+                Rooms = starterFile?.Salles ?? [],
             };
             // Without a file, the template takes the name pattern shown here and level 1.
-            content.Starter = new StarterTemplate(startFile?.Nom ?? "Forteresse de {auteur}",
-                startFile?.Niveau ?? 1, starterCastle.EntranceOrDefault, starterCastle.Rooms);
+            content.Starter = new StarterTemplate(starterFile?.Nom ?? "Forteresse de {auteur}",
+                starterFile?.Niveau ?? 1, starterCastle.EntranceOrDefault, starterCastle.Rooms);
             // Starter rooms must use free placement, with no q, r or direction coordinates.
-            if (startFile != null) CheckFreePlacement(StarterPath, startFile.Salles);
+            if (starterFile != null) CheckFreePlacement(StarterPath, starterFile.Salles);
 
             // The room-count and structure checks need room types, so they are skipped when no
             // room type was built.
-            if (startFile != null && content.Build.RoomTypes.Count > 0)
+            if (starterFile != null && content.Build.RoomTypes.Count > 0)
             {
                 // The room ceiling depends on the draft's own level.
-                var maxStart = content.Build.MaxRooms(startFile.Niveau);
+                var maxStart = content.Build.MaxRooms(starterFile.Niveau);
                 // The count excludes the entrance and must be at least max(1, MinRooms) and at
                 // most the level's ceiling.
-                Check(startFile.Salles.Count >= Math.Max(1, content.Build.MinRooms) && startFile.Salles.Count <= maxStart,
-                    StarterPath, $"un château de niveau {startFile.Niveau} compte de {content.Build.MinRooms} à {maxStart} salles (entrée non comprise).");
+                Check(starterFile.Salles.Count >= Math.Max(1, content.Build.MinRooms) && starterFile.Salles.Count <= maxStart,
+                    StarterPath, $"un château de niveau {starterFile.Niveau} compte de {content.Build.MinRooms} à {maxStart} salles (entrée non comprise).");
                 // Each structural problem found by CastleRules is reported against the starter
                 // file.
                 foreach (var issue in CastleRules.StructureIssues(starterCastle, content.Build.RoomTypes))
@@ -1798,9 +1796,8 @@ public static partial class ContentLoader
                 Check(Domain.Resources.Contains(f.Ressource), path,
                     $"« ressource » vaut {string.Join(" ou ", Domain.Resources.Select(r => $"« {r} »"))}.");
                 Check(f.NiveauChateauRequis >= 1 && f.NiveauChateauRequis <= progression.MaxLevel, path, "« niveauChateauRequis » : de 1 au niveau maximal.");
-                var levels = f.Niveaux.Count;
                 // 1 to 10 levels.
-                Check(levels is >= 1 and <= 10, path, "« niveaux » : de 1 à 10.");
+                Check(f.Niveaux.Count is >= 1 and <= 10, path, "« niveaux » : de 1 à 10.");
                 // Production may stay equal but never drop between levels: 10, 15, 15 passes, 10
                 // then 8 fails.
                 var last = 0;

@@ -180,8 +180,7 @@ public static class Loadout
         {
             // Passive throws for an unknown passive or one above the hero's level. Its mods then
             // join the sum, before the common clamp.
-            var passive = Passive(classId, passiveId, heroLevel);
-            mods.Add(passive.Mods);
+            mods.Add(Passive(classId, passiveId, heroLevel).Mods);
         }
 
         // From here on, resolved is the clamped total of talents, items, gems, sets and passive.
