@@ -222,7 +222,7 @@ public static partial class ContentLoader
 
     /// <summary>Converts seconds into ticks — rounds half away from zero (doc 01 §7.1).</summary>
     public static int ToTicks(decimal seconds)
-        => (int)decimal.Round(seconds * 30m, MidpointRounding.AwayFromZero);
+        => (int)decimal.Round(seconds * ContentDb.TicksPerSecond, MidpointRounding.AwayFromZero);
 
     /// <summary>Series cosine in degrees, good to well beyond 32-bit fixed point, for the attack cones.</summary>
     public static decimal Cos(decimal degrees)
@@ -651,7 +651,7 @@ public static partial class ContentLoader
                                                          defs, content.Guardian, targetNames);
             // One tier of upgrades every 10 levels, using integer division: a maximum of 50 gives
             // 5 tiers, and 55 also gives 5.
-            var tiers = content.Progression.MaxLevel / 10;
+            var tiers = content.Progression.MaxLevel / CastleModifiers.TierEvery;
             // Every placeable element that is neither a structure nor special needs a
             // customization file, and so does every boss and mini-boss id.
             var expected = defs.Keys.Where(k => ContentDb.CategoryOf(k) != ElementCategory.Structure && !ElementIds.IsSpecial(k))
@@ -1101,7 +1101,7 @@ public static partial class ContentLoader
                 // castle at level 50 may not exceed 30 rooms, not counting the entrance and the
                 // vault.
                 Check(build.SallesMin >= 1 && build.Salles.Base >= build.SallesMin && build.Salles.TousLesNiveaux >= 0
-                      && rules.MaxRooms(50) <= 30, CastlePath,
+                      && rules.MaxRooms(50) <= CastleLayout.MaxRoomsCap, CastlePath,
                     "« sallesMin » vaut au moins 1, « salles.base » au moins « sallesMin », " +
                     "« salles.tousLesNiveaux » 0 ou plus, et un château n'a jamais plus de 30 salles " +
                     "(entrée et salle des coffres non comprises).");
@@ -1627,7 +1627,7 @@ public static partial class ContentLoader
             // Potions 0 to 5, fury per hit 0 to 20, sight within ±10 cells.
             Check(e.Potions is >= 0 and <= 5 && e.FureurParCoup is >= 0 and <= 20, path,
                 $"« {field}.potions » : de 0 à 5, « {field}.fureurParCoup » : de 0 à 20.");
-            Check(Math.Abs(e.Vue) <= 10, path,
+            Check(Math.Abs(e.Vue) <= Modifiers.MaxSightBonus, path,
                 $"« {field}.vue » : de −10 à 10 cases.");
         }
 
@@ -1678,7 +1678,7 @@ public static partial class ContentLoader
             // Each rarity gives five weights, one for each socket count from 1 to 5; they must not
             // be negative and at least one must be non-zero.
             foreach (var rarity in r.Raretes)
-                Check(rarity.EmplacementsDeGemme.Count == 5
+                Check(rarity.EmplacementsDeGemme.Count == ItemRules.MaxSockets
                       && rarity.EmplacementsDeGemme.All(w => w >= 0) && rarity.EmplacementsDeGemme.Sum() > 0,
                       InventoryPath, $"rareté « {rarity.Id} » : « emplacementsDeGemme » donne 5 poids positifs " +
                       "(1 à 5 emplacements), dont au moins un non nul.");
@@ -1988,11 +1988,11 @@ public static partial class ContentLoader
                 {
                     // Un élément a un palier tous les 10 niveaux, de trois options du même niveau chacun.
                     var levels = branches.Select(b => b.Options.Select(o => o.RequiredLevel).Distinct().ToList()).ToList();
-                    Check(levels.All(l => l.Count == 1) && branches.All(b => b.Options.Count == 3), path,
+                    Check(levels.All(l => l.Count == 1) && branches.All(b => b.Options.Count == CastleModifiers.TierChoices), path,
                         "chaque palier (branche) a 3 options du même « niveauRequis ».");
                     // Tier levels run 10, 20, 30… so three branches must require levels 10, 20 and
                     // 30, in that order.
-                    var tiersExpected = branches.Select((_, i) => (i + 1) * 10).ToList();
+                    var tiersExpected = branches.Select((_, i) => (i + 1) * CastleModifiers.TierEvery).ToList();
                     Check(levels.Select(l => l[0]).SequenceEqual(tiersExpected) && branches.Count >= 1, path,
                         $"les paliers se suivent tous les 10 niveaux du château ({string.Join(", ", tiersExpected)}).");
                 }
@@ -2030,7 +2030,7 @@ public static partial class ContentLoader
             // like the hero's arc, is stored as the cosine of half its angle.
             return new RaidRules
             {
-                TimeLimitTicks = raid.DureeMax * 30,
+                TimeLimitTicks = raid.DureeMax * ContentDb.TicksPerSecond,
                 TrapGraceTicks = Ticks(raid.RepitDesPieges, RaidPath, "repitDesPieges"),
                 FirstAttackMinTicks = ToTicks(raid.DelaiPremierCoup.Min),
                 FirstAttackMaxTicks = ToTicks(raid.DelaiPremierCoup.Max),
@@ -2425,7 +2425,7 @@ public static partial class ContentLoader
                 var defaults = f.SortsDeDepart;
                 // One to four starting spells, each existing and available at level 1; the
                 // starting passive must also be a level-1 passive.
-                Check(defaults.Count is >= 1 and <= 4, path, "« sortsDeDepart » : de 1 à 4 sorts.");
+                Check(defaults.Count is >= 1 and <= Spells.Slots, path, "« sortsDeDepart » : de 1 à 4 sorts.");
                 foreach (var id in defaults)
                     Check(spells.Any(x => x.Id == id && x.Level == 1), path, $"sort de départ « {id} » : inconnu ou pas disponible au niveau 1.");
                 Check(passives.Any(x => x.Id == f.PassifDeDepart && x.Level == 1), path, $"passif de départ « {f.PassifDeDepart} » : inconnu ou pas disponible au niveau 1.");

@@ -147,7 +147,7 @@ public static class Loadout
         {
             // The only gem limit here is five per worn item. Two items allow 10 gems, and with no
             // items any gem throws. Which item holds which gem is not checked.
-            if (runeIds.Count > itemIds.Count * 5)
+            if (runeIds.Count > itemIds.Count * ItemRules.MaxSockets)
             {
                 throw new System.IO.InvalidDataException("Plus de gemmes que d'emplacements.");
             }
@@ -262,14 +262,14 @@ public static class Loadout
         // A null or empty list falls back to kit.DefaultSpells. The defaults then go through the
         // same checks and can be refused just like a requested list.
         var slots = spellIds is { Count: > 0 } ? spellIds : kit.DefaultSpells;
-        if (slots.Count > 4)
+        if (slots.Count > Spells.Slots)
         {
             throw new System.IO.InvalidDataException("4 sorts au plus.");
         }
 
         // The array always has four entries, and positions without a spell stay null. For example,
         // ["a", "", "b"] gives [a, null, b, null].
-        var resolved = new SpellDef?[4];
+        var resolved = new SpellDef?[Spells.Slots];
         for (var i = 0; i < slots.Count; i++)
         {
             if (string.IsNullOrEmpty(slots[i]))
