@@ -137,7 +137,7 @@ public static partial class ContentLoader
                 var text = File.ReadAllText(path);
                 // A replacement is only reported when it does something (doc 06 §3.3). The comparison is on
                 // the *parsed* content, so a copy of an unchanged file with different spaces or different
-                // comments is not "modifié", while a one-byte change is (A27).
+                // comments is not "modifié", while a one-byte change is.
                 // TRADUCTION : seul un remplacement actif est annoncé. La comparaison porte sur le contenu
                 // JSON lu, pas sur les octets : une copie avec d'autres espaces ou d'autres commentaires
                 // n'est pas « modifiée », une modification d'un octet l'est.
@@ -1643,7 +1643,7 @@ public static partial class ContentLoader
         /// Same colour rule as the biome check: "#" followed by six hex digits.
         /// </summary>
         private static bool IsColor(string colour) => colour is { Length: 7 } && colour[0] == '#' && colour[1..].All(Uri.IsHexDigit);
-        // -- Equipment, gems and its sets (v01 Stage E). -------------------------------------------
+        // -- Equipment, gems and its sets. -------------------------------------------
 
         private InventoryRules BuildInventory(ReglesInventaire? r)
         {
@@ -2386,7 +2386,7 @@ public static partial class ContentLoader
             return (colors, byId);
         }
 
-        // -- Classes, their talents and their spells (doc 04 §9-§10 ; technical-plan §4.4). -------------
+        // -- Classes, their talents and their spells (doc 04 §9-§10). -------------
 
         /// <summary>Every playable class's spell catalogue; its balance fields run to the progression cap.</summary>
         private Dictionary<string, ClassKit> BuildKits(List<(string Path, FicheSorts Value)> files,
