@@ -81,7 +81,7 @@ public static class CastleMigration
             var room = castle.Rooms[i];
             var type = map.Type(i);
             var kept = new List<PlacedElement>();
-            var taken2 = new HashSet<Hex>();
+            var usedCells = new HashSet<Hex>();
             foreach (var element in room.Elements)
             {
                 var world = Nearest((element.X - OldCenterX) * 0.75 * Scale,
@@ -96,7 +96,7 @@ public static class CastleMigration
                 element.Y = 0;
                 // An element is kept only when its cell passes CellIssue and is the first use of
                 // that cell in this room. A later element on the same cell is dropped.
-                if (CastleRules.CellIssue(type, cell) is null && taken2.Add(cell))
+                if (CastleRules.CellIssue(type, cell) is null && usedCells.Add(cell))
                     kept.Add(element);
             }
             room.Elements = kept;

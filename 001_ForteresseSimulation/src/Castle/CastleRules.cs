@@ -133,14 +133,14 @@ public static class CastleRules
         if (first) return "pas de mini-boss dans la première salle ni dans la salle de sortie";
         // Counts the production buildings in this same room, which set how many mini-bosses it may
         // hold.
-        int elsewhere = room.Elements.Count(e => e.Kind == ElementKind.ProductionBuilding);
+        int buildingsHere = room.Elements.Count(e => e.Kind == ElementKind.ProductionBuilding);
         int bosses = room.Elements.Count(e => e.Kind == ElementKind.MiniBoss) + (placing ? 1 : 0);
         // Example: two buildings and two mini-bosses, placing a third: 3 > 2, refused with "(2
         // ici)". With no building at all, the other message is used.
-        if (bosses > elsewhere)
-            return elsewhere == 0
+        if (bosses > buildingsHere)
+            return buildingsHere == 0
                 ? "un mini-boss se pose dans une salle qui contient un bâtiment de production"
-                : $"un mini-boss par bâtiment de production de la salle ({elsewhere} ici)";
+                : $"un mini-boss par bâtiment de production de la salle ({buildingsHere} ici)";
         return null;
     }
 
@@ -458,8 +458,8 @@ public static class CastleRules
         var gPost = castle.Rooms[castle.ExitRoomIndex].GuardianPost;
         // The Gardien's spot is checked on its own here. Elements crowding it are caught later by
         // each element's placement check.
-        if (gPost is { } gp && GuardianSpotIssue(CastleLayout.TypeOf(castle, castle.ExitRoomIndex), gp.Pos) is { } guardian)
-            issues.Add(new RuleIssue(castle.ExitRoomIndex, $"Gardien en {gp.Pos} : {guardian}."));
+        if (gPost is { } gp && GuardianSpotIssue(CastleLayout.TypeOf(castle, castle.ExitRoomIndex), gp.Pos) is { } spotIssue)
+            issues.Add(new RuleIssue(castle.ExitRoomIndex, $"Gardien en {gp.Pos} : {spotIssue}."));
         // Rooms before the exit index may not hold a Gardien post at all.
         for (int r = 0; r < castle.ExitRoomIndex; r++)
             if (castle.Rooms[r].GuardianPost != null)
@@ -471,8 +471,8 @@ public static class CastleRules
             // set.
             if (!GameContent.Current.Guardians.ContainsKey(boss))
                 issues.Add(new RuleIssue(-1, "Gardien inconnu : « " + boss + " »."));
-            else if (checkUnlocks && CanChooseGuardian(castle, boss) is { } tier)
-                issues.Add(new RuleIssue(castle.ExitRoomIndex, "Gardien : " + tier + "."));
+            else if (checkUnlocks && CanChooseGuardian(castle, boss) is { } refusal)
+                issues.Add(new RuleIssue(castle.ExitRoomIndex, "Gardien : " + refusal + "."));
         }
         if (string.IsNullOrWhiteSpace(castle.Name)) issues.Add(new RuleIssue(-1, "Le château doit avoir un nom."));
 

@@ -132,19 +132,19 @@ public static class HexGeometry
         // axes. The signs are restored on the normal at the end.
         var ax = Fix.Abs(local.X);
         var ay = Fix.Abs(local.Y);
-        var qx = new FixVec2(ax, ay);
+        var folded = new FixVec2(ax, ay);
         var top = new FixVec2(Fix.Zero, OuterRadius);
         var side = new FixVec2(InnerRadius, OuterRadius / 2);
         // There are two candidates in the folded quadrant. One is the nearest point on the
         // vertical east edge, at x = 0.5 with y capped at half the outer radius. The other is the
         // nearest point on the slanted edge from that corner up to the top point.
         var innerCorner = new FixVec2(InnerRadius, Fix.Min(ay, side.Y));
-        var onEdge = ClosestOnSegment(qx, side, top);
-        var closest = FixVec2.DistanceSquared(qx, innerCorner) <= FixVec2.DistanceSquared(qx, onEdge)
+        var onEdge = ClosestOnSegment(folded, side, top);
+        var closest = FixVec2.DistanceSquared(folded, innerCorner) <= FixVec2.DistanceSquared(folded, onEdge)
             ? innerCorner
             : onEdge;
 
-        var away = qx - closest;
+        var away = folded - closest;
         var distance = away.Length;
         // A zero length would leave the division below undefined.
         if (distance <= Fix.Zero) return Fix.Zero;

@@ -53,14 +53,14 @@ public sealed class RoomType
     /// Both caches are filled once and never reset. Passages, Kind and ExitSide must therefore be
     /// set before the first entry-zone or passage query.
     /// </summary>
-    private HashSet<Hex>? _entry;
+    private HashSet<Hex>? _entryZone;
     private HashSet<Hex>? _passageCells;
 
     public bool IsEntryZone(Hex local) => EntryZone.Contains(local);
 
     public bool IsPassageCell(Hex local) => (_passageCells ??= Passages.SelectMany(RoomShape.DoorCells).ToHashSet()).Contains(local);
 
-    public IReadOnlySet<Hex> EntryZone => _entry ??= BuildEntryZone();
+    public IReadOnlySet<Hex> EntryZone => _entryZone ??= BuildEntryZone();
 
     private HashSet<Hex> BuildEntryZone()
     {

@@ -74,7 +74,7 @@ public static class Forge
         // Check order matters: the gem is only taken from the stash after every check has passed.
         if (item.RuneAt(socket).Length > 0)
             return $"emplacement occupé : retirez d'abord sa gemme ({C.Inventory.Drops.ExtractorName.ToLowerInvariant()})";
-        if (CanSocket(item, socket, rune) is { } colorMismatch) return colorMismatch;
+        if (CanSocket(item, socket, rune) is { } refusal) return refusal;
 
         while (item.Runes.Count <= socket) item.Runes.Add("");
         // Runes may be shorter than Sockets, so it is padded with empty strings up to the target
@@ -164,13 +164,13 @@ public static class Forge
     public static string? Fuse(PlayerProfile p, string runeId)
     {
         if (!C.Runes.TryGetValue(runeId, out var rune)) return "gemme inconnue";
-        var slot = C.RuneColors.First(c => c.Id == rune.ColorId);
+        var color = C.RuneColors.First(c => c.Id == rune.ColorId);
         // Ranks[rune.Rank] is taken as the result. With three ranks, a gem of Rank 3 is maximal,
         // and a gem of Rank 2 becomes Ranks[2].
-        if (rune.Rank >= slot.Ranks.Count) return "rang maximal";
+        if (rune.Rank >= color.Ranks.Count) return "rang maximal";
         if (StashCount(p, runeId) < RunesToFuse) return $"{RunesToFuse} gemmes identiques requises";
         Stash(p, runeId, -RunesToFuse);
-        Stash(p, slot.Ranks[rune.Rank].Id, 1);
+        Stash(p, color.Ranks[rune.Rank].Id, 1);
         return null;
     }
 

@@ -196,12 +196,12 @@ public static class GameRules
                 // Uses the same loot rule as a real raid: the profile's Eclats is the stock, and
                 // it counts as a full clear on a first attempt, with the shield state at the time
                 // of the visit.
-                var l = LootCalculator.Compute(profile.Eclats, castle.Level, attackerLevel, true,
+                var visitLoot = LootCalculator.Compute(profile.Eclats, castle.Level, attackerLevel, true,
                     castle.RoomCount, castle.RoomCount, 1, shielded);
                 // Taken is clamped to the exposed treasure, and the exposed treasure is never more
                 // than the stock, so Eclats stays at zero or above.
-                profile.Eclats -= l.Taken;
-                entry.EclatsLost = l.Taken;
+                profile.Eclats -= visitLoot.Taken;
+                entry.EclatsLost = visitLoot.Taken;
                 // The domain is pillaged as well.
                 var domainLost = Domain.PillageAll(profile, nowUtc);
                 entry.DomainEclatsLost = domainLost.Eclats;

@@ -34,11 +34,11 @@ public static class CastleAudit
         IReadOnlyCollection<string>? ownedBuildings = null)
     {
         var tampering = Tampering(castle, levelCap, encrageStones, ownedBuildings);
-        var aware = tampering.Count > 0
+        var ruleIssues = tampering.Count > 0
             ? new List<string>()
             : CastleRules.Validate(castle, true).Select(i => i.ToString()).ToList();
 
-        return new CastleAuditResult(tampering, aware);
+        return new CastleAuditResult(tampering, ruleIssues);
     }
 
     /// <summary>

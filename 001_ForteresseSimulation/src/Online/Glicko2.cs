@@ -155,11 +155,11 @@ public static class Glicko2
     /// Ce qu'une victoire / une défaite feraient gagner/perdre au raider, calculé sur des
     /// copies — avant le raid, aucune note ne bouge.
     /// </summary>
-    public static (int Raider, int Castle) Stakes(Rating raider, Rating castle, DateTime nowUtc)
+    public static (int Win, int Loss) Stakes(Rating raider, Rating castle, DateTime nowUtc)
     {
         // Ages and updates clones exactly as Apply does and returns the raider's rounded change,
         // first for a win, then for a loss.
-        int IfWon(bool won)
+        int RaiderChange(bool won)
         {
             var me = raider.Clone();
             var theirs = castle.Clone();
@@ -169,7 +169,7 @@ public static class Glicko2
             Update(me, [new Game(theirs.Value, theirs.Deviation, won ? 1 : 0)]);
             return me.Rounded - before;
         }
-        return (IfWon(true), IfWon(false));
+        return (RaiderChange(true), RaiderChange(false));
     }
 
     /// <summary>Bande de ladder d'une note [n, n+99].</summary>

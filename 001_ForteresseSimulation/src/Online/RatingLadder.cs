@@ -21,7 +21,7 @@ public static class RatingLadder
         int low0 = Glicko2.BandOf(rating, bandWidth), high0 = low0 + bandWidth - 1;
         if (candidates.Count == 0) return new LadderPick<T>(low0, high0, 0, []);
 
-        int min = candidates.Min(ratingOf), max2 = candidates.Max(ratingOf);
+        int lowestRating = candidates.Min(ratingOf), highestRating = candidates.Max(ratingOf);
         for (int w = 0; ; w++)
         {
             int low = low0 - w * bandWidth, high = high0 + w * bandWidth;
@@ -30,7 +30,7 @@ public static class RatingLadder
                                   .ThenByDescending(ratingOf).Take(max).ToList();
             if (found.Count > 0) return new LadderPick<T>(low, high, w, found);
             // Stops with an empty pick once the window spans every candidate rating.
-            if (low <= min && high >= max2) return new LadderPick<T>(low, high, w, found); // élargir n'aide plus
+            if (low <= lowestRating && high >= highestRating) return new LadderPick<T>(low, high, w, found); // élargir n'aide plus
         }
     }
 }
