@@ -203,7 +203,7 @@ public sealed class CastleMap
     /// The world cells a room owns: the part of its disc no other area took.
     /// </summary>
     public IEnumerable<Hex> Cells(int area) =>
-        HexGeometry.Disc(_center[area], 9).Where(h => AreaAt(h) == area);
+        HexGeometry.Disc(_center[area], RoomShape.Radius).Where(h => AreaAt(h) == area);
 
     /// <summary>
     /// -1 when no other area stands on the adjacent castle cell.
@@ -351,8 +351,8 @@ public sealed class CastleMap
         foreach (Hex c in _center)
         {
             // Every disc, plus one spare cell round the whole map.
-            minQ = Math.Min(minQ, c.Q - 9); maxQ = Math.Max(maxQ, c.Q + 9);
-            minR = Math.Min(minR, c.R - 9); maxR = Math.Max(maxR, c.R + 9);
+            minQ = Math.Min(minQ, c.Q - RoomShape.Radius); maxQ = Math.Max(maxQ, c.Q + RoomShape.Radius);
+            minR = Math.Min(minR, c.R - RoomShape.Radius); maxR = Math.Max(maxR, c.R + RoomShape.Radius);
         }
         // A single centre at (0,0) gives MinQ = -10 and Width = 9 - (-9) + 3 = 21, covering
         // -10..10: every disc plus one spare ring.
@@ -370,7 +370,7 @@ public sealed class CastleMap
             if (i == Vault && VaultCellTaken)
                 continue;
 
-            foreach (Hex h in HexGeometry.Disc(_center[i], 9))
+            foreach (Hex h in HexGeometry.Disc(_center[i], RoomShape.Radius))
                 _areaAt[Index(h)] = i;
         }
     }

@@ -38,8 +38,8 @@ public static class HexGeometry
     private static readonly FixVec2[] Normals =
     [
         new(Fix.One, Fix.Zero),
-        new(Fix.Half, Fix.FromRaw(56756)),
-        new(-Fix.Half, Fix.FromRaw(56756)),
+        new(Fix.Half, RowHeight),
+        new(-Fix.Half, RowHeight),
     ];
 
     /// <summary>Le centre de la case, dans le repère des positions.</summary>

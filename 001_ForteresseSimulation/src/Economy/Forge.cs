@@ -108,7 +108,7 @@ public static class Forge
         foreach (var item in p.Inventory)
         {
             // Clamped to the 1–5 range that Pierce and SocketCost also use.
-            item.Sockets = Math.Clamp(item.Sockets, 1, 5);
+            item.Sockets = Math.Clamp(item.Sockets, 1, ItemRules.MaxSockets);
             ColorSockets(item);
             for (int i = 0; i < item.Runes.Count; i++)
             {
@@ -182,7 +182,7 @@ public static class Forge
 
     /// <summary>Coût du prochain emplacement d'eden, null au maximum.</summary>
     public static int? SocketCost(OwnedItem item)
-        => item.Sockets >= 5
+        => item.Sockets >= ItemRules.MaxSockets
             ? null
             : C.Progression.SocketCosts[Math.Max(0, item.Sockets - 1)];
 

@@ -173,5 +173,5 @@ public static class Glicko2
     }
 
     /// <summary>Bande de ladder d'une note [n, n+99].</summary>
-    public static int BandOf(double rating, int width = 100) => (int)Math.Floor(rating / width) * width;
+    public static int BandOf(double rating, int width = BandWidth) => (int)Math.Floor(rating / width) * width;
 }

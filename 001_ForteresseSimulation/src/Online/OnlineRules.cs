@@ -1,4 +1,5 @@
 using System;
+using Forteresse.Simulation.Sim;
 
 namespace Forteresse.Simulation.Online;
 
@@ -20,5 +21,5 @@ public static class OnlineRules
     /// A generous bound on the ticks a client may have produced once <paramref name="elapsed"/> has passed: the
     /// clock runs at 30 Hz, with 10% and 90 ticks of slack.
     /// </summary>
-    public static int MaxTicksAfter(TimeSpan elapsed) => (int)(elapsed.TotalSeconds * 30 * 1.10) + 90;
+    public static int MaxTicksAfter(TimeSpan elapsed) => (int)(elapsed.TotalSeconds * RaidSimulation.TicksPerSecond * 1.10) + 90;
 }

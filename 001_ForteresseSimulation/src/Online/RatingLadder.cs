@@ -15,7 +15,7 @@ public sealed record LadderPick<T>(int Low, int High, int Widenings, IReadOnlyLi
 public static class RatingLadder
 {
     public static LadderPick<T> Pick<T>(int rating, IReadOnlyCollection<T> candidates, Func<T, int> ratingOf,
-                                        int bandWidth = 100, int max = 20)
+                                        int bandWidth = Glicko2.BandWidth, int max = 20)
     {
         if (bandWidth <= 0) throw new ArgumentOutOfRangeException(nameof(bandWidth));
         int low0 = Glicko2.BandOf(rating, bandWidth), high0 = low0 + bandWidth - 1;
