@@ -151,8 +151,8 @@ public static class CastleSimulator
             int worstRoom = Array.IndexOf(report.DeathsPerRoom, report.DeathsPerRoom.Max());
             // A single Expert timeout is enough to choose the time-limit message over the
             // deadliest-room one.
-            bool perimetral = report.Runs.Any(r => r.Skill == BotSkill.Expert && r.Reason == DefeatReason.Timeout);
-            report.Warnings.Add(perimetral
+            bool expertTimedOut = report.Runs.Any(r => r.Skill == BotSkill.Expert && r.Reason == DefeatReason.Timeout);
+            report.Warnings.Add(expertTimedOut
                 ? "Aucun profil Expert n'a franchi la porte du donjon dans le temps imparti."
                 : $"Aucun profil Expert n'a terminé le château. Salle la plus meurtrière : {worstRoom + 1}.");
         }

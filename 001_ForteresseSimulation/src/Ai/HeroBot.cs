@@ -461,8 +461,8 @@ public sealed class HeroBot
             // at.
             if (cell == found) break;
         }
-        var toward2 = HexGeometry.Center(cell) - from;
-        return toward2.IsZero ? FixVec2.Zero : toward2.Normalized();
+        var toward = HexGeometry.Center(cell) - from;
+        return toward.IsZero ? FixVec2.Zero : toward.Normalized();
     }
 
     private InputButtons ChooseSpell(RaidSimulation sim, FixVec2 target, Fix dist, Fix targetRadius)

@@ -31,11 +31,11 @@ public static class Curves
     public static int XpToNextLevel(int level)
     {
         var pacing = P;
-        int maxLevel = Math.Max(1, pacing.MaxLevel - 1);
+        int lastStepLevel = Math.Max(1, pacing.MaxLevel - 1);
         // Every level at or past MaxLevel − 1 costs LastLevelXp.
-        if (level >= maxLevel) return pacing.LastLevelXp;
+        if (level >= lastStepLevel) return pacing.LastLevelXp;
         // For example, MaxLevel 11, FirstLevelXp 100, LastLevelXp 1000 and level 4 give 100 + 900
         // × 3 / 9 = 400; integer division truncates.
-        return pacing.FirstLevelXp + (pacing.LastLevelXp - pacing.FirstLevelXp) * (Math.Max(1, level) - 1) / Math.Max(1, maxLevel - 1);
+        return pacing.FirstLevelXp + (pacing.LastLevelXp - pacing.FirstLevelXp) * (Math.Max(1, level) - 1) / Math.Max(1, lastStepLevel - 1);
     }
 }

@@ -88,7 +88,7 @@ public sealed class RaidSimulation
     /// Hero stats with equipment applied; speed, radius, cooldowns and fury rules are read from
     /// here each tick, while HP and attack damage are scaled once into Hero.
     /// </summary>
-    readonly HeroStats _h;
+    readonly HeroStats _heroStats;
     (MonsterBehavior? Behavior, int? GuardRadius) _providedGuardian;
 
     public RaidSetup Setup { get; }
@@ -169,7 +169,7 @@ public sealed class RaidSimulation
     public int LockTicksLeft(int room) =>
         _locks.Where(l => l.Room == room).Select(l => l.UntilTick - Tick).DefaultIfEmpty(0).Max();
 
-    public HeroStats HeroStats => _h;
+    public HeroStats HeroStats => _heroStats;
     public Modifiers Equipment { get; }
 
     /// <summary>
@@ -334,7 +334,7 @@ public sealed class RaidSimulation
         // which is applied to the hero stats and to every spell.
         Equipment = Loadout.Resolve(setup.Equipment, setup.HeroLevel, setup.Talents, setup.HeroClass,
             setup.Runes, setup.Upgrades, setup.PowerTalents, setup.Passive);
-        _h = Loadout.Apply(GameContent.Current.Hero, Equipment);
+        _heroStats = Loadout.Apply(GameContent.Current.Hero, Equipment);
         // Classes et sorts : leurs modificateurs entrent dans la mise à niveau avant l'application, comme pièces et runes.
         _spells = Loadout.SpellSlots(setup.HeroClass, setup.HeroLevel, setup.Spells)
             .Select(sp => sp is null ? null! : Loadout.Apply(sp, Equipment))
@@ -345,9 +345,9 @@ public sealed class RaidSimulation
         Hero.Pos = Hero.PrevPos = Map.HeroSpawn;
         // For example, a multiplier of 1.5 on a base MaxHp of 200 gives 300 HP, rounded to the
         // nearest integer.
-        Hero.MaxHp = Hero.Hp = (h * _h.MaxHp).RoundToInt();
-        Hero.AttackDamage = (h * _h.AttackDamage).RoundToInt();
-        Hero.Potions = _h.PotionCharges;
+        Hero.MaxHp = Hero.Hp = (h * _heroStats.MaxHp).RoundToInt();
+        Hero.AttackDamage = (h * _heroStats.AttackDamage).RoundToInt();
+        Hero.Potions = _heroStats.PotionCharges;
 
         // Concealed rooms only supply a monster count in the setup, since their elements are
         // unknown; other rooms count their listed elements of category Monster.
@@ -455,7 +455,7 @@ public sealed class RaidSimulation
         {
             var def = e.Clone();
             Castle.Rooms[r].Elements.Add(def);
-            var es = ContentDb.Get(e.Kind);
+            var elementDef = ContentDb.Get(e.Kind);
             // Modifiers are computed against the working castle, which at this point holds only
             // elements revealed so far, up to and including this one.
             var mods = CastleModifiers.ForElement(Castle, r, e.Kind);
@@ -485,14 +485,14 @@ public sealed class RaidSimulation
                 var boss = ContentDb.MiniBoss(e.Id) ?? ContentDb.GuardianDef;
                 // Mini-bosses bypass the category switch below; they take their summon total from
                 // the boss definition rather than from their stats.
-                var minion = CreateMonster(_nextId++, ElementKind.MiniBoss, boss.Stats, r, pos, e.Behavior, false, CastleModifiers.ForMiniBoss(Castle, r, e.Id), Map.FacingOf(r, e));
-                minion.GuardRadius = Fix.FromInt(ContentDb.Raid.ClampGuardRadius(e.GuardRadius));
-                minion.Boss = boss;
-                minion.SummonsLeft = boss.Summon?.Total ?? 0;
-                Monsters.Add(minion);
+                var miniBoss = CreateMonster(_nextId++, ElementKind.MiniBoss, boss.Stats, r, pos, e.Behavior, false, CastleModifiers.ForMiniBoss(Castle, r, e.Id), Map.FacingOf(r, e));
+                miniBoss.GuardRadius = Fix.FromInt(ContentDb.Raid.ClampGuardRadius(e.GuardRadius));
+                miniBoss.Boss = boss;
+                miniBoss.SummonsLeft = boss.Summon?.Total ?? 0;
+                Monsters.Add(miniBoss);
                 _dormantMonsters--;
             }
-            else switch (es.Category)
+            else switch (elementDef.Category)
             {
                 case ElementCategory.Monster:
                     var m = CreateMonster(_nextId++, e.Kind, ContentDb.Monsters[e.Kind], r, pos, e.Behavior, false, mods, Map.FacingOf(r, e));
@@ -779,9 +779,9 @@ public sealed class RaidSimulation
             if (input.Has(InputButtons.Dodge) && hero.DodgeCooldown == 0)
             {
                 hero.State = HeroState.Dodging;
-                hero.StateTicks = _h.DodgeTicks;
+                hero.StateTicks = _heroStats.DodgeTicks;
                 hero.DashDir = move.IsZero ? hero.Facing : move.Normalized();
-                hero.DodgeCooldown = _h.DodgeCooldownTicks;
+                hero.DodgeCooldown = _heroStats.DodgeCooldownTicks;
             }
             else
             {
@@ -800,8 +800,8 @@ public sealed class RaidSimulation
         if (input.Has(InputButtons.Potion) && hero.Potions > 0 && hero.PotionCooldown == 0 && hero.Hp < hero.MaxHp)
         {
             hero.Potions--;
-            hero.PotionCooldown = _h.PotionCooldownTicks;
-            Heal(_h.PotionHealPercent);
+            hero.PotionCooldown = _heroStats.PotionCooldownTicks;
+            Heal(_heroStats.PotionHealPercent);
             Stats.PotionsUsed++;
         }
 
@@ -810,7 +810,7 @@ public sealed class RaidSimulation
             case HeroState.Dodging:
                 // Dodging moves at DodgeSpeed along the locked direction until StateTicks runs
                 // out, then returns to the normal state.
-                hero.Pos = MoveWithCollision(hero.Pos, hero.DashDir * (_h.DodgeSpeed * Dt), HeroWallRadius);
+                hero.Pos = MoveWithCollision(hero.Pos, hero.DashDir * (_heroStats.DodgeSpeed * Dt), HeroWallRadius);
                 if (--hero.StateTicks <= 0) hero.State = HeroState.Normal;
                 break;
 
@@ -834,7 +834,7 @@ public sealed class RaidSimulation
             default:
                 // Speed is built as base × slow factor, then the shout buff, then the channel's
                 // MovePercent - 100 as a modifier, so a MovePercent of 100 is the neutral value.
-                var speed = _h.Speed * slowFactor;
+                var speed = _heroStats.Speed * slowFactor;
                 if (hero.BuffTicks > 0 && hero.BuffSpeed != 0)
                     speed = Modifiers.Percent(speed, hero.BuffSpeed);
                 if (hero.ChannelTicks > 0) speed = Modifiers.Percent(speed, _spells[hero.ChannelSpell].MovePercent - 100);
@@ -842,8 +842,8 @@ public sealed class RaidSimulation
                 // Melee needs the normal state, a free cooldown and no channel running.
                 if (input.Has(InputButtons.Attack) && hero.AttackCooldown == 0 && hero.ChannelTicks == 0)
                 {
-                    hero.AttackCooldown = _h.AttackCooldownTicks;
-                    hero.AttackAnimTicks = _h.AttackAnimTicks;
+                    hero.AttackCooldown = _heroStats.AttackCooldownTicks;
+                    hero.AttackAnimTicks = _heroStats.AttackAnimTicks;
                     MeleeAttack();
                 }
                 break;
@@ -852,12 +852,12 @@ public sealed class RaidSimulation
         // Canalisation du tourbillon : zone centrée sur le héros, frappée à intervalles réguliers.
         if (hero.ChannelTicks > 0)
         {
-            var cspell = _spells[hero.ChannelSpell];
+            var channelSpell = _spells[hero.ChannelSpell];
             // Hits when the elapsed channel time is a multiple of IntervalTicks, with the cast
             // tick counted as 0. For example, DurationTicks 60 and IntervalTicks 15 hit at elapsed
             // 0, 15, 30 and 45.
-            if ((cspell.DurationTicks - hero.ChannelTicks) % cspell.IntervalTicks == 0)
-                AreaHit(hero.Pos, cspell.Radius, SpellDamage(cspell), 0);
+            if ((channelSpell.DurationTicks - hero.ChannelTicks) % channelSpell.IntervalTicks == 0)
+                AreaHit(hero.Pos, channelSpell.Radius, SpellDamage(channelSpell), 0);
             if (--hero.ChannelTicks == 0) hero.ChannelSpell = -1;
         }
     }
@@ -868,7 +868,7 @@ public sealed class RaidSimulation
         var spell = _spells[slot];
         // Fury is charged and refunded together, then capped at MaxFury; SpellReady has already
         // checked that Fury covers the cost.
-        hero.Fury = Math.Min(_h.MaxFury, hero.Fury - spell.Cost + spell.Gain);
+        hero.Fury = Math.Min(_heroStats.MaxFury, hero.Fury - spell.Cost + spell.Gain);
         hero.SpellCooldowns[slot] = spell.CooldownTicks;
         Stats.SpellsCast++;
         Events.Add(new SimEvent(SimEventType.SpellCast, hero.Pos, slot));
@@ -892,10 +892,10 @@ public sealed class RaidSimulation
                 AreaHit(hero.Pos, spell.Radius, SpellDamage(spell), spell.StunTicks);
                 break;
             case SpellBehavior.Strike:
-                hero.AttackAnimTicks = _h.AttackAnimTicks;
+                hero.AttackAnimTicks = _heroStats.AttackAnimTicks;
                 // Strike grants fury for each target struck, like a melee swing.
                 var struck = ArcHit(spell.Range, spell.ArcCos, SpellDamage(spell), spell.StunTicks);
-                hero.Fury = Math.Min(_h.MaxFury, hero.Fury + struck * _h.FuryPerHit);
+                hero.Fury = Math.Min(_heroStats.MaxFury, hero.Fury + struck * _heroStats.FuryPerHit);
                 break;
             case SpellBehavior.Shout:
                 hero.BuffTicks = spell.DurationTicks;
@@ -943,8 +943,8 @@ public sealed class RaidSimulation
     {
         var hero = Hero;
         // Fury is earned per target struck, buildings and breakables included.
-        var hit = ArcHit(_h.AttackRange, _h.AttackArcCos, HeroDamage(hero.AttackDamage), 0);
-        hero.Fury = Math.Min(_h.MaxFury, hero.Fury + hit * _h.FuryPerHit);
+        var hit = ArcHit(_heroStats.AttackRange, _heroStats.AttackArcCos, HeroDamage(hero.AttackDamage), 0);
+        hero.Fury = Math.Min(_heroStats.MaxFury, hero.Fury + hit * _heroStats.FuryPerHit);
     }
 
     /// Touche tout ce qui est proche et face au héros ; renvoie le nombre de cibles.
@@ -970,12 +970,12 @@ public sealed class RaidSimulation
     {
         // Broken targets and zero damage are ignored, so stun-only area hits do not flash
         // buildings. Every Kind other than ProductionBuilding, meaning every breakable, reports
-        // shop events.
+        // obstacle events.
         if (b.Broken || dmg <= 0) return;
-        var shop = b.Kind != ElementKind.ProductionBuilding;
+        var isBreakable = b.Kind != ElementKind.ProductionBuilding;
         b.Hp -= dmg;
         b.HitFlashTicks = 4;
-        Events.Add(new SimEvent(shop ? SimEventType.ObstacleHit : SimEventType.BuildingHit, b.Pos, dmg));
+        Events.Add(new SimEvent(isBreakable ? SimEventType.ObstacleHit : SimEventType.BuildingHit, b.Pos, dmg));
         if (b.Hp > 0) return;
         // On breaking, HP is clamped to 0, the obstacle leaves the grid and GridVersion changes,
         // so paths can cross the spot.
@@ -983,7 +983,7 @@ public sealed class RaidSimulation
         b.BrokenTick = Tick;
         Grid.RemoveObstacle(b.Obstacle);
         GridVersion++;
-        Events.Add(new SimEvent(shop ? SimEventType.ObstacleBroken : SimEventType.BuildingBroken, b.Pos, b.Index));
+        Events.Add(new SimEvent(isBreakable ? SimEventType.ObstacleBroken : SimEventType.BuildingBroken, b.Pos, b.Index));
     }
 
     bool InArc(FixVec2 target, Fix targetRadius, Fix range, Fix arcCos)
@@ -995,7 +995,7 @@ public sealed class RaidSimulation
         var maxDist = range + targetRadius;
         var dist2 = d.LengthSquared;
         if (dist2 > maxDist * maxDist) return false;
-        var melee = _h.Radius + targetRadius;
+        var melee = _heroStats.Radius + targetRadius;
         if (dist2 <= melee * melee) return true;
         var cos = Hero.Facing.Dot(d);
         if (cos <= Fix.Zero) return false;
@@ -1013,7 +1013,7 @@ public sealed class RaidSimulation
         {
             if (!m.Alive || hero.DashHits.Contains(m.Id)) continue;
             // Contact reach is both radii plus 0.2.
-            var hitDist = _h.Radius + m.Radius + Fix.Milli(200);
+            var hitDist = _heroStats.Radius + m.Radius + Fix.Milli(200);
             if (FixVec2.DistanceSquared(hero.Pos, m.Pos) > hitDist * hitDist) continue;
             hero.DashHits.Add(m.Id);
             // A dash with neither damage nor stun still marks monsters as struck but leaves them
@@ -1021,7 +1021,7 @@ public sealed class RaidSimulation
             if (dmg > 0 || spell.StunTicks > 0)
             {
                 DamageMonster(m, dmg, StunFor(m, spell.StunTicks));
-                hero.Fury = Math.Min(_h.MaxFury, hero.Fury + _h.FuryPerHit);
+                hero.Fury = Math.Min(_heroStats.MaxFury, hero.Fury + _heroStats.FuryPerHit);
             }
         }
         foreach (var b in Buildings.Concat(Breakables))
@@ -1030,7 +1030,7 @@ public sealed class RaidSimulation
             // Breakables start at -100001, so they stay apart from production buildings while
             // there are fewer than 100000 of those.
             var key = b.Kind == ElementKind.ProductionBuilding ? -1 - b.Index : -100_001 - b.Index;
-            var hitDist = _h.Radius + HexGeometry.InnerRadius + Fix.Milli(200);
+            var hitDist = _heroStats.Radius + HexGeometry.InnerRadius + Fix.Milli(200);
             if (b.Broken || hero.DashHits.Contains(key)
                 || FixVec2.DistanceSquared(hero.Pos, b.Pos) > hitDist * hitDist) continue;
             hero.DashHits.Add(key);
@@ -1110,7 +1110,7 @@ public sealed class RaidSimulation
         if (!Hero.Alive) return;
         // Reach is the content pickup radius plus the hero radius; drops already picked are
         // skipped, so each is picked once.
-        var range = GameContent.Current.Inventory.Drops.PickupRadius + _h.Radius;
+        var range = GameContent.Current.Inventory.Drops.PickupRadius + _heroStats.Radius;
         foreach (var d in Drops)
         {
             if (d.Picked || FixVec2.DistanceSquared(Hero.Pos, d.Pos) > range * range) continue;
@@ -1201,7 +1201,7 @@ public sealed class RaidSimulation
         // tick.
         hero.Hp -= dmg;
         hero.HurtFlashTicks = 5;
-        hero.Fury = Math.Min(_h.MaxFury, hero.Fury + _h.FuryWhenHurt);
+        hero.Fury = Math.Min(_heroStats.MaxFury, hero.Fury + _heroStats.FuryWhenHurt);
         // Damage is booked to the room the hero is in when hit.
         Stats.DamageTakenPerRoom[HeroRoom] += dmg;
         Events.Add(new SimEvent(SimEventType.HeroHurt, hero.Pos, dmg));
@@ -1216,7 +1216,7 @@ public sealed class RaidSimulation
     /// Tests the hero against a hazard, passing half the hero radius as the margin to
     /// Hazard.Contains.
     /// </summary>
-    bool HeroInside(in Hazard hz) => hz.Contains(Hero.Pos, _h.Radius / 2);
+    bool HeroInside(in Hazard hz) => hz.Contains(Hero.Pos, _heroStats.Radius / 2);
 
     /// Forge : le héros resté immobile trop longtemps dans une salle éveillée brûle à intervalles réguliers.
     void UpdateHeat(SimInput input)
@@ -1367,7 +1367,7 @@ public sealed class RaidSimulation
                 var step = m.LockedDir * (ContentDb.KnightChargeSpeed * Dt);
                 var chargeBefore = m.Pos;
                 m.Pos = MoveMonster(m, step);
-                var hitDist = m.Radius + _h.Radius;
+                var hitDist = m.Radius + _heroStats.Radius;
                 if (!m.ChargeHit && FixVec2.DistanceSquared(m.Pos, hero.Pos) <= hitDist * hitDist)
                 {
                     m.ChargeHit = true;
@@ -1405,8 +1405,8 @@ public sealed class RaidSimulation
         {
             // The leash is the guard radius plus the trigger range, measured from spawn to hero;
             // ranged guards skip it.
-            var out_ = m.GuardRadius + m.Stats.TriggerRange;
-            if (FixVec2.DistanceSquared(hero.Pos, m.Spawn) > out_ * out_)
+            var leash = m.GuardRadius + m.Stats.TriggerRange;
+            if (FixVec2.DistanceSquared(hero.Pos, m.Spawn) > leash * leash)
             {
                 m.State = MonsterState.Idle;
                 ReturnToSpawn(m);
@@ -1473,7 +1473,7 @@ public sealed class RaidSimulation
             ? dist < m.Stats.PreferredDistance - Fix.FromInt(2) ? -m.Facing
                 : dist > m.Stats.PreferredDistance || !los ? PathTowardHero(m, los, dist)
                 : FixVec2.Zero
-            : dist > m.Radius + _h.Radius ? PathTowardHero(m, los, dist) : FixVec2.Zero;
+            : dist > m.Radius + _heroStats.Radius ? PathTowardHero(m, los, dist) : FixVec2.Zero;
 
         // La garde ne se dégage jamais au-delà de son rayon de poursuite.
         if (m.Behavior == MonsterBehavior.Guard && !dir.IsZero)
@@ -1481,8 +1481,8 @@ public sealed class RaidSimulation
             // A step is refused only if it ends outside the guard radius and also increases the
             // distance to spawn, so a guard already outside can still walk back in.
             var after = m.Pos + dir * (m.Speed * Dt);
-            var out_ = m.GuardRadius * m.GuardRadius;
-            if (FixVec2.DistanceSquared(after, m.Spawn) > out_
+            var guardRadiusSquared = m.GuardRadius * m.GuardRadius;
+            if (FixVec2.DistanceSquared(after, m.Spawn) > guardRadiusSquared
                 && FixVec2.DistanceSquared(after, m.Spawn) > FixVec2.DistanceSquared(m.Pos, m.Spawn))
                 dir = FixVec2.Zero;
         }
@@ -1576,9 +1576,9 @@ public sealed class RaidSimulation
 
         // The attack cooldown gets a random offset of up to ±CadenceJitterPercent. For example,
         // CooldownTicks 60 at 10% gives jitter 6, and the cooldown becomes 60 plus Range(-6, 6).
-        var recover = m.Stats.CooldownTicks;
-        var jitter = recover * ContentDb.Raid.CadenceJitterPercent / 100;
-        m.AttackCooldown = recover + _rng.Range(-jitter, jitter);
+        var cooldown = m.Stats.CooldownTicks;
+        var jitter = cooldown * ContentDb.Raid.CadenceJitterPercent / 100;
+        m.AttackCooldown = cooldown + _rng.Range(-jitter, jitter);
 
         if (m.Action == 2) // Soin de l'acolyte : sur tout allié blessé dans la zone
         {
@@ -1637,8 +1637,8 @@ public sealed class RaidSimulation
         {
             // Every other monster, the guardian included, strikes a circle HitOffset ahead along
             // its locked direction.
-            var hit = MeleeHazard(m, HazardPhase.Active);
-            if (HeroInside(in hit)) DamageHero(m.Damage, m.Boss?.Name ?? ContentDb.Get(m.Kind).Name);
+            var hazard = MeleeHazard(m, HazardPhase.Active);
+            if (HeroInside(in hazard)) DamageHero(m.Damage, m.Boss?.Name ?? ContentDb.Get(m.Kind).Name);
         }
     }
 
@@ -1665,7 +1665,7 @@ public sealed class RaidSimulation
         // each chosen cell is added, so no two summons share a cell.
         var taken = Effects.Where(e => e.Kind == GroundEffectKind.Summon)
             .Select(e => HexGeometry.CellAt(e.Center)).Append(HexGeometry.CellAt(Hero.Pos)).ToHashSet();
-        var posed = 0;
+        var placed = 0;
         for (var i = 0; i < count; i++)
         {
             if (FreeCellNear(HexGeometry.CellAt(around), taken) is not { } cell) break;
@@ -1680,9 +1680,9 @@ public sealed class RaidSimulation
             // MonstersAlive counts the summon from its telegraph onward; SpawnSummon creates the
             // monster when the telegraph ends.
             MonstersAlive++;
-            posed++;
+            placed++;
         }
-        return posed;
+        return placed;
     }
 
     void SpawnSummon(GroundEffect e)
@@ -1816,15 +1816,15 @@ public sealed class RaidSimulation
         {
             if (m.RainCooldown == 0) { SpawnRain(m, rain); m.RainCooldown = rain.CooldownTicks; }
         }
-        if (boss.Summon is { } sum && m.BossSummonCooldown == 0)
+        if (boss.Summon is { } summon && m.BossSummonCooldown == 0)
         {
             var alive = Monsters.Count(o => o.Alive && o.SummonerId == m.Id)
                         + Effects.Count(e => e.Kind == GroundEffectKind.Summon && e.SummonerId == m.Id);
             // Same cap as regular summons: live summons and pending telegraphs both count against
             // MaxAlive.
-            var count = Math.Min(sum.Count, Math.Min(m.SummonsLeft, sum.MaxAlive - alive));
-            if (count > 0) m.SummonsLeft -= QueueSummons(sum.Kind, m.Pos, count, sum.TelegraphTicks, m.Id);
-            m.BossSummonCooldown = sum.CooldownTicks;
+            var count = Math.Min(summon.Count, Math.Min(m.SummonsLeft, summon.MaxAlive - alive));
+            if (count > 0) m.SummonsLeft -= QueueSummons(summon.Kind, m.Pos, count, summon.TelegraphTicks, m.Id);
+            m.BossSummonCooldown = summon.CooldownTicks;
         }
         // L'onde de choc : un cercle de dégâts autour du gardien.
         if (boss.Wave is { } wave && m.WaveCooldown == 0)
@@ -1905,7 +1905,7 @@ public sealed class RaidSimulation
             // A monster overlapping the hero is pushed out by the full overlap; monsters never
             // move the hero.
             var hDelta = a.Pos - Hero.Pos;
-            var hMin = a.Radius + _h.Radius;
+            var hMin = a.Radius + _heroStats.Radius;
             var hd2 = hDelta.LengthSquared;
             if (hd2 < hMin * hMin && Hero.Alive)
             {
@@ -2051,9 +2051,9 @@ public sealed class RaidSimulation
                 {
                     if (--t.StateTicks <= 0)
                     {
-                        var wail = t.Stats.Range;
+                        var alarmRange = t.Stats.Range;
                         foreach (var m in Monsters)
-                            if (m.Alive && FixVec2.DistanceSquared(m.Pos, t.Center) <= wail * wail) Alert(m);
+                            if (m.Alive && FixVec2.DistanceSquared(m.Pos, t.Center) <= alarmRange * alarmRange) Alert(m);
                         Events.Add(new SimEvent(SimEventType.Alarm, t.Center));
                         SetTrapState(t, TrapState.Rearm, t.Stats.IdleTicks);
                     }
@@ -2085,9 +2085,9 @@ public sealed class RaidSimulation
                             t.HitThisCycle = true;
                             // The slow applies only if the bite landed, meaning the hero was not
                             // invulnerable when struck.
-                            var wasHit = hero.Invulnerable;
+                            var wasInvulnerable = hero.Invulnerable;
                             DamageHero(t.Damage, ContentDb.Get(t.Kind).Name);
-                            if (!wasHit) SlowHero(t.Stats.SlowPercent, t.Stats.SlowTicks);
+                            if (!wasInvulnerable) SlowHero(t.Stats.SlowPercent, t.Stats.SlowTicks);
                         }
                     }
                     else
@@ -2227,7 +2227,7 @@ public sealed class RaidSimulation
     {
         // The plate triggers when the hero's centre is within PlateRadius plus half the hero
         // radius of the trap centre.
-        var plate = TrapGeometry.PlateRadius + _h.Radius / 2;
+        var plate = TrapGeometry.PlateRadius + _heroStats.Radius / 2;
         return FixVec2.DistanceSquared(Hero.Pos, t.Center) <= plate * plate;
     }
 
@@ -2267,7 +2267,7 @@ public sealed class RaidSimulation
             p.Pos += p.Velocity;
             var gone = --p.TicksLeft <= 0 || Grid.IsWall(HexGeometry.CellAt(p.Pos))
                 || Grid.InObstacle(p.Pos, Fix.Zero, true);
-            var reach = _h.Radius + Fix.Milli(150);
+            var reach = _heroStats.Radius + Fix.Milli(150);
             if (!gone && Hero.Alive && FixVec2.DistanceSquared(p.Pos, Hero.Pos) <= reach * reach)
             {
                 // A dodged projectile keeps flying with zero damage, so it cannot hit again and no
@@ -2308,9 +2308,9 @@ public sealed class RaidSimulation
                         var hz = Hazard.Circle(src, HazardPhase.Active, e.Center, e.Radius, 0, e.TelegraphTotal);
                         if (HeroInside(in hz))
                         {
-                            var wasHit = Hero.Invulnerable;
+                            var wasInvulnerable = Hero.Invulnerable;
                             DamageHero(e.Damage, e.Name);
-                            if (!wasHit) SlowHero(e.SlowPercent, e.SlowTicks);
+                            if (!wasInvulnerable) SlowHero(e.SlowPercent, e.SlowTicks);
                         }
                     }
                 }
@@ -2347,7 +2347,7 @@ public sealed class RaidSimulation
     /// The hero collides with at most PassRadius, so a large hero radius cannot stop it fitting
     /// through passages.
     /// </summary>
-    Fix HeroWallRadius => Fix.Min(_h.Radius, HexGeometry.PassRadius);
+    Fix HeroWallRadius => Fix.Min(_heroStats.Radius, HexGeometry.PassRadius);
 
     bool Blocks(Hex cell, int confineRoom) => Grid.IsWall(cell) || confineRoom >= 0 && !InRoom(cell, confineRoom);
 
@@ -2371,11 +2371,11 @@ public sealed class RaidSimulation
                     bestPush = outward * (pen + Epsilon);
                 }
             }
-            var obstaclePen = Grid.DeepestObstacle(p, r, out var out_);
+            var obstaclePen = Grid.DeepestObstacle(p, r, out var obstacleOutward);
             if (obstaclePen > bestPen)
             {
                 bestPen = obstaclePen;
-                bestPush = out_ * (obstaclePen + Epsilon);
+                bestPush = obstacleOutward * (obstaclePen + Epsilon);
             }
             if (bestPen <= Fix.Zero) break;
             p += bestPush;

@@ -41,9 +41,9 @@ public static class TrapGeometry
         if (kind == ElementKind.PendulumBlade)
         {
             // Berceau borné par les deux passages libres mesurés à la pose, pure lecture — refait identique des deux côtés.
-            var backward = grid.FreeDistance(center, aim, range);
-            var forward = grid.FreeDistance(center, -aim, range);
-            return (center - aim * forward, center + aim * backward, false);
+            var forward = grid.FreeDistance(center, aim, range);
+            var backward = grid.FreeDistance(center, -aim, range);
+            return (center - aim * backward, center + aim * forward, false);
         }
         var footprint = CastleRules.FootprintRadius;
         // Other shots measure from the edge of the mechanism's footprint, with the range reduced
