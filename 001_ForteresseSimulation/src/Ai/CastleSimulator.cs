@@ -63,8 +63,7 @@ public sealed class ValidationReport
     {
         get
         {
-            var score = ChallengeScore;
-            return score switch
+            return ChallengeScore switch
             {
                 >= 90 => "Cauchemar",
                 >= 70 => "Redoutable",

@@ -327,8 +327,7 @@ public sealed class HeroBot
 
             if (sim.Tick >= _ignoreUntilTick)
             {
-                var evade = escapeDir.IsZero ? new FixVec2(Fix.Zero, Fix.One) : escapeDir.Normalized();
-                move = evade;
+                move = escapeDir.IsZero ? new FixVec2(Fix.Zero, Fix.One) : escapeDir.Normalized();
 
                 // Dodge only when off cooldown and impact is at most 6 ticks away; otherwise the
                 // bot just walks out.

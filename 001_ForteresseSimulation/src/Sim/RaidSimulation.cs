@@ -327,7 +327,7 @@ public sealed class RaidSimulation
         RoomEnteredTick = Enumerable.Repeat(-1, Map.AreaCount).ToArray();
         _revealed = new bool[castle.RoomCount];
 
-        var heroMult = _heroMult = Curves.StatMultiplier(setup.HeroLevel);
+        _heroMult = Curves.StatMultiplier(setup.HeroLevel);
         _contentMult = Curves.StatMultiplier(castle.Level);
 
         // Equipment, talents, runes, upgrades and passives collapse into one Modifiers value,
@@ -339,14 +339,13 @@ public sealed class RaidSimulation
         _spells = Loadout.SpellSlots(setup.HeroClass, setup.HeroLevel, setup.Spells)
             .Select(sp => sp is null ? null! : Loadout.Apply(sp, Equipment))
             .ToArray();
-        var h = heroMult;
         DropLevel = DropLevelFor(castle, setup.HeroLevel);
 
         Hero.Pos = Hero.PrevPos = Map.HeroSpawn;
         // For example, a multiplier of 1.5 on a base MaxHp of 200 gives 300 HP, rounded to the
         // nearest integer.
-        Hero.MaxHp = Hero.Hp = (h * _heroStats.MaxHp).RoundToInt();
-        Hero.AttackDamage = (h * _heroStats.AttackDamage).RoundToInt();
+        Hero.MaxHp = Hero.Hp = (_heroMult * _heroStats.MaxHp).RoundToInt();
+        Hero.AttackDamage = (_heroMult * _heroStats.AttackDamage).RoundToInt();
         Hero.Potions = _heroStats.PotionCharges;
 
         // Concealed rooms only supply a monster count in the setup, since their elements are
@@ -453,8 +452,7 @@ public sealed class RaidSimulation
         var trapCells = new List<Hex>();
         foreach (var e in elements)
         {
-            var def = e.Clone();
-            Castle.Rooms[r].Elements.Add(def);
+            Castle.Rooms[r].Elements.Add(e.Clone());
             var elementDef = ContentDb.Get(e.Kind);
             // Modifiers are computed against the working castle, which at this point holds only
             // elements revealed so far, up to and including this one.
@@ -2178,8 +2176,7 @@ public sealed class RaidSimulation
     {
         // Explosion and lightning events fire even on a miss; damage, and the frost slow, need the
         // hero inside the active hazard.
-        var shock = TrapHazard(t, HazardPhase.Active);
-        var hit = HeroInside(in shock);
+        var hit = HeroInside(TrapHazard(t, HazardPhase.Active));
         var name = ContentDb.Get(t.Kind).Name;
         switch (t.Kind)
         {
