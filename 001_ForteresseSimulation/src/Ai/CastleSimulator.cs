@@ -131,7 +131,7 @@ public static class CastleSimulator
                 Victories = wins.Count,
                 AverageVictorySeconds = wins.Count == 0
                     ? 0
-                    : wins.Average(r => r.Ticks) / 30.0
+                    : wins.Average(r => r.Ticks) / (double)RaidSimulation.TicksPerSecond
             });
         }
 

@@ -146,8 +146,8 @@ public sealed class HeroBot
                     continue;
                 // Solid cells get int.MaxValue, the value this code treats as unreachable, so the
                 // next check drops both kinds.
-                int cellDist = sim.Grid.IsSolid(cell) ? int.MaxValue : _field!.DistanceAt(cell);
-                if (cellDist == int.MaxValue) continue;
+                int cellDist = sim.Grid.IsSolid(cell) ? FlowField.Unreachable : _field!.DistanceAt(cell);
+                if (cellDist == FlowField.Unreachable) continue;
                 // Summed as long so a large weight cannot overflow; ties keep the first site and
                 // cell found.
                 long total = cellDist + (long)weight;
@@ -444,7 +444,7 @@ public sealed class HeroBot
     {
         var field = _field!;
         int d = field.DistanceAt(goal);
-        if (d == int.MaxValue) return FixVec2.Zero;
+        if (d == FlowField.Unreachable) return FixVec2.Zero;
         var cell = goal;
         for (int v = d; v > 1; v--)
         {
@@ -471,13 +471,13 @@ public sealed class HeroBot
         // Remember which slots hold dash spells so an evasion can hold them back.
         _dashButtons = InputButtons.None;
         // Rebuilt from all four slots on every call, ready or not.
-        for (int slot = 0; slot < 4; slot++)
+        for (int slot = 0; slot < Spells.Slots; slot++)
             if (sim.Spell(slot)?.Behavior == SpellBehavior.Dash)
                 _dashButtons |= SpellButtons.Of(slot);
 
         // The first ready slot whose condition holds is cast, so a lower slot wins over a higher
         // one.
-        for (int slot = 0; slot < 4; slot++)
+        for (int slot = 0; slot < Spells.Slots; slot++)
         {
             if (!sim.SpellReady(slot) || sim.Spell(slot) is not { } spell) continue;
 

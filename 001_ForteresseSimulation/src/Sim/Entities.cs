@@ -65,7 +65,7 @@ public sealed class Hero
     /// One entry per spell slot, indices 0..3, matching the range ChannelSpell uses. The array
     /// reference is readonly but its entries are written in place.
     /// </summary>
-    public readonly int[] SpellCooldowns = new int[4]; // TempDonjon per-slot cooldowns (Apply/Update loops)
+    public readonly int[] SpellCooldowns = new int[Spells.Slots]; // TempDonjon per-slot cooldowns (Apply/Update loops)
     public int ChannelSpell = -1;      // 0..3 while channeling a spell (TempDonjon Update: the reticule shows)
     public int StillTicks;             // consecutive motionless ticks: the Foudre ramp (reset by any move)
     public int HurtFlashTicks;         // hit-flash countdown (TempDonjon monsters only)
