@@ -32,8 +32,8 @@ public sealed class Hero
     public int StateTicks;    // ticks remaining in the current state (dash / channel)
     public FixVec2 DashDir;
     public int ChannelTicks;
-    public int AttackDamage;  // rolled by AttackSystem at strike time
-    // Action timers, decremented by SimEngine in its existing housekeeping step.
+    public int AttackDamage;  // set once by the RaidSimulation constructor
+    // Action timers, decremented by RaidSimulation.UpdateHero before it reads the input.
     public int AttackCooldown;
     public int DodgeCooldown;
     public int PotionCooldown;
@@ -115,7 +115,7 @@ public sealed class Monster
     public int HealPercent;            // NecromancienGarde: % of a struck kin's MaxHp healed (0 = off)
     public int SummonsLeft;            // remaining summonings (0 = unlimited)
     public int SummonerId;             // -1 = summoned by the hero (pet), else the summoning monster's Id
-    // ── state machine (pumped by MonsterSystem) ──────────────────────────────
+    // ── state machine (pumped by RaidSimulation.UpdateMonster) ──────────────
     public MonsterState State;
     public int StateTicks;
     public int Action;                 // boss attack phase / kind attack step (0 on entry)
@@ -167,7 +167,7 @@ public sealed class Trap
     public FixVec2 FlameStart, FlameEnd; // flame jet: resolved length (wall-clipped)
     public bool FlameBlocked;
     // ── content plumbing ─────────────────────────────────────────────────────
-    public TrapStats? Stats;           // the source element's row in traps.json
+    public TrapStats? Stats;           // the source element's file in pieges/
     /// <summary>
     /// True for exactly these four kinds; every other element kind counts as a non-tower trap.
     /// </summary>
@@ -185,7 +185,7 @@ public sealed class Trap
 
 /// <summary>
 /// A crossbow bolt in flight — the one object that crosses room and level boundaries, so it is owned by
-/// <see cref="SimEngine"/> and integrated with exact segment–wall sweeps. Two allegiances
+/// <see cref="RaidSimulation"/> and integrated with exact segment–wall sweeps. Two allegiances
 /// (TempDonjon's two bolt pools): a <see cref="Source"/> <em>tower</em> bolt hurts the HERO; a
 /// player <em>autotower</em> bolt (<see cref="Source"/> == ArmePlayerTarget) hurts MONSTERS and
 /// ignores the hero. From predecessor `Projectile`: <c>ExpirationTimer</c> → <see cref="TicksLeft"/>
@@ -230,12 +230,12 @@ public sealed class GroundEffect
     /// </summary>
     public string Name = "";        // GroundStructures clip label (prefabmanif clip, e.g. "shockwave")
 }
-/// <summary>A placed donjon structure (8.8 #5) — a breakable object with HP and a cell-grid
+/// <summary>A placed donjon structure — a breakable object with HP and a cell-grid
 /// footprint. Built by the elementary catapult or defeating a guardian; breaking one opens its
-/// doorway to a hidden plot (<see cref="SimManager"/> frees the hidden room's doors on break).</summary>
+/// doorway to a hidden plot (<see cref="RaidSimulation"/> removes its obstacle from the grid on break).</summary>
 public sealed class SimBuilding
 {
-    public int Index;               // into SimEngine's building list
+    public int Index;               // into RaidSimulation's Buildings or Breakables list
     public int RoomIndex;
     public string Id = "";
     public ElementKind Kind = ElementKind.ProductionBuilding;
@@ -251,9 +251,9 @@ public sealed class SimBuilding
     public bool Broken => BrokenTick >= 0;
 }
 
-/// <summary>A placed loot drop (8.13 #4): a structure's first break (the gold), a fallen monster
+/// <summary>A placed loot drop: a structure's first break (the gold), a fallen monster
 /// or the guardian's treasure. The hero picks it up by walking over it; the pickup may unlock a
-/// concealed hidden room (SimManager ownership of the gem gate stays there).</summary>
+/// concealed hidden room.</summary>
 public sealed class LootDrop
 {
     public int Index;

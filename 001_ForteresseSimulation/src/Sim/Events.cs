@@ -10,15 +10,15 @@ using Forteresse.Simulation.Maths;
 namespace Forteresse.Simulation.Sim;
 
 /// <summary>
-/// Everything observable the simulation produces. Events accumulate on <see cref="SimEngine.Pending"/>;
-/// the server copies them into each <c>SimResult</c> and then calls <c>ClearEvents</c>.
+/// Everything observable the simulation produces. Events accumulate on <see cref="RaidSimulation.Events"/>,
+/// which <see cref="RaidSimulation.Step"/> clears at its start, so callers read them after each step.
 /// <b>Schema is consumed by the bridge using LiteNetLib.Utils NetSerializer:</b> never reorder,
 /// rename or retype these fields — append only.
 /// </summary>
 public readonly record struct SimEvent(SimEventType Type, FixVec2 Pos, int Amount = 0);
 
 /// <summary>One placed hazard in NeuTools terms: a shape + a phase on either side of its impact.
-/// SimHazards reads this; renderer/server will map <see cref="Source"/> to asset keys (future R-bridge job).</summary>
+/// <see cref="RaidSimulation.CollectHazards"/> lists these for the hero bot and the client renderer, which maps <see cref="Source"/> to its effect frames.</summary>
 public readonly struct Hazard
 {
     public readonly HazardShape Shape;
@@ -67,8 +67,8 @@ public readonly struct Hazard
         => new(HazardShape.Capsule, src, phase, a, b, r, toImpact, total);
 
     /// <summary>Is <paramref name="p"/> in the danger band (shape expanded by <paramref name="margin"/>)?
-    /// Exact FixMath segment distance for capsules. This is the IA's one question — "would stepping
-    /// here put me in this hazard?" (SimHazards.WorstLevelAt maximizes it over a cell's centre+corners).</summary>
+    /// Exact fixed-point (Fix) segment distance for capsules. This is the IA's one question — "would stepping
+    /// here put me in this hazard?"</summary>
     public bool Contains(FixVec2 p, Fix margin)
     {
         // Both branches compare squared distances against (Radius + margin)², which avoids a
@@ -81,14 +81,14 @@ public readonly struct Hazard
     }
 
     /// <summary>The shape's nearest point to <paramref name="p"/> (a degenerate segment collapses to A).
-    /// The nudge's aim point: closest(danger source ← hero) gives the eaviase direction.</summary>
+    /// The nudge's aim point: closest(danger source ← hero) gives the evasion direction.</summary>
     public FixVec2 ClosestPoint(FixVec2 p) => Shape switch {
         HazardShape.Circle => A, // B == A for a circle (contract above)
         _ => ClosestOnSegment(A, B, p) };
 
     private static Fix Square(Fix v) => v * v;
 
-    /// <summary>Closest point of segment [a,b] to <paramref name="p"/>; exact FixMath (SimManager precedent).</summary>
+    /// <summary>Closest point of segment [a,b] to <paramref name="p"/>; exact fixed-point (Fix).</summary>
     public static FixVec2 ClosestOnSegment(FixVec2 a, FixVec2 b, FixVec2 p)
     {
         FixVec2 ab = b - a;

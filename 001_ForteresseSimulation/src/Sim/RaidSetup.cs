@@ -9,8 +9,8 @@ using Forteresse.Simulation.Maths;
 
 namespace Forteresse.Simulation.Sim;
 
-/// <summary>The hero's contribution to a raid, resolved by the server before the archive is built
-/// (registry in C++, stat application in the simulator): the effective derived stats and the timer.
+/// <summary>The hero's contribution to a raid, resolved by the server before the archive is built:
+/// the effective derived stats and the timer.
 /// Everything optional defaults to the empty loadout, so a Setup with only Castle/HeroLevel/Seed is
 /// byte-identical to the pre-loadout engine.</summary>
 public sealed class RaidSetup
@@ -37,9 +37,9 @@ public sealed class RaidSetup
     /// </summary>
     public IReadOnlyDictionary<string, int> Upgrades { get; init; } = new Dictionary<string, int>(); // id → taken rank
     public IReadOnlyList<string> PowerTalents { get; init; } = Array.Empty<string>();   // unlocked class-power talents
-    public IReadOnlyList<string> Spells { get; init; } = Array.Empty<string>();      // selected raid spells (≤ 4, raid.json table)
+    public IReadOnlyList<string> Spells { get; init; } = Array.Empty<string>();      // selected raid spells (≤ 4, from contenu/sorts/)
     public string Passive { get; init; } = "";                                       // class passive id ("" = none)
-    public IReadOnlyDictionary<int, int> Concealed { get; init; } = new Dictionary<int, int>(); // element id → found bonus count (8.11 #6)
+    public IReadOnlyDictionary<int, int> Concealed { get; init; } = new Dictionary<int, int>(); // concealed room index → its monster count
 }
 
 /// <summary>Live raid counters, fed back into score and telemetry by the client bridge.</summary>

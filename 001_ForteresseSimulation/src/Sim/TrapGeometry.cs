@@ -14,7 +14,7 @@ namespace Forteresse.Simulation.Sim;
 
 /// <summary>
 /// Géométrie des pièges : un seul endroit pour calculer où tire un mécanisme et quel danger il pose, que la
-/// simulation crée la menace (<see cref="TrapSystem"/>) et que le client dessine l'aperçu de placement. Sans ça
+/// simulation crée la menace (<see cref="RaidSimulation"/>) et que le client dessine l'aperçu de placement. Sans ça
 /// le serveur calculait la portée depuis la grille et le client posait un segment d'un tile — l'aperçu mentait.
 /// </summary>
 public static class TrapGeometry
