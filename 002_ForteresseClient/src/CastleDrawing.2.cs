@@ -283,9 +283,9 @@ public static partial class CastleDrawing
         DrawPrism(ci, iso, c, 0.70f, iso.HalfW * 0.55f, new Color(0.32f, 0.30f, 0.32f, 1f), alpha);
         float height = iso.HalfW * 0.55f;
         var foot = iso.P(c, height);
-        var tip2 = iso.P(c + dir * 0.55f, height * 0.6f);
-        ci.DrawLine(foot, tip2, new Color(ElementColor(ElementKind.Flamethrower), alpha), 5f);
-        ci.DrawCircle(tip2, 3.5f, new Color(1.0f, 0.80f, 0.30f, alpha));
+        var jetTip = iso.P(c + dir * 0.55f, height * 0.6f);
+        ci.DrawLine(foot, jetTip, new Color(ElementColor(ElementKind.Flamethrower), alpha), 5f);
+        ci.DrawCircle(jetTip, 3.5f, new Color(1.0f, 0.80f, 0.30f, alpha));
     }
 
     /// <summary>Lance-fléchettes : socle et tube orienté ; <c>aiming</c> éclaircit la pointe.</summary>
@@ -318,8 +318,8 @@ public static partial class CastleDrawing
         var head = iso.P(c, height);
         ci.DrawCircle(head + new Vector2(0, -4f), iso.HalfW * 0.32f, new Color(ElementColor(ElementKind.CrossbowTurret), alpha));
         // A zero aim uses iso.Dir of (-1, 0) for the barrel.
-        var octant = aim == Vector2.Zero ? iso.Dir(new Vector2(-1, 0)).Normalized() : iso.Dir(aim).Normalized();
-        ci.DrawLine(head + new Vector2(0, -4f), head + new Vector2(0, -4f) + octant * iso.HalfW * 0.55f, new Color(0.12f, 0.12f, 0.16f, alpha), 5f);
+        var barrel = aim == Vector2.Zero ? iso.Dir(new Vector2(-1, 0)).Normalized() : iso.Dir(aim).Normalized();
+        ci.DrawLine(head + new Vector2(0, -4f), head + new Vector2(0, -4f) + barrel * iso.HalfW * 0.55f, new Color(0.12f, 0.12f, 0.16f, alpha), 5f);
     }
 
     /// <summary>Tour : le sprite s'il existe (éclairci pendant la charge), sinon un prisme coiffé d'une tête
@@ -349,19 +349,18 @@ public static partial class CastleDrawing
     {
         // A half-scale dark cell marks the base of the pillar.
         ci.DrawColoredPolygon(iso.Cell(c, 0.5f), new Color(0.18f, 0.17f, 0.18f, alpha));
-        var octant = dir;
         // swing moves the blade 0.2 + 0.7 × swing units along dir: 0 gives 0.2, 0.5 gives 0.55 and
         // 1 gives 0.9. dir is used as given, without normalising.
-        var mid = c + octant * (0.20f + 0.70f * swing);
+        var mid = c + dir * (0.20f + 0.70f * swing);
         float height = iso.HalfW * 0.9f;
         ci.DrawLine(iso.P(c, height * 1.4f), iso.P(mid, height * 0.35f), new Color(0.30f, 0.30f, 0.32f, alpha), 3f);
         // cant is dir turned a quarter turn and scaled to 0.28, which sets the blade's width
         // across its direction.
-        var cant = new Vector2(-octant.Y, octant.X) * 0.28f;
+        var cant = new Vector2(-dir.Y, dir.X) * 0.28f;
         ci.DrawColoredPolygon(new[] { iso.P(mid + cant, height * 0.30f), iso.P(mid - cant, height * 0.30f), iso.P(mid, height * 0.05f) },
             new Color(ElementColor(ElementKind.PendulumBlade), alpha));
         // A half-alpha guide line spans 0.45 units on either side of the pillar along dir.
-        ci.DrawLine(iso.P(c - octant * 0.45f), iso.P(c + octant * 0.45f), new Color(ElementColor(ElementKind.PendulumBlade), alpha * 0.5f), 1.5f);
+        ci.DrawLine(iso.P(c - dir * 0.45f), iso.P(c + dir * 0.45f), new Color(ElementColor(ElementKind.PendulumBlade), alpha * 0.5f), 1.5f);
     }
 
     /// <summary>Couleur d'un élément selon sa catégorie : rouge sang pour les monstres, orange pour

@@ -196,8 +196,8 @@ public static partial class CastleDrawing
                     // 5 is assigned to 2.
                     if (!grid.IsWall(neighbor) || result.ContainsKey(neighbor)) continue;
                     // Le mur se rattache à sa propre zone s'il en a une, sinon au sol voisin.
-                    int through = map.AreaAt(neighbor);
-                    result[neighbor] = through >= 0 ? through : index;
+                    int wallArea = map.AreaAt(neighbor);
+                    result[neighbor] = wallArea >= 0 ? wallArea : index;
                 }
             }
         }
@@ -372,8 +372,8 @@ public static partial class CastleDrawing
         // to edges. The three are drawn in that order after the loop, so the outlines sit on top.
         var batch = FloorBatch;
         var tiles = FloorTiles;
-        // Here skin is the floor texture set, and it is null when the decor has none.
-        var skin = Skin.FloorTex;
+        // Here floorTex is the floor texture set, and it is null when the decor has none.
+        var floorTex = Skin.FloorTex;
         var entranceDecor = Visuals.Decor("clairiere");
         var edges = new List<Vector2>();
         for (int index = 0; index < map.AreaCount; index++)
@@ -389,8 +389,8 @@ public static partial class CastleDrawing
                 if (grid.IsWall(cell) || !Visible(iso, cell, cull)) continue;
                 // This is a per-cell shade by the same formula, not CellHash. Cells with (Q - R)
                 // mod 3 = 0 take the alternate colour or texture set.
-                int hash = ((cell.Q - cell.R) % 3 + 3) % 3;
-                var color = isEntrance ? (hash == 0 ? GrassAlt : Grass) : (hash == 0 ? FloorAlt : Floor);
+                int shade = ((cell.Q - cell.R) % 3 + 3) % 3;
+                var color = isEntrance ? (shade == 0 ? GrassAlt : Grass) : (shade == 0 ? FloorAlt : Floor);
                 // Outside the entrance, tone 2 darkens the colour and tone 1 lightens it by 4
                 // percent, so adjacent areas read apart.
                 if (!isEntrance) color = tone == 2 ? color.Darkened(0.04f) : tone == 1 ? color.Lightened(0.04f) : color;
@@ -398,13 +398,13 @@ public static partial class CastleDrawing
                 // The entrance uses the clearing decor when it exists. Without the decor it falls
                 // through to plain grass colours in the batch.
                 if (isEntrance && entranceDecor.Length > 0) tiles.Add(Visuals.Pick(entranceDecor, CellHash(cell) >> 3), points, HexUv, Colors.White);
-                else if (!isEntrance && skin is not null)
+                else if (!isEntrance && floorTex is not null)
                 {
                     // Textured floors get the per-area tone as a grey modulation of 0.88, 1.0 or
                     // 0.94 times the texture brightness.
-                    var textures = hash == 0 && skin.Alt.Length > 0 ? skin.Alt : skin.Tiles;
+                    var textures = shade == 0 && floorTex.Alt.Length > 0 ? floorTex.Alt : floorTex.Tiles;
                     tiles.Add(Visuals.Pick(textures, CellHash(cell) >> 3), points, HexUv,
-                        Gray(skin.Brightness * (tone == 2 ? 0.88f : tone == 1 ? 1.0f : 0.94f)));
+                        Gray(floorTex.Brightness * (tone == 2 ? 0.88f : tone == 1 ? 1.0f : 0.94f)));
                 }
                 else batch.Add(points, color);
                 // Every cell adds all six of its edges, so an edge shared by two cells is drawn
@@ -421,9 +421,9 @@ public static partial class CastleDrawing
     /// <summary>Murs, herses, sorties, coffres, arbres de l'entrée et porte de la salle, ajoutés à la liste triée en profondeur.</summary>
     public static void AddWalls(DepthList list, CanvasItem ci, IsoView iso, CastleMap map, TileGrid grid, int onlyArea = -1, Rect2? cull = null, bool exitOpen = false, bool chestsLooted = false, bool dungeonDoorOpen = false)
     {
-        // vertices holds the exit cells. Those and the dungeon door cells are excluded from the
+        // exitCells holds the exit cells. Those and the dungeon door cells are excluded from the
         // wall pass below, so no wall is drawn over them.
-        var vertices = new HashSet<Hex>(map.ExitCells);
+        var exitCells = new HashSet<Hex>(map.ExitCells);
 
         // Herses du donjon (fermées seulement) et cellules de sortie.
         var doorCells = new HashSet<Hex>(map.DungeonDoorCells);
@@ -435,14 +435,14 @@ public static partial class CastleDrawing
                 list.Add(W(cell).X + W(cell).Y + 0.5f, () => { DrawFloorCell(ci, iso, cell); DrawPortcullis(ci, iso, W(cell)); });
         // Exit cells draw only their base, because a single door sprite for all of them is queued
         // below.
-        foreach (var cell in vertices)
+        foreach (var cell in exitCells)
             if ((onlyArea < 0 || map.AreaAt(cell) == onlyArea) && Visible(iso, cell, cull))
                 list.Add(W(cell).X + W(cell).Y + 0.5f, () => DrawExitDoor(ci, iso, cell, exitOpen, sprite: false));
 
         AddEntranceGate(list, ci, iso, map, onlyArea, cull);
         // Exits are filtered by area but not by cull, so the door sprite stays put when some exit
         // cells leave the screen.
-        var exits = vertices.Where(h => onlyArea < 0 || map.AreaAt(h) == onlyArea).ToList();
+        var exits = exitCells.Where(h => onlyArea < 0 || map.AreaAt(h) == onlyArea).ToList();
         if (exits.Count > 0)
         {
             // Porte de la salle : un sprite au milieu des cellules de sortie (ouverte ou fermée).
@@ -461,7 +461,7 @@ public static partial class CastleDrawing
         // Murs : bas quand ils cachent un sol derrière eux, hauts sinon.
         foreach (var (cell, area) in ShapeWalls(map, grid, onlyArea))
         {
-            if (vertices.Contains(cell) || doorCells.Contains(cell)) continue;
+            if (exitCells.Contains(cell) || doorCells.Contains(cell)) continue;
             if (!Visible(iso, cell, cull)) continue;
             var w = W(cell);
             // A wall with floor among its back neighbours is drawn low, so it does not hide that
@@ -483,13 +483,13 @@ public static partial class CastleDrawing
             {
                 // Low and high wall heights come from the view.
                 float h = hidesFloor ? iso.WallLow : iso.WallHigh;
-                var tile = Skin.WallTex;
-                if (tile.Length > 0)
+                var tiles = Skin.WallTex;
+                if (tiles.Length > 0)
                 {
                     // The texture is chosen before queuing, so the closure always draws the same
                     // tile for this cell.
-                    var middle = Visuals.Pick(tile, CellHash(cell) >> 3);
-                    list.Add(w.X + w.Y + 0.5f, () => DrawWall(ci, iso, w, h, middle));
+                    var texture = Visuals.Pick(tiles, CellHash(cell) >> 3);
+                    list.Add(w.X + w.Y + 0.5f, () => DrawWall(ci, iso, w, h, texture));
                 }
                 else list.Add(w.X + w.Y + 0.5f, () => DrawPrism(ci, iso, w, 1f, h, Stone, 1f, 0f, true, Skin.WallTop));
             }
@@ -553,10 +553,10 @@ public static partial class CastleDrawing
 
     public static void DrawStartTile(CanvasItem ci, IsoView iso, Hex cell, CosmeticDef skin)
     {
-        // iu falls back to a grey when the cosmetic colour is missing or invalid. The outline
+        // HtmlColorOr falls back to a grey when the cosmetic colour is missing or invalid. The outline
         // defaults to that paint darkened by 30 percent.
-        var paint = iu(skin.Color, new Color(0.54f, 0.54f, 0.50f, 1f));
-        var outline = iu(skin.Color2, paint.Darkened(0.3f));
+        var paint = HtmlColorOr(skin.Color, new Color(0.54f, 0.54f, 0.50f, 1f));
+        var outline = HtmlColorOr(skin.Color2, paint.Darkened(0.3f));
         var center = W(cell);
         ci.DrawColoredPolygon(iso.Cell(cell, 0.92f), new Color(paint, 0.85f));
         ci.DrawPolyline(Closed(iso.Cell(cell, 0.92f)), outline, 2f);
@@ -612,8 +612,8 @@ public static partial class CastleDrawing
             if (side.X + side.Y <= 0.01f) continue;
             // Face shading is baked into a grey vertex colour: 0.58 for faces with X > Y and 0.80
             // for the others.
-            var base0 = Gray(side.X > side.Y ? 0.58f : 0.80f);
-            var colors = new[] { base0, base0, base0, base0 };
+            var faceColor = Gray(side.X > side.Y ? 0.58f : 0.80f);
+            var colors = new[] { faceColor, faceColor, faceColor, faceColor };
             // Même tuile sur chaque segment de hauteur bornée : la maçonnerie n'est pas étirée.
             for (float bottom = 0; bottom < h - 0.5f; bottom += segment)
             {
@@ -886,5 +886,5 @@ public static partial class CastleDrawing
     /// <summary>
     /// Parses an HTML colour string, returning fallback for null or invalid input.
     /// </summary>
-    internal static Color iu(string? html, Color fallback) => html != null && Color.HtmlIsValid(html) ? Color.FromHtml(html) : fallback;
+    internal static Color HtmlColorOr(string? html, Color fallback) => html != null && Color.HtmlIsValid(html) ? Color.FromHtml(html) : fallback;
 }

@@ -163,12 +163,12 @@ public partial class EditorCanvas : Control
         if (_map == null || Size.X < 10 || Size.Y < 10) return;
         // These are the room centers in world coordinates, and they are the points the framing
         // bounds.
-        var corners = Enumerable.Range(0, _map.AreaCount).Select(a => CastleDrawing.W(_map.Center(a))).ToList();
+        var centers = Enumerable.Range(0, _map.AreaCount).Select(a => CastleDrawing.W(_map.Center(a))).ToList();
         // Margin around the centers, scaled per side below: 1.30 on both u sides, 0.8 above and
         // 0.65 below.
         float half = 13.6515f;
-        float u0 = corners.Min(c => c.X - c.Y) - half * 1.30f, u1 = corners.Max(c => c.X - c.Y) + half * 1.30f;
-        float v0 = corners.Min(c => (c.X + c.Y) / 2f) - half * 0.8f, v1 = corners.Max(c => (c.X + c.Y) / 2f) + half * 0.65f;
+        float u0 = centers.Min(c => c.X - c.Y) - half * 1.30f, u1 = centers.Max(c => c.X - c.Y) + half * 1.30f;
+        float v0 = centers.Min(c => (c.X + c.Y) / 2f) - half * 0.8f, v1 = centers.Max(c => (c.X + c.Y) / 2f) + half * 0.65f;
         // Picks the tighter of width-fit and height-fit, after reserving 16 px of width and 150 px
         // of height. For example, a 1000×800 control with a u span of 60 and a v span of 40 gives
         // min(16.4, 16.25) = 16.25.
@@ -191,18 +191,18 @@ public partial class EditorCanvas : Control
             // Subtracts the world distance the pointer moved, so the ground follows the cursor.
             // The center is then kept inside the room and slot bounds widened by RoomExtent. Only
             // ApplyView runs, so the scene is not redrawn.
-            if (_panning) { var iso0 = Iso; _center -= iso0.ToWorld(m.Position) - iso0.ToWorld(m.Position - m.Relative); var (lo0, hi0) = WorldBounds(RoomExtent); _center = _center.Clamp(lo0, hi0); _userView = true; ApplyView(); return; }
+            if (_panning) { var iso = Iso; _center -= iso.ToWorld(m.Position) - iso.ToWorld(m.Position - m.Relative); var (lo, hi) = WorldBounds(RoomExtent); _center = _center.Clamp(lo, hi); _userView = true; ApplyView(); return; }
             // Aiming continues while the left button is held anywhere over the canvas, not only
             // inside the element's room.
-            if (_aiming is { } a1 && (m.ButtonMask & MouseButtonMask.Left) != 0) // tracer la direction : elle te suit de partout dans la salle
+            if (_aiming is { } aim && (m.ButtonMask & MouseButtonMask.Left) != 0) // tracer la direction : elle te suit de partout dans la salle
             {
-                var (area0, el0, start, moved, placing) = a1;
+                var (area, element, start, moved, placing) = aim;
                 _mouse = m.Position;
                 // A 6 px dead zone: a shorter wobble still counts as a click, and a plain click on
                 // an object turns it 15° on release.
                 if (!moved && (m.Position - start).Length() <= 6) return;
                 // Moved stays true from here on, so returning into the dead zone keeps aiming.
-                _aiming = (area0, el0, start, true, placing);
+                _aiming = (area, element, start, true, placing);
                 AimAtMouse(done: false);
                 return;
             }
@@ -248,7 +248,7 @@ public partial class EditorCanvas : Control
                     if (b.ButtonIndex == MouseButton.Left) _editor.ClickSlot(_hoverSlot.Value);
                 }
                 else if (b.ButtonIndex == MouseButton.Left && !_editor.GuardianHeld && GuardianAt(b.Position)) _editor.ClickAt(_map.ExitRoom, CastleLayout.GuardianLocal(_editor.Draft), false, false); // sélectionner le Gardien
-                else if (b.ButtonIndex == MouseButton.Left && _hover is { } gg && _editor.AimableAt(gg.Area, gg.Local) is { } rot) _aiming = (gg.Area, rot, b.Position, false, false); // viser juste en cliquant un objet orientable
+                else if (b.ButtonIndex == MouseButton.Left && _hover is { } hovered && _editor.AimableAt(hovered.Area, hovered.Local) is { } aimable) _aiming = (hovered.Area, aimable, b.Position, false, false); // viser juste en cliquant un objet orientable
                 else if (b.ButtonIndex == MouseButton.Left && !_editor.GuardianHeld && _editor.Tool != EditorTool.Erase && MonsterAt(b.Position) is { } mon) _editor.ClickAt(mon.Area, mon.Element.Pos, false, false); // le monstre sous la souris
                 else if (_hover is { } h) { if (_editor.ClickAt(h.Area, h.Local, erase: b.ButtonIndex == MouseButton.Right, painting: false) is { } placed) _aiming = (h.Area, placed, b.Position, false, true); } // l'objet posé s'oriente en glissant
                 // The click may have changed the draft, so the hover reason and text are
@@ -396,8 +396,8 @@ public partial class EditorCanvas : Control
             var unrot = rel.Rotated(-Mathf.DegToRad(60 * (int)_map.Rotation(area)));
             // Converted to fixed point in thousandths, for example 1.2346 world units becomes
             // Fix.Milli(1235).
-            var local2 = new FixVec2(Fix.Milli((long)System.Math.Round(unrot.X * 1000)), Fix.Milli((long)System.Math.Round(unrot.Y * 1000)));
-            hover = (area, _map.ToLocal(area, cell), local2);
+            var roomLocal = new FixVec2(Fix.Milli((long)System.Math.Round(unrot.X * 1000)), Fix.Milli((long)System.Math.Round(unrot.Y * 1000)));
+            hover = (area, _map.ToLocal(area, cell), roomLocal);
         }
         else
         {
@@ -529,15 +529,15 @@ public partial class EditorCanvas : Control
                 var pp = CastleDrawing.F(_map.PositionOf(r, e));
                 if (e.Behavior == MonsterBehavior.Guard && ContentDb.Get(e.Kind).Category == ElementCategory.Monster) // son rayon : la laisse, sélectionnée ou non
                 {
-                    float ga = ContentDb.Raid.ClampGuardRadius(e.GuardRadius);
-                    bool sele = ReferenceEquals(e, sel);
-                    ci.DrawPolyline(CastleDrawing.Closed(iso.Circle(pp, ga, 48)), new Color(CastleDrawing.BehaviorColor(MonsterBehavior.Guard), sele ? 0.9f : 0.3f), sele ? 2f : 1f);
+                    float guardRadius = ContentDb.Raid.ClampGuardRadius(e.GuardRadius);
+                    bool isSelected = ReferenceEquals(e, sel);
+                    ci.DrawPolyline(CastleDrawing.Closed(iso.Circle(pp, guardRadius, 48)), new Color(CastleDrawing.BehaviorColor(MonsterBehavior.Guard), isSelected ? 0.9f : 0.3f), isSelected ? 2f : 1f);
                 }
             }
         // The Guardian's leash follows the same rule, using the draft's Guardian guard radius.
         if (_map.RoomCount > 0 && draft.GuardianBehaviorOrDefault == MonsterBehavior.Guard)
-        { float ga = ContentDb.Raid.ClampGuardRadius(draft.GuardianGuardRadius); bool sele = _editor.GuardianSelected; // celle du boss
-            ci.DrawPolyline(CastleDrawing.Closed(iso.Circle(CastleDrawing.F(_map.GuardianPos), ga, 48)), new Color(CastleDrawing.BehaviorColor(MonsterBehavior.Guard), sele ? 0.9f : 0.3f), sele ? 2f : 1f); }
+        { float guardRadius = ContentDb.Raid.ClampGuardRadius(draft.GuardianGuardRadius); bool isSelected = _editor.GuardianSelected; // celle du boss
+            ci.DrawPolyline(CastleDrawing.Closed(iso.Circle(CastleDrawing.F(_map.GuardianPos), guardRadius, 48)), new Color(CastleDrawing.BehaviorColor(MonsterBehavior.Guard), isSelected ? 0.9f : 0.3f), isSelected ? 2f : 1f); }
         // Every monster's cone is always drawn; the selected one uses alpha 0.9 instead of 0.25.
         for (int r = 0; r < draft.RoomCount; r++)
             foreach (var m in draft.Rooms[r].Elements.Where(e => ContentDb.Get(e.Kind).Category == ElementCategory.Monster))
@@ -556,8 +556,8 @@ public partial class EditorCanvas : Control
         }
         // Each run of the current report that ended with a death room of 0 or more leaves a red
         // cross at its death position.
-        if (_editor.CurrentReport is { } wrep)
-            foreach (var rr in wrep.Runs.Where(rr => rr.DeathRoom >= 0))
+        if (_editor.CurrentReport is { } report)
+            foreach (var rr in report.Runs.Where(rr => rr.DeathRoom >= 0))
             { var p = iso.P(CastleDrawing.F(rr.DeathPos)); ci.DrawLine(p + new Vector2(-7, -4), p + new Vector2(7, 4), Ui.Bad, 3f); ci.DrawLine(p + new Vector2(7, -4), p + new Vector2(-7, 4), Ui.Bad, 3f); }
         // Walls, elements, the Guardian and the hero spawn all share this depth list, keyed by
         // world X+Y, so Flush draws them interleaved.
@@ -668,7 +668,7 @@ public partial class EditorCanvas : Control
             }
             // The hovered guard's pull group is shown dimmer, unless it is already drawn as the
             // selection.
-            if (!_editor.GuardianHeld && HoveredPosted() is { } again && !ReferenceEquals(again, SelectedPosted())) DrawPullGroup(ci, iso, again, 0.65f); // le groupe sous la souris : il se voit avant le clic
+            if (!_editor.GuardianHeld && HoveredPosted() is { } hovered && !ReferenceEquals(hovered, SelectedPosted())) DrawPullGroup(ci, iso, hovered, 0.65f); // le groupe sous la souris : il se voit avant le clic
         }
         // The highlighted name uses the same clamped room index as DrawScene's outline.
         int shown = Mathf.Clamp(_editor.RoomIndex, 0, _map.AreaCount - 1);

@@ -55,8 +55,8 @@ public readonly struct IsoView
     public Vector2 ToWorld(Vector2 screen)
     {
         var d = screen - Origin;
-        var a = d.X / HalfW; // = (x + decalX) - (y + decalY)
-        var b = d.Y / HalfH; // = (x + decalX) + (y + decalY)
+        var a = d.X / HalfW; // = (x + ShiftX) - (y + ShiftY)
+        var b = d.Y / HalfH; // = (x + ShiftX) + (y + ShiftY)
         // This solves a = x'−y' and b = x'+y' for x' and y', then removes the shift. With HalfW
         // 32, the screen point (32,16) gives a = 1 and b = 1, which maps to the plan point (1,0).
         return new Vector2((a + b) / 2 - ShiftX, (b - a) / 2 - ShiftY);

@@ -77,7 +77,7 @@ public partial class TalentTreeView : Control
         // DefaultIfEmpty gives a null talent, so an empty tree yields rank 1. The outer Max keeps
         // the tier count at least 1.
         int maxRank = Math.Max(1, Tree.Talents.DefaultIfEmpty().Max(t => t?.Rank ?? 1));
-        float left = Size.X / Math.Max(1, branches.Count);
+        float columnWidth = Size.X / Math.Max(1, branches.Count);
         float top = 78f;
         // The vertical space left after the 78-pixel header, a 52-pixel bottom margin, the label
         // and 10 pixels of padding is split into maxRank − 1 gaps. Example: height 600 and maxRank
@@ -94,12 +94,12 @@ public partial class TalentTreeView : Control
                 {
                     // Talents sharing a tier are spaced evenly across the branch column. Example:
                     // a column width of 300, b = 1 and two talents give x = 400 and x = 500.
-                    float x = left * b + left * (k + 1) / (same.Count + 1);
+                    float x = columnWidth * b + columnWidth * (k + 1) / (same.Count + 1);
                     float y = top + NodeRadius + rowSpace * (tier.Key - 1);
                     _pos[same[k].Id] = new Vector2(x, y);
                     // Each label gets its share of the column minus 6 pixels, capped at 150.
                     // Example: 300 / 3 − 6 = 94.
-                    _labelWidth[same[k].Id] = Mathf.Min(150f, left / (same.Count + 1) - 6f);
+                    _labelWidth[same[k].Id] = Mathf.Min(150f, columnWidth / (same.Count + 1) - 6f);
                 }
             }
         }
@@ -123,19 +123,19 @@ public partial class TalentTreeView : Control
     {
         var font = ThemeDB.FallbackFont;
         var branches = Tree.Branches;
-        float left = Size.X / Math.Max(1, branches.Count);
+        float columnWidth = Size.X / Math.Max(1, branches.Count);
         for (int b = 0; b < branches.Count; b++)
         {
             if (b > 0)
-                DrawLine(new Vector2(left * b, 10), new Vector2(left * b, Size.Y - 10), new Color(Ui.Frame, 0.6f), 1f);
+                DrawLine(new Vector2(columnWidth * b, 10), new Vector2(columnWidth * b, Size.Y - 10), new Color(Ui.Frame, 0.6f), 1f);
             // Adds up the cost of the learned talents in this branch only.
             int spent = Tree.Talents.Where(t => t.Branch == branches[b].Id && _learned.Contains(t.Id)).Sum(t => t.Cost);
-            DrawString(Ui.Caps, new Vector2(left * b, NodeRadius), branches[b].Name.ToUpperInvariant(),
-                HorizontalAlignment.Center, left, 16, Ui.Gold);
-            DrawString(font, new Vector2(left * b + 10, 46), branches[b].Description,
-                HorizontalAlignment.Center, left - 20, 12, Ui.Muted);
-            DrawString(font, new Vector2(left * b, 62), $"{spent} {_unit}",
-                HorizontalAlignment.Center, left, 11, spent > 0 ? Ui.Gold : Ui.Muted);
+            DrawString(Ui.Caps, new Vector2(columnWidth * b, NodeRadius), branches[b].Name.ToUpperInvariant(),
+                HorizontalAlignment.Center, columnWidth, 16, Ui.Gold);
+            DrawString(font, new Vector2(columnWidth * b + 10, 46), branches[b].Description,
+                HorizontalAlignment.Center, columnWidth - 20, 12, Ui.Muted);
+            DrawString(font, new Vector2(columnWidth * b, 62), $"{spent} {_unit}",
+                HorizontalAlignment.Center, columnWidth, 11, spent > 0 ? Ui.Gold : Ui.Muted);
         }
 
         // Links are drawn before the nodes so the diamonds cover the line ends; a link is skipped
@@ -160,7 +160,7 @@ public partial class TalentTreeView : Control
             // Hover and selection look the same, and either one enlarges the node by 8%.
             bool focus = _hover == t.Id || Selected == t.Id;
             float r = NodeRadius * (focus ? 1.08f : 1f);
-            var hex = new[]
+            var diamond = new[]
             {
                 p + new Vector2(0, -r), p + new Vector2(r, 0),
                 p + new Vector2(0, r), p + new Vector2(-r, 0)
@@ -171,8 +171,8 @@ public partial class TalentTreeView : Control
                 : state == NodeState.Available ? (focus ? Ui.BloodBright : Ui.FrameLight) : Ui.Frame;
             // The glow is drawn first so the diamond fill sits on top of it.
             if (state == NodeState.Learned) DrawCircle(p, r * 1.25f, new Color(Ui.BloodBright, 0.18f));
-            DrawColoredPolygon(hex, fill);
-            DrawPolyline(CastleDrawing.Closed(hex), ring, focus ? 3 : 2, true);
+            DrawColoredPolygon(diamond, fill);
+            DrawPolyline(CastleDrawing.Closed(diamond), ring, focus ? 3 : 2, true);
             var inner = new[]
             {
                 p + new Vector2(0, -r * 0.55f), p + new Vector2(r * 0.55f, 0),

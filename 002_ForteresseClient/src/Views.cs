@@ -74,8 +74,8 @@ public partial class ElementPreview : Control {
                 if (Visuals.Guardian(boss.Id) is { } gardien) CastleDrawing.DrawSprite(this, view, gardien, Vector2.Zero, CastleDrawing.MonsterHeight(view, h));
                 else {
                     // With no sprite, a body at 80% of the radius is drawn and labelled "G".
-                    var gb = CastleDrawing.DrawBody(this, view, Vector2.Zero, h * 0.8f, new Color(0.9f, 0.35f, 0.12f), new Color(0, 0, 0, 0.5f));
-                    CastleDrawing.DrawLetter(this, gb, view.Px(h * 0.8f), "G");
+                    var head = CastleDrawing.DrawBody(this, view, Vector2.Zero, h * 0.8f, new Color(0.9f, 0.35f, 0.12f), new Color(0, 0, 0, 0.5f));
+                    CastleDrawing.DrawLetter(this, head, view.Px(h * 0.8f), "G");
                 }
                 break;
             case "salle-de-sortie":
@@ -114,13 +114,13 @@ public partial class CastleMiniMap : Control {
         if (_onlyRoom >= 0) roomCells = roomCells.Where(kv => kv.Value == _onlyRoom).ToDictionary(kv => kv.Key, kv => kv.Value);
 
         var lo = new Vector2(hexes.Min(c => CastleDrawing.W(c).X), hexes.Min(c => CastleDrawing.W(c).Y));
-        var hi2 = new Vector2(hexes.Max(c => CastleDrawing.W(c).X), hexes.Max(c => CastleDrawing.W(c).Y));
+        var hi = new Vector2(hexes.Max(c => CastleDrawing.W(c).X), hexes.Max(c => CastleDrawing.W(c).Y));
         // The 0.001 floor avoids dividing by zero when all cells share an X or Y. E.g. a 200×100
         // control over a 10×4 extent gives scale = min(20, 25) = 20 and a vertical margin of (100
         // − 80)/2 = 10.
-        var scale = Math.Min(Size.X / Math.Max(0.001f, hi2.X - lo.X), Size.Y / Math.Max(0.001f, hi2.Y - lo.Y));
-        var origin = new Vector2((Size.X - (hi2.X - lo.X) * scale) / 2 - lo.X * scale,
-                                 (Size.Y - (hi2.Y - lo.Y) * scale) / 2 - lo.Y * scale);
+        var scale = Math.Min(Size.X / Math.Max(0.001f, hi.X - lo.X), Size.Y / Math.Max(0.001f, hi.Y - lo.Y));
+        var origin = new Vector2((Size.X - (hi.X - lo.X) * scale) / 2 - lo.X * scale,
+                                 (Size.Y - (hi.Y - lo.Y) * scale) / 2 - lo.Y * scale);
         Vector2 P(Vector2 w) => origin + w * scale;
         Vector2[] Cell(Hex h) {
             var pts = new Vector2[6];
@@ -143,13 +143,13 @@ public partial class CastleMiniMap : Control {
         foreach (var h in hexes)
         foreach (var n in Sides.All)
         {
-            var a = h.Neighbor(n);
+            var neighbor = h.Neighbor(n);
             // The CompareTo test draws a shared wall only once per pair of cells.
-            if (hexes.Contains(a)) { if ((h.Q, h.R).CompareTo((a.Q, a.R)) < 0) DrawWindow(P, h, a, round, middle); continue; }
-            var aa = CastleDrawing.W(h); var bb = CastleDrawing.W(a); var cc = aa.Lerp(bb, 0.5f);
-            DrawDashedLine(P((aa + cc) / 2), P((bb + cc) / 2), round, 1.2f, 0.9f);
-            DrawDashedLine(P(CastleDrawing.W(h - Hex.Zero)), P(aa), round, 1.2f, 0.9f);
-            DrawDashedLine(P(CastleDrawing.W(a - Hex.Zero)), P(bb), round, 1.2f, 0.9f);
+            if (hexes.Contains(neighbor)) { if ((h.Q, h.R).CompareTo((neighbor.Q, neighbor.R)) < 0) DrawWindow(P, h, neighbor, round, middle); continue; }
+            var here = CastleDrawing.W(h); var there = CastleDrawing.W(neighbor); var midpoint = here.Lerp(there, 0.5f);
+            DrawDashedLine(P((here + midpoint) / 2), P((there + midpoint) / 2), round, 1.2f, 0.9f);
+            DrawDashedLine(P(CastleDrawing.W(h - Hex.Zero)), P(here), round, 1.2f, 0.9f);
+            DrawDashedLine(P(CastleDrawing.W(neighbor - Hex.Zero)), P(there), round, 1.2f, 0.9f);
         }
     }
 
@@ -157,24 +157,24 @@ public partial class CastleMiniMap : Control {
     private void DrawWindow(Func<Vector2, Vector2> P, Hex h, Hex n, Color round, Color middle) {
         var a = CastleDrawing.W(h); var b = CastleDrawing.W(n);
         var mid = ((a + CastleDrawing.W(Hex.Zero)) / 2 + (b + CastleDrawing.W(Hex.Zero)) / 2) / 2;
-        // out_ is the unit direction from the world origin toward mid; the 0.06 and 0.14 offsets
+        // outward is the unit direction from the world origin toward mid; the 0.06 and 0.14 offsets
         // below are measured along it in world units.
-        var out_ = mid - CastleDrawing.W(Hex.Zero); out_ = out_.Normalized();
-        var inner = mid - out_ * 0.06f;
+        var outward = mid - CastleDrawing.W(Hex.Zero); outward = outward.Normalized();
+        var inner = mid - outward * 0.06f;
         // Line projects both ends through the supplied mapping and draws antialiased.
         var P2 = new Func<Vector2, Vector2>(P); void Line(Vector2 u, Vector2 v, Color c, float w) => DrawLine(P2(u), P2(v), c, w, true);
         Line((a + mid) / 2, (b + mid) / 2, round, 2.0f);
-        Line((a + mid) / 2, (a + inner) / 2, round, 1.6f); Line((a + mid) / 2, (a + mid) / 2 - out_ * 0.14f, round, 1.6f);
-        Line((b + mid) / 2, (b + inner) / 2, round, 1.6f); Line((b + mid) / 2, (b + mid) / 2 - out_ * 0.14f, round, 1.6f);
+        Line((a + mid) / 2, (a + inner) / 2, round, 1.6f); Line((a + mid) / 2, (a + mid) / 2 - outward * 0.14f, round, 1.6f);
+        Line((b + mid) / 2, (b + inner) / 2, round, 1.6f); Line((b + mid) / 2, (b + mid) / 2 - outward * 0.14f, round, 1.6f);
         var center = (mid + inner) / 2;
-        Line(mid - out_ * 0.14f, inner, round, 1.6f); Line((mid - out_ * 0.14f + center) / 2, (inner + center) / 2, round, 1.3f);
-        Line((mid - out_ * 0.14f).Lerp(center, 0.5f), inner.Lerp(center, 0.5f), round, 1.3f);
-        Line(center - out_ * 0.14f, center + out_ * 0.14f, round, 1.3f);
+        Line(mid - outward * 0.14f, inner, round, 1.6f); Line((mid - outward * 0.14f + center) / 2, (inner + center) / 2, round, 1.3f);
+        Line((mid - outward * 0.14f).Lerp(center, 0.5f), inner.Lerp(center, 0.5f), round, 1.3f);
+        Line(center - outward * 0.14f, center + outward * 0.14f, round, 1.3f);
         Line((a + center) / 2, (b + center) / 2, middle, 0.8f);
         Line((a + (center + mid) / 2) / 2, (b + (center + mid) / 2) / 2, middle, 0.7f);
         Line((a + (center + inner) / 2) / 2, (b + (center + inner) / 2) / 2, middle, 0.7f);
-        DrawLine(P(mid - out_ * 0.14f), P(center - out_ * 0.14f), new Color(0.93f, 0.88f, 0.7f), 0.8f, true);
-        DrawLine(P(mid + out_ * 0.14f), P(center + out_ * 0.14f), new Color(0.93f, 0.88f, 0.7f), 0.8f, true);
+        DrawLine(P(mid - outward * 0.14f), P(center - outward * 0.14f), new Color(0.93f, 0.88f, 0.7f), 0.8f, true);
+        DrawLine(P(mid + outward * 0.14f), P(center + outward * 0.14f), new Color(0.93f, 0.88f, 0.7f), 0.8f, true);
         DrawDashedLine(P((a + mid) / 2), P(P2(mid)), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
         DrawDashedLine(P((b + mid) / 2), P(P2(mid)), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
     }

@@ -215,9 +215,9 @@ public static class Visuals
                 {
                     // Only an uncompressed image available on the CPU is rebuilt with mipmaps; a
                     // null or compressed image keeps the original texture.
-                    var rgba = original.GetImage();
-                    texture = rgba != null && !rgba.IsCompressed()
-                        ? (rgba.GenerateMipmaps(), ImageTexture.CreateFromImage(rgba)).Item2
+                    var image = original.GetImage();
+                    texture = image != null && !image.IsCompressed()
+                        ? (image.GenerateMipmaps(), ImageTexture.CreateFromImage(image)).Item2
                         : original;
                 }
             }

@@ -289,14 +289,14 @@ public partial class WorldRenderer : Node2D
 		DrawHeroSilhouette(heroPos);
 
 		var font = ThemeDB.FallbackFont;
-		foreach (var float_ in _floats)
+		foreach (var floating in _floats)
 		{
 			// Floating text rises above its world position.
-			var p = iso.P(float_.World, HalfW + float_.Rise);
+			var p = iso.P(floating.World, HalfW + floating.Rise);
 			// Alpha is Ttl × 1.5 clamped to [0, 1]: opaque while Ttl ≥ 0.67, and Ttl 0.3 gives
 			// 0.45.
-			DrawString(font, p + new Vector2(-40f, 0f), float_.Text,
-				HorizontalAlignment.Center, 80f, 18, new Color(float_.Color, Mathf.Clamp(float_.Ttl * 1.5f, 0f, 1f)));
+			DrawString(font, p + new Vector2(-40f, 0f), floating.Text,
+				HorizontalAlignment.Center, 80f, 18, new Color(floating.Color, Mathf.Clamp(floating.Ttl * 1.5f, 0f, 1f)));
 		}
 	}
 
@@ -312,11 +312,11 @@ public partial class WorldRenderer : Node2D
 		var bob = 6f + 3f * Mathf.Sin((float)_time * 3f + d.Index);
 		DrawPolyline(CastleDrawing.Closed(iso.Circle(w, 0.28f)), new Color(color, 0.35f), 2f);
 		var top = iso.P(w, 16f + bob);
-		var leftC = iso.P(w, 8f + bob);
+		var mid = iso.P(w, 8f + bob);
 		var bot = iso.P(w, bob);
 		// A diamond 16 pixels tall and 14 wide: top and bottom points plus two side points at
 		// mid-height.
-		var pts = new[] { top, leftC + new Vector2(7f, 0f), bot, leftC - new Vector2(7f, 0f) };
+		var pts = new[] { top, mid + new Vector2(7f, 0f), bot, mid - new Vector2(7f, 0f) };
 		DrawColoredPolygon(pts, color);
 		DrawPolyline(CastleDrawing.Closed(pts), new Color(0f, 0f, 0f, .6f), 1.5f);
 	}
