@@ -73,9 +73,9 @@ public partial class HudView : Control
         // Left unclamped here; DrawBarWithText clamps the ratio to 0..1.
         float hpRatio = (float)hero.Hp / hero.MaxHp;
         DrawBarWithText(hpBar, hpRatio, new Color(0.8f, 0.2f, 0.2f), $"{hero.Hp} / {hero.MaxHp}");
-        var fuBar = new Rect2(24, 68, 316, 12);
-        float xpRatio = (float)hero.Fury / sim.HeroStats.MaxFury;
-        DrawBarWithText(fuBar, xpRatio, new Color(0.95f, 0.55f, 0.15f), $"Fureur {hero.Fury}");
+        var furyBar = new Rect2(24, 68, 316, 12);
+        float furyRatio = (float)hero.Fury / sim.HeroStats.MaxFury;
+        DrawBarWithText(furyBar, furyRatio, new Color(0.95f, 0.55f, 0.15f), $"Fureur {hero.Fury}");
         DrawString(font, new Vector2(24, 94), $"Potions : {hero.Potions}", HorizontalAlignment.Left, -1, 13, Ui.Muted);
 
         // ---- timer top center + castle name and room

@@ -342,20 +342,20 @@ public sealed class RaidAudio
     private string Track()
     {
         int heroRoom = _sim.HeroRoom;
-        Monster physical = null;
+        Monster engagedBoss = null;
         var monsters = _sim.Monsters.Where(x => x.Alive && x.Boss is not null);
         foreach (var boss in monsters)
         {
             if (boss.Aggro || boss.RoomIndex == heroRoom) _engaged.Add(boss.Id);
             // A guardian replaces a miniboss already chosen; between two bosses of the same kind,
             // the first one found is kept.
-            if (_engaged.Contains(boss.Id) && (physical is null || boss.IsGuardian && !physical.IsGuardian))
-                physical = boss;
+            if (_engaged.Contains(boss.Id) && (engagedBoss is null || boss.IsGuardian && !engagedBoss.IsGuardian))
+                engagedBoss = boss;
         }
 
-        _bossFight = physical is not null;
+        _bossFight = engagedBoss is not null;
         // A boss's own track wins; otherwise the default guardian or miniboss track is used.
-        if (physical is not null) return physical.Boss.Music ?? (physical.IsGuardian ? _music.Boss : _music.MiniBoss);
+        if (engagedBoss is not null) return engagedBoss.Boss.Music ?? (engagedBoss.IsGuardian ? _music.Boss : _music.MiniBoss);
 
         return _music.Raid;
     }

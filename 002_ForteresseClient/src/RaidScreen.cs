@@ -189,7 +189,7 @@ public partial class RaidScreen : Node2D
         }
 
         _world = new WorldRenderer();
-        // Binding is repeated in StepOnce whenever a ContentRevealed event arrives, so newly
+        // Binding is repeated in StepOnce whenever a RoomRevealed event arrives, so newly
         // revealed rooms get drawn.
         _world.Bind(_sim);
         _world.ShowVisionCones = _request.ShowVision;
@@ -470,10 +470,10 @@ public partial class RaidScreen : Node2D
         _sinceSend += delta;
         // A send is due when the batch interval has elapsed, or at once when the engine waits on a
         // room.
-        bool someone = _sinceSend >= OnlineRules.BatchInterval.TotalSeconds || _sim.AwaitingContent;
+        bool sendDue = _sinceSend >= OnlineRules.BatchInterval.TotalSeconds || _sim.AwaitingContent;
         // Fire and forget: SendBatch sets _sending before its first await, so the next frame
         // already sees a request in flight.
-        if (!_sending && someone && _rejected is null && _sim.Status == RaidStatus.Running) { _ = SendBatch(); }
+        if (!_sending && sendDue && _rejected is null && _sim.Status == RaidStatus.Running) { _ = SendBatch(); }
         // Refreshed every frame with a 0.3 s life, so the banner disappears shortly after the room
         // arrives.
         if (_sim.AwaitingContent) { _hud.Banner("Le serveur révèle la salle…", 0.3); }
@@ -565,14 +565,14 @@ public partial class RaidScreen : Node2D
                     // Amount is room × 16 + slot, so 37 means room 2, slot 5; an out-of-range room
                     // or slot shows no banner.
                     int eventSlot = ev.Amount % 16;
-                    var traps = eventRoom >= 0 && eventRoom < _sim.Castle.RoomCount ? _sim.Castle.Rooms[eventRoom].Events : null;
-                    if (traps == null || eventSlot >= traps.Count) { break; }
-                    var snapped = traps[eventSlot];
+                    var events = eventRoom >= 0 && eventRoom < _sim.Castle.RoomCount ? _sim.Castle.Rooms[eventRoom].Events : null;
+                    if (events == null || eventSlot >= events.Count) { break; }
+                    var castleEvent = events[eventSlot];
                     // Any action other than the two named ones gets the alarm text.
-                    _hud.Banner(snapped.Action switch
+                    _hud.Banner(castleEvent.Action switch
                     {
                         "invocation" => "Un piège se referme !\nDes renforts apparaissent derrière vous",
-                        "verrouillage" => $"Les passages se ferment !\nPrisonnier de la salle pendant {snapped.Duration} s",
+                        "verrouillage" => $"Les passages se ferment !\nPrisonnier de la salle pendant {castleEvent.Duration} s",
                         _ => "L'alarme sonne !\nTous les monstres de la salle vous attaquent",
                     }, 2.0);
                     break;

@@ -24,7 +24,7 @@ public partial class ResultsScreen : Control
 {
     private readonly Main _main = null!;
     private readonly RaidOutcome _outcome = null!;
-    private Label? _server;
+    private Label? _serverStatus;
 
     /// <summary>Constructeur sans paramètre pour Godot.</summary>
     public ResultsScreen()
@@ -78,9 +78,9 @@ public partial class ResultsScreen : Control
         if (o.Rejected != null || (o.Finish != null && o.Request.Ticket != null))
         {
             panel.AddChild(Ui.Title("Serveur", 16, Ui.Gold));
-            _server = Ui.Label(o.Rejected != null ? "Raid interrompu par le serveur : " + o.Rejected : "Le serveur vérifie le raid…",
+            _serverStatus = Ui.Label(o.Rejected != null ? "Raid interrompu par le serveur : " + o.Rejected : "Le serveur vérifie le raid…",
                 14, o.Rejected != null ? Ui.Bad : Ui.Muted, true);
-            panel.AddChild(_server);
+            panel.AddChild(_serverStatus);
             if (o.Rejected == null) { _ = SendFinish(); }
         }
 
@@ -168,8 +168,8 @@ public partial class ResultsScreen : Control
             (text, color) = ("Fin du raid refusée par le serveur : " + e.Message, Ui.Bad);
         }
         // The player may have left while the server answered.
-        if (!IsInstanceValid(this) || _server is null || !IsInstanceValid(_server)) { return; }
-        _server.Text = text;
-        _server.AddThemeColorOverride("font_color", color);
+        if (!IsInstanceValid(this) || _serverStatus is null || !IsInstanceValid(_serverStatus)) { return; }
+        _serverStatus.Text = text;
+        _serverStatus.AddThemeColorOverride("font_color", color);
     }
 }
