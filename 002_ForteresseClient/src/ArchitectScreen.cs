@@ -491,10 +491,10 @@ public partial class ArchitectScreen : ShellScreen
             name.CustomMinimumSize = new Vector2(112, 0);
             cell.AddChild(name);
             // One passage gives "1 passage", two give "2 passages".
-            var footprint = locked ? $"niveau {type.UnlockLevel}" : $"{type.Passages.Count} passage{(type.Passages.Count > 1 ? "s" : "")}";
-            var size = Ui.Label(footprint, 11, locked ? Ui.Bad : Ui.Rooms);
-            size.HorizontalAlignment = HorizontalAlignment.Center;
-            cell.AddChild(size);
+            var summaryText = locked ? $"niveau {type.UnlockLevel}" : $"{type.Passages.Count} passage{(type.Passages.Count > 1 ? "s" : "")}";
+            var summary = Ui.Label(summaryText, 11, locked ? Ui.Bad : Ui.Rooms);
+            summary.HorizontalAlignment = HorizontalAlignment.Center;
+            cell.AddChild(summary);
 
             var card = new CardButton(cell)
             {
@@ -1006,8 +1006,8 @@ public partial class ArchitectScreen : ShellScreen
         // The guardian counts as hit when the click is in the exit room within the guardian's
         // radius. Squared distances are compared, so no square root is needed.
         var exit = _draft.ExitRoomIndex;
-        var kind = ContentDb.GuardianFor(_draft);
-        var reach = kind.Stats.Radius;
+        var guardian = ContentDb.GuardianFor(_draft);
+        var reach = guardian.Stats.Radius;
         var onBoss = area == exit
             && FixVec2.DistanceSquared(local, CastleLayout.GuardianLocal(_draft)) <= reach * reach;
         if (!_guardianHeld)
@@ -1022,14 +1022,14 @@ public partial class ArchitectScreen : ShellScreen
                 _guardianSelected = true;
                 _room = exit;
                 _selected = null;
-                SetStatus($"{kind.Name} choisi : réglez son comportement. Cliquez-le à nouveau pour le déplacer.");
+                SetStatus($"{guardian.Name} choisi : réglez son comportement. Cliquez-le à nouveau pour le déplacer.");
                 Refresh();
                 return true;
             }
             _guardianHeld = true;
             _room = exit;
             _selected = null;
-            SetStatus($"{kind.Name} pris : cliquez dans la salle de sortie pour l'y poser (clic droit ou clic sur lui : annuler).");
+            SetStatus($"{guardian.Name} pris : cliquez dans la salle de sortie pour l'y poser (clic droit ou clic sur lui : annuler).");
             Refresh();
             return true;
         }
@@ -1054,7 +1054,7 @@ public partial class ArchitectScreen : ShellScreen
             Refresh();
             return true;
         }
-        SetStatus($"{kind.Name} déplacé.");
+        SetStatus($"{guardian.Name} déplacé.");
         Changed(structural: true);
         return true;
     }
@@ -1242,13 +1242,13 @@ public partial class ArchitectScreen : ShellScreen
         var map = new CastleMap(_draft);
         // Builds the posted monsters for the whole castle, then finds the entry for the spotter;
         // with no entry, nothing is shown.
-        var layout = CastleLayout.PostedMonsters(_draft, map);
-        var sp = layout.FirstOrDefault(p => p.Element == spotter);
+        var posted = CastleLayout.PostedMonsters(_draft, map);
+        var sp = posted.FirstOrDefault(p => p.Element == spotter);
         if (sp == default)
             return "";
         // The pull group is worked out on the castle's grid, and the guardian is named as such in
         // the list.
-        var pulled = CastleLayout.PullGroup(layout, map.BuildGrid(), sp);
+        var pulled = CastleLayout.PullGroup(posted, map.BuildGrid(), sp);
         var reach = $"{ContentDb.Raid.PullRadius.ToFloat():0.#}";
         if (pulled.Count == 0)
             return $"Quand il repère le héros, il n'entraîne aucun monstre (aucun à {reach} cases de lui, en ligne de vue).";

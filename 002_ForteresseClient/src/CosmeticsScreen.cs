@@ -128,7 +128,7 @@ public partial class CosmeticsScreen : ShellScreen
         _previewText = Ui.Label("", 12, color: Ui.Muted, wrap: true); preview.AddChild(_previewText);
         // A null or unknown preview id falls back to the worn item, which may itself be null and
         // then leaves the title and text empty.
-        ShowPreview(_previewId != null && GameContent.Current.Cosmetics.TryGetValue(_previewId, out CosmeticDef first) ? first : worn);
+        ShowPreview(_previewId != null && GameContent.Current.Cosmetics.TryGetValue(_previewId, out CosmeticDef previewed) ? previewed : worn);
     }
 
     private Control ItemCard(CosmeticDef def, bool worn)

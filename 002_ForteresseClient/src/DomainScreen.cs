@@ -65,9 +65,9 @@ public partial class DomainScreen : ShellScreen
 
         // The common resources, on the right: the castle progress tied to them.
         var side = Ui.VBox(8);
-        PanelContainer inner = Ui.PanelBox(side, 14);
-        inner.CustomMinimumSize = new Vector2(300, 0);
-        row.AddChild(inner);
+        PanelContainer sidePanel = Ui.PanelBox(side, 14);
+        sidePanel.CustomMinimumSize = new Vector2(300, 0);
+        row.AddChild(sidePanel);
         side.AddChild(Ui.Title("Votre château", 14));
         LevelTrack track = Profile.CastleTrack;
         int maxLevel = GameContent.Current.Progression.MaxLevel;

@@ -189,19 +189,19 @@ public sealed class GameSession
     /// </summary>
     public void Adopt(AccountView account)
     {
-        var draft = account.Profile;
+        var incoming = account.Profile;
         // A local draft wins only while it is unconfirmed and has the same Id as the incoming one.
         // Otherwise the server's draft is taken and becomes the new sync baseline.
-        if (DraftDirty && Profile.Draft is not null && draft.Draft?.Id == Profile.Draft.Id)
+        if (DraftDirty && Profile.Draft is not null && incoming.Draft?.Id == Profile.Draft.Id)
         {
-            draft.Draft = Profile.Draft;
+            incoming.Draft = Profile.Draft;
         }
         else
         {
-            _syncedDraftJson = draft.Draft?.ToJson();
+            _syncedDraftJson = incoming.Draft?.ToJson();
         }
-        CastleProgress.Sync(draft);
-        Profile = draft;
+        CastleProgress.Sync(incoming);
+        Profile = incoming;
     }
 
     /// <summary>Le serveur a confirmé le brouillon : le cache et l'attente tombent.</summary>

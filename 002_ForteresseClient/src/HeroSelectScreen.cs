@@ -123,7 +123,7 @@ public partial class HeroSelectScreen : ShellScreen
     {
         // Ticks become seconds by dividing by 30 with up to two decimals: 45 ticks reads "1.5 s",
         // 40 ticks reads "1.33 s".
-        string Sec(int h) => $"{h / 30d:0.0#} s";
+        string Sec(int ticks) => $"{ticks / 30d:0.0#} s";
 
         // A null description still yields an empty first line, so the level line is always the
         // second.
@@ -262,7 +262,7 @@ public partial class HeroSelectScreen : ShellScreen
         }
 
         var profile = Profile;
-        var kit = GameContent.Current.Hero;
+        var baseHero = GameContent.Current.Hero;
         // Preview returns the computed stats, the percentage modifiers and a multiplier; P applies
         // that multiplier to HP and damage only, so a multiplier of 1.1 on 200 HP shows 220.
         var (c, mods, mult) = Armory.Preview(profile);
@@ -292,8 +292,8 @@ public partial class HeroSelectScreen : ShellScreen
         Row("Recharge des sorts", "", Ui.Signed(mods.Cooldown, " %", true));
         // Potion and fury deltas are raw differences from the base hero: 4 charges against a base
         // of 3 shows +1.
-        Row("Potions", $"{c.PotionCharges}", Ui.Signed(c.PotionCharges - kit.PotionCharges, ""));
-        Row("Fureur par coup", $"{c.FuryPerHit}", Ui.Signed(c.FuryPerHit - kit.FuryPerHit, ""));
+        Row("Potions", $"{c.PotionCharges}", Ui.Signed(c.PotionCharges - baseHero.PotionCharges, ""));
+        Row("Fureur par coup", $"{c.FuryPerHit}", Ui.Signed(c.FuryPerHit - baseHero.FuryPerHit, ""));
         _right.AddChild(Ui.Label("Écarts dus à l'équipement, aux gemmes, aux ensembles, "
             + "aux talents, au passif et à l'arbre de pouvoir. Les télégraphes des "
             + "pièges n'en dépendent jamais.", 11, Ui.Muted, true));
@@ -332,10 +332,10 @@ public partial class HeroSelectScreen : ShellScreen
         foreach (var slot in GameContent.Current.Inventory.Slots)
         {
             var worn = Armory.EquippedIn(profile, slot.Id);
-            var worn2 = worn == null ? null : Armory.Def(worn);
-            var cell = new ItemCell(worn2, slot.Id, new Vector2(44, 44))
+            var wornDef = worn == null ? null : Armory.Def(worn);
+            var cell = new ItemCell(wornDef, slot.Id, new Vector2(44, 44))
             {
-                TooltipText = worn2 == null ? slot.Name + " : vide" : slot.Name + " : " + worn2.Name,
+                TooltipText = wornDef == null ? slot.Name + " : vide" : slot.Name + " : " + wornDef.Name,
             };
             kitCells.AddChild(cell);
         }

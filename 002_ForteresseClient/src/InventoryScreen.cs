@@ -214,7 +214,7 @@ public partial class InventoryScreen : ShellScreen
 
         column.AddChild(Ui.Rule());
         column.AddChild(Ui.Title("Statistiques du raid", 13));
-        (HeroStats raider, Modifiers mods, Fix baseDamage) = Armory.Preview(profile);
+        (HeroStats raider, Modifiers mods, Fix multiplier) = Armory.Preview(profile);
         // Stat adds a label and a value per call, so four columns put two statistics on each row.
         var grid = new GridContainer { Columns = 4 };
         grid.AddThemeConstantOverride("h_separation", 12);
@@ -231,8 +231,8 @@ public partial class InventoryScreen : ShellScreen
 
         // Hit points and damage are both multiplied by the third value returned by Preview and
         // then rounded. The other statistics are shown unscaled.
-        Stat("Points de vie", $"{(baseDamage * raider.MaxHp).RoundToInt()}");
-        Stat("Dégâts", $"{(baseDamage * raider.AttackDamage).RoundToInt()}");
+        Stat("Points de vie", $"{(multiplier * raider.MaxHp).RoundToInt()}");
+        Stat("Dégâts", $"{(multiplier * raider.AttackDamage).RoundToInt()}");
         Stat("Vitesse", $"{raider.Speed.ToFloat():0.0#}");
         Stat("Potions", $"{raider.PotionCharges}");
         // Converts ticks to seconds at 30 per second; for example, 45 ticks is shown as "1.5 s"
@@ -587,7 +587,7 @@ public partial class InventoryScreen : ShellScreen
         // confirm is fixed when the sheet is built. The first click only arms the item and
         // rebuilds, so the new button is built with confirm set and carries the destroy wording.
         bool confirm = _confirmRecycleUid == item.Uid;
-        var action1 = Ui.Button(
+        var recycle = Ui.Button(
             (confirm ? $"Confirmer : détruire contre {rarity.RecycleValue} Éclats" : $"Recycler (+{rarity.RecycleValue} Éclats)"),
             () =>
             {
@@ -611,7 +611,7 @@ public partial class InventoryScreen : ShellScreen
                 // because _status is static.
                 Callable.From(() => Open(MainNode, MenuTab.Inventory)).CallDeferred();
             }, 14);
-            buttons.AddChild(action1);
+            buttons.AddChild(recycle);
             if (refusal is not null && !equipped)
             {
                 buttons.AddChild(Ui.Label($"({refusal})", 12, Ui.Bad));

@@ -135,9 +135,9 @@ public partial class MenuScreen : ShellScreen
         // Vault gives the protected part of the Éclats for this castle level; the remainder is
         // shown as exposed, so a vault of 300 out of 1000 Éclats reads "Coffre-fort 300 · exposés
         // 700".
-        var exposed = LootCalculator.Vault(profile.Eclats, profile.CastleTrack.Level);
+        var vault = LootCalculator.Vault(profile.Eclats, profile.CastleTrack.Level);
         footer.AddChild(Ui.Label(
-            $"Coffre-fort {exposed} · exposés {profile.Eclats - exposed}", 12, Ui.Muted, false));
+            $"Coffre-fort {vault} · exposés {profile.Eclats - vault}", 12, Ui.Muted, false));
         footer.AddChild(Ui.Spacer());
         // Account details exist only with a live server session.
         if (MainNode.Session.Live)

@@ -97,10 +97,10 @@ public partial class TalentScreen : ShellScreen
 
         // Points (or stones) left to spend, on the same line as the screen's title.
         var unit = IsPower || IsEncrage ? "pierre(s)" : "point(s)";
-        int spent = Tree.Spent(Learned), left2 = Available - spent;
+        int spent = Tree.Spent(Learned), remaining = Available - spent;
         var counter = Ui.VBox(0);
-        counter.AddChild(Ui.Title($"{left2} {unit}", 22,
-            left2 > 0 ? Ui.Gold : (left2 < 0 ? Ui.Bad : Ui.Muted)));
+        counter.AddChild(Ui.Title($"{remaining} {unit}", 22,
+            remaining > 0 ? Ui.Gold : (remaining < 0 ? Ui.Bad : Ui.Muted)));
         counter.AddChild(Ui.Label($"{spent} / {Available} dépensé(e)s", 12, Ui.Muted));
         head.AddChild(counter);
 
@@ -172,8 +172,8 @@ public partial class TalentScreen : ShellScreen
         }
         else
         {
-            var lock_ = CanLearn(id);
-            if (lock_ != null) { _status = "Impossible : " + lock_ + "."; ShowDetail(id); return; }
+            var refusal = CanLearn(id);
+            if (refusal != null) { _status = "Impossible : " + refusal + "."; ShowDetail(id); return; }
             if (IsCastle) Learned.Add(id);
             else MainNode.Session.Do(new[] { ProfileCommand.Of(IsPower ? "pouvoir-apprendre" : "talent-apprendre", 0, id, Subject, 0) });
             _status = talent.Name + " appris.";
@@ -187,7 +187,7 @@ public partial class TalentScreen : ShellScreen
     public static string HeroEffectText(Modifiers m)
     {
         var lines = new List<string>();
-        foreach (var (value, text, cd, suffix) in new[]
+        foreach (var (value, text, lowerIsBetter, suffix) in new[]
         {
             (m.Hp, "points de vie", false, " %"),
             (m.Damage, "dégâts", false, " %"),
@@ -196,7 +196,7 @@ public partial class TalentScreen : ShellScreen
             (m.Potions, "potion(s)", false, ""),
             (m.FuryPerHit, "Fureur par coup", false, ""),
         })
-            if (value != 0) lines.Add(Ui.Signed(value, suffix, cd) + " " + text);
+            if (value != 0) lines.Add(Ui.Signed(value, suffix, lowerIsBetter) + " " + text);
         return string.Join("\n", lines);
     }
 

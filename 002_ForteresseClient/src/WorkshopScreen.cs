@@ -159,8 +159,8 @@ public partial class WorkshopScreen : ShellScreen
         info.AddChild(Ui.Label(Describe(def.Target), 13, Ui.Text, wrap: true));
         // Elements take their unlock level from ContentDb, and bosses take it from their
         // definition. Rooms and any other target fall back to 1, which adds no unlock sentence.
-        var unlock = !ElementIds.TryParse(def.Target, out var uk)
-            ? AnyBoss(def.Target)?.UnlockLevel ?? 1 : ContentDb.UnlockLevel(uk);
+        var unlock = !ElementIds.TryParse(def.Target, out var kind)
+            ? AnyBoss(def.Target)?.UnlockLevel ?? 1 : ContentDb.UnlockLevel(kind);
         // For example, an unlock level of 20 at castle level 12 appends " Débloqué au niveau 20 du
         // château (pas encore)."
         var needed = unlock > 1
@@ -327,12 +327,12 @@ public partial class WorkshopScreen : ShellScreen
         grid.AddThemeConstantOverride("v_separation", 3);
         foreach (var head in new[] { "", "Base", "Avec vos choix", "" })
             grid.AddChild(Ui.Title(head, 11, Ui.Muted));
-        foreach (var (stat, bv, wv, delta, inverse) in rows)
+        foreach (var (stat, baseValue, withValue, delta, inverse) in rows)
         {
             grid.AddChild(Ui.Label(stat, 13, Ui.Muted));
-            grid.AddChild(Ui.Label(bv, 14, Ui.Text));
+            grid.AddChild(Ui.Label(baseValue, 14, Ui.Text));
             // Gold marks any stat that a choice has changed.
-            grid.AddChild(Ui.Label(wv, 14, delta == 0 ? Ui.Text : Ui.Gold));
+            grid.AddChild(Ui.Label(withValue, 14, delta == 0 ? Ui.Text : Ui.Gold));
             // Matched on the row label, so renaming the Télégraphe row would show a signed 0 %
             // instead.
             grid.AddChild(Ui.RichInline(stat == "Télégraphe" ? Ui.Colored("jamais modifié", Ui.Muted)
@@ -379,7 +379,7 @@ public partial class WorkshopScreen : ShellScreen
         EffectTargets.Traps => "Pièges et tours",
         EffectTargets.All => "Monstres et pièges",
         EffectTargets.Guardian => "Gardien",
-        _ => ElementIds.TryParse(target, out var tk) ? ContentDb.Get(tk).Name
+        _ => ElementIds.TryParse(target, out var kind) ? ContentDb.Get(kind).Name
            : AnyBoss(target)?.Name ?? target,
     };
 
@@ -389,18 +389,18 @@ public partial class WorkshopScreen : ShellScreen
         // An option is chosen when its id appears in the draft's list for this target.
         var chosen = Draft.Customization.TryGetValue(def.Target, out var list) && list.Contains(option.Id);
         var locked = option.RequiredLevel > Draft.Level;
-        var card = Ui.VBox();
-        card.CustomMinimumSize = new Vector2(170f, 0f);
-        card.AddChild(Ui.Title(option.Name, 13, chosen ? Colors.White : locked ? Ui.Muted : Ui.Gold));
+        var content = Ui.VBox();
+        content.CustomMinimumSize = new Vector2(170f, 0f);
+        content.AddChild(Ui.Title(option.Name, 13, chosen ? Colors.White : locked ? Ui.Muted : Ui.Gold));
         // Only room options name the target of each effect, because a room's variants act on the
         // monsters or traps inside it.
-        card.AddChild(Ui.Rich(EffectText(option.Effects, showTarget: def.Target == EffectTargets.Room
+        content.AddChild(Ui.Rich(EffectText(option.Effects, showTarget: def.Target == EffectTargets.Room
             || def.Target == EffectTargets.ExitRoom), 13));
-        card.AddChild(Ui.Label(option.Description, 12, Ui.Muted, wrap: true));
-        if (locked) card.AddChild(Ui.Label($"Château de niveau {option.RequiredLevel} requis", 11, Ui.Bad));
-        else if (chosen) card.AddChild(Ui.Label("Choisie · cliquer pour retirer", 11, Ui.Gold));
-        var cell = new CardButton(card) { Selected = chosen, Dimmed = locked, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
-        cell.Clicked += () =>
+        content.AddChild(Ui.Label(option.Description, 12, Ui.Muted, wrap: true));
+        if (locked) content.AddChild(Ui.Label($"Château de niveau {option.RequiredLevel} requis", 11, Ui.Bad));
+        else if (chosen) content.AddChild(Ui.Label("Choisie · cliquer pour retirer", 11, Ui.Gold));
+        var card = new CardButton(content) { Selected = chosen, Dimmed = locked, SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
+        card.Clicked += () =>
         {
             // A null result from ToggleOption means the toggle was applied. Any other result
             // leaves the draft unsaved and the screen unchanged, so locked or refused options
@@ -411,7 +411,7 @@ public partial class WorkshopScreen : ShellScreen
                 Callable.From(() => Open(MainNode, MenuTab.Workshop)).CallDeferred();
             }
         };
-        return cell;
+        return card;
     }
 
     void BuildSummary(VBoxContainer col)
