@@ -57,7 +57,7 @@ public partial class CosmeticSwatch : Control
         // montrer leur forme réelle.
         if (_def.Category == "murs")
             foreach (Hex hex in new[] { new Hex(0, -2), new Hex(1, -2), new Hex(-1, -1), new Hex(2, -2) })
-            { Vector2 d = CastleDrawing.W(hex); Hex h = hex; _depth.Add(d.X + d.Y, () => CastleDrawing.DrawWallCell(this, iso, h, iso.WallHigh * 0.8f)); }
+            { Vector2 d = CastleDrawing.W(hex); _depth.Add(d.X + d.Y, () => CastleDrawing.DrawWallCell(this, iso, hex, iso.WallHigh * 0.8f)); }
         else if (_def.Category == "depart")
             CastleDrawing.DrawStartTile(this, iso, Hex.Zero, _def);
         else if (_def.Category == "porte-entree")
@@ -76,7 +76,7 @@ public partial class CosmeticSwatch : Control
         }
         else if (_def.Category == "porte")
             foreach (Hex hex in new[] { new Hex(0, -2), new Hex(1, -2) })
-            { Vector2 d = CastleDrawing.W(hex); Hex h = hex; _depth.Add(d.X + d.Y, () => CastleDrawing.DrawExitDoor(this, iso, h, false, true)); }
+            { Vector2 d = CastleDrawing.W(hex); _depth.Add(d.X + d.Y, () => CastleDrawing.DrawExitDoor(this, iso, hex, false, true)); }
         // Draws the queued wall or door pieces; the other categories queue nothing.
         _depth.Flush();
     }

@@ -85,9 +85,8 @@ public partial class CosmeticsScreen : ShellScreen
             line.AddChild(new CosmeticSwatch(Worn(category), new Vector2(44, 34)));
             Label catName = Ui.Label(Cosmetics.CategoryName(category), 14, color: Ui.Text); catName.SizeFlagsVertical = Control.SizeFlags.ShrinkCenter; line.AddChild(catName);
             CardButton b = new(line) { Selected = category == Category };
-            string c = category;
             // Changing category clears the preview id, so the new category opens on its worn item.
-            b.Clicked += () => { Category = c; _previewId = null; Reopen(); };
+            b.Clicked += () => { Category = category; _previewId = null; Reopen(); };
             cats.AddChild(b);
         }
         cats.AddChild(Ui.Spacer(0, 10));

@@ -393,7 +393,7 @@ public partial class EditorCanvas : Control
             // Offset from the area center, turned back by the room's 60° steps into room-local
             // axes.
             var rel = w - CastleDrawing.W(_map.Center(area));
-            var unrot = rel.Rotated(-Mathf.DegToRad(60 * (int)_map.Rotation(area)));
+            var unrot = rel.Rotated(-Mathf.DegToRad(60 * _map.Rotation(area)));
             // Converted to fixed point in thousandths, for example 1.2346 world units becomes
             // Fix.Milli(1235).
             var roomLocal = new FixVec2(Fix.Milli((long)System.Math.Round(unrot.X * 1000)), Fix.Milli((long)System.Math.Round(unrot.Y * 1000)));

@@ -92,9 +92,8 @@ public partial class HeroSelectScreen : ShellScreen
 
         // Taller windows (860 px high or more) get a larger portrait offset: 330 instead of 210.
         float top = GetViewportRect().Size.Y >= 860 ? 330f : 210f;
-        var p = new HeroPortrait(HeroPortrait.ClassColor(def.Id), !def.Available,
-            new Vector2(0, top), def.Id);
-        _center.AddChild(p);
+        _center.AddChild(new HeroPortrait(HeroPortrait.ClassColor(def.Id), !def.Available,
+            new Vector2(0, top), def.Id));
         var name = Ui.Title(def.Name, 30, def.Available ? Ui.Gold : Ui.Muted);
         name.HorizontalAlignment = HorizontalAlignment.Center;
         _center.AddChild(name);

@@ -427,10 +427,8 @@ public partial class InventoryScreen : ShellScreen
             // colour defines. For example, Rank 2 of 3 can merge, but Rank 3 of 3 gets no button.
             if (count >= 3 && rune.Rank < GameContent.Current.RuneColors.First(c => c.Id == rune.ColorId).Ranks.Count)
             {
-                // Copies the loop id for the button's closure.
-                string runeId = id;
                 entry.AddChild(Ui.Button("Fusionner", () => Act(
-                    ProfileCommand.Of("runes-fusionner", id: runeId), $"3 {rune.Name} fusionnées."), 11));
+                    ProfileCommand.Of("runes-fusionner", id: id), $"3 {rune.Name} fusionnées."), 11));
             }
 
             flow.AddChild(entry);

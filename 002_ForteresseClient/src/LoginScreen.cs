@@ -104,7 +104,7 @@ public partial class LoginScreen : Control
         serverLine.HorizontalAlignment = HorizontalAlignment.Center;
         panel.AddChild(serverLine);
 
-        (_login.Text.Length > 0 ? (Control)_password : _login).CallDeferred(Control.MethodName.GrabFocus);
+        (_login.Text.Length > 0 ? _password : _login).CallDeferred(Control.MethodName.GrabFocus);
     }
 
     /// <summary>

@@ -343,8 +343,7 @@ public sealed class RaidAudio
     {
         int heroRoom = _sim.HeroRoom;
         Monster engagedBoss = null;
-        var monsters = _sim.Monsters.Where(x => x.Alive && x.Boss is not null);
-        foreach (var boss in monsters)
+        foreach (var boss in _sim.Monsters.Where(x => x.Alive && x.Boss is not null))
         {
             if (boss.Aggro || boss.RoomIndex == heroRoom) _engaged.Add(boss.Id);
             // A guardian replaces a miniboss already chosen; between two bosses of the same kind,

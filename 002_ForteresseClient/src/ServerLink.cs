@@ -403,8 +403,7 @@ public sealed class ServerLink
         {
             // Errors are already turned into state by Handle, so a failed refresh quietly keeps
             // the current account.
-            var account = await Call(api => api.MeAsync());
-            Adopt(account);
+            Adopt(await Call(api => api.MeAsync()));
         }
         catch (ServerException) { }
     }

@@ -205,8 +205,7 @@ public partial class ShellScreen : Control
         group.AddChild(inner);
         var heading = Ui.HBox(6);
         heading.Alignment = BoxContainer.AlignmentMode.Center;
-        var titleLabel = Ui.Title(title, 11, current ? colour.Lightened(0.25f) : colour);
-        heading.AddChild(titleLabel);
+        heading.AddChild(Ui.Title(title, 11, current ? colour.Lightened(0.25f) : colour));
         heading.AddChild(Ui.Label(subtitle, 10, Ui.Muted));
         inner.AddChild(heading);
         var tabs = Ui.HBox(2);

@@ -162,7 +162,7 @@ public partial class CastleMiniMap : Control {
         var outward = mid - CastleDrawing.W(Hex.Zero); outward = outward.Normalized();
         var inner = mid - outward * 0.06f;
         // Line projects both ends through the supplied mapping and draws antialiased.
-        var P2 = new Func<Vector2, Vector2>(P); void Line(Vector2 u, Vector2 v, Color c, float w) => DrawLine(P2(u), P2(v), c, w, true);
+        void Line(Vector2 u, Vector2 v, Color c, float w) => DrawLine(P(u), P(v), c, w, true);
         Line((a + mid) / 2, (b + mid) / 2, round, 2.0f);
         Line((a + mid) / 2, (a + inner) / 2, round, 1.6f); Line((a + mid) / 2, (a + mid) / 2 - outward * 0.14f, round, 1.6f);
         Line((b + mid) / 2, (b + inner) / 2, round, 1.6f); Line((b + mid) / 2, (b + mid) / 2 - outward * 0.14f, round, 1.6f);
@@ -175,8 +175,8 @@ public partial class CastleMiniMap : Control {
         Line((a + (center + inner) / 2) / 2, (b + (center + inner) / 2) / 2, middle, 0.7f);
         DrawLine(P(mid - outward * 0.14f), P(center - outward * 0.14f), new Color(0.93f, 0.88f, 0.7f), 0.8f, true);
         DrawLine(P(mid + outward * 0.14f), P(center + outward * 0.14f), new Color(0.93f, 0.88f, 0.7f), 0.8f, true);
-        DrawDashedLine(P((a + mid) / 2), P(P2(mid)), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
-        DrawDashedLine(P((b + mid) / 2), P(P2(mid)), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
+        DrawDashedLine(P((a + mid) / 2), P(P(mid)), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
+        DrawDashedLine(P((b + mid) / 2), P(P(mid)), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
     }
 }
 
