@@ -1064,13 +1064,13 @@ public partial class ArchitectScreen : ShellScreen
     {
         MonsterBehavior.Guard =>
             $"Garde : ne s'éloigne pas de son poste au-delà de son rayon de garde ; " +
-            $"abandonne s'il perd le héros de vue {ContentDb.Raid.AggroLossTicks / 30f:0.#} s.",
+            $"abandonne s'il perd le héros de vue {ContentDb.Raid.AggroLossTicks / (float)ContentDb.TicksPerSecond:0.#} s.",
         MonsterBehavior.Relentless =>
             "Traqueur (par défaut) : une fois le héros repéré, ne le lâche plus et le poursuit dans " +
             "tout le château. Tant qu'il le poursuit, la porte du donjon reste fermée.",
         _ =>
             $"Agressif : poursuit le héros partout ; abandonne s'il le perd de vue " +
-            $"{ContentDb.Raid.AggroLossTicks / 30f:0.#} s.",
+            $"{ContentDb.Raid.AggroLossTicks / (float)ContentDb.TicksPerSecond:0.#} s.",
     };
 
     /// <summary>Panneau qui flotte près du monstre ou du Gardien sélectionné : comportement, poste et regard.</summary>

@@ -29,7 +29,7 @@ public partial class EditorCanvas : Control
     /// World radius of a room hexagon. It is also the distance within which a free slot catches the
     /// pointer, and the margin that limits panning.
     /// </summary>
-    const float RoomExtent = 9.58f;
+    const float RoomExtent = CastleDrawing.RoomExtent;
     /// <summary>
     /// Used, with varying alpha, for the pull radius, the arrows and the member rings that
     /// DrawPullGroup draws.
@@ -166,7 +166,7 @@ public partial class EditorCanvas : Control
         var centers = Enumerable.Range(0, _map.AreaCount).Select(a => CastleDrawing.W(_map.Center(a))).ToList();
         // Margin around the centers, scaled per side below: 1.30 on both u sides, 0.8 above and
         // 0.65 below.
-        float half = 13.6515f;
+        float half = CastleDrawing.RoomScreenHalfWidth;
         float u0 = centers.Min(c => c.X - c.Y) - half * 1.30f, u1 = centers.Max(c => c.X - c.Y) + half * 1.30f;
         float v0 = centers.Min(c => (c.X + c.Y) / 2f) - half * 0.8f, v1 = centers.Max(c => (c.X + c.Y) / 2f) + half * 0.65f;
         // Picks the tighter of width-fit and height-fit, after reserving 16 px of width and 150 px

@@ -122,7 +122,7 @@ public partial class HeroSelectScreen : ShellScreen
     {
         // Ticks become seconds by dividing by 30 with up to two decimals: 45 ticks reads "1.5 s",
         // 40 ticks reads "1.33 s".
-        string Sec(int ticks) => $"{ticks / 30d:0.0#} s";
+        string Sec(int ticks) => $"{ticks / (double)ContentDb.TicksPerSecond:0.0#} s";
 
         // A null description still yields an empty first line, so the level line is always the
         // second.
@@ -245,7 +245,7 @@ public partial class HeroSelectScreen : ShellScreen
     private void BuildRight(HeroClassDef def)
     {
         // Same tick-to-second conversion as in SpellText.
-        string Sec(int ticks) => $"{ticks / 30d:0.0#} s";
+        string Sec(int ticks) => $"{ticks / (double)ContentDb.TicksPerSecond:0.0#} s";
         _right.AddChild(Ui.Title("Caractéristiques", 15));
         if (!def.Available)
         {

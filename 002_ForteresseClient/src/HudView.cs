@@ -123,7 +123,7 @@ public partial class HudView : Control
         };
         // Four spell slots are always drawn; an empty one gets cd 0 and cdMax 1, stays disabled
         // and has no icon.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Spells.Slots; i++)
         {
             var spell = sim.Spell(i);
             string key = settings.Text(Settings.SpellAction(i));

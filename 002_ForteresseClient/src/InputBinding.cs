@@ -69,7 +69,7 @@ public sealed class InputBinding
                 var physical = k.PhysicalKeycode;
                 // Codes 48 to 57, which the summary treats as the digit row, are always stored by
                 // position. A digit bound on one layout then still works after the layout changes.
-                if ((long)physical is >= 48 and <= 57) return Physical(k.PhysicalKeycode);
+                if ((long)physical is >= (long)Key.Key0 and <= (long)Key.Key9) return Physical(k.PhysicalKeycode);
                 var label = k.Keycode != Key.None ? k.Keycode : k.PhysicalKeycode;
                 if (label == Key.None) return null;
                 // When the event has no label, its physical code is stored as a physical binding,
@@ -94,7 +94,7 @@ public sealed class InputBinding
             (long)MouseButton.Xbutton2 => "Souris 5",
             _ => "Souris " + Code,
         }
-        : KeyText(Kind == PhysicalKind && Code is < 48 or > 57 ? Ui.LocalKey((Key)Code) : (Key)Code);
+        : KeyText(Kind == PhysicalKind && Code is < (long)Key.Key0 or > (long)Key.Key9 ? Ui.LocalKey((Key)Code) : (Key)Code);
 
     public static string KeyText(Key key) => key switch
     {

@@ -237,7 +237,7 @@ public partial class InventoryScreen : ShellScreen
         Stat("Potions", $"{raider.PotionCharges}");
         // Converts ticks to seconds at 30 per second; for example, 45 ticks is shown as "1.5 s"
         // and 30 ticks as "1.0 s".
-        Stat("Esquive", $"{raider.DodgeCooldownTicks / 30.0:0.0#} s");
+        Stat("Esquive", $"{raider.DodgeCooldownTicks / (double)ContentDb.TicksPerSecond:0.0#} s");
         Stat("Fureur/coup", $"{raider.FuryPerHit}");
 
         // Le détail des bonus.

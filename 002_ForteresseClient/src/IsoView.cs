@@ -108,7 +108,7 @@ public readonly struct IsoView
     /// scaled to the same radius.
     /// </summary>
     static readonly Vector2[] Corners = Enumerable.Range(0, 6)
-        .Select(i => new Vector2(Mathf.Cos(Mathf.DegToRad(60 * i - 90)), Mathf.Sin(Mathf.DegToRad(60 * i - 90))) * 0.57735f)
+        .Select(i => new Vector2(Mathf.Cos(Mathf.DegToRad(60 * i - 90)), Mathf.Sin(Mathf.DegToRad(60 * i - 90))) * CastleDrawing.CellRadius)
         .ToArray();
 
     /// <summary>

@@ -124,7 +124,7 @@ public partial class MenuScreen : ShellScreen
         footer.OffsetBottom = -16f;
         Body.AddChild(footer);
         footer.AddChild(Ui.Title("Profil", 13));
-        var nameEdit = new LineEdit { Text = profile.Name, MaxLength = 24,
+        var nameEdit = new LineEdit { Text = profile.Name, MaxLength = ProfileCommands.MaxNameLength,
             PlaceholderText = "Votre nom", CustomMinimumSize = new Vector2(220.0f, 0.0f) };
         // Both submitting and leaving the field rename. Rename ignores a name equal to the current
         // profile name, so a focus exit after a submit that already took effect sends nothing
@@ -390,7 +390,7 @@ public partial class MenuScreen : ShellScreen
         var biome = GameContent.Current.Biome;
         // Converts the grace tick count to seconds at 30 ticks per second, shown with at most one
         // decimal: 90 ticks read 3 s, 45 ticks read 1.5 s.
-        var grace = ContentDb.ForgeHeatGraceTicks / 30.0;
+        var grace = ContentDb.ForgeHeatGraceTicks / (double)ContentDb.TicksPerSecond;
         col.AddChild(Ui.Label(
             $"Biome {biome.Name} : rester immobile plus de {grace:0.#} s brûle. Chaque danger est annoncé par un télégraphe orange.",
             13, Ui.Muted));

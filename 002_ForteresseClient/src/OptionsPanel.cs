@@ -277,7 +277,7 @@ public partial class OptionsPanel : ColorRect
             name.CustomMinimumSize = new Vector2(230, 0);
             grid.AddChild(name);
             var bindings = S.Of(action);
-            for (int slot = 0; slot < 3; slot++)
+            for (int slot = 0; slot < Settings.MaxBindings; slot++)
             {
                 // Empty slots get null and show "—"; bindings beyond the third are never
                 // displayed.

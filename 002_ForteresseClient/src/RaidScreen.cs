@@ -36,7 +36,7 @@ public partial class RaidScreen : Node2D
     /// Fixed step length of 1/30 s; _Process spends accumulated frame time in units of this, so the
     /// engine advances a whole number of ticks per frame whatever the frame rate.
     /// </summary>
-    private static readonly double TickSeconds = 1.0 / 30;
+    private static readonly double TickSeconds = 1.0 / ContentDb.TicksPerSecond;
 
     /// <summary>
     /// Buttons pressed are latched into the next engine tick, so a tap shorter than a tick
@@ -653,7 +653,7 @@ public partial class RaidScreen : Node2D
         }
         if (settings.Held(GameAction.Dodge)) { buttons |= InputButtons.Dodge; }
         // Spells: through the remappable spell actions.
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < Spells.Slots; i++)
         {
             // SpellButtons.Of maps spell index 0–3 to its button bit.
             if (settings.MouseHeld(Settings.SpellAction(i))) { buttons |= SpellButtons.Of(i); }
@@ -663,7 +663,7 @@ public partial class RaidScreen : Node2D
         // and an aim of (0.6, 0.8) becomes (614, 819).
         return new SimInput(
             Mathf.RoundToInt(moveDir.X * 127f), Mathf.RoundToInt(moveDir.Y * 127f),
-            Mathf.RoundToInt(aim.X * 1024f), Mathf.RoundToInt(aim.Y * 1024f),
+            Mathf.RoundToInt(aim.X * (float)SimInput.AimScale), Mathf.RoundToInt(aim.Y * (float)SimInput.AimScale),
             buttons);
     }
 

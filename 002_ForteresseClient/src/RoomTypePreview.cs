@@ -38,7 +38,7 @@ public partial class RoomTypePreview : Control
             ? RoomShape.DoorCells(_type.ExitSide).ToHashSet()
             : new HashSet<Hex>();
 
-        foreach (var h in HexGeometry.Disc(Hex.Zero, 9))
+        foreach (var h in HexGeometry.Disc(Hex.Zero, RoomShape.Radius))
         {
             // Held cells are tested first, so they keep gold even when they are floor or doors
             // too.

@@ -52,7 +52,7 @@ public sealed class Settings {
 	public KeyboardFamily Keyboard { get; set; }
 
 	/// Les huit sorts sont des actions consécutives (`§6.0`) : le slot devient un index, pas huit branches.
-	public static GameAction SpellAction(int slot) => (GameAction)(6 + slot);
+	public static GameAction SpellAction(int slot) => GameAction.Spell1 + slot;
 
 	/// L'ordre d'affichage du contrôle (DESIGN.md § Récapitulatif des commandes).
 	public static readonly IReadOnlyList<(GameAction Action, string Label)> Actions = new[] {

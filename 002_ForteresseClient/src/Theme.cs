@@ -361,7 +361,7 @@ public static partial class Ui
     {
         // The simulation runs at 30 ticks a second and integer division drops part seconds: 5430
         // ticks is 181 s, shown as "3:01".
-        int seconds = ticks / 30;
+        int seconds = ticks / Forteresse.Simulation.Content.ContentDb.TicksPerSecond;
         return $"{seconds / 60}:{seconds % 60:00}";
     }
 

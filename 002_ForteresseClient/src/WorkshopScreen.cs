@@ -258,7 +258,7 @@ public partial class WorkshopScreen : ShellScreen
 
     // ---------- Aides propres à la fiche de cible (niveau, stats, temps) ----------
 
-    static string Sec(int ticks) => $"{ticks / 30.0:0.0#} s";
+    static string Sec(int ticks) => $"{ticks / (double)ContentDb.TicksPerSecond:0.0#} s";
 
     /// <summary>Grille Statistique / Base / Avec vos choix d'une cible (monstre, piège, gardien,
     /// boss) ; null si la cible n'a pas de fiche de stats (salles, château).</summary>

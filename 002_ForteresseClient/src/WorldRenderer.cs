@@ -110,7 +110,7 @@ public partial class WorldRenderer : Node2D
 			var pts = new Vector2[6];
 			var n = 0;
 			foreach (var dir in HexDirs.All)
-				pts[n++] = Iso.P(CastleDrawing.W(center + HexDirs.Offset(dir) * 9));
+				pts[n++] = Iso.P(CastleDrawing.W(center + HexDirs.Offset(dir) * RoomShape.Radius));
 			DrawColoredPolygon(pts, fog);
 			// The text box is 180 pixels wide and starts 90 pixels left of the projected room
 			// centre, which centres the label on the room.
