@@ -89,7 +89,7 @@ public partial class ShellScreen : Control
     }
 
     /// La barre est une rangée de FOND : un clic à côté d'un bouton, ou pendant un changement de menu,
-    /// ne doit plus atteindre l'écran derrière — erreur FW-1001.
+    /// ne doit plus atteindre l'écran derrière.
     private Control BuildTopBar()
     {
         var bar = new PanelContainer();
@@ -97,7 +97,7 @@ public partial class ShellScreen : Control
         back.BorderWidthBottom = 1;
         back.BorderColor = Ui.Frame;
         /// l'ombre est un HALO qui dépasse du cadre : c'est le contenu de BODY, pas la barre, qu'il
-        /// salissait (la barre a désormais son propre fond par rangée) — erreur FW-1001
+        /// salissait (la barre a désormais son propre fond par rangée)
         back.ShadowColor = new Color(0, 0, 0, 0.60f);
         back.ShadowSize = 8;
         bar.AddThemeStyleboxOverride("panel", back);
@@ -111,7 +111,7 @@ public partial class ShellScreen : Control
         // Trois RANGÉES à trois hauteurs exactes — ident+navigation, groupes de mode, ressources
         // (cibles §2 : « 3 rangées, hauteurs 36/14/20 / 24/8/18 — gap 2 — pad 5/0/3 = 74 »). Bâti d'un
         // seul tenant dans TopBarRow : la séparation des rangées ne tient plus au hasard des composants
-        // internes — erreur FW-1004.
+        // internes.
         var identity = Ui.VBox(0);
         // A minimum width of 130 keeps the identity column from collapsing when the name is short;
         // long names are clipped rather than widening the bar.
@@ -288,7 +288,7 @@ public partial class ShellScreen : Control
         var server = MainNode.Session.Server;
         // ouvert depuis un Marchand CHANGÉ : on y reste, seules les actions y sont refusées — on ne
         // recharge surtout pas l'écran, ça fermerait toutes les boîtes de l'ARCHITECTE, qui n'ont rien
-        // fait (erreur FW-13) ; hors ligne on revenait au menu mais PAS l'écran d'avant (erreur FW-1002)
+        // fait ; hors ligne on revenait au menu mais PAS l'écran d'avant
         if (server.Refusal != null && ActiveTab is MenuTab.Heroes or MenuTab.Inventory or MenuTab.HeroTalents or MenuTab.Cosmetics or MenuTab.RaiderCosmetics or MenuTab.Domain)
         {
             server.Refusal = null;
@@ -431,7 +431,7 @@ public partial class ShellScreen : Control
         new(MenuTab.HeroTalents, "Talents", Key.T, "T", GameSide.Raider),
         // la page Apparence était NEUVE — elle ne se serait jamais affichée (colonnes privées,
         // indexées SANS paramètre de page). Rangée SOUS Talents : aucune des six lettres de la
-        // colonne Pilleur ne bouge, celles qui servent depuis toujours restent en place (erreur FW-1068)
+        // colonne Pilleur ne bouge, celles qui servent depuis toujours restent en place
         new(MenuTab.RaiderCosmetics, "Apparence", Key.B, "B", GameSide.Raider),
         new(MenuTab.Friends, "Amis", Key.F, "F", GameSide.Raider),
         new(MenuTab.Builder, "Château", Key.C, "C", GameSide.Architect),

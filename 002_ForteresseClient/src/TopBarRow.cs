@@ -2,8 +2,7 @@
  * The shell bar's one row: the player's identity on the left, the navigation (home and the two
  * mode groups) centred in the space between, the resources and the connection line on the right.
  * The navigation scrolls sideways when the window is too narrow for every tab.
- * It stops the mouse, so a click beside a button of the bar never reaches the screen behind it
- * (FW-1001).
+ * It stops the mouse, so a click beside a button of the bar never reaches the screen behind it.
  */
 using Godot;
 
