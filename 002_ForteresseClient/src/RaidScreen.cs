@@ -663,7 +663,7 @@ public partial class RaidScreen : Node2D
         // and an aim of (0.6, 0.8) becomes (614, 819).
         return new SimInput(
             Mathf.RoundToInt(moveDir.X * 127f), Mathf.RoundToInt(moveDir.Y * 127f),
-            Mathf.RoundToInt(aim.X * (float)SimInput.AimScale), Mathf.RoundToInt(aim.Y * (float)SimInput.AimScale),
+            Mathf.RoundToInt(aim.X * SimInput.AimScale), Mathf.RoundToInt(aim.Y * SimInput.AimScale),
             buttons);
     }
 
