@@ -97,10 +97,7 @@ public static class CastleRules
         castle.Rooms.Select((r, i) => r.Elements.Sum(e => ElementCost(castle, i, e))).Sum() + CastleEvents.TotalCost(castle);
 
     /// <summary>Rules for the special monsters: each production building once, none in a first room nor the exit room, mini-bosses only beside production buildings.</summary>
-    public static string? SpecialIssue(CastleData castle, int roomIndex, ElementKind kind, string id, bool placing) =>
-        SpecialIssue(castle, roomIndex, kind, id, placing, checkUnlocks: true);
-
-    static string? SpecialIssue(CastleData castle, int roomIndex, ElementKind kind, string id, bool placing, bool checkUnlocks)
+    public static string? SpecialIssue(CastleData castle, int roomIndex, ElementKind kind, string id, bool placing, bool checkUnlocks = true)
     {
         // Only special kinds go through these rules; any other element passes.
         if (!ElementIds.IsSpecial(kind)) return null;
