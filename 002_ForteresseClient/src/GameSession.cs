@@ -296,8 +296,7 @@ public sealed class GameSession
         if (Live)
         {
             // The commands that applied locally reach the server, up to the first failing one.
-            if (error is null) Server.SendCommandsAsync(commands);
-            else if (applied > 0) Server.SendCommandsAsync(commands.Take(applied).ToArray());
+            if (applied > 0) Server.SendCommandsAsync(commands[..applied]);
         }
         else
         {

@@ -226,16 +226,10 @@ public sealed class ServerLink
             Message = e.Message;
             return ConnectOutcome.SignedOut;
         }
-        catch (ServerException e)
-        {
-            _session.Load();
-            Message = e.Unreachable ? "Serveur injoignable (" + _settings.Url + ")." : e.Message;
-            return ConnectOutcome.Unreachable;
-        }
         catch (Exception e)
         {
             _session.Load();
-            Message = e.Message;
+            Message = e is ServerException { Unreachable: true } ? "Serveur injoignable (" + _settings.Url + ")." : e.Message;
             return ConnectOutcome.Unreachable;
         }
     }
