@@ -30,9 +30,10 @@ public class ContentAndCastleTests
         foreach (var copied in new[] { "salles/salle.json", "effets/glu.json" })
         {
             Directory.CreateDirectory(Path.Combine(dir, Path.GetDirectoryName(copied)!));
-            File.WriteAllText(Path.Combine(dir, copied.Replace(".json", "-copie.json")), embedded.Content!.Files[copied]);
+            var copy = Path.Combine(dir, copied.Replace(".json", "-copie.json"));
+            File.WriteAllText(copy, embedded.Content!.Files[copied]);
             Assert.Contains(ContentLoader.Load(dir).Errors, e => e.Contains("existe déjà"));
-            File.Delete(Path.Combine(dir, copied.Replace(".json", "-copie.json")));
+            File.Delete(copy);
         }
 
         // A broken file is reported, and the load gives no usable content.
