@@ -175,8 +175,8 @@ public partial class CastleMiniMap : Control {
         Line((a + (center + inner) / 2) / 2, (b + (center + inner) / 2) / 2, middle, 0.7f);
         DrawLine(P(mid - outward * 0.14f), P(center - outward * 0.14f), new Color(0.93f, 0.88f, 0.7f), 0.8f, true);
         DrawLine(P(mid + outward * 0.14f), P(center + outward * 0.14f), new Color(0.93f, 0.88f, 0.7f), 0.8f, true);
-        DrawDashedLine(P((a + mid) / 2), P(P(mid)), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
-        DrawDashedLine(P((b + mid) / 2), P(P(mid)), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
+        DrawDashedLine(P((a + mid) / 2), P(mid), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
+        DrawDashedLine(P((b + mid) / 2), P(mid), new Color(0.16f, 0.12f, 0.1f, 0.7f), 0.9f, 0.8f);
     }
 }
 
